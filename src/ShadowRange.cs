@@ -1,0 +1,12 @@
+/*
+ * Three shadow distance choices, from full down to short.
+ */
+namespace ValheimAnno
+{
+    public enum ShadowRange
+    {
+        Full,
+        Medium,
+        Short,
+    }
+}
