@@ -270,7 +270,7 @@ public static class Ages
     {
         int age = 0;
         // Only structure parts set the native age; decor of a later age never forces adaptation.
-        foreach (var p in bp.Parts) if (p.Tag == BPTag.Structure) age = Mathf.Max(age, PieceAge(p.Prefab));
+        foreach (var p in bp.Parts) if (p.Tag == BType.None) age = Mathf.Max(age, PieceAge(p.Prefab));
         return age;
     }
 
@@ -300,7 +300,7 @@ public static class Ages
             if (struc) structs++;
             // Non-structure parts are kept even when too new; only structure parts are swapped or
             // dropped.
-            if (p.Tag != BPTag.Structure || PieceAge(p.Prefab) <= age) { plan.Parts.Add(Copy(p, p.Prefab)); continue; }
+            if (p.Tag != BType.None || PieceAge(p.Prefab) <= age) { plan.Parts.Add(Copy(p, p.Prefab)); continue; }
             // Decor is never swapped, only dropped.
             var sub = kind == "decor" ? null : Substitute(p.Prefab, age);
             if (sub != null) { plan.Parts.Add(Copy(p, sub)); r.Swapped++; }

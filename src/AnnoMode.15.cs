@@ -61,7 +61,7 @@ public partial class AnnoMode : MonoBehaviour
 			Vector3 v = new Vector3(f(2), 0f, f(3));
 			float y = ((a.Length > 4) ? f(4) : 0f);
 			float turn = ((a.Length > 5) ? f(5) : 0f);
-			CrMoveApply(v, y, turn);
+			CrMoveApply(v, turn, y);
 			CrMoveCommit();
 			break;
 		}
@@ -308,7 +308,7 @@ public partial class AnnoMode : MonoBehaviour
 			}
 			else
 			{
-				CrBrushBasics(x, ref y, w, sizes: true);
+				CrBrushBasics(x, ref y, w, terrain: true);
 			}
 			return true;
 		}
@@ -346,14 +346,14 @@ public partial class AnnoMode : MonoBehaviour
 			if (ed == Ed.Forest)
 			{
 				CrLabel(x, ref y, w, "Trees");
-				int num3 = CrChips(x, ref y, w, TreeTypes, Array.IndexOf(TreeTypes, Plugin.EdTree.Value), "crtree");
+				int num3 = CrChips(x, ref y, w, TreeTypes, Array.IndexOf(TreeTypes, Plugin.EdTree.Value), "crtree", null);
 				if (num3 >= 0)
 				{
 					Plugin.EdTree.Value = TreeTypes[num3];
 				}
 				if (!CrAreaChips(x, ref y, w))
 				{
-					CrBrushBasics(x, ref y, w, sizes: false);
+					CrBrushBasics(x, ref y, w, terrain: false);
 				}
 			}
 			else
@@ -404,7 +404,7 @@ public partial class AnnoMode : MonoBehaviour
 		{
 			UI.Text(new Rect(x, y, w, 26f), Mathf.RoundToInt(edSel.width) + " × " + Mathf.RoundToInt(edSel.height) + " m selected", UI.Small);
 			y += 30f;
-			if (EdChip(new Rect(x, y, w, 30f), "Copy  (Ctrl+C)", hot: false, "crop:copy", "Copies the area."))
+			if (EdChip(new Rect(x, y, w, 30f), "Copy  (Ctrl+C)", on: false, "crop:copy", "Copies the area."))
 			{
 				EdSelOp("Copy");
 			}
@@ -761,12 +761,12 @@ public partial class AnnoMode : MonoBehaviour
 		float x = 254f;
 		float num = 11f;
 		Rect r = new Rect(x, num, 150f, 34f);
-		if (EdChip(r, "Undo  (Ctrl+Z)", hot: false, "cr:undo", (edUndo.Count > 0) ? ("Undo: " + edUndo[edUndo.Count - 1].What) : "Nothing to undo"))
+		if (EdChip(r, "Undo  (Ctrl+Z)", on: false, "cr:undo", (edUndo.Count > 0) ? ("Undo: " + edUndo[edUndo.Count - 1].What) : "Nothing to undo"))
 		{
 			EdUndoLast();
 		}
 		Rect rect = new Rect(r.xMax + 6f, num, 110f, 34f);
-		if (EdChip(rect, "Redo  (Ctrl+Y)", hot: false, "cr:redo", (edRedo.Count > 0) ? ("Redo: " + edRedo[edRedo.Count - 1].What) : "Nothing to redo"))
+		if (EdChip(rect, "Redo  (Ctrl+Y)", on: false, "cr:redo", (edRedo.Count > 0) ? ("Redo: " + edRedo[edRedo.Count - 1].What) : "Nothing to redo"))
 		{
 			EdRedoLast();
 		}
@@ -780,7 +780,7 @@ public partial class AnnoMode : MonoBehaviour
 		float num2 = UI.W - 16f;
 		Rect rect3 = new Rect(num2 - 170f, num, 170f, 34f);
 		num2 = rect3.x - 8f;
-		if (EdChip(rect3, "Viking  (" + Plugin.CreatorKey.Value + ")", hot: false, "cr:exit", "Leave World Edit and play your Viking where you left him."))
+		if (EdChip(rect3, "Viking  (" + Plugin.CreatorKey.Value + ")", on: false, "cr:exit", "Leave World Edit and play your Viking where you left him."))
 		{
 			CrLeave();
 		}
@@ -790,7 +790,7 @@ public partial class AnnoMode : MonoBehaviour
 			{
 				Rect rect4 = new Rect(num2 - 150f, num, 150f, 34f);
 				num2 = rect4.x - 8f;
-				if (EdChip(rect4, "City view  (" + Plugin.ToggleKey.Value + ")", hot: false, "cr:city", "Switch to the city builder."))
+				if (EdChip(rect4, "City view  (" + Plugin.ToggleKey.Value + ")", on: false, "cr:city", "Switch to the city builder."))
 				{
 					CrToCity();
 					// Returns right away because leaving ends the Creator UI; the rest of the bar
@@ -800,7 +800,7 @@ public partial class AnnoMode : MonoBehaviour
 			}
 			Rect rect5 = new Rect(num2 - 150f, num, 150f, 34f);
 			num2 = rect5.x - 8f;
-			if (EdChip(rect5, "▶  Test here", hot: false, "cr:test", "Spawns your Viking at the middle of the screen so you can walk around in what you built. " + Plugin.CreatorKey.Value + " brings you back to the Creator."))
+			if (EdChip(rect5, "▶  Test here", on: false, "cr:test", "Spawns your Viking at the middle of the screen so you can walk around in what you built. " + Plugin.CreatorKey.Value + " brings you back to the Creator."))
 			{
 				CrTest();
 				return;

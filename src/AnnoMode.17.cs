@@ -42,7 +42,7 @@ public partial class AnnoMode : MonoBehaviour {
     CrLineDef hoverDef = have && crPts.Count == 0 ? CrLineAt(p) : null;
     if (hoverDef != null) {
       // over a line one may change: a click takes it to the map panel and its settings
-      CrDrawDef(hoverDef);
+      CrDrawDef(hoverDef, false, -1);
       hoverText = $"{hoverDef.Type}  ·  click to change it";
       if (In.LeftDown) { crSel = hoverDef; crDragPt = -1; crSelDirty = false; Features.Use("creator.line_edit"); }
       return;

@@ -183,7 +183,7 @@ namespace ValheimAnno
             if (old != null && IsPath(old)) CrPaintPath(old, "Grass", 1.5f); // gravel lifts into grass
             if (old != null) CrUnstoreLine(id);                              // and out of the network's memory
             // its stored holes go too — the rebuild writes its own
-            string edLook = edCur != null ? edCur.Holes : null;
+            Dictionary<Vector2s, string> edLook = edCur != null ? edCur.Holes : null;
             // Holes are stored with the running step's look, if any, so undo can bring them back.
             TerrainHoles.Store(id, null, edLook);
         }

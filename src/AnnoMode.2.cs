@@ -507,10 +507,10 @@ namespace ValheimAnno {
             }
             foreach (GameObject t in hit) if (!selTrees.Contains(t)) selTrees.Add(t);
 
-            foreach (AnnoBuilding b in AnnoBuilding.All) {
-                if (b == null || !b.Valid) continue;
-                if (!inside(b.transform.position)) continue;
-                AnnoBuilding p = Primary(b);
+            foreach (AnnoBuilding bld in AnnoBuilding.All) {
+                if (bld == null || !bld.Valid) continue;
+                if (!inside(bld.transform.position)) continue;
+                AnnoBuilding p = Primary(bld);
                 if (!selBuildings.Contains(p)) selBuildings.Add(p);
             }
             if (hit.Count + selBuildings.Count > 0) Toast(hit.Count + " objects, " + selBuildings.Count + " buildings selected");

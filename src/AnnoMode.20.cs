@@ -164,7 +164,7 @@ namespace ValheimAnno
 
         private void CrVegFillSel()
         {
-            CrVegPreset p = CrPreset(0);
+            CrVegPreset p = CrPreset(CrKind);
             if (p == null || !edSelHas) { return; }
             Rect r = edSel;
             EdBegin("Vegetation: " + p.Name);

@@ -189,7 +189,7 @@ namespace ValheimAnno
                     }
                 }
                 int nt = Choice(x, ref y, cw, "New worlds", (int)Plugin.NewWorldTerrain.Value,
-                    new[] { "Flat", "Gentle", "Valheim" }, new[] { 0, 1, 2 },
+                    new[] { "Flat", "Gentle", "Valheim" }, new[] { 1, 2, 0 },
                     "<b>Terrain for new worlds</b>\nFlat: easy building, big mountains stay.\nGentle: rolling hills, still easy to build on.\nValheim: natural Valheim terrain. Your Vikings level village zones for your town (hoe button).\n\n<color=#b3b0a3>Only for worlds you create from now on. Existing worlds keep their terrain.</color>");
                 if (nt != (int)Plugin.NewWorldTerrain.Value)
                     Plugin.NewWorldTerrain.Value = (ValheimAnno.TerrainStyle)nt;

@@ -135,7 +135,7 @@ namespace ValheimAnno
             Name("btn:route", go);
             if (s.Active)
             { if (UI.Button(go, "Stop route", true)) { Ships.StopRoute(s); Toast(s.Name + " returns to the harbor after this trip"); } }
-            else if (UI.Button(go, "Start route", enabled: site != null && Ships.Partners(site) == null)) Toast(Ships.StartRoute(s, s.Site) ?? s.Name + " sets sail for " + site.Name);
+            else if (UI.Button(go, "Start route", interactable: site != null && Ships.Partners(site) == null)) Toast(Ships.StartRoute(s, s.Site) ?? s.Name + " sets sail for " + site.Name);
         }
 
         void ScrapButton(ShipData s, Rect br)
@@ -166,7 +166,7 @@ namespace ValheimAnno
         {
             Name("btn:explore", br);
             bool going = s.Explore;
-            if (UI.Button(br, going ? "Stop exploring" : "Explore the coast", going, enabled: true))
+            if (UI.Button(br, going ? "Stop exploring" : "Explore the coast", going, interactable: true))
             {
                 if (going) { Ships.StopExplore(s); Toast(s.Name + " comes home after this coast"); }
                 else Toast(Ships.StartExplore(s) ?? s.Name + " will explore unknown coasts");

@@ -165,7 +165,7 @@ namespace ValheimAnno
                 var row = new Rect(0f, k * RowH, inner.width, SelRowH);
                 UI.Nine(row, UI.Slot, 9);
                 UI.Text(new Rect(row.x + 12f, row.y, 300f, SelRowH), d.Name + "  <color=#b3b0a3>" +
-                    Ages.Roman[Mathf.Clamp(d.Row, 0, Ages.Roman.Length - 1)] + " · " + d.Branch + "</color>", UI.Small);
+                    Ages.Roman[Mathf.Clamp(d.Row - 1, 0, Ages.Roman.Length - 1)] + " · " + d.Branch + "</color>", UI.Small);
                 string goods = d.Cost + " knowledge" + (d.Goods.Count > 0 ? ", " + string.Join(", ",
                     d.Goods.Select(kv => kv.Value + " " + Defs.Nice(kv.Key)).ToArray()) : "");
                 UI.Text(new Rect(row.x + 310f, row.y, row.width - 440f, SelRowH),

@@ -189,7 +189,7 @@ namespace ValheimAnno
             EdCommit();
             if (vegChanged) SnapVegetationIn(r);
             if (op == "Mountain" || op == "Hill" || op == "Mesa" || op == "Crater" || op == "Lake")
-                AnnoMode.Features.Use("editor.generate");
+                Features.Use("editor.generate");
             if (op != "Copy") Toast(op + ": " + msg);
             return msg;
         }
@@ -228,7 +228,7 @@ namespace ValheimAnno
                 if (d.Veg.Count > 1500) break;
             }
             edClip = d;
-            AnnoMode.Features.Use("editor.copy");
+            Features.Use("editor.copy");
             Toast("Copied " + (d.W - 1) + " × " + (d.D - 1) + " m with " + d.Veg.Count + " trees and rocks. Click Paste to place it.");
         }
 
@@ -307,7 +307,7 @@ namespace ValheimAnno
             // Takes the step before EdCommit, which may clear edCur.
             var step = edCur; EdCommit();
             if (step != null && step.H.Count > 0) SnapVegetationIn(r);
-            AnnoMode.Features.Use("editor.copy");
+            Features.Use("editor.copy");
             return "pasted " + (step != null ? step.H.Count : 0) + " pts";
         }
 
@@ -407,7 +407,7 @@ namespace ValheimAnno
                 }
             }));
             var step = edCur; EdCommit();
-            AnnoMode.Features.Use("editor.line");
+            Features.Use("editor.line");
             return mode + " " + (step != null ? step.H.Count : 0) + " pts";
         }
 
@@ -528,7 +528,7 @@ namespace ValheimAnno
         }
 
         // Filter-style button for the world editor's left column
-        bool EdChip(Rect r, string label, bool on, string name, string help)
+        bool EdChip(Rect r, string label, bool on, string name, string help = null)
         {
             Name(name, r);
             UI.Nine(r, on ? UI.SlotOn : UI.Hover(r) ? UI.SlotHi : UI.Slot, 9);

@@ -87,7 +87,7 @@ namespace ValheimAnno
             return "ed: tool|sel|op|amount|set|brush|line|paste|undo|count|h";
         }
 
-        public static void Notify(string text, string label, Action act)
+        public static void Notify(string text, string label = null, Action act = null)
         {
             if (string.IsNullOrEmpty(text)) return;
             // A repeated text replaces its older note instead of stacking, so the newest copy gets

@@ -112,7 +112,7 @@ namespace ValheimAnno
                 var go = new Rect(x + cw - 180, y - 10, 180, 24);
                 // A Karve is preferred, otherwise any ship. The button is disabled when there is
                 // none.
-                var sh = Ships.All.FirstOrDefault(z => z.Kind == "Karve") ?? Ships.All.FirstOrDefault();
+                var sh = Ships.All.FirstOrDefault(z => Ships.Kind(z.Kind).Prefab == "Karve") ?? Ships.All.FirstOrDefault();
                 if (UI.Button(go, "Trade route by ship", false, sh != null))
                 {
                     // The partner is set only on an idle ship, so a running route is not replaced.

@@ -171,11 +171,11 @@ public partial class AnnoMode:MonoBehaviour {
       UI.Icon(new Rect(x,y,26,26),Icons.Item("CapeDeerHide")??Icons.Item("ArmorLeatherChest"),1);
       UI.Text(new Rect(x+32,y,cw-300,26),"<size=13>"+Scout.StateOf(s)+"</size>",UI.Small);
       float bx=x+cw-262;
-      if(UI.Button(new Rect(bx,y-2,84,28),"Explore"))Scouts.Order(s,S.Explore,Vector3.zero);
+      if(UI.Button(new Rect(bx,y-2,84,28),"Explore"))Scouts.Order(s,SMode.Roam,Vector3.zero);
       // Sending hands the scout to map targeting and opens the map, so the chosen point comes from
       // the map click, not from here.
       if(UI.Button(new Rect(bx+88,y-2,84,28),"Send…")){scoutTargeting=s;mapOpen=true;playerOn=false;selBuildings.Clear();}
-      if(UI.Button(new Rect(bx+176,y-2,86,28),"Recall"))Scouts.Order(s,S.Home,Vector3.zero);
+      if(UI.Button(new Rect(bx+176,y-2,86,28),"Recall"))Scouts.Order(s,SMode.Guard,Vector3.zero);
       y+=34;
     }
     // The bar assumes a 20 s training time, the same figure as the tooltip below; change both

@@ -207,11 +207,11 @@ namespace ValheimAnno
             }
             var mv = new Rect(r.xMax - 282f, btn, 108f, 34f);
             // Coastal buildings cannot be moved or duplicated. The button is drawn but disabled.
-            if (UI.Button(mv, "Move", false, d.Coastal == false)) { CopyBuildings(new() { b }, false, true); return; }
+            if (UI.Button(mv, "Move", false, d.Coastal == false)) { CopyBuildings(new System.Collections.Generic.List<AnnoBuilding> { b }, false, true); return; }
             if (UI.Hover(mv))
                 tip = "<b>Move</b>   <color=#b3b0a3>(V)</color>\nPick the building up and place it somewhere else. Free – residents, workers and goods move along.";
             var dp = new Rect(r.xMax - 420f, btn, 128f, 34f);
-            if (UI.Button(dp, "Duplicate", false, d.Coastal == false)) { CopyBuildings(new() { b }, false); return; }
+            if (UI.Button(dp, "Duplicate", false, d.Coastal == false)) { CopyBuildings(new System.Collections.Generic.List<AnnoBuilding> { b }, false, false); return; }
             if (UI.Hover(dp))
                 tip = "<b>Duplicate</b>   <color=#b3b0a3>(C)</color>\nBuild another one exactly like this, same look and rotation.";
             if (d.IsHouse)

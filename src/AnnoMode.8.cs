@@ -112,7 +112,6 @@ namespace ValheimAnno {
       UI.Tex(new Rect(rect.xMax - 1.5f, rect.y, 1.5f, rect.height), UI.White, col);
     }
 
-    class LabelInfo { public float Until; public int Group; public string Problem; }
     static void CachedLabel(AnnoBuilding b, out int group, out string problem) {
       if (!labelInfo.TryGetValue(b, out var li)) { li = new LabelInfo(); labelInfo[b] = li; }
       // Each entry gets a random 0.4–0.7 s lifetime, so huts spread their Problem() calls over
@@ -358,7 +357,7 @@ namespace ValheimAnno {
       }
     }
 
-    void WorldPlate(Camera cam, Vector3 world, string line1, string line2) { // labels around the world: buildings and townspeople
+    void WorldPlate(Camera cam, Vector3 world, string line1, string line2 = null) { // labels around the world: buildings and townspeople
       if (!ToScreen(cam, world, out Vector2 p)) return;
       var s1 = UI.Small.CalcSize(new GUIContent(line1));
       var s2 = line2 != null ? UI.Tiny.CalcSize(new GUIContent(line2)) : Vector2.zero;

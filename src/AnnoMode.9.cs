@@ -11,7 +11,7 @@ using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
 using UnityEngine.InputSystem;
-using UI = WorldEditGui.UI;
+using UI = ValheimAnno.UI;
 
 namespace ValheimAnno;
 

@@ -26,8 +26,7 @@ namespace ValheimAnno
         /// </summary>
         private static float MaxDist { get { return Creator ? CrView.MaxZoom : CrLeftMax; } }
         private AnnoBuilding hoverBuilding;
-        private enum Tool { Select, Place, Road, Demolish, Paste, CopyArea, Wall, Zone, Brush, Enter, Editor }
-        private Tool tool = Tool.Select;
+        private Tool tool = Tool.None;
         private BDef selected;
         private float placeYaw;
         private float rotHeld;
@@ -82,7 +81,7 @@ namespace ValheimAnno
         private Rect tipAnchor;
         private float trayTop;
         private static bool uiTyping;
-        private static readonly string[] Cats;
+        internal static readonly string[] Cats;
         private static readonly string[] StorageGoods;
         private static readonly List<Note> notes;
         public static bool Hints;
@@ -500,7 +499,7 @@ namespace ValheimAnno
                 // tool. It is not handled in the terrain editor or the Creator.
                 if (In.Pressed(Key.Delete) && tool != Tool.Editor && !Creator)
                 {
-                    if (selBuildings.Count > 0) DemolishSelected(); else SetTool(tool == Tool.Demolish ? Tool.Select : Tool.Demolish);
+                    if (selBuildings.Count > 0) DemolishSelected(); else SetTool(tool == Tool.Demolish ? Tool.None : Tool.Demolish);
                 }
                 if (Plugin.HideHud.Value) SetHud(false);
                 if (!Creator) WorldHotkeys();
@@ -511,9 +510,9 @@ namespace ValheimAnno
                 hoverText = null;
                 // The hover is cleared every frame and only found with the select tool and the
                 // mouse off the UI, so stale hover text never stays.
-                hoverBuilding = tool == Tool.Select && !MouseOverUI() ? BuildingUnderMouse() : null;
-                if (hoverBuilding == null && foreignHover != null && tool == Tool.Select) hoverText = foreignHover;
-                if (tool == Tool.Select && !MouseOverUI()) ShipHover();
+                hoverBuilding = tool == Tool.None && !MouseOverUI() ? BuildingUnderMouse() : null;
+                if (hoverBuilding == null && foreignHover != null && tool == Tool.None) hoverText = foreignHover;
+                if (tool == Tool.None && !MouseOverUI()) ShipHover();
                 EdTick();
                 if (!Creator) BuildHotkeys();
                 // In the Creator every tool other than the editor and the road keeps the current
@@ -533,7 +532,7 @@ namespace ValheimAnno
                     case Tool.Editor: UpdateEditor(); break;
                     default: UpdateSelection(); break;
                 }
-                if (tool == Tool.Select && selBuildings.Count == 1 && IsGatherer(selBuildings[0].Def))
+                if (tool == Tool.None && selBuildings.Count == 1 && IsGatherer(selBuildings[0].Def))
                     ShowRange(selBuildings[0].transform.position, selBuildings[0].Def.Job, false);
                 // These per-frame end calls run after the tool update so they see this frame's
                 // rings, marks and blockers.

@@ -483,7 +483,7 @@ namespace ValheimAnno
             // larger half size.
             if (def.Type == BType.Lager && !Economy.HasWarehouse) // erstes Stadtzentrum: alles Bauland drumherum
                 VillageZones.AroundFirstWarehouse(c, Mathf.Max(bp.HalfW, bp.HalfD) + 9f);
-            StartCoroutine(HouseGen.Build(put, c, rot, def.Name, def, 0, null, import: def.Import != null));
+            StartCoroutine(HouseGen.Build(put, c, rot, def.Name, def, 0, null, free: def.Import != null));
             Toast(def.Name + ": construction site set up");
             return true;
         }

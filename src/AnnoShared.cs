@@ -324,7 +324,7 @@ namespace ValheimAnno
             if (Plugin.BossCamps.Value)
             {
                 // In boss camp mode the camp replaces the altar pin.
-                var camp = Sites.All.FirstOrDefault(x => x.Kind == SiteKind.BossCamp && x.Boss == i);
+                var camp = Sites.All.FirstOrDefault(x => x.Kind == (int)SiteKind.BossCamp && x.Boss == i);
                 if (camp != null && camp.Discovered)
                     return "Next boss: <b>" + Names[i] + "</b> in " + camp.Name + ". Open it on the world map (M) and send your army.";
                 return "Next boss: <b>" + Names[i] + "</b>. Send scouts into the fog to find his camp.";

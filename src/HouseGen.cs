@@ -384,13 +384,14 @@ public static class HouseGen
     public static IEnumerator Build(Blueprint bp, Vector3 center, Quaternion rot, string name,
         BDef def = null, int residents = 0, Dictionary<string, int> stock = null, bool free = false,
         int group = 0, int annex = 0, int level = 1, int style = 0, bool annexOnly = false,
-        Vector4? keepField = null, bool repair = false)
+        Vector4? keepField = null, bool repair = false, int tier = 0, bool finalBlock = false)
     {
         var job = new BuildJob
         {
             Bp = bp, Center = center, Rot = rot, Name = name, Def = def,
             Residents = residents, Stock = stock, Free = free, Annex = annex,
             Level = level, Style = style, AnnexOnly = annexOnly, KeepField = keepField, Repair = repair,
+            Tier = tier, Final = finalBlock,
             Group = group != 0 ? group : UnityEngine.Random.Range(1, int.MaxValue)
         };
         job.Pend = bp.Parts.Where(p => p.Bid != 0).Select(p => p.Bid).ToList();
@@ -421,12 +422,12 @@ public static class HouseGen
             }
         }
         Finish(job);
-        if (job.Level > 1)
+        if (job.Level > 1 && !job.Final)
         {
             var blLv = job.Spawned.Where(g => g != null).Select(g => g.GetComponent<AnnoBuilding>()).FirstOrDefault(a => a != null);
             if (blLv != null) yield return Levels.Restore(blLv, job.Level);
         }
-        if (job.Style > 0)
+        if (job.Style > 0 && !job.Final)
         {
             var blSt = job.Spawned.Where(g => g != null).Select(g => g.GetComponent<AnnoBuilding>()).FirstOrDefault(a => a != null);
             if (blSt != null) yield return Styles.Renovate(blSt, job.Style, job.AnnexOnly);
@@ -481,6 +482,9 @@ public static class HouseGen
                     if (p.Side != 0) z.Set("anno_axside", p.Side);
                 }
                 if (p.Style > 0) z.Set("anno_style", p.Style);
+                // A finished design of a given level and style carries both without replaying them.
+                if (job.Tier > 1) z.Set("anno_lvl", job.Tier);
+                if (job.Final && job.Style > 0) z.Set("anno_style", job.Style);
                 if (p.Recipe > 0) z.Set("anno_recipe", p.Recipe);
                 if (p.Dungeon > 0) z.Set("anno_dv_dun", p.Dungeon);
                 if (p.Party > 0) z.Set("anno_dv_n", p.Party);
@@ -1059,6 +1063,8 @@ public static class HouseGen
         public List<GameObject> Spawned;
         public int Annex;                   // annex number (0 = not an annex)
         public int Level, Style;            // building level and style restored after building
+        public int Tier;                    // level stamped on a finished design (0 = the part's own)
+        public bool Final;                  // a finished design: level and style are not replayed
         public bool AnnexOnly;
         public bool Repair;
         public Vector4? KeepField;          // field kept from the old house (x, z, size, yaw)

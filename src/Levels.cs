@@ -189,7 +189,7 @@ namespace ValheimAnno
                 var c = new BPPart { Prefab = q.Prefab, Pos = q.Pos, Rot = q.Rot, Yaw = q.Yaw, Tag = q.Tag };
                 // Only tagged parts carry level, style and build ID; the first tagged part of a
                 // work building keeps the old build ID so references to it survive the rebuild.
-                if (q.Tag != SpotTag.None)
+                if (q.Tag != BType.None)
                 {
                     c.Level = 3; c.Style = age;
                     if (first && d.Job != Job.None && bid != 0) c.Bid = bid; // Arbeitsgebäude: Bau-ID übernehmen
@@ -219,7 +219,7 @@ namespace ValheimAnno
                     // Ownership is claimed first so the network destroy is taken from this peer.
                     v.ClaimOwnership(); ZNetScene.instance.Destroy(v.gameObject);
                 }
-            runner.StartCoroutine(HouseGen.Build(p, at, rot, d.Name, d, 0, stock, was, grp, tier: Max, age: age, finalBlock: true, field: fld));
+            runner.StartCoroutine(HouseGen.Build(p, at, rot, d.Name, d, 0, stock, was, grp, tier: Max, style: age, finalBlock: true, keepField: fld));
             Plugin.Log($"[Ausbau] {d.Name} -> Stufe {Max}, Neubau im Stil von {Ages.Name(age)}");
             return null;
         }

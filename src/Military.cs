@@ -344,7 +344,7 @@ namespace ValheimAnno
         }
 
         // --- command --------------------------------------------------------
-        public static void Order(List<Soldier> squad, Vector3 p, Character target)
+        public static void Order(List<Soldier> squad, Vector3 p, Character target = null)
         {
             // Dead or invalid units are dropped first, so the centroid and row math use only live
             // soldiers.

@@ -158,7 +158,7 @@ namespace ValheimAnno
                 if (nm.Length == 0) return;
                 // Without the flat-worlds option a new world is always recorded as normal terrain.
                 TerrainStyle st = Plugin.FlatNewWorlds.Value
-                    ? (TerrainStyle)((int)Plugin.NewWorldTerrain.Value) : TerrainStyle.Normal;
+                    ? (TerrainStyle)((int)Plugin.NewWorldTerrain.Value) : TerrainStyle.Valheim;
                 Flat.Record(nm, st);
                 Plugin.Log("Neue Welt '" + nm + "': Gelaende " + st);
             }

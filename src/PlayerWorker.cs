@@ -83,7 +83,7 @@ namespace ValheimAnno
                 if (g != null && !Queue.Contains(g))
                 {
                     Queue.Add(g);
-                    ClearOrders.Mark(g, hidden: true, set: true);
+                    ClearOrders.Mark(g, viking: true, on: true);
                 }
             }
             deliverPause = 0; // neuer Einsatz – Abliefern wieder erlaubt
@@ -179,7 +179,7 @@ namespace ValheimAnno
                 if (g != null && Kind(g) == "Stumps" && !Queue.Contains(g))
                 {
                     Queue.Add(g);
-                    ClearOrders.Mark(g, hidden: true, set: true);
+                    ClearOrders.Mark(g, viking: true, on: true);
                     Features.Use("clear.stumps");
                 }
             }
@@ -208,8 +208,8 @@ namespace ValheimAnno
 
         public static void Stop(bool byUser = false)
         {
-            foreach (GameObject g in Queue) ClearOrders.Mark(g, hidden: true, set: false);
-            ClearOrders.Mark(target, hidden: true, set: false);
+            foreach (GameObject g in Queue) ClearOrders.Mark(g, viking: true, on: false);
+            ClearOrders.Mark(target, viking: true, on: false);
             Queue.Clear();
             Held = false;
             Leveling.Release(levelSpot);
@@ -275,7 +275,7 @@ namespace ValheimAnno
             {
                 case S.Idle:
                     foreach (GameObject g in Queue)
-                        if (g != null && Done(g)) ClearOrders.Mark(g, hidden: true, set: false);
+                        if (g != null && Done(g)) ClearOrders.Mark(g, viking: true, on: false);
                     // Finished objects are unmarked before they are removed, so no hidden mark is
                     // left behind.
                     Queue.RemoveAll(Done);
@@ -352,7 +352,7 @@ namespace ValheimAnno
                     if (pk != null)
                     {
                         // A pickable is harvested with a single interaction and then unmarked.
-                        try { pk.Interact(pl, false, false); ClearOrders.Mark(target, hidden: true, set: false); } catch (Exception e) { Plugin.Quiet(e, "PlayerWorker.cs:154"); }
+                        try { pk.Interact(pl, false, false); ClearOrders.Mark(target, viking: true, on: false); } catch (Exception e) { Plugin.Quiet(e, "PlayerWorker.cs:154"); }
                         target = null;
                         Go(S.Collect);
                         break;

@@ -342,7 +342,7 @@ namespace ValheimAnno
         // Failure that the game carries on without - logged so it is findable, but throttled per
         // call site so a failure in a per-frame loop cannot flood the log (the spot is part of
         // the message)
-        public static void Quiet(Exception e, string where)
+        public static void Quiet(Exception e, string where = "AnnoMode")
         {
             try
             {

@@ -119,8 +119,8 @@ namespace ValheimAnno
                 case Target:
                     return "heading out (" + Mathf.RoundToInt(dist) + " m left)";
                 default:
-                    // Within 8 m of the target in home mode the scout counts as waiting at the
-                    // lodge.
+                    // Within 8 m of the lodge in home mode the scout counts as waiting there.
+                    if (Scouts.Goal(z, pos, out Vector3 lodge)) dist = new Vector2(lodge.x - pos.x, lodge.z - pos.z).magnitude;
                     if (!(dist > 8f)) return "waiting at the lodge";
                     return "returning home";
             }

@@ -780,9 +780,9 @@ namespace ValheimAnno
             // Example: strength 100 makes the fee 80 + 200 = 280 coins. An offer from their side
             // makes it free.
             int fee = Mathf.RoundToInt(80f + Strength(s) * 2f);
-            // If they are more than 1.3 times my home power, the "want blood" refusal below does
-            // not apply.
-            bool beaten = Strength(s) > Expeditions.HomePower() * 1.3f;
+            // If they are below 1.3 times my home power, they count as weakened and the "want
+            // blood" refusal below does not apply.
+            bool beaten = Strength(s) < Expeditions.HomePower() * 1.3f;
             if (s.PeaceOffered) fee = 0;                 // they ask for peace themselves: free
             if (s.Relation < -80f && !s.PeaceOffered && !beaten) return "They want blood – weaken them first";
             if (!DevTools.FreeBuild && Economy.Count("Coins") < fee) return "Peace costs " + fee + " coins";

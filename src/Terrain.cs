@@ -146,9 +146,8 @@ namespace ValheimAnno
         public static string Migrate(TerrainStyle to)
         {
             if (!CanMigrate) return "This world can't be changed";
-            // Only a hillier target makes sense: the current style and vanilla are both rejected,
-            // so Flat can only go to Gentle.
-            if (to == Flat.Style || to == TerrainStyle.Valheim) return "Pick a hillier style";
+            // Only a hillier target makes sense: the current style and Flat are both rejected.
+            if (to == Flat.Style || to == TerrainStyle.Flat) return "Pick a hillier style";
             var generated = AccessTools.Field(typeof(ZoneSystem), "m_generatedZones").GetValue(ZoneSystem.instance) as System.Collections.IEnumerable;
             if (generated == null) return "No zone list";
 

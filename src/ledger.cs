@@ -50,7 +50,7 @@ namespace ValheimAnno
             /// <summary>
             /// Buildings whose definition has no job never need a worker.
             /// </summary>
-            public bool HasWorker { get { return Def.Job == Job.None || Roster.Count(Bid) > 0; } }
+            public bool HasWorker { get { return Def.Job == Job.None || Roster.Count(Bid, false) > 0; } }
             public AnnoBuilding Live
             {
                 // Bei einer ungeladenen ZDO gibt es keine Instanz - dann null.

@@ -1,0 +1,477 @@
+// Stand-in for the game (not the game): the HUD and UI side. The host adds Hud, Minimap,
+// MessageHud, Chat, EnemyHud and InventoryGui to a GameObject. Messages
+// and chat lines are kept in public lists (chat lines are also written to the console), the map
+// keeps pins and an explored mask, and ZInput reads the engine's keyboard and mouse.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+using UnityEngine.InputSystem;
+
+/// <summary>The map: pins, a small/large mode and the explored area around the player.</summary>
+public class Minimap : MonoBehaviour
+{
+    public enum MapMode
+    {
+        None,
+        Small,
+        Large,
+    }
+
+    public enum PinType
+    {
+        Icon0,
+        Icon1,
+        Icon2,
+        Icon3,
+        Icon4,
+        Boss = 9,
+    }
+
+    public class PinData
+    {
+        public string m_name = "";
+        public PinType m_type;
+        public Vector3 m_pos;
+        public Sprite m_icon;
+        public bool m_save;
+        public bool m_checked;
+        public long m_ownerID;
+    }
+
+    public static Minimap instance;
+
+    public MapMode m_mode = MapMode.Small;
+    public float m_exploreRadius = 100f;
+    public float m_exploreInterval = 2f;
+
+    List<PinData> m_pins = new List<PinData>();
+    int m_textureSize = 256;
+    float m_pixelSize = 84f;
+    BitArray m_explored;
+    Texture2D m_fogTexture;
+    float m_exploreTimer;
+
+    void Awake()
+    {
+        instance = this;
+        m_explored = new BitArray(m_textureSize * m_textureSize);
+        m_fogTexture = new Texture2D(m_textureSize, m_textureSize);
+    }
+
+    void OnDestroy()
+    {
+        if (instance == this) instance = null;
+    }
+
+    public static bool IsOpen() => instance != null && instance.m_mode == MapMode.Large;
+
+    public void SetMapMode(MapMode mode) => m_mode = mode;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    void Update()
+    {
+        Player player = Player.m_localPlayer;
+        if (player == null) return;
+        if (ZInput.GetButtonDown("Map")) SetMapMode(m_mode == MapMode.Large ? MapMode.Small : MapMode.Large);
+        UpdateExplore(Time.deltaTime, player);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    void UpdateExplore(float dt, Player player)
+    {
+        m_exploreTimer += dt;
+        if (m_exploreTimer < m_exploreInterval) return;
+        m_exploreTimer = 0f;
+        Explore(player.transform.position, m_exploreRadius);
+    }
+
+    void WorldToPixel(Vector3 p, out int x, out int y)
+    {
+        int half = m_textureSize / 2;
+        x = Mathf.FloorToInt(p.x / m_pixelSize + 0.5f) + half;
+        y = Mathf.FloorToInt(p.z / m_pixelSize + 0.5f) + half;
+    }
+
+    /// <summary>Marks the circle around p as explored; true when anything was new.</summary>
+    public bool Explore(Vector3 p, float radius)
+    {
+        WorldToPixel(p, out int cx, out int cy);
+        int r = Mathf.CeilToInt(radius / m_pixelSize);
+        bool changed = false;
+        for (int y = cy - r; y <= cy + r; y++)
+            for (int x = cx - r; x <= cx + r; x++)
+            {
+                if (x < 0 || y < 0 || x >= m_textureSize || y >= m_textureSize) continue;
+                if ((x - cx) * (x - cx) + (y - cy) * (y - cy) > r * r) continue;
+                int i = y * m_textureSize + x;
+                if (m_explored[i]) continue;
+                m_explored[i] = true;
+                m_fogTexture.SetPixel(x, y, new Color(0f, 0f, 0f, 0f));
+                changed = true;
+            }
+        if (changed) m_fogTexture.Apply();
+        return changed;
+    }
+
+    public bool IsExplored(Vector3 p)
+    {
+        WorldToPixel(p, out int x, out int y);
+        if (x < 0 || y < 0 || x >= m_textureSize || y >= m_textureSize) return false;
+        return m_explored[y * m_textureSize + x];
+    }
+
+    public PinData AddPin(Vector3 pos, PinType type, string name, bool save, bool isChecked, long ownerID = 0L)
+    {
+        var pin = new PinData { m_pos = pos, m_type = type, m_name = name ?? "", m_save = save, m_checked = isChecked, m_ownerID = ownerID };
+        m_pins.Add(pin);
+        return pin;
+    }
+
+    public void RemovePin(PinData pin) => m_pins.Remove(pin);
+
+    /// <summary>Pins a discovered place once (a pin of that name near pos is not added again).</summary>
+    public void DiscoverLocation(Vector3 pos, PinType type, string name, bool showMap)
+    {
+        foreach (PinData p in m_pins)
+            if (p.m_type == type && p.m_name == name && Vector3.Distance(p.m_pos, pos) < 1f) return;
+        AddPin(pos, type, name, true, false);
+        if (showMap) SetMapMode(MapMode.Large);
+    }
+}
+
+/// <summary>Messages for the player. Every message shown is kept in m_messages ("[Center] text").</summary>
+public class MessageHud : MonoBehaviour
+{
+    public enum MessageType
+    {
+        TopLeft = 1,
+        Center = 2,
+    }
+
+    const int Keep = 200;
+
+    public static MessageHud instance;
+
+    public readonly List<string> m_messages = new List<string>();
+
+    void Awake() => instance = this;
+
+    void OnDestroy()
+    {
+        if (instance == this) instance = null;
+    }
+
+    public void ShowMessage(MessageType type, string text, int amount = 0, Sprite icon = null)
+    {
+        if (string.IsNullOrEmpty(text)) return;
+        string shown = Localization.instance.Localize(text);
+        if (amount > 1) shown += " x" + amount;
+        m_messages.Add("[" + type + "] " + shown);
+        if (m_messages.Count > Keep) m_messages.RemoveAt(0);
+    }
+}
+
+/// <summary>The HUD root object.</summary>
+public class Hud : MonoBehaviour
+{
+    public static Hud instance;
+
+    public GameObject[] m_pieceCategoryTabs = new GameObject[0];
+
+    GameObject m_rootObject;
+
+    void Awake()
+    {
+        instance = this;
+        m_rootObject = new GameObject("HudRoot");
+        m_rootObject.AddComponent<RectTransform>();
+        m_rootObject.transform.SetParent(transform, false);
+    }
+
+    void OnDestroy()
+    {
+        if (instance == this) instance = null;
+    }
+}
+
+/// <summary>The chat. Lines are kept in m_lines and written to the console.</summary>
+public class Chat : MonoBehaviour
+{
+    const int Keep = 200;
+
+    public static Chat instance;
+
+    public readonly List<string> m_lines = new List<string>();
+
+    void Awake() => instance = this;
+
+    void OnDestroy()
+    {
+        if (instance == this) instance = null;
+    }
+
+    public bool HasFocus() => false;
+
+    public void AddString(string user, string text)
+    {
+        string line = string.IsNullOrEmpty(user) ? text : user + ": " + text;
+        m_lines.Add(line);
+        if (m_lines.Count > Keep) m_lines.RemoveAt(0);
+        System.Console.WriteLine("[Chat] " + line);
+    }
+
+    /// <summary>Says text as the local player.</summary>
+    public void SendText(string text)
+    {
+        Player p = Player.m_localPlayer;
+        AddString(p != null ? p.GetPlayerName() : "", text);
+    }
+}
+
+/// <summary>Health bars over nearby enemies; m_hudRoot holds them.</summary>
+public class EnemyHud : MonoBehaviour
+{
+    public static EnemyHud instance;
+
+    public GameObject m_hudRoot;
+    public float m_maxShowDistance = 30f;
+
+    /// <summary>The characters that currently have a bar.</summary>
+    public readonly List<Character> m_shown = new List<Character>();
+
+    void Awake()
+    {
+        instance = this;
+        m_hudRoot = new GameObject("EnemyHudRoot");
+        m_hudRoot.transform.SetParent(transform, false);
+    }
+
+    void OnDestroy()
+    {
+        if (instance == this) instance = null;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    void LateUpdate()
+    {
+        m_shown.Clear();
+        Player p = Player.m_localPlayer;
+        if (p == null || m_hudRoot == null || !m_hudRoot.activeSelf) return;
+        foreach (Character c in Character.GetAllCharacters())
+        {
+            if (c == p || c.IsDead()) continue;
+            if (Vector3.Distance(c.transform.position, p.transform.position) <= m_maxShowDistance) m_shown.Add(c);
+        }
+    }
+}
+
+/// <summary>The inventory screen: the player's grid and, while a chest is open, the chest.</summary>
+public class InventoryGui : MonoBehaviour
+{
+    public static InventoryGui instance;
+
+    public InventoryGrid m_playerGrid;
+    public InventoryGrid m_containerGrid;
+
+    Container m_currentContainer;
+    float m_autoCloseDistance = 4f;
+    bool m_visible;
+
+    void Awake()
+    {
+        instance = this;
+        m_playerGrid = NewGrid("PlayerGrid");
+        m_containerGrid = NewGrid("ContainerGrid");
+    }
+
+    InventoryGrid NewGrid(string name)
+    {
+        var go = new GameObject(name);
+        go.transform.SetParent(transform, false);
+        return go.AddComponent<InventoryGrid>();
+    }
+
+    void OnDestroy()
+    {
+        if (instance == this) instance = null;
+    }
+
+    public static bool IsVisible() => instance != null && instance.m_visible;
+
+    public void Show(Container container)
+    {
+        m_currentContainer = container;
+        m_visible = true;
+        UpdateGrids();
+    }
+
+    public void Hide()
+    {
+        m_currentContainer = null;
+        m_visible = false;
+    }
+
+    void Update()
+    {
+        if (!m_visible) return;
+        Player p = Player.m_localPlayer;
+        if (p == null || ZInput.GetButtonDown("Inventory")) { Hide(); return; }
+        if (m_currentContainer != null
+            && Vector3.Distance(m_currentContainer.transform.position, p.transform.position) > m_autoCloseDistance)
+        {
+            Hide();
+            return;
+        }
+        UpdateGrids();
+    }
+
+    void UpdateGrids()
+    {
+        Player p = Player.m_localPlayer;
+        if (p == null) return;
+        m_playerGrid.UpdateInventory(p.GetInventory(), p, null);
+        if (m_currentContainer != null) m_containerGrid.UpdateInventory(m_currentContainer.GetInventory(), p, null);
+    }
+}
+
+/// <summary>One grid of the inventory screen; an element per cell.</summary>
+public class InventoryGrid : MonoBehaviour
+{
+    public class Element
+    {
+        public Vector2i m_pos;
+        public GameObject m_go;
+    }
+
+    Inventory m_inventory;
+    readonly List<Element> m_elements = new List<Element>();
+    Element m_hovered;
+
+    public Inventory GetInventory() => m_inventory;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void UpdateInventory(Inventory inventory, Player player, ItemDrop.ItemData dragItem)
+    {
+        m_inventory = inventory;
+        int need = inventory.GetWidth() * inventory.GetHeight();
+        if (m_elements.Count == need) return;
+        foreach (Element e in m_elements) Destroy(e.m_go);
+        m_elements.Clear();
+        for (int y = 0; y < inventory.GetHeight(); y++)
+            for (int x = 0; x < inventory.GetWidth(); x++)
+            {
+                var go = new GameObject("Slot " + x + "," + y);
+                go.transform.SetParent(transform, false);
+                m_elements.Add(new Element { m_pos = new Vector2i(x, y), m_go = go });
+            }
+    }
+
+    /// <summary>The host may point at a cell (as the mouse would).</summary>
+    public void SetHovered(int x, int y) => m_hovered = m_elements.Find(e => e.m_pos.x == x && e.m_pos.y == y);
+
+    Element GetHoveredElement() => m_hovered;
+}
+
+/// <summary>Text shown when looking at an object.</summary>
+public class HoverText : MonoBehaviour
+{
+    public string m_text = "";
+}
+
+/// <summary>Something the player can use.</summary>
+public interface Interactable
+{
+    bool Interact(Humanoid user, bool hold, bool alt);
+    bool UseItem(Humanoid user, ItemDrop.ItemData item);
+}
+
+/// <summary>
+/// Turns $tokens into words: known words from m_words, other tokens lose their $ (for example
+/// "$item_wood" becomes "item_wood").
+/// </summary>
+public class Localization : UnityEngine.Object
+{
+    static Localization s_instance;
+
+    public static Localization instance => s_instance ?? (s_instance = new Localization());
+
+    readonly Dictionary<string, string> m_words = new Dictionary<string, string>();
+
+    public void AddWord(string key, string value) => m_words[key] = value;
+
+    public string Localize(string text)
+    {
+        if (string.IsNullOrEmpty(text) || text.IndexOf('$') < 0) return text ?? "";
+        var sb = new System.Text.StringBuilder(text.Length);
+        int i = 0;
+        while (i < text.Length)
+        {
+            char c = text[i];
+            if (c != '$') { sb.Append(c); i++; continue; }
+            int j = i + 1;
+            while (j < text.Length && (char.IsLetterOrDigit(text[j]) || text[j] == '_')) j++;
+            string token = text.Substring(i + 1, j - i - 1);
+            sb.Append(m_words.TryGetValue(token, out string word) ? word : token);
+            i = j;
+        }
+        return sb.ToString();
+    }
+}
+
+/// <summary>The pause menu: the stand-in has none.</summary>
+public static class Menu
+{
+    public static bool IsVisible() => false;
+}
+
+/// <summary>
+/// The in-game console: the stand-in has none. (Being a global type, this name hides
+/// System.Console for code that imports System: write System.Console there.)
+/// </summary>
+public static class Console
+{
+    public static bool IsVisible() => false;
+}
+
+/// <summary>The text entry dialog: the stand-in has none.</summary>
+public static class TextInput
+{
+    public static bool IsVisible() => false;
+}
+
+/// <summary>Mouse handlers of a UI element.</summary>
+public class UIInputHandler : MonoBehaviour
+{
+    public Action<UIInputHandler> m_onLeftDown;
+}
+
+/// <summary>Named buttons on the engine's keyboard and mouse.</summary>
+public static class ZInput
+{
+    static ButtonControl Control(string name)
+    {
+        Keyboard kb = Keyboard.current;
+        Mouse mouse = Mouse.current;
+        switch (name)
+        {
+            case "Forward": return kb[Key.W];
+            case "Backward": return kb[Key.S];
+            case "Left": return kb[Key.A];
+            case "Right": return kb[Key.D];
+            case "Run": return kb[Key.LeftShift];
+            case "RotateLeft": return kb[Key.Q];
+            case "RotateRight": return kb[Key.R];
+            case "Map": return kb[Key.M];
+            case "Inventory": return kb[Key.Tab];
+            case "Attack": return mouse.leftButton;
+            case "SecondaryAttack": return mouse.rightButton;
+            default: return null;
+        }
+    }
+
+    public static bool GetButton(string name) => Control(name)?.isPressed ?? false;
+
+    public static bool GetButtonDown(string name) => Control(name)?.wasPressedThisFrame ?? false;
+}
