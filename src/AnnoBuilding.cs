@@ -108,6 +108,8 @@ public class AnnoBuilding : MonoBehaviour
 
     /// <summary>Ist hier jemand unter Vertrag?</summary>
     public bool HasWorker { get { return Valid && Roster.Count(Bid, false) > 0; } }
+    // soldiers stationed here; only a barracks has any
+    public int Stored { get { return Valid ? Roster.Soldiers(Bid) : 0; } }
 
     private void Update()
     {

@@ -436,5 +436,74 @@ namespace ValheimAnno
             wallLine.positionCount = pts.Count;
             wallLine.SetPositions(pts.ToArray());
         }
+
+        // Wall tool, per frame: the first click sets the start, the line follows the mouse and the
+        // second click builds it and pays; a wall goes on from its end, a gate starts over.
+        private void UpdateWall()
+        {
+            if (wallDef == null) { SetTool(Tool.None); return; }
+            // Right click or Escape drops a started line, else leaves the tool.
+            if (In.RightDown || In.Pressed(UnityEngine.InputSystem.Key.Escape))
+            {
+                if (wallStarted) { wallStarted = false; HideWallLine(); }
+                else SetTool(Tool.None);
+                return;
+            }
+            Vector3 p;
+            if (!MouseGround(out p)) return;
+            bool unlocked = Walls.Unlocked(wallDef);
+            if (!wallStarted)
+            {
+                ShowWallLine(Walls.Line(wallDef, p, p), unlocked);
+                hoverText = wallDef.Name + ": click the start point" + (unlocked ? "" : " – needs " + Ages.Name(wallDef.Age));
+                if (In.LeftDown && !MouseOverUI()) { wallStart = p; wallStarted = true; }
+                return;
+            }
+            var segs = Walls.Line(wallDef, wallStart, p);
+            var cost = Walls.Cost(wallDef, segs.Count);
+            bool afford = DevTools.FreeBuild || Economy.Has(cost);
+            ShowWallLine(segs, unlocked && afford);
+            hoverText = wallDef.Name + " – " + segs.Count + (segs.Count == 1 ? " piece, " : " pieces, ") + Defs.CostText(cost)
+                + (unlocked ? afford ? "  ·  click the end point" : " – not enough in stock" : " – needs " + Ages.Name(wallDef.Age));
+            if (!In.LeftDown || MouseOverUI()) return;
+            if (!unlocked) { Toast(wallDef.Name + " needs " + Ages.Name(wallDef.Age)); return; }
+            if (!afford) { Toast("Missing: " + Defs.CostText(cost)); return; }
+            int n = Walls.Build(wallDef, segs);
+            if (n == 0) { Toast("Missing piece: " + wallDef.Prefab); return; }
+            if (!DevTools.FreeBuild) Economy.Spend(Walls.Cost(wallDef, n));
+            Features.Use("build.wall");
+            // The next line starts where the last piece ends, so the wall stays closed.
+            var last = segs[segs.Count - 1];
+            Vector3 end = last.position + last.rotation * Vector3.right * wallDef.Seg * 0.5f;
+            if (wallDef.Gate) { wallStarted = false; HideWallLine(); }
+            else wallStart = new Vector3(end.x, p.y, end.z);
+        }
+
+        // The wall cards after the Military buildings in the same grid; a click picks the wall
+        // tool, a click on the picked one ends it.
+        private void DrawWallCards(Rect r, int start, int cols, float w, float h)
+        {
+            for (int i = 0; i < Walls.All.Length; i++)
+            {
+                Walls.WDef d = Walls.All[i];
+                int k = start + i;
+                // The strides are the card size plus the 10 px gap that Tray uses.
+                Rect c = new Rect(r.x + 22f + (k % cols) * (w + 10f), r.y + 58f + (k / cols) * (h + 10f), w, h);
+                Name("wall:" + i, c);
+                bool unlocked = Walls.Unlocked(d);
+                bool lit = tool == Tool.Wall && wallDef == d;
+                bool hot = UI.Hover(c);
+                UI.Nine(c, lit ? UI.SlotOn : (hot ? UI.SlotHi : UI.Slot), 9);
+                UI.Icon(new Rect(c.x + (c.width - 62) / 2, c.y + 10, 62, 62), Icons.Piece(d.Icon), unlocked ? 1 : 0.3f);
+                GUI.Label(new Rect(c.x + 6, c.y + 76, c.width - 12, 40), unlocked ? d.Name : "<color=#b3b0a3>" + d.Name + "</color>", WrapC);
+                if (unlocked) UI.CostRow(c.x + 10, c.y + 121, d.Cost, 18f, UI.Tiny);
+                else UI.Text(new Rect(c.x, c.y + 120, c.width, 20), "<color=#ff7a62>" + Defs.UnlockNames[Mathf.Clamp(d.Age, 0, Defs.UnlockNames.Length - 1)] + "</color>", UI.TinyC);
+                if (hot)
+                    tip = "<b>" + d.Name + "</b>\n" + d.Desc + "\n\nCost: " + Defs.CostText(d.Cost) + (d.Gate ? " per gate" : " per piece")
+                        + "\n\n<color=#b3b0a3>" + (unlocked ? (d.Gate ? "Click where the gate goes, then its direction." : "Click a start point, then the end.")
+                            : "Needs " + Ages.Name(d.Age) + ".") + "</color>";
+                if (UI.Click(c)) { if (lit) SetTool(Tool.None); else SelectWall(d); }
+            }
+        }
     }
 }

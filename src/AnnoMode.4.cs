@@ -402,6 +402,22 @@ namespace ValheimAnno
             return x;
         }
 
+        /// <summary>
+        /// The buildings that make or gather any of the items, under any of their recipes, as one
+        /// comma-separated line; null when none does.
+        /// </summary>
+        static string MadeBy(string[] items)
+        {
+            var names = new List<string>();
+            foreach (BDef d in Defs.All)
+            {
+                if (names.Contains(d.Name)) continue;
+                foreach (string o in System.Linq.Enumerable.Concat(Recipes.AllOut(d), Gathers(d)))
+                    if (System.Array.IndexOf(items, o) >= 0) { names.Add(d.Name); break; }
+            }
+            return names.Count > 0 ? string.Join(", ", names.ToArray()) : null;
+        }
+
         void DrawPanel()
         {
             // Destroyed or invalid entries are pruned every frame before any count below is used.

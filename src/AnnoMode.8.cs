@@ -328,6 +328,39 @@ namespace ValheimAnno {
       Features.Use("military.squad_banner");
     }
 
+    void DrawSquadBanners(Camera cam) { // a flag over each of your squads (one barracks each) and each hero; click selects, Shift+click adds
+      if (Plugin.SquadBanners != null && !Plugin.SquadBanners.Value) return;
+      if (Creator || tool != Tool.None) return; // only without an active tool, like the foreign flags
+      // Archers stay on their towers and soldiers away on an expedition are not here to order.
+      var squads = Soldier.All.Where(s => s != null && s.Valid && !s.Archer && !s.OnExpedition && (s.HutBid != 0 || s.IsHero))
+        .GroupBy(s => s.IsHero ? (object)s : s.HutBid).Select(g => g.ToList()).ToList();
+      foreach (var members in squads) {
+        var el = SquadAnchor(members);
+        var fp = el.transform.position - Focus; fp.y = 0f;
+        if (fp.magnitude > SquadBannerRange) continue;
+        if (!ToScreen(cam, el.transform.position + Vector3.up * SquadBannerHeight, out Vector2 scr)) continue;
+        bool hero = el.IsHero;
+        bool selg = members.All(m => selSoldiers.Contains(m));
+        string l1 = hero ? el.Title : "Squad";
+        if (selg) l1 = "<color=#f5d07a>" + l1 + "</color>";
+        var bk = hero ? null : el.Barracks();
+        string l2 = hero ? "Hero" : (bk != null && bk.Def != null ? bk.Def.Name : "Squad") + " · " + members.Count;
+        var t1 = UI.Small.CalcSize(new GUIContent(StripTags(l1))), t2 = UI.Tiny.CalcSize(new GUIContent(l2));
+        float pw = Mathf.Max(t1.x, t2.x) + RowH;
+        const float ph = 40f;
+        var banner = Reg(new Rect(scr.x - pw / 2, scr.y - ph - 10, pw, ph));
+        UI.Tex(new Rect(scr.x - 1, banner.yMax, 2, 10), UI.White, new Color(0.3f, 0.22f, 0.14f, 0.9f));
+        UI.PlateBox(banner);
+        UI.Tex(new Rect(banner.x + 7, banner.y + 7, 5, ph - 14), UI.White, selg ? UI.Gold : hero ? HeroColor : SquadColor);
+        UI.Text(new Rect(banner.x + 6f, banner.y + 2, pw, 22f), l1, UI.SmallC);
+        UI.Text(new Rect(banner.x + 6f, banner.y + 21, pw, 16f), l2, UI.TinyC);
+        if (UI.Hover(banner))
+          tip = "<b>" + StripTags(l1) + "</b>\nClick to select " + (hero ? "this hero" : "the whole squad") + ", Shift+click adds " + (hero ? "them" : "it") + ". Then right click to give orders.";
+        // Returns after a click: the selection changed and the other flags would draw stale.
+        if (UI.Click(banner)) { SelectSquadMembers(members, In.Shift); return; }
+      }
+    }
+
     void DrawCombatLabels(Camera cam) { // selected or wounded soldiers show an HP bar; hostiles in a fight show name and HP
       foreach (var s in Soldier.All) {
         if (s == null || !s.Valid) continue;

@@ -127,6 +127,12 @@ namespace ValheimAnno
             if (t == Tool.Zone) ClearSelection();
         }
 
+        /// <summary>
+        /// Alt held in the city view: loading nearby objects gets half its frame budget, for a
+        /// long camera flight (LoadBudget).
+        /// </summary>
+        public static bool LoadHeld => Active && (In.Held(Key.LeftAlt) || In.Held(Key.RightAlt));
+
         void UpdateCameraControls()
         {
             float dt = Time.unscaledDeltaTime;

@@ -70,6 +70,10 @@ namespace ValheimAnno
         public int Ship, Sea;
         public float LX, LZ;
         public List<float> Path = new List<float>();   // x,z-Paare
+        /// <summary>
+        /// What the expedition marches on: an attack goes to a site, a raid to the town.
+        /// </summary>
+        public string Target => Kind == Expeditions.Attack ? "site" : "town";
     }
 
     [Serializable]
@@ -106,6 +110,9 @@ namespace ValheimAnno
         public List<LevelJob> LevelJobs = new List<LevelJob>();
         public List<PlanData> Plans = new List<PlanData>();
         public List<MemberData> Members = new List<MemberData>();
+        public List<string> Trophies = new List<string>();          // trophy items mounted in the town (Kingdom.Trophies)
+        public List<LandSpot> TownLand = new List<LandSpot>();      // remembered building spots of our land (Territory)
+        public int TownBuildings;                                   // buildings the town has; 0 = not known
     }
 
     /// <summary>Ein gezeichnetes Bauplan-Stueck.</summary>
@@ -286,6 +293,26 @@ namespace ValheimAnno
             // The log keeps only the newest 60 entries.
             Data.Log.Add(DateTime.Now.ToString("HH:mm") + "  " + s);
             while (Data.Log.Count > 60) Data.Log.RemoveAt(0);
+        }
+
+        /// <summary>
+        /// Loaded network objects within 32 m of p; 0 when its zone is not loaded, so nothing can
+        /// be told about the place.
+        /// </summary>
+        public static int NearObjects(Vector3 p)
+        {
+            try
+            {
+                if (ZoneSystem.instance == null || !ZoneSystem.instance.IsZoneLoaded(p)) return 0;
+                var seen = new HashSet<ZNetView>();
+                foreach (Collider c in Physics.OverlapSphere(new Vector3(p.x, Height(p), p.z), 32f, ~0, QueryTriggerInteraction.Collide))
+                {
+                    ZNetView nv = c.GetComponentInParent<ZNetView>();
+                    if (nv != null && nv.IsValid()) seen.Add(nv);
+                }
+                return seen.Count;
+            }
+            catch (Exception e) { Plugin.Quiet(e, "AnnoWorld.NearObjects"); return 0; }
         }
 
         public static Vector3 Home

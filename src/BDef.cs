@@ -43,6 +43,10 @@ namespace ValheimAnno
         /// The same value as Anchor.
         /// </summary>
         public string Prefab { get { return Anchor; } }
+        /// <summary>
+        /// The icon of the anchor piece, as the build cards show it.
+        /// </summary>
+        public UnityEngine.Sprite Icon { get { return Icons.Piece(Anchor); } }
 
         public ImportedBP Import;
         public string Crop;

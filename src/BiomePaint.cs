@@ -262,6 +262,44 @@ namespace ValheimAnno
             if (changed.Count > 0) Regenerate(changed);
         }
 
+        // Fuer jeden gemalten Biome den Sektor einer echten Stelle dieses Biomes, damit SectorPost
+        // ihn liefern kann. Gesucht wird einmal je Biome und Welt auf einem groben Raster; null
+        // heisst: keine Stelle gefunden, der Sektor bleibt dann der vanilla.
+        static WorldGenerator sectorsOf;
+        static void EnsureSectors()
+        {
+            var wg = WorldGenerator.instance;
+            if (wg == null) return;
+            var want = new HashSet<Heightmap.Biome>(map.Values);
+            want.Remove(Heightmap.Biome.None);
+            lock (sectors)
+            {
+                // A new world brings a new generator, whose sectors start fresh.
+                if (sectorsOf != wg) { sectors.Clear(); sectorsOf = wg; }
+                want.RemoveWhere(b => sectors.ContainsKey(b));
+            }
+            if (want.Count == 0) return;
+            var found = new Dictionary<Heightmap.Biome, BiomeSector>();
+            // While heightDepth is up our own patches answer unpainted, so the generator's own
+            // sector comes back.
+            heightDepth++;
+            try
+            {
+                // Every 320 m over the world's 10 km radius, about 3900 probes, stopping early once
+                // every wanted biome is found.
+                for (float x = -10000f; x <= 10000f && found.Count < want.Count; x += 320f)
+                    for (float z = -10000f; z <= 10000f && found.Count < want.Count; z += 320f)
+                    {
+                        if (x * x + z * z > 1e8f) continue;
+                        var s = wg.GetBiomeSector(new Vector3(x, 0f, z));
+                        if (s != null && want.Contains(s.Biome) && !found.ContainsKey(s.Biome)) found[s.Biome] = s;
+                    }
+            }
+            catch (Exception e) { Plugin.Quiet(e, "Biome.Sectors"); }
+            finally { heightDepth--; }
+            lock (sectors) foreach (var b in want) sectors[b] = found.TryGetValue(b, out var s) ? s : null;
+        }
+
         static void Regenerate(HashSet<long> cells)
         {
             if (mRegen == null)

@@ -99,6 +99,7 @@ namespace ValheimAnno
         public static HeroData Get(int id) => id == 0 || !AnnoWorld.Loaded ? null : All.FirstOrDefault(h => h.Id == id);
         public static HeroData Of(ZDO z) => z == null ? null : Get(z.GetInt(Key, 0));
         public static bool IsHero(ZDO z) => z != null && z.GetInt(Key, 0) != 0;
+        public static bool Exists(ZDO z) => IsHero(z);
         /// <summary>
         /// Owner 0 counts as everyone's hero, so data without an owner stays usable by each player.
         /// </summary>

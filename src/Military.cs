@@ -28,6 +28,10 @@ namespace ValheimAnno
         public const float TrainSeconds = 15f;
         public const float SoldierHealth = 140f;
         public const float HealPerSecond = 3f;
+        /// <summary>
+        /// Run speed of soldiers on the march in m/s, before Tech.MarchMult.
+        /// </summary>
+        public const float RunSpeed = 6f;
         public const int Upkeep = 1;
 
         public static readonly Dictionary<string, int> Gear =

@@ -27,6 +27,7 @@ namespace ValheimAnno
             public Dictionary<long, int> Members = new Dictionary<long, int>();     // Spieler → Rang
             public Dictionary<long, string> MemberNames = new Dictionary<long, string>();
             public bool Pvp;
+            public Territory.Shape Land;     // the land this colony has sent, null = none yet
             /// <summary>
             /// At a 5 s send interval, 20 s means about four hellos in a row have gone missing.
             /// </summary>

@@ -117,6 +117,10 @@ namespace ValheimAnno
         public static ConfigEntry<string> EdTree, EdPaint, EdLine;
         public static ConfigEntry<bool> EdClearTrees, EdClearBushes, EdClearRocks, EdClearItems, EdClearPieces;
         public static ConfigEntry<bool> EdRealSize;
+        // Read only by classes nothing in the running program starts (EdLog, EdSfx, ViewFlight,
+        // LoadBudget); left unbound, so their readers take the default.
+        public static ConfigEntry<bool> EdRecordLog, EdSounds, ViewTransition, SmoothFlight;
+        public static ConfigEntry<float> EdSoundVol;
         public static ConfigEntry<bool> CreatorOn;            // the Creator mode (full world editor with own GUI)
         public static ConfigEntry<bool> CityOn;               // the city builder module of this plugin
         public static ConfigEntry<bool> CrLeftHidden, CrRightHidden;  // panel states persisted

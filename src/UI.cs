@@ -221,38 +221,42 @@ namespace ValheimAnno
         static Texture2D white, dot, diamond, ring, round, badge, slot, slotHi, slotOn, copy, cross, arrow,
                          fillGreen, fillRed, fillGold, edge, panel, plate, line, fieldTex, fieldOnTex;
 
-        public static Texture2D White => Ok(white) ?? (white = Make(4, 4, (x, y) => Color.white));
-        public static Texture2D Dot => Ok(dot) ?? (dot = Shape(32, (x, y) => Circle(x, y, 16, 16, 15f), Color.white));
-        public static Texture2D Ring => Ok(ring) ?? (ring = Shape(32, (x, y) => Mathf.Abs(Circle(x, y, 16, 16, 13.5f)) - 1.6f, Color.white));
-        public static Texture2D Diamond => Ok(diamond) ?? (diamond = Shape(32, (x, y) => (Mathf.Abs(x - 16) + Mathf.Abs(y - 16) - 15f) * 0.7071f, Color.white));
+        public static Texture2D White => Get(ref white, "White", () => Make(4, 4, (x, y) => Color.white));
+        public static Texture2D Dot => Get(ref dot, "Dot", () => Shape(32, (x, y) => Circle(x, y, 16, 16, 15f), Color.white));
+        public static Texture2D Ring => Get(ref ring, "Ring", () => Shape(32, (x, y) => Mathf.Abs(Circle(x, y, 16, 16, 13.5f)) - 1.6f, Color.white));
+        public static Texture2D Diamond => Get(ref diamond, "Diamond", () => Shape(32, (x, y) => (Mathf.Abs(x - 16) + Mathf.Abs(y - 16) - 15f) * 0.7071f, Color.white));
         /// <summary>A dark disc with a bronze rim: the ground of round buttons and portraits.</summary>
-        public static Texture2D Round => Ok(round) ?? (round = Framed(64, (x, y) => Circle(x, y, 32, 32, 31f), 2.5f, Ink, Brown));
+        public static Texture2D Round => Get(ref round, "Round", () => Framed(64, (x, y) => Circle(x, y, 32, 32, 31f), 2.5f, Ink, Brown));
         /// <summary>A red disc with a light rim: the ground of a warning mark.</summary>
-        public static Texture2D Badge => Ok(badge) ?? (badge = Framed(32, (x, y) => Circle(x, y, 16, 16, 15f), 1.8f, new Color(0.76f, 0.24f, 0.17f), Cream));
+        public static Texture2D Badge => Get(ref badge, "Badge", () => Framed(32, (x, y) => Circle(x, y, 16, 16, 15f), 1.8f, new Color(0.76f, 0.24f, 0.17f), Cream));
         /// <summary>Slot boxes for Nine: plain, under the pointer, and chosen.</summary>
-        public static Texture2D Slot => Ok(slot) ?? (slot = Box(32, 6f, 1.5f, new Color(0.09f, 0.085f, 0.075f, 0.82f), new Color(0.42f, 0.36f, 0.26f)));
-        public static Texture2D SlotHi => Ok(slotHi) ?? (slotHi = Box(32, 6f, 1.5f, new Color(0.16f, 0.14f, 0.11f, 0.9f), new Color(0.86f, 0.72f, 0.42f)));
-        public static Texture2D SlotOn => Ok(slotOn) ?? (slotOn = Box(32, 6f, 2.2f, new Color(0.32f, 0.25f, 0.12f, 0.92f), Gold));
+        public static Texture2D Slot => Get(ref slot, "Slot", () => Box(32, 6f, 1.5f, new Color(0.09f, 0.085f, 0.075f, 0.82f), new Color(0.42f, 0.36f, 0.26f)));
+        public static Texture2D SlotHi => Get(ref slotHi, "SlotHi", () => Box(32, 6f, 1.5f, new Color(0.16f, 0.14f, 0.11f, 0.9f), new Color(0.86f, 0.72f, 0.42f)));
+        public static Texture2D SlotOn => Get(ref slotOn, "SlotOn", () => Box(32, 6f, 2.2f, new Color(0.32f, 0.25f, 0.12f, 0.92f), Gold));
         /// <summary>White glyphs, tinted by the caller: two sheets, a cross, an arrow to the right.</summary>
-        public static Texture2D Copy => Ok(copy) ?? (copy = Shape(32, (x, y) => Mathf.Min(
+        public static Texture2D Copy => Get(ref copy, "Copy", () => Shape(32, (x, y) => Mathf.Min(
             Mathf.Abs(RoundRect(x, y, 12.5f, 12.5f, 7f, 8f, 2f)) - 1.2f,
             Mathf.Max(Mathf.Abs(RoundRect(x, y, 19.5f, 19.5f, 7f, 8f, 2f)) - 1.2f, -RoundRect(x, y, 12.5f, 12.5f, 9.5f, 10.5f, 3f))), Color.white));
-        public static Texture2D Cross => Ok(cross) ?? (cross = Shape(32, (x, y) => Mathf.Min(Segment(x, y, 8, 8, 24, 24), Segment(x, y, 8, 24, 24, 8)) - 2.2f, Color.white));
-        public static Texture2D Arrow => Ok(arrow) ?? (arrow = Shape(32, (x, y) => Mathf.Min(Segment(x, y, 5, 16, 24, 16),
+        public static Texture2D Cross => Get(ref cross, "Cross", () => Shape(32, (x, y) => Mathf.Min(Segment(x, y, 8, 8, 24, 24), Segment(x, y, 8, 24, 24, 8)) - 2.2f, Color.white));
+        public static Texture2D Arrow => Get(ref arrow, "Arrow", () => Shape(32, (x, y) => Mathf.Min(Segment(x, y, 5, 16, 24, 16),
             Mathf.Min(Segment(x, y, 16, 8, 25, 16), Segment(x, y, 16, 24, 25, 16))) - 2.2f, Color.white));
         /// <summary>Fills for Bar.</summary>
-        public static Texture2D FillGreen => Ok(fillGreen) ?? (fillGreen = Gradient(new Color(0.36f, 0.62f, 0.26f), Green));
-        public static Texture2D FillRed => Ok(fillRed) ?? (fillRed = Gradient(new Color(0.66f, 0.24f, 0.17f), Red));
-        static Texture2D FillGold => Ok(fillGold) ?? (fillGold = Gradient(new Color(0.66f, 0.50f, 0.22f), Gold));
-        static Texture2D Edge => Ok(edge) ?? (edge = Shape(32, (x, y) => Mathf.Abs(RoundRect(x, y, 16, 16, 15.5f, 15.5f, 6f) + 1f) - 1f, Color.white));
-        static Texture2D Panel => Ok(panel) ?? (panel = Box(48, 10f, 2f, Ink, Brown));
-        static Texture2D Plate => Ok(plate) ?? (plate = Box(32, 8f, 1f, new Color(0.05f, 0.045f, 0.04f, 0.8f), new Color(0.36f, 0.30f, 0.22f, 0.85f)));
-        static Texture2D Line => Ok(line) ?? (line = Make(64, 1, (x, y) => new Color(1f, 1f, 1f, Mathf.Clamp01(1f - Mathf.Abs(x - 32f) / 32f) * 1.6f)));
-        static Texture2D FieldTex => Ok(fieldTex) ?? (fieldTex = Box(24, 5f, 1f, new Color(0.03f, 0.03f, 0.025f, 0.9f), new Color(0.36f, 0.30f, 0.22f)));
-        static Texture2D FieldOnTex => Ok(fieldOnTex) ?? (fieldOnTex = Box(24, 5f, 1.5f, new Color(0.05f, 0.045f, 0.035f, 0.95f), Gold));
+        public static Texture2D FillGreen => Get(ref fillGreen, "FillGreen", () => Gradient(new Color(0.36f, 0.62f, 0.26f), Green));
+        public static Texture2D FillRed => Get(ref fillRed, "FillRed", () => Gradient(new Color(0.66f, 0.24f, 0.17f), Red));
+        static Texture2D FillGold => Get(ref fillGold, "FillGold", () => Gradient(new Color(0.66f, 0.50f, 0.22f), Gold));
+        static Texture2D Edge => Get(ref edge, "Edge", () => Shape(32, (x, y) => Mathf.Abs(RoundRect(x, y, 16, 16, 15.5f, 15.5f, 6f) + 1f) - 1f, Color.white));
+        static Texture2D Panel => Get(ref panel, "Panel", () => Box(48, 10f, 2f, Ink, Brown));
+        static Texture2D Plate => Get(ref plate, "Plate", () => Box(32, 8f, 1f, new Color(0.05f, 0.045f, 0.04f, 0.8f), new Color(0.36f, 0.30f, 0.22f, 0.85f)));
+        static Texture2D Line => Get(ref line, "Line", () => Make(64, 1, (x, y) => new Color(1f, 1f, 1f, Mathf.Clamp01(1f - Mathf.Abs(x - 32f) / 32f) * 1.6f)));
+        static Texture2D FieldTex => Get(ref fieldTex, "FieldTex", () => Box(24, 5f, 1f, new Color(0.03f, 0.03f, 0.025f, 0.9f), new Color(0.36f, 0.30f, 0.22f)));
+        static Texture2D FieldOnTex => Get(ref fieldOnTex, "FieldOnTex", () => Box(24, 5f, 1.5f, new Color(0.05f, 0.045f, 0.035f, 0.95f), Gold));
 
-        /// <summary>The texture, or null once the engine has destroyed it (it is then made again).</summary>
-        static Texture2D Ok(Texture2D t) => t != null ? t : null;
+        /// <summary>The texture in t, made (and named "UI.name") on first use and again if the engine destroyed it.</summary>
+        static Texture2D Get(ref Texture2D t, string name, Func<Texture2D> make)
+        {
+            if (t == null) { t = make(); t.name = "UI." + name; }
+            return t;
+        }
 
         /// <summary>A texture from a colour per pixel centre (x, y from the bottom left).</summary>
         static Texture2D Make(int w, int h, Func<float, float, Color> f)

@@ -100,6 +100,15 @@ namespace ValheimAnno
             }
         }
 
+        // Oval falloff for a point given in units of the oval's half axes: 1 at the centre, falling
+        // to 0 at the rim as the square of the distance left, e.g. halfway out gives 0.25; 0
+        // outside
+        public static float OvalK(float u, float v)
+        {
+            float d = Mathf.Sqrt(u * u + v * v);
+            return d >= 1f ? 0f : (1f - d) * (1f - d);
+        }
+
         // Prefab stripped of the "(Clone)" suffix, for prefab lookups
         public static string PrefabName(GameObject go)
         {

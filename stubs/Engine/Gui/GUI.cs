@@ -275,8 +275,9 @@ namespace UnityEngine
         {
             int id = GUIUtility.GetControlID(FocusType.Passive), barId = GUIUtility.GetControlID(FocusType.Passive);
             var e = Ev;
+            bool layout = e.type == EventType.Layout;   // layout rects are placeholders: nothing to clamp to
             // a wheel turn seen by EndScrollView in an earlier pass shows now
-            if (scrolled.TryGetValue(id, out var moved)) { scrolled.Remove(id); scrollPosition = moved; changed = true; }
+            if (!layout && scrolled.TryGetValue(id, out var moved)) { scrolled.Remove(id); scrollPosition = moved; changed = true; }
             float maxX = Math.Max(0f, viewRect.width - position.width), maxY = Math.Max(0f, viewRect.height - position.height);
             var bar = new Rect(position.xMax - BarWidth, position.y, BarWidth, position.height);
             float FromBar() => Mathf.Clamp01((GuiState.LocalMouse().y - position.y) / Math.Max(1f, position.height)) * maxY;
@@ -293,7 +294,7 @@ namespace UnityEngine
                         if (GuiState.hot == barId) { GuiState.hot = 0; e.Use(); }
                         break;
                 }
-            scrollPosition = new Vector2(Mathf.Clamp(scrollPosition.x, 0f, maxX), Mathf.Clamp(scrollPosition.y, 0f, maxY));
+            if (!layout) scrollPosition = new Vector2(Mathf.Clamp(scrollPosition.x, 0f, maxX), Mathf.Clamp(scrollPosition.y, 0f, maxY));
             if (Repaint)
                 GUIRecorder.Control("ScrollView", position, "", scrollPosition.y.ToString("0.#", CultureInfo.InvariantCulture) + " of " + maxY.ToString("0.#", CultureInfo.InvariantCulture));
             scrolls.Push(new Scroll { id = id, position = position, view = viewRect, pos = scrollPosition });
@@ -311,7 +312,6 @@ namespace UnityEngine
             if (scrolls.Count == 0) return;
             var s = scrolls.Pop();
             var e = Ev;
-            if (e.rawType == EventType.ScrollWheel) Console.WriteLine("DBG wheel " + e.type + " in=" + GuiState.MouseIn(s.position) + " pos=" + s.position + " view=" + s.view + " d=" + e.delta);
             if (!handleScrollWheel || e.type != EventType.ScrollWheel || !GuiState.MouseIn(s.position)) return;
             float maxY = Math.Max(0f, s.view.height - s.position.height);
             float y = Mathf.Clamp(s.pos.y + e.delta.y * 20f, 0f, maxY);

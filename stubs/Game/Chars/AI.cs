@@ -292,6 +292,7 @@ public class MonsterAI : BaseAI
         foreach (Character c in Character.GetAllCharacters())
         {
             if (c == m_character || c.IsDead() || !IsEnemy(m_character, c)) continue;
+            if (c is Player p && p.InGhostMode()) continue;
             float d = Vector3.Distance(c.transform.position, transform.position);
             if (d < bestD) { bestD = d; best = c; }
         }

@@ -62,12 +62,9 @@ public class Character : MonoBehaviour
         m_baseAI = GetComponent<BaseAI>();
         // the stand-in moves bodies itself; physics only holds the colliders
         if (m_body != null) m_body.isKinematic = true;
-        if (m_nview != null && m_nview.IsValid())
-        {
-            ZDO zdo = m_nview.GetZDO();
-            m_level = Mathf.Max(1, zdo.GetInt("level", 1));
-            if (zdo.GetFloat("health", -1f) < 0f && m_nview.IsOwner()) zdo.Set("health", GetMaxHealth());
-        }
+        // health is written on the first change; until then it is the maximum (so m_health may
+        // still be set after spawning)
+        if (m_nview != null && m_nview.IsValid()) m_level = Mathf.Max(1, m_nview.GetZDO().GetInt("level", 1));
     }
 
     protected virtual void OnDestroy()
@@ -144,7 +141,12 @@ public class Character : MonoBehaviour
     public bool IsDead() => m_dead;
     public bool IsBoss() => m_boss;
     public Faction GetFaction() => m_faction;
-    public BaseAI GetBaseAI() => m_baseAI;
+    public BaseAI GetBaseAI()
+    {
+        // a brain added after the body (as when a body is rebuilt) is found on first use
+        if (m_baseAI == null) m_baseAI = GetComponent<BaseAI>();
+        return m_baseAI;
+    }
     public bool IsOnGround() => true;
 
     public bool InWater() => transform.position.y < WaterLevel();
@@ -188,8 +190,9 @@ public class Character : MonoBehaviour
 
     public float GetHealth()
     {
-        if (m_nview != null && m_nview.IsValid()) return m_nview.GetZDO().GetFloat("health", GetMaxHealth());
-        return m_localHealth >= 0f ? m_localHealth : GetMaxHealth();
+        float max = GetMaxHealth();
+        if (m_nview != null && m_nview.IsValid()) return Mathf.Min(max, m_nview.GetZDO().GetFloat("health", max));
+        return m_localHealth >= 0f ? Mathf.Min(max, m_localHealth) : max;
     }
 
     public void SetHealth(float health)
@@ -250,7 +253,8 @@ public class Character : MonoBehaviour
         float damage = hit.GetTotalDamage();
         if (damage <= 0f) return;
         Character attacker = hit.GetAttacker();
-        if (m_baseAI != null) m_baseAI.OnDamaged(damage, attacker);
+        BaseAI ai = GetBaseAI();
+        if (ai != null) ai.OnDamaged(damage, attacker);
         float health = GetHealth() - damage;
         SetHealth(health);
         if (health <= 0f) OnDeath();

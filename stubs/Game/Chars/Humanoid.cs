@@ -87,7 +87,6 @@ public class Humanoid : Character
             case ItemDrop.ItemData.ItemType.Tool:
             case ItemDrop.ItemData.ItemType.Torch:
                 UnequipItem(m_rightItem, false);
-                if (m_leftItem != null && m_leftItem.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Bow) UnequipItem(m_leftItem, false);
                 m_rightItem = item;
                 break;
             case ItemDrop.ItemData.ItemType.TwoHandedWeapon:

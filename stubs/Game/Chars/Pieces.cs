@@ -130,6 +130,14 @@ public class PieceTable : MonoBehaviour
             int cat = (int)p.m_category;
             if (cat >= 0 && cat < m_availablePiecesByCategory.Count) m_availablePiecesByCategory[cat].Add(p);
         }
+        // a table without a category list shows the categories its pieces are in
+        if (m_categories.Count == 0)
+            for (int c = 0; c < m_availablePiecesByCategory.Count; c++)
+                if (m_availablePiecesByCategory[c].Count > 0)
+                {
+                    m_categories.Add((Piece.PieceCategory)c);
+                    m_categoryLabels.Add(((Piece.PieceCategory)c).ToString());
+                }
         if (m_categories.Count > 0 && !m_categories.Contains(m_selectedCategory)) m_selectedCategory = m_categories[0];
     }
 
@@ -261,7 +269,8 @@ public class WearNTear : MonoBehaviour, IDestructible
         float best = 0f;
         foreach (WearNTear other in s_allInstances)
         {
-            if (other == this || other.m_support <= best) continue;
+            // placed parts only (a placement ghost has no network view)
+            if (other == this || other.m_support <= best || other.m_nview == null || !other.m_nview.IsValid()) continue;
             if ((other.transform.position - p).sqrMagnitude > 16f) continue;
             best = other.m_support;
         }

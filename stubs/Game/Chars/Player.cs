@@ -14,7 +14,6 @@ public class Player : Humanoid
         Valid,
         Invalid,
         PrivateZone,
-        NoRayHits,
     }
 
     public static Player m_localPlayer;
@@ -46,8 +45,8 @@ public class Player : Humanoid
 
     protected override void Awake()
     {
-        base.Awake();
         m_faction = Faction.Players;
+        base.Awake();
     }
 
     protected override void OnDestroy()
@@ -99,6 +98,7 @@ public class Player : Humanoid
 
     public void SetGhostMode(bool on) => m_ghostMode = on;
 
+    /// <summary>In ghost mode no creature picks the player as its target.</summary>
     internal bool InGhostMode() => m_ghostMode;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -265,6 +265,7 @@ public class Player : Humanoid
         float bestD = 2f;
         foreach (Piece p in Piece.GetAllPieces())
         {
+            if (p.gameObject == m_placementGhost) continue;
             float d = Vector3.Distance(p.transform.position, at);
             if (d < bestD) { bestD = d; best = p; }
         }

@@ -331,6 +331,10 @@ public static class GameContent
                 Add<Projectile>(go);
                 break;
             }
+            case "zonectrl":
+                NetView(go);
+                Add<SpawnSystem>(go);
+                break;
             case "effect":
                 break;
             default:

@@ -81,7 +81,7 @@ public class Game : MonoBehaviour
 public class FejdStartup : MonoBehaviour
 {
     /// <summary>The name field of the dialog.</summary>
-    public class NameField { public string text = ""; }
+    public class NameField { public string text { get; set; } = ""; }
 
     public static FejdStartup instance;
 

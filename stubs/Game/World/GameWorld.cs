@@ -3,9 +3,9 @@
 //   GameWorld.Start(worldName, seed)   -- one call, then the host steps frames with
 //                                         UnityEngine.EngineLoop.Step(dt).
 //
-// It goes through the start menu's new-world dialog (FejdStartup.OnNewWorldDone), initialises the
-// world generator (WorldGenerator.Initialize), creates the network side (ZNet, ZDOMan, ZRoutedRpc),
-// the scene with the content (ZNetScene, ObjectDB), ZoneSystem, EnvMan, Game, the HUD singletons,
+// It goes through the start menu's new-world dialog (FejdStartup.OnNewWorldDone), creates Game, the
+// network side (ZDOMan, ZRoutedRpc, ZNet, which initialises the world generator as it wakes), the
+// scene with the content (ObjectDB, ZNetScene), ZoneSystem, EnvMan, the HUD singletons,
 // the main camera with GameCamera, the heightmaps around the spawn point, and spawns the local
 // Player on land near the world centre.
 using System;
@@ -29,29 +29,27 @@ public static class GameWorld
 
         Root = new GameObject("_GameMain");
         UnityEngine.Object.DontDestroyOnLoad(Root);
+        Game game = Root.AddComponent<Game>();
+        game.m_playerProfile = new PlayerProfile("Viking");
 
-        WorldGenerator.Initialize(World);
+        // the network side; ZNet loads the world (WorldGenerator.Initialize) as it wakes
         new ZDOMan();
         new ZRoutedRpc();
-
-        var net = Root.AddComponent<ZNet>();
+        ZNet net = AddInactive<ZNet>("_ZNet");
         net.m_world = World;
+        net.gameObject.SetActive(true);
+
+        // the scene with the game's content
         Root.AddComponent<ObjectDB>();
         GameContent.Load(ObjectDB.instance);
         Root.AddComponent<ZNetScene>();
-
-        var zoneGo = new GameObject("_ZoneSystem");
-        zoneGo.transform.SetParent(Root.transform, false);
-        zoneGo.SetActive(false);
-        ZoneSystem zs = zoneGo.AddComponent<ZoneSystem>();
+        ZoneSystem zs = AddInactive<ZoneSystem>("_ZoneSystem");
         GameContent.Load(zs);
-        zoneGo.SetActive(true);
+        zs.gameObject.SetActive(true);
 
         Root.AddComponent<EnvMan>();
         Root.AddComponent<ClutterSystem>();
         Root.AddComponent<Pathfinding>();
-        Game game = Root.AddComponent<Game>();
-        game.m_playerProfile = new PlayerProfile("Viking");
 
         // HUD singletons
         var hud = new GameObject("_GameHud");
@@ -75,6 +73,15 @@ public static class GameWorld
         zs.CreateLocalZones(spawn);
         if (Heightmap.GetHeight(spawn, out float h)) spawn.y = h;
         return SpawnPlayer(spawn, game.GetPlayerProfile());
+    }
+
+    /// <summary>A component on a new inactive child of Root (fields can be set before it wakes).</summary>
+    static T AddInactive<T>(string name) where T : Component
+    {
+        var go = new GameObject(name);
+        go.transform.SetParent(Root.transform, false);
+        go.SetActive(false);
+        return go.AddComponent<T>();
     }
 
     /// <summary>Ends the running world: logs out and destroys everything Start made.</summary>

@@ -32,21 +32,23 @@ public class HeightmapBuilder
     readonly object m_lock = new object();
     readonly List<HMBuildData> m_ready = new List<HMBuildData>();
 
+    /// <summary>Builds the data now. (Builds finished in the background would wait in m_ready; here none do.)</summary>
     public HMBuildData RequestTerrainSync(Vector3 center, int width, float scale, bool distantLod, WorldGenerator worldGen)
     {
         lock (m_lock)
         {
-            foreach (HMBuildData d in m_ready)
+            for (int i = 0; i < m_ready.Count; i++)
+            {
+                HMBuildData d = m_ready[i];
                 if (d.m_center == center && d.m_width == width && d.m_scale == scale && d.m_distantLod == distantLod && d.m_worldGen == worldGen)
+                {
+                    m_ready.RemoveAt(i);
                     return d;
+                }
+            }
         }
         var data = new HMBuildData(center, width, scale, distantLod, worldGen);
         Build(data);
-        lock (m_lock)
-        {
-            m_ready.Add(data);
-            if (m_ready.Count > 64) m_ready.RemoveAt(0);
-        }
         return data;
     }
 

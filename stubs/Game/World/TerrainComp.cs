@@ -140,44 +140,68 @@ public class TerrainComp : MonoBehaviour
 
     void ForEachVertex(Vector3 worldPos, float radius, bool square, Action<int, int, int, float> f)
     {
-        m_hmap.WorldToVertex(worldPos, out int cx, out int cy);
-        float r = radius / m_hmap.m_scale;
-        int ir = Mathf.CeilToInt(r);
+        VertexRange(worldPos, radius, out int cx, out int cy, out int ir, out float r);
         int n = m_width + 1;
         for (int y = cy - ir; y <= cy + ir; y++)
             for (int x = cx - ir; x <= cx + ir; x++)
             {
-                if (x < 0 || y < 0 || x > m_width || y > m_width) continue;
-                float d = square ? Mathf.Max(Mathf.Abs(x - cx), Mathf.Abs(y - cy)) : Mathf.Sqrt((x - cx) * (x - cx) + (y - cy) * (y - cy));
-                if (d > r) continue;
-                f(x, y, y * n + x, r > 0f ? d / r : 0f);
+                float t = VertexWeight(x, y, cx, cy, r, square);
+                if (t < 0f) continue;
+                f(x, y, y * n + x, t);
             }
+    }
+
+    void VertexRange(Vector3 worldPos, float radius, out int cx, out int cy, out int ir, out float r)
+    {
+        m_hmap.WorldToVertex(worldPos, out cx, out cy);
+        r = radius / m_hmap.m_scale;
+        ir = Mathf.CeilToInt(r);
+    }
+
+    /// <summary>Distance of vertex (x, y) from the centre as a fraction of the radius; -1 outside (or off the grid).</summary>
+    float VertexWeight(int x, int y, int cx, int cy, float r, bool square)
+    {
+        if (x < 0 || y < 0 || x > m_width || y > m_width) return -1f;
+        float d = square ? Mathf.Max(Mathf.Abs(x - cx), Mathf.Abs(y - cy)) : Mathf.Sqrt((x - cx) * (x - cx) + (y - cy) * (y - cy));
+        if (d > r) return -1f;
+        return r > 0f ? d / r : 0f;
     }
 
     void LevelTerrain(Vector3 worldPos, float radius, bool square)
     {
-        ForEachVertex(worldPos, radius, square, (x, y, i, t) =>
-        {
-            float baseH = BaseHeight(i);
-            float delta = worldPos.y - baseH;
-            m_levelDelta[i] = Mathf.Clamp(delta, -8f, 8f);
-            m_smoothDelta[i] = 0f;
-            m_modifiedHeight[i] = true;
-        });
+        VertexRange(worldPos, radius, out int cx, out int cy, out int ir, out float r);
+        int n = m_width + 1;
+        for (int y = cy - ir; y <= cy + ir; y++)
+            for (int x = cx - ir; x <= cx + ir; x++)
+            {
+                if (VertexWeight(x, y, cx, cy, r, square) < 0f) continue;
+                int i = y * n + x;
+                float delta = worldPos.y - BaseHeight(i);
+                // edits stay within 8 m of the generated ground
+                m_levelDelta[i] = Mathf.Clamp(delta, -8f, 8f);
+                m_smoothDelta[i] = 0f;
+                m_modifiedHeight[i] = true;
+            }
     }
 
     void RaiseTerrain(Vector3 worldPos, float radius, float delta, bool square, float power)
     {
-        ForEachVertex(worldPos, radius, square, (x, y, i, t) =>
-        {
-            float baseH = BaseHeight(i);
-            float cur = baseH + m_levelDelta[i] + m_smoothDelta[i];
-            float fall = power > 0f ? Mathf.Pow(1f - t, power) : 1f;
-            float target = Mathf.Min(cur + delta * fall, worldPos.y + delta);
-            if (target <= cur) return;
-            m_levelDelta[i] = Mathf.Clamp(target - baseH - m_smoothDelta[i], -8f, 8f);
-            m_modifiedHeight[i] = true;
-        });
+        VertexRange(worldPos, radius, out int cx, out int cy, out int ir, out float r);
+        int n = m_width + 1;
+        for (int y = cy - ir; y <= cy + ir; y++)
+            for (int x = cx - ir; x <= cx + ir; x++)
+            {
+                float t = VertexWeight(x, y, cx, cy, r, square);
+                if (t < 0f) continue;
+                int i = y * n + x;
+                float baseH = BaseHeight(i);
+                float cur = baseH + m_levelDelta[i] + m_smoothDelta[i];
+                float fall = power > 0f ? Mathf.Pow(1f - t, power) : 1f;
+                float target = Mathf.Min(cur + delta * fall, worldPos.y + delta);
+                if (target <= cur) continue;
+                m_levelDelta[i] = Mathf.Clamp(target - baseH - m_smoothDelta[i], -8f, 8f);
+                m_modifiedHeight[i] = true;
+            }
     }
 
     void SmoothTerrain(Vector3 worldPos, float radius, bool square, float power)

@@ -152,7 +152,13 @@ public class ZNet : MonoBehaviour
     double m_netTime = 2040.0;
     Vector3 m_referencePosition;
 
-    void Awake() { instance = this; }
+    void Awake()
+    {
+        instance = this;
+        // the server loads its world as it starts
+        if (m_world != null) WorldGenerator.Initialize(m_world);
+    }
+
     void OnDestroy() { if (instance == this) instance = null; }
 
     void Update()

@@ -211,6 +211,8 @@ public class ZNetScene : MonoBehaviour
             ZDO zdo = nv.GetZDO();
             if (zdo != null) RemoveInstance(zdo, nv);
             nv.ResetZDO();
+            // a non-persistent object is gone for good once it leaves the area
+            if (zdo != null && !zdo.Persistent && zdo.IsOwner()) ZDOMan.instance.DestroyZDO(zdo);
             UnityEngine.Object.Destroy(nv.gameObject);
         }
     }

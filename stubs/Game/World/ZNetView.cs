@@ -65,6 +65,9 @@ public class ZNetView : MonoBehaviour
     public bool HasOwner() => IsValid() && m_zdo.HasOwner();
     public void ClaimOwnership() { if (IsValid() && !m_zdo.IsOwner()) m_zdo.SetOwner(ZDOMan.GetSessionID()); }
 
+    /// <summary>Destroys the object and its ZDO.</summary>
+    public void Destroy() { if (ZNetScene.instance != null) ZNetScene.instance.Destroy(gameObject); }
+
     public void SetLocalScale(Vector3 scale)
     {
         transform.localScale = scale;

@@ -169,6 +169,14 @@ public class ZoneSystem : MonoBehaviour
         WorldGenerator wg = WorldGenerator.instance;
         if (wg == null || ZNetScene.instance == null) return;
         Vector3 center = GetZonePos(zone);
+        // the zone's controller object (its spawn system)
+        GameObject ctrl = ZNetScene.instance.GetPrefab("_ZoneCtrl");
+        if (ctrl != null)
+        {
+            var cp = center;
+            cp.y = GetGroundHeight(center);
+            UnityEngine.Object.Instantiate(ctrl, cp, Quaternion.identity);
+        }
         var rnd = new System.Random(unchecked(wg.GetSeed() * 31 + zone.x * 73856093 ^ zone.y * 19349663));
         foreach (ZoneVegetation v in m_vegetation)
         {
