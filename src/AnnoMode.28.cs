@@ -363,7 +363,7 @@ namespace ValheimAnno
                 bool selg = fSquadColony == grp.Key.Key && fSquadBid == grp.Key.Value;
                 string l1 = selg ? "<color=#f5d07a>Squad</color>" : "Squad";
                 string l2 = "<color=#f2bfff>" + Peers.NameOf(grp.Key.Key) + "</color> · " + squad.Count;
-                var t1 = UI.Small.CalcSize(new GUIContent(l1)), t2 = UI.Tiny.CalcSize(new GUIContent(StripTags(l2)));
+                Vector2 t1 = UI.Small.CalcSize(new GUIContent(l1)), t2 = UI.Tiny.CalcSize(new GUIContent(StripTags(l2)));
                 float pw = Mathf.Max(t1.x, t2.x) + RowH;
                 const float ph = 40f;
 

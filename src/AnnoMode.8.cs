@@ -345,7 +345,7 @@ namespace ValheimAnno {
         if (selg) l1 = "<color=#f5d07a>" + l1 + "</color>";
         var bk = hero ? null : el.Barracks();
         string l2 = hero ? "Hero" : (bk != null && bk.Def != null ? bk.Def.Name : "Squad") + " · " + members.Count;
-        var t1 = UI.Small.CalcSize(new GUIContent(StripTags(l1))), t2 = UI.Tiny.CalcSize(new GUIContent(l2));
+        Vector2 t1 = UI.Small.CalcSize(new GUIContent(StripTags(l1))), t2 = UI.Tiny.CalcSize(new GUIContent(l2));
         float pw = Mathf.Max(t1.x, t2.x) + RowH;
         const float ph = 40f;
         var banner = Reg(new Rect(scr.x - pw / 2, scr.y - ph - 10, pw, ph));

@@ -18,7 +18,7 @@ namespace ValheimAnno
         public static Vector3 Focus;
         private static Vector3 focusTarget;
         private static float yaw, dist, distTarget;
-        private static float baseFov;
+        private static float baseFov = -1f;
         private const float MinDist = 15f;
         /// <summary>
         /// In the Creator the zoom limit comes from the view-distance setting, otherwise from
@@ -51,7 +51,7 @@ namespace ValheimAnno
         private Rect panelRect = new Rect(12f, 100f, 224f, 350f);
 
         public static AnnoMode Instance;
-        public static float PitchOverride;
+        public static float PitchOverride = float.NaN;
         private static float worldKeyT;
         private static Vector3 vikingHome;
         private static Quaternion vikingRot;
@@ -63,7 +63,7 @@ namespace ValheimAnno
         private const float HeldRange = 150f;
         private static float anchorT;
         private static bool anchorOk;
-        private static Vector3 anchorPos;
+        private static Vector3 anchorPos = Vector3.positiveInfinity;
         private static bool flatTipShown;
         private float loadWaitT;
         private float freeMissingT;
@@ -71,8 +71,8 @@ namespace ValheimAnno
         private static string foreignHover;
         private static LineRenderer orderRing;
         private static float orderUntil;
-        private static readonly List<Rect> uiRects;
-        private static readonly List<Rect> uiNext;
+        private static readonly List<Rect> uiRects = new List<Rect>();
+        private static readonly List<Rect> uiNext = new List<Rect>();
         private string tab;
         private bool storageOpen;
         private Vector2 bpScroll;
@@ -81,14 +81,14 @@ namespace ValheimAnno
         private Rect tipAnchor;
         private float trayTop;
         private static bool uiTyping;
-        internal static readonly string[] Cats;
-        private static readonly string[] StorageGoods;
-        private static readonly List<Note> notes;
-        public static bool Hints;
-        private static readonly List<int> uiLayerNext;
-        private static readonly List<int> uiOrderNext;
+        internal static readonly string[] Cats = { "Residences", "Raw Materials", "Production", "Roads", "Military", "Harbor", "Public", "Blueprints" };
+        private static readonly string[] StorageGoods = { "Wood", "Stone", "Flint", "Coins", "Resin", "Raspberry", "Blueberries", "Mushroom", "Honey", "RawMeat", "DeerMeat", "CookedMeat", "CookedDeerMeat", "FishCooked", "Carrot", "Barley", "BarleyFlour", "Bread", "MeadHealthMinor", "Coal", "LeatherScraps", "DeerHide", "SpearFlint", "ShieldWood" };
+        private static readonly List<Note> notes = new List<Note>();
+        public static bool Hints = true;
+        private static readonly List<int> uiLayerNext = new List<int>();
+        private static readonly List<int> uiOrderNext = new List<int>();
         private static int terrainMask;
-        public static readonly Dictionary<string, Rect> Named;
+        public static readonly Dictionary<string, Rect> Named = new Dictionary<string, Rect>();
         public static float PortraitBarY;
         public static float PortraitTopY;
         private int storageTab;
@@ -104,26 +104,26 @@ namespace ValheimAnno
         private Rect mapRect;
         private static Texture2D heartTex;
         private static Texture2D bubbleTex;
-        private static readonly Dictionary<AnnoBuilding, LabelInfo> labelInfo;
+        private static readonly Dictionary<AnnoBuilding, LabelInfo> labelInfo = new Dictionary<AnnoBuilding, LabelInfo>();
         private static float labelPrune;
         private const float SquadBannerRange = 300f;
         private const float SquadBannerHeight = 3.4f;
-        private static readonly Color SquadColor;
-        private static readonly Color HeroColor;
-        public static readonly Heightmap.Biome[] CrBiomes;
-        private static readonly string[] CrBiomeNames;
+        private static readonly Color SquadColor = new Color(0.45f, 0.7f, 1f);
+        private static readonly Color HeroColor = new Color(1f, 0.55f, 0.25f);
+        public static readonly Heightmap.Biome[] CrBiomes = { Heightmap.Biome.Meadows, Heightmap.Biome.BlackForest, Heightmap.Biome.Swamp, Heightmap.Biome.Mountain, Heightmap.Biome.Plains, Heightmap.Biome.Mistlands, Heightmap.Biome.AshLands, Heightmap.Biome.DeepNorth, Heightmap.Biome.None };
+        private static readonly string[] CrBiomeNames = { "Meadows", "Black Forest", "Swamp", "Mountain", "Plains", "Mistlands", "Ashlands", "Deep North", "Original" };
         private bool crBiomeDrag;
         private Vector3 crBiomeA;
         public static bool BpbOpen;
-        public static string BpbTab;
+        public static string BpbTab = "mine";
         private string bpbSource;
         private Vector2 bpbScroll;
         private bool bpbTyping;
         private int bpbSize;
         private int bpbSort;
         private const int SmallPieces = 40;
-        private static Color DarkFill;
-        private static readonly string[][] VhOrders;
+        private static Color DarkFill = new Color(0.11f, 0.1f, 0.09f, 1f);
+        private static readonly string[][] VhOrders = { new[] { "order_downloads", "Most downloaded" } };
         private Clip clip;
         private Clip lastClip;
         private float pasteYaw;
@@ -152,7 +152,7 @@ namespace ValheimAnno
         private float upgradeGhostT;
         public const string CoRpc = "WorldEditPresence";
         private const int CoVer = 1;
-        public static readonly Dictionary<long, CoPeer> CoPeers;
+        public static readonly Dictionary<long, CoPeer> CoPeers = new Dictionary<long, CoPeer>();
         private static ZRoutedRpc coRegOn;
         private static float coSendT;
         private static float coBeatT;
@@ -160,7 +160,7 @@ namespace ValheimAnno
         private static string coLastSig;
         private static string coAct;
         private static int coActN;
-        private static readonly Color[] CoPal;
+        private static readonly Color[] CoPal = { new Color(0.4f, 0.8f, 1f), new Color(1f, 0.55f, 0.3f), new Color(0.6f, 1f, 0.45f), new Color(0.95f, 0.5f, 0.95f), new Color(1f, 0.9f, 0.35f), new Color(0.55f, 0.6f, 1f) };
         private const float AdGrade = 0.33f;
         private const float AdTunnel = 5.6f;
         private const float AdBridge = 2.2f;
@@ -170,7 +170,7 @@ namespace ValheimAnno
         private bool crAdapting;
         private static string crAutoSig;
         private static bool crTunFlag;
-        private static readonly Collider[] tunHits;
+        private static readonly Collider[] tunHits = new Collider[64];
         public const string BpKey = "cb_bp";
         public const string BpYawKey = "cb_bpyaw";
         private CrUnit crHov;
@@ -192,14 +192,14 @@ namespace ValheimAnno
         private bool crStampNature;
         private static FieldInfo fCrInstances;
         private static int crSelMask;
-        private static readonly Color CrSelColor;
-        private static readonly Color CrHovColor;
-        private static readonly Color CrPipColor;
+        private static readonly Color CrSelColor = new Color(0.961f, 0.816f, 0.478f, 1f);
+        private static readonly Color CrHovColor = new Color(1f, 1f, 1f, 0.7f);
+        private static readonly Color CrPipColor = new Color(0.4f, 0.9f, 1f, 1f);
         private LineRenderer crAllLR;
-        private static readonly Ed[] SculptEds;
-        private static readonly string[] SculptNames;
-        private static readonly string[] FormNames;
-        private static readonly string[] FormTips;
+        private static readonly Ed[] SculptEds = { Ed.Raise, Ed.Lower, Ed.Smooth, Ed.Flatten, Ed.Roughen, Ed.Terrace, Ed.Peak };
+        private static readonly string[] SculptNames = { "Raise", "Lower", "Smooth", "Flatten", "Roughen", "Terrace", "Peak" };
+        private static readonly string[] FormNames = { "Hill", "Mountain", "Mesa", "Crater", "Lake", "Ridge", "Canyon", "Ramp" };
+        private static readonly string[] FormTips = { "A round, soft hill (Amount = height).", "Grows a rocky mountain (Amount = height).", "A flat-topped plateau with steep sides (Amount = height).", "A crater with a rim (Amount = depth).", "Digs a lake below the water line.", "A raised wall or ridge between two points (Amount = height).", "A deep cut through the ground between two points (Amount = depth).", "A smooth slope from the first to the second point – paths up cliffs" };
         private Ed crLastSculpt;
         private string crSelFor;
         public static bool Creator;
@@ -218,16 +218,50 @@ namespace ValheimAnno
         private const float CrRightMax = 640f;
         private const float CrCompactW = 150f;
         private static bool crHideAll;
-        private static float crLW;
-        private static float crRW;
+        private static float crLW = -1f;
+        private static float crRW = -1f;
         private static string crResize;
-        private static readonly CrTool[] CrPalette;
+        private static readonly CrTool[] CrPalette =
+        {
+            new CrTool { Cat = "Ground", Name = "Sculpt", E = Ed.Raise, Eds = SculptEds, Tip = "Raise, lower, smooth, flatten, roughen, terrace or grow peaks – pick the mode on the right." },
+            new CrTool { Cat = "Ground", Name = "Forms", Group = "Forms", E = Ed.Line, Eds = new[] { Ed.Line }, Ic = Ed.Peak, Tip = "Whole shapes at once: hills, mountains, mesas, craters and lakes in an area, ridges, canyons and ramps between two points." },
+            new CrTool { Cat = "Ground", Name = "Paint", E = Ed.Paint },
+            new CrTool { Cat = "Ground", Name = "Biome", E = Ed.Biome },
+            new CrTool { Cat = "Water", Name = "River", E = Ed.River },
+            new CrTool { Cat = "Water", Name = "Lake", E = Ed.Lake },
+            new CrTool { Cat = "Nature", Name = "Plants", E = Ed.Veg, Eds = new[] { Ed.Forest, Ed.Veg }, Tip = "Forests of one kind of tree, or mixes of trees, bushes, flowers and rocks." },
+            new CrTool { Cat = "Nature", Name = "Rocks", E = Ed.Rocks },
+            new CrTool { Cat = "Nature", Name = "Clear", E = Ed.Clear },
+            new CrTool { Cat = "Lines", Name = "Fences & walls", Group = "Fences", E = Ed.Fence, Tip = "Click points along a line: wood fences, stone fences, stake walls or stone walls follow it. Enter or a click on the last point places them." },
+            new CrTool { Cat = "Lines", Name = "Paths & roads", Group = "Paths", E = Ed.Fence, Ic = Ed.Road, Tip = "Click points along the way: dirt paths, paved roads, farm tracks and bridges. Paths adapt to the terrain with ramps, tunnels and bridges." },
+            new CrTool { Cat = "Lines", Name = "Hedges & lights", Group = "Plants", E = Ed.Fence, Ic = Ed.Veg, Tip = "Click points along a line: hedges, tree avenues and torches follow it." },
+            new CrTool { Cat = "Build", Name = "Houses", E = Ed.House },
+            new CrTool { Cat = "Build", Name = "Pieces", E = Ed.Piece },
+            new CrTool { Cat = "Edit", Name = "Select", E = Ed.Pick },
+            new CrTool { Cat = "Edit", Name = "Pipette", E = Ed.Eyedrop },
+            new CrTool { Cat = "Edit", Name = "Copy", Group = "Copy", E = Ed.Select, Tip = "Drag out an area, copy it – ground, plants, rocks and built pieces – and paste it somewhere else." },
+        };
         public const string CrBlockKey = "cb_nocreator";
         private const string CrAdaptTip = "<b>Paths adapt to the terrain</b>\nUp a hill as far as it is walkable – the ramp is cut into the ground. Where it gets too steep: a stone tunnel through the hill. Over gaps, ravines and water: a bridge (wood, or stone for paved roads). Fences and torches along the path follow.\n\nAlso when you change the terrain on a path later (raise a hill on it, dig a river through it). Ctrl+Z undoes it together with your change.";
         private const string CrViewTip = "<b>View distance</b>  (click to switch)\nNormal: like the game.\nFar: much more land loaded, trees and rocks stay detailed far away, less haze.\nExtreme: even further – needs a strong PC.\n\n<color=#9a9a9a>Only while the Creator is open. Your Viking plays with the normal view distance.</color>";
-        private static readonly CrLineType[] CrLineTypes;
-        private static readonly LineRenderer[] crLR;
-        private static readonly List<LineRenderer> crHandleLR;
+        private static readonly CrLineType[] CrLineTypes =
+        {
+            new CrLineType { Name = "Wood fence", Prefab = "wood_fence", Len = 2f, Tip = "A low wooden fence." },
+            new CrLineType { Name = "Stone fence", Prefab = "stone_wall_2x1", Len = 2f, RowH = 1f, Tip = "A low fence of stone blocks, one metre per row." },
+            new CrLineType { Name = "Stake wall", Prefab = "stake_wall", Len = 2f, Tip = "A tall wall of sharpened stakes." },
+            new CrLineType { Name = "Stone wall", Prefab = "stone_wall_4x2", Len = 4f, RowH = 2f, Gate = "wood_gate", Tip = "A stone wall, two metres per row, with a wooden gate if you like." },
+            new CrLineType { Name = "Hedge", Kind = "veg", Group = "Plants", Veg = new[] { "Bush01", "Bush01_heath", "Bush02_en" }, Fixed = true, Len = 1.2f, Tip = "A dense row of bushes." },
+            new CrLineType { Name = "Wood torches", Kind = "post", Group = "Plants", Prefab = "piece_groundtorch_wood", Tip = "Wooden torches along the line." },
+            new CrLineType { Name = "Iron torches", Kind = "post", Group = "Plants", Prefab = "piece_groundtorch", Tip = "Iron torches along the line." },
+            new CrLineType { Name = "Tree avenue", Kind = "veg", Group = "Plants", Veg = new[] { "Beech1", "Oak1", "Birch1", "Birch2" }, Tip = "A row of trees." },
+            new CrLineType { Name = "Dirt path", Kind = "path", Group = "Paths", Paint = "Dirt", Tip = "A path of trodden earth." },
+            new CrLineType { Name = "Paved road", Kind = "path", Group = "Paths", Paint = "Paved", Tip = "A paved road; where it bridges a gap the bridge is of stone." },
+            new CrLineType { Name = "Farm track", Kind = "path", Group = "Paths", Paint = "Cultivated", Tip = "A track of tilled farm ground." },
+            new CrLineType { Name = "Stone bridge", Kind = "bridge", Group = "Paths", Prefab = "stone_floor_2x2", DeckTop = 0.5f, Rail = "stone_wall_2x1", Pillar = "stone_pillar", PillarLen = 2f, SagDefault = 1f, Tip = "A stone bridge from the first to the last point, arched a little, on pillars where it stands high." },
+            new CrLineType { Name = "Wood bridge", Kind = "bridge", Group = "Paths", Prefab = "wood_floor", DeckTop = 0.25f, Rail = "wood_fence", Pillar = "wood_pole_log", PillarLen = 2f, Tip = "A wooden bridge from the first to the last point, on posts where it stands high." },
+        };
+        private static readonly LineRenderer[] crLR = new LineRenderer[3];
+        private static readonly List<LineRenderer> crHandleLR = new List<LineRenderer>();
         public const string LineDefKey = "cb_linedef";
         private CrLineDef crSel;
         private bool crSelDirty;
@@ -238,13 +272,18 @@ namespace ValheimAnno
         private static string crBuildDef;
         private const int KVeg = 0;
         private const int KRock = 1;
-        private static readonly List<CrVegPreset>[] crPresetLists;
+        private static readonly List<CrVegPreset>[] crPresetLists = new List<CrVegPreset>[2];
         private bool crAddOpen;
-        private static readonly Dictionary<string, string> CrNames;
+        private static readonly Dictionary<string, string> CrNames = new Dictionary<string, string>
+        {
+            { "Beech1", "Beech" }, { "Oak1", "Oak" }, { "Birch1", "Birch" }, { "Birch2", "Birch" }, { "FirTree", "Fir" }, { "Pine_tree", "Pine" },
+            { "SwampTree1", "Swamp tree" }, { "Bush01", "Bush" }, { "Bush01_heath", "Heath bush" }, { "Bush02_en", "Forest bush" },
+            { "rock4_copper", "Copper ore rock" }, { "MineRock_Tin", "Tin ore rock" },
+        };
         private static Dictionary<string, List<string>> crCatalog;
-        private static readonly string[] RockWords;
+        private static readonly string[] RockWords = { "rock", "stone" };
         private int crPresetSave;
-        private static readonly int[] crRej;
+        private static readonly int[] crRej = new int[6];
         private bool crRiverFixed;
         private bool crLakeFixed;
         private static List<Piece> crPieceList;
@@ -264,7 +303,7 @@ namespace ValheimAnno
         private long playerOpen;
         private bool playerOn;
         private int giveIdx;
-        private static readonly string[] TradeExtras;
+        private static readonly string[] TradeExtras = { "Copper", "Tin", "Bronze", "Iron", "Silver", "FineWood", "Feathers", "Thistle", "TrollHide", "Amber" };
         private bool settingsOpen;
         private string sliderDrag;
         private bool pendingNature;
@@ -299,9 +338,9 @@ namespace ValheimAnno
         private float binfoReqT;
         private long fSquadColony;
         private int fSquadBid;
-        private static readonly string[] TownTabs;
+        private static readonly string[] TownTabs = { "Storage", "Deposit", "Members", "Research" };
         private const float MembershipH = 96f;
-        private static readonly Color MemberSquadColor;
+        private static readonly Color MemberSquadColor = new Color(0.949f, 0.749f, 1f);
         private const float MemberClearReach = 150f;
         private Walls.WDef wallDef;
         private bool wallStarted;
@@ -321,18 +360,18 @@ namespace ValheimAnno
         private int edPasteRot;
         private EdStep edCur;
         private TerrainClip edClip;
-        private static readonly Dictionary<ZDOID, ZDOID> edRemap;
+        private static readonly Dictionary<ZDOID, ZDOID> edRemap = new Dictionary<ZDOID, ZDOID>();
         private const int EdUndoMax = 40;
         private static LineRenderer edLR;
         public const float EdMaxSel = 200f;
         public const string LineKey = "cb_line";
-        private static readonly string[] EdNames;
-        public static readonly string[] TreeTypes;
-        public static readonly string[] PaintTypes;
-        public static readonly string[] LineModes;
+        private static readonly string[] EdNames = { "Raise", "Lower", "Smooth", "Flatten", "Roughen", "Terrace", "Peak", "Clear", "Forest", "Rocks", "Paint", "Select", "Line", "Fence", "Vegetation", "River", "House", "Road", "Lake", "Piece", "Pick", "Pipette", "Biome" };
+        public static readonly string[] TreeTypes = { "Biome", "Beech", "Oak", "Birch", "Fir", "Pine" };
+        public static readonly string[] PaintTypes = { "Grass", "Dirt", "Paved", "Cultivated" };
+        public static readonly string[] LineModes = { "Ramp", "Wall", "Canyon", "River" };
         private bool edRealLast;
-        private static readonly string[] RockPrefabs;
-        private static readonly Dictionary<string, string[]> biomeVeg;
+        private static readonly string[] RockPrefabs = { "Rock_3", "Rock_4", "Rock_7", "Rock_7_meadows", "rock1_mountain", "rock2_heath", "rock2_mountain", "rock3_mountain", "rock4_coast", "rock4_forest", "rock4_heath" };
+        private static readonly Dictionary<string, string[]> biomeVeg = new Dictionary<string, string[]>();
         private static FieldInfo fPMask;
         private static FieldInfo fPMod;
         private static FieldInfo fPOps;
@@ -351,7 +390,7 @@ namespace ValheimAnno
         private Vector2 centerFrom;
         private Vector2 centerTo;
         private bool centerMove;
-        private static readonly string[] SiteTabs;
+        private static readonly string[] SiteTabs = { "Overview", "Trade", "Diplomacy", "Attack" };
         private int researchRow;
 
         public static float CamDist { get { return dist; } }

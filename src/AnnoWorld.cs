@@ -182,7 +182,7 @@ namespace ValheimAnno
                 Recipes.Reset(); Heroes.Reset(); Leveling.Reset();   // hartes Reset je Welt
                 Features.NewSession();
                 Ships.Reset(); Events.Reset();
-                VillageZones.Reset();
+                VillageZones.Reset(); Territory.Reset();
                 Plugin.Log("[Welt] Anno-Stand geladen: " + Key + " (" + Data.Sites.Count + " Siedlungen, " + Data.Techs.Count + " Techs, Wissen " + Mathf.FloorToInt(Data.Knowledge) + ")");
             }
             catch (Exception e) { Plugin.Warn("Welt laden: " + e); Data = new WorldSave(); Loaded = true; Features.NewSession(); }

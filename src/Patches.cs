@@ -38,6 +38,7 @@ namespace ValheimAnno
             TerrainLimit.Patch(h);
             TerrainHeal.Patch(h);
             BiomePaint.Patch(h);
+            HammerAlign.Patch(h);
             Post(typeof(Minimap), "Update", "NoBigMapInAnno");
             Pre(typeof(Minimap), "UpdateExplore", "NoExploreInAnno");
             Pre(typeof(PlayerProfile), "SetLogoutPoint", "LogoutWhereViking");

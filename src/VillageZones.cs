@@ -289,8 +289,25 @@ namespace ValheimAnno
       }
     }
 
+    /// <summary>Building land around the town's first warehouse: a free zone of 2 × half metres
+    /// centred on it, levelled to the warehouse's own height. Wider than MaxSide it is split into
+    /// equal tiles; a tile that fails Check is left out.</summary>
     public static void AroundFirstWarehouse(Vector3 c, float half)
     {
+      // Edges are whole metres, so neighbouring tiles touch exactly and never count as overlapping.
+      int x0 = Mathf.RoundToInt(c.x - half), z0 = Mathf.RoundToInt(c.z - half);
+      int side = Mathf.RoundToInt(half * 2f);
+      int n = Mathf.CeilToInt(side / MaxSide);
+      for (int i = 0; i < n; i++)
+        for (int k = 0; k < n; k++)
+        {
+          var r = Rect.MinMaxRect(x0 + side * i / n, z0 + side * k / n, x0 + side * (i + 1) / n, z0 + side * (k + 1) / n);
+          // The warehouse itself is about to stand in the middle, so buildings don't block the zone.
+          if (!Check(r, out _, out string why, true)) { Plugin.Log("[Dorfzone] Erstes Lager, keine Zone bei " + r.center.x.ToString("F0") + " " + r.center.y.ToString("F0") + ": " + why); continue; }
+          // The zone is levelled to the warehouse's height, not Check's median, so the ground under
+          // the warehouse stays where it is built.
+          Start(r, c.y, true);
+        }
     }
 
     public static bool Inside(Vector3 p)

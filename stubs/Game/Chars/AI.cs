@@ -9,8 +9,6 @@ public class BaseAI : MonoBehaviour
     public enum AggravatedReason
     {
         Damage,
-        Building,
-        Theif,
     }
 
     public float m_viewRange = 30f;
@@ -64,6 +62,7 @@ public class BaseAI : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected bool MoveTo(float dt, Vector3 point, float dist, bool run)
     {
+        if (m_character == null) m_character = GetComponent<Character>();
         if (m_character == null) return true;
         Vector3 to = point - transform.position;
         to.y = 0f;

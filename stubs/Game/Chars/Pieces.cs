@@ -280,8 +280,6 @@ public class WearNTear : MonoBehaviour, IDestructible
     [MethodImpl(MethodImplOptions.NoInlining)]
     bool HaveSupport() => m_support >= m_minSupport;
 
-    public float GetHealthPercentage() => m_health > 0f ? ResourceUtil.GetHealth(m_nview, "health", m_health) / m_health : 0f;
-
     /// <summary>Shows that this part is the one meant; the stand-in draws nothing.</summary>
     public void Highlight()
     {

@@ -35,7 +35,9 @@ public static class GameContent
         "character", "character_net", "character_ghost", "character_noenv", "WaterVolume", "viewblock", "smoke", "effect",
     };
 
+#pragma warning disable CA2255 // the layers must exist before any code asks for a mask
     [System.Runtime.CompilerServices.ModuleInitializer]
+#pragma warning restore CA2255
     internal static void DefineLayers()
     {
         int slot = 8;

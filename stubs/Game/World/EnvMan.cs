@@ -92,8 +92,6 @@ public class EnvMan : MonoBehaviour
 
     public void AppendEnvironment(EnvSetup env) { m_environments.Add(env); }
     public void SetForceEnvironment(string env) { m_forceEnv = env ?? ""; m_currentEnv = GetEnv(m_forceEnv) ?? m_environments[0]; }
-    public EnvSetup GetCurrentEnvironment() => m_currentEnv;
-    public string GetCurrentEnvironmentName() => m_currentEnv != null ? m_currentEnv.m_name : "";
 
     double WorldTime => ZNet.instance != null ? ZNet.instance.GetTimeSeconds() : Time.time;
 
@@ -109,6 +107,4 @@ public class EnvMan : MonoBehaviour
     public static bool IsDay() { float f = instance != null ? instance.GetDayFraction() : 0.5f; return f >= 0.25f && f <= 0.75f; }
     public static bool IsNight() => !IsDay();
     public static bool IsWet() => instance != null && instance.m_currentEnv != null && instance.m_currentEnv.m_isWet;
-    public static bool IsFreezing() => instance != null && instance.m_currentEnv != null && instance.m_currentEnv.m_isFreezing;
-    public static bool IsCold() => instance != null && instance.m_currentEnv != null && instance.m_currentEnv.m_isCold;
 }

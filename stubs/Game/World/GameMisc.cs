@@ -159,8 +159,6 @@ public class GameCamera : MonoBehaviour
         Cursor.lockState = capture ? CursorLockMode.Locked : CursorLockMode.None;
         Cursor.visible = !capture;
     }
-
-    public Camera GetCamera() => m_camera;
 }
 
 public static class Utils
@@ -172,7 +170,6 @@ public static class Utils
     }
 
     public static float DistanceSqr(Vector3 a, Vector3 b) => (a - b).sqrMagnitude;
-    public static float LengthXZ(Vector3 v) => Mathf.Sqrt(v.x * v.x + v.z * v.z);
     public static Camera GetMainCamera() => Camera.main;
 
     /// <summary>Depth-first search of the hierarchy below t for a child named name.</summary>
@@ -258,17 +255,6 @@ public class ZSyncAnimation : MonoBehaviour
         if (m_animator != null) m_animator.SetBool(name, value);
     }
 
-    public void SetFloat(string name, float value)
-    {
-        if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set("anim_" + name, value);
-        if (m_animator != null) m_animator.SetFloat(name, value);
-    }
-
-    public void SetInt(string name, int value)
-    {
-        if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set("anim_" + name, value);
-        if (m_animator != null) m_animator.SetInteger(name, value);
-    }
 }
 
 /// <summary>Grass and small clutter around the camera (no art here: only the list of kinds).</summary>

@@ -334,23 +334,6 @@ public class Heightmap : MonoBehaviour
         y = Mathf.FloorToInt(local.z / m_scale + 0.5f) + m_width / 2;
     }
 
-    public void WorldToVertexMask(Vector3 worldPos, out int x, out int y) => WorldToVertex(worldPos, out x, out y);
-
-    public Vector3 VertexToWorld(int x, int y)
-    {
-        Vector3 c = transform.position;
-        return new Vector3(c.x + (x - m_width / 2) * m_scale, GetHeight(x, y), c.z + (y - m_width / 2) * m_scale);
-    }
-
-    /// <summary>Height of vertex (x, y), clamped to the grid.</summary>
-    public float GetHeight(int x, int y)
-    {
-        int n = m_width + 1;
-        if (m_heights.Count < n * n) return transform.position.y;
-        x = Mathf.Clamp(x, 0, m_width); y = Mathf.Clamp(y, 0, m_width);
-        return m_heights[y * n + x];
-    }
-
     /// <summary>Bilinear height at a world point inside this heightmap.</summary>
     public bool GetWorldHeight(Vector3 worldPos, out float height)
     {
@@ -384,9 +367,6 @@ public class Heightmap : MonoBehaviour
         return b != null && i >= 0 && i < b.Count ? b[i] : 0f;
     }
 
-    public float GetMinHeight() => m_minHeight;
-    public float GetMaxHeight() => m_maxHeight;
-
     // ---------------------------------------------------------------- paint
     public Color GetPaintMask(int x, int y)
     {
@@ -405,8 +385,6 @@ public class Heightmap : MonoBehaviour
     public bool IsCleared(Vector3 worldPos) => GetPaintMask(worldPos).r > 0.5f;
     /// <summary>Cultivated soil is the green channel.</summary>
     public bool IsCultivated(Vector3 worldPos) => GetPaintMask(worldPos).g > 0.5f;
-    /// <summary>Paved is the blue channel.</summary>
-    public bool IsPaved(Vector3 worldPos) => GetPaintMask(worldPos).b > 0.5f;
 
     // ---------------------------------------------------------------- terrain store
     public TerrainComp GetAndCreateTerrainCompiler()

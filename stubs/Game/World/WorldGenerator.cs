@@ -59,7 +59,6 @@ public class WorldGenerator
     public static void Deitialize() { m_instance = null; }
 
     public int GetSeed() => m_seed;
-    public World GetWorld() => m_world;
 
     // ------------------------------------------------------------------ fields
     /// <summary>Continent value: above 0 is land. The centre is always land.</summary>
@@ -210,8 +209,6 @@ public class WorldGenerator
         float off = m_instance != null ? m_instance.m_offset4 : 0f;
         return Noise.Fbm((pos.x + off) * 0.004f, (pos.z + off) * 0.004f, 3) * 0.75f + 0.75f;
     }
-
-    public static bool InForest(Vector3 pos) => GetForestFactor(pos) < 1.15f;
 
     /// <summary>Deterministic 2D gradient noise (fBm), roughly in -1..1.</summary>
     internal static class Noise

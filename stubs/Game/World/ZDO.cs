@@ -25,7 +25,6 @@ public struct Vector2s : IEquatable<Vector2s>
     public int x;
     public int y;
     public Vector2s(int x, int y) { this.x = x; this.y = y; }
-    public static readonly Vector2s zero = new Vector2s(0, 0);
     public bool Equals(Vector2s o) => x == o.x && y == o.y;
     public override bool Equals(object o) => o is Vector2s v && Equals(v);
     public override int GetHashCode() => unchecked(x * 73856093 ^ y * 19349663);
@@ -40,7 +39,6 @@ public struct Vector2i : IEquatable<Vector2i>
     public int x;
     public int y;
     public Vector2i(int x, int y) { this.x = x; this.y = y; }
-    public static readonly Vector2i zero = new Vector2i(0, 0);
     public bool Equals(Vector2i o) => x == o.x && y == o.y;
     public override bool Equals(object o) => o is Vector2i v && Equals(v);
     public override int GetHashCode() => unchecked(x * 73856093 ^ y * 19349663);
@@ -121,7 +119,6 @@ public class ZDO
     public long GetOwner() => owner;
     public void SetOwner(long uid) { owner = uid; }
     public bool IsOwner() => owner == ZDOMan.GetSessionID();
-    public bool HasOwner() => owner != 0;
 
     // ---- identity / transform
     public int GetPrefab() => prefab;
@@ -180,11 +177,6 @@ public class ZDO
     public byte[] GetByteArray(string name, byte[] defaultValue = null) => GetByteArray(name.GetStableHashCode(), defaultValue);
     public ZDOID GetZDOID(int hash) => ids.TryGetValue(hash, out ZDOID v) ? v : ZDOID.None;
     public ZDOID GetZDOID(string name) => GetZDOID(name.GetStableHashCode());
-
-    public bool RemoveInt(int hash) { bool r = ints.Remove(hash); if (r) Changed(); return r; }
-    public bool RemoveFloat(int hash) { bool r = floats.Remove(hash); if (r) Changed(); return r; }
-    public bool RemoveLong(int hash) { bool r = longs.Remove(hash); if (r) Changed(); return r; }
-    public bool RemoveVec3(int hash) { bool r = vecs.Remove(hash); if (r) Changed(); return r; }
 
     public override string ToString() => "ZDO " + m_uid + " prefab " + prefab;
 }

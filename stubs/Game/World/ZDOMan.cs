@@ -46,8 +46,6 @@ public class ZDOMan
         RemoveFromSector(zdo);
     }
 
-    public int NrOfObjects() => m_objectsByID.Count;
-
     public void ForceSendZDO(ZDOID id) { }
     public void ForceSendZDO(long peerID, ZDOID id) { }
 
@@ -120,14 +118,6 @@ public class ZDOMan
         return true;
     }
 
-    public List<ZDO> GetAllZDOsWithPrefab(string prefab)
-    {
-        var list = new List<ZDO>();
-        int i = 0;
-        GetAllZDOsWithPrefabIterative(prefab, list, ref i);
-        return list;
-    }
-
     /// <summary>Per-frame step, run from ZNet.Update (nothing to send: there is no other peer).</summary>
     internal void Update(float dt) { }
 }
@@ -137,7 +127,6 @@ public class ZNetPeer
     public long m_uid;
     public string m_playerName = "";
     public Vector3 m_refPos;
-    public bool m_characterID;
 }
 
 public class ZNet : MonoBehaviour
@@ -172,13 +161,10 @@ public class ZNet : MonoBehaviour
     public long GetUID() => ZDOMan.GetSessionID();
     public List<ZNetPeer> GetPeers() => m_peers;
     public ZNetPeer GetPeer(long uid) { foreach (ZNetPeer p in m_peers) if (p.m_uid == uid) return p; return null; }
-    public int GetNrOfPlayers() => 1;
     public bool LocalPlayerIsAdminOrHost() => true;
     public string GetWorldName() => m_world != null ? m_world.m_name : "";
     public double GetTimeSeconds() => m_netTime;
     public DateTime GetTime() => new DateTime(2000, 1, 1).AddSeconds(m_netTime);
-    public float GetWrappedDayTimeSeconds() => (float)(m_netTime % EnvMan.DayLengthSec);
-    public void SetNetTime(double t) { m_netTime = t; }
 
     public void SetReferencePosition(Vector3 pos) { m_referencePosition = pos; }
     /// <summary>The local player's position, else the last set reference position.</summary>

@@ -40,12 +40,6 @@ public class ZNetScene : MonoBehaviour
     public GameObject GetPrefab(string name) => GetPrefab(name.GetStableHashCode());
     public GameObject GetPrefab(int hash) => m_namedPrefabs.TryGetValue(hash, out GameObject go) ? go : null;
     public int GetPrefabHash(GameObject go) => go ? Utils.GetPrefabName(go).GetStableHashCode() : 0;
-    public List<string> GetPrefabNames()
-    {
-        var names = new List<string>();
-        foreach (GameObject go in m_namedPrefabs.Values) names.Add(go.name);
-        return names;
-    }
 
     // ---- instances
     internal void AddInstance(ZDO zdo, ZNetView nview)
@@ -75,8 +69,6 @@ public class ZNetScene : MonoBehaviour
         ZNetView nv = FindInstance(zdo);
         return nv ? nv.gameObject : null;
     }
-
-    public bool HaveInstance(ZDO zdo) => FindInstance(zdo) != null;
 
     /// <summary>Destroys the object and its ZDO.</summary>
     public void Destroy(GameObject go)

@@ -37,12 +37,10 @@ public class ZPackage
     public void Write(double v) => writer.Write(v);
     public void Write(bool v) => writer.Write(v);
     public void Write(byte v) => writer.Write(v);
-    public void Write(char v) => writer.Write(v);
     public void Write(string v) => writer.Write(v ?? "");
     public void Write(Vector3 v) { writer.Write(v.x); writer.Write(v.y); writer.Write(v.z); }
     public void Write(Quaternion v) { writer.Write(v.x); writer.Write(v.y); writer.Write(v.z); writer.Write(v.w); }
     public void Write(ZDOID v) { writer.Write(v.UserID); writer.Write(v.ID); }
-    public void Write(Vector2i v) { writer.Write(v.x); writer.Write(v.y); }
     public void Write(byte[] v) { v = v ?? Array.Empty<byte>(); writer.Write(v.Length); writer.Write(v); }
     public void Write(ZPackage pkg) => Write(pkg?.GetArray());
 
@@ -65,12 +63,10 @@ public class ZPackage
     public double ReadDouble() => reader.ReadDouble();
     public bool ReadBool() => reader.ReadBoolean();
     public byte ReadByte() => reader.ReadByte();
-    public char ReadChar() => reader.ReadChar();
     public string ReadString() => reader.ReadString();
     public Vector3 ReadVector3() => new Vector3(reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle());
     public Quaternion ReadQuaternion() => new Quaternion(reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle());
     public ZDOID ReadZDOID() => new ZDOID(reader.ReadInt64(), reader.ReadUInt32());
-    public Vector2i ReadVector2i() => new Vector2i(reader.ReadInt32(), reader.ReadInt32());
     public byte[] ReadByteArray() { int n = reader.ReadInt32(); return reader.ReadBytes(n); }
     public ZPackage ReadPackage() => new ZPackage(ReadByteArray());
 

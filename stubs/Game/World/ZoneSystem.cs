@@ -114,7 +114,6 @@ public class ZoneSystem : MonoBehaviour
     /// <summary>A zone is loaded while its heightmap exists.</summary>
     public bool IsZoneLoaded(Vector2s zone) => m_zones.ContainsKey(zone);
     public bool IsZoneLoaded(Vector3 point) => IsZoneLoaded(GetZone(point));
-    public bool IsZoneGenerated(Vector2s zone) => m_generatedZones.Contains(zone);
 
     /// <summary>
     /// Makes the heightmaps of the near area plus one ring exist around point, generates zones of
@@ -308,12 +307,6 @@ public class ZoneSystem : MonoBehaviour
     public void RemoveGlobalKey(string name)
     {
         if (m_globalKeys.Remove(name)) SendGlobalKeys();
-    }
-
-    public void ResetGlobalKeys()
-    {
-        m_globalKeys.Clear();
-        SendGlobalKeys();
     }
 
     /// <summary>The server sends its key list to every peer; here that is this peer.</summary>
