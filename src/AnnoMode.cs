@@ -224,7 +224,7 @@ namespace ValheimAnno
         private static readonly CrTool[] CrPalette =
         {
             new CrTool { Cat = "Ground", Name = "Sculpt", E = Ed.Raise, Eds = SculptEds, Tip = "Raise, lower, smooth, flatten, roughen, terrace or grow peaks – pick the mode on the right." },
-            new CrTool { Cat = "Ground", Name = "Forms", Group = "Forms", E = Ed.Line, Eds = new[] { Ed.Line }, Ic = Ed.Peak, Tip = "Whole shapes at once: hills, mountains, mesas, craters and lakes in an area, ridges, canyons and ramps between two points." },
+            new CrTool { Cat = "Ground", Name = "Forms", Group = "Forms", E = Ed.Line, Ic = Ed.Peak, Tip = "Whole shapes at once: hills, mountains, mesas, craters and lakes in an area, ridges, canyons and ramps between two points." },
             new CrTool { Cat = "Ground", Name = "Paint", E = Ed.Paint },
             new CrTool { Cat = "Ground", Name = "Biome", E = Ed.Biome },
             new CrTool { Cat = "Water", Name = "River", E = Ed.River },
@@ -237,7 +237,7 @@ namespace ValheimAnno
             new CrTool { Cat = "Lines", Name = "Hedges & lights", Group = "Plants", E = Ed.Fence, Ic = Ed.Veg, Tip = "Click points along a line: hedges, tree avenues and torches follow it." },
             new CrTool { Cat = "Build", Name = "Houses", E = Ed.House },
             new CrTool { Cat = "Build", Name = "Pieces", E = Ed.Piece },
-            new CrTool { Cat = "Edit", Name = "Select", E = Ed.Pick },
+            new CrTool { Cat = "Edit", Name = "Select & move", E = Ed.Pick },
             new CrTool { Cat = "Edit", Name = "Pipette", E = Ed.Eyedrop },
             new CrTool { Cat = "Edit", Name = "Copy", Group = "Copy", E = Ed.Select, Tip = "Drag out an area, copy it – ground, plants, rocks and built pieces – and paste it somewhere else." },
         };

@@ -1,7 +1,8 @@
 // Stands in for the game's executable (not the game): a console host. It points the loader
 // stand-in at a root folder, puts the two plugin assemblies into its plugins folder and loads them,
 // starts a world through the game stand-in, then steps frames and plays commands read from
-// standard input, one a line, for keyboard, mouse and screen (README.md, "Start").
+// standard input, one a line, for keyboard, mouse and screen (README.md, "Start"). System.Console
+// is spelled out: the game has a Console class of its own.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
