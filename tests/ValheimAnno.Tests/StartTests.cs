@@ -29,6 +29,10 @@ namespace ValheimAnno.Tests
 
             var info = Harmony.GetPatchInfo(AccessTools.Method(typeof(GameCamera), "LateUpdate"));
             Assert.Contains(info.Postfixes, p => p.owner == Plugin.Guid);
+
+            // The city half hands the Viking its starter kit and equips the axe.
+            Assert.Equal(1, Player.m_localPlayer.GetInventory().CountItems("Hammer"));
+            Assert.Equal(Skills.SkillType.Axes, Player.m_localPlayer.GetCurrentWeapon().m_shared.m_skillType);
         }
 
         [Fact]

@@ -384,6 +384,7 @@ public static class GameContent
         if (Enum.TryParse(e.Get("type", "Material"), out ItemDrop.ItemData.ItemType type)) shared.m_itemType = type;
         bool stacks = type == ItemDrop.ItemData.ItemType.Material || type == ItemDrop.ItemData.ItemType.Consumable
             || type == ItemDrop.ItemData.ItemType.Ammo || type == ItemDrop.ItemData.ItemType.Misc;
+        if (Enum.TryParse(e.Get("skill", "None"), out Skills.SkillType skill)) shared.m_skillType = skill;
         shared.m_maxStackSize = stacks ? (e.Name == "Coins" ? 999 : 50) : 1;
         shared.m_weight = stacks ? 0.5f : 2f;
         string pieces = e.Get("pieces");
