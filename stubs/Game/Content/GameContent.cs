@@ -353,6 +353,7 @@ public static class GameContent
         SnapPoints(go, size);
         Piece piece = Add<Piece>(go);
         piece.m_name = e.Name;
+        piece.m_icon = BlankIcon(e.Name);
         Add<WearNTear>(go);
         switch (e.Kind)
         {
@@ -371,6 +372,16 @@ public static class GameContent
         string table = e.Get("table", "hammer");
         if (table != "none") Table(table).m_pieces.Add(go);
     }
+
+    /// <summary>No art: a piece's icon is a blank sprite named after it.</summary>
+    static Sprite BlankIcon(string name)
+    {
+        blank ??= new Texture2D(2, 2) { name = "blank" };
+        Sprite icon = Sprite.Create(blank, new Rect(0f, 0f, 2f, 2f), new Vector2(0.5f, 0.5f));
+        icon.name = name;
+        return icon;
+    }
+    static Texture2D blank;
 
     static void MakeItem(Entry e, GameObject go)
     {
