@@ -1,0 +1,129 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+namespace ValheimAnno.Tests
+{
+    [Collection("game")]
+    public class ShipTests
+    {
+        public ShipTests(GameFixture game) { }
+
+        [Fact]
+        public void AHarbourAtTheCoastGetsItsBerthAndAPortInTheFloodedSea()
+        {
+            AtCoast(BType.Hafen, built =>
+            {
+                float w = AnnoWorld.Water;
+                Ships.Harbor harbour = Ships.Harbors().Single(h => h.E.Z == built.Z);
+                Assert.Equal(w, harbour.Berth.y);
+                Assert.True(Coast.H(harbour.Berth.x, harbour.Berth.z) < w - 1.8f, "the berth lies in deep water");
+
+                // Ships.Tick floods the sea from the berth every 2 s until the basin is known.
+                for (int f = 0; f < 900 && !Coast.BasinReady; f++) GameFixture.Frames(1);
+                Assert.True(Coast.BasinReady);
+                Assert.True(Coast.NearestSea(harbour.Berth, 40f, out _));
+                // A settlement on this sea's shore gets an anchor point, away from the harbour.
+                Vector3 shore = Coast.ShoreSpots(harbour.Berth, 300f, 1500f).First();
+                var site = new SiteData { Id = -4711, X = shore.x, Y = Coast.H(shore.x, shore.z), Z = shore.z };
+                Assert.True(Coast.Port(site, out Vector3 port));
+                Assert.True((port - harbour.Berth).magnitude >= 220f);
+            });
+            Assert.Empty(Ships.Harbors());
+        }
+
+        [Fact]
+        public void ShipOrdersAndShipCommandsAreRefusedByTheirRules()
+        {
+            int age = Ages.Override;
+            bool free = DevTools.FreeBuild;
+            List<int> queue = AnnoWorld.Data.ShipQueue;
+            int queued = queue.Count;
+            try
+            {
+                Ages.Override = 0;
+                Assert.Equal("The Karve needs " + Ages.Name(1), Ships.Order(1));
+                Assert.Equal("Build a Shipyard first", Ships.Order(0));
+                AtCoast(BType.Werft, yard =>
+                {
+                    Ages.Override = 2;
+                    Assert.StartsWith("Missing: ", Ships.Order(2));
+                    Assert.Equal(queued, queue.Count);
+                    DevTools.FreeBuild = true;
+                    Assert.Null(Ships.Order(2));
+                    Assert.Equal(2, queue.Last());
+                    while (Ships.All.Count + queue.Count < Ships.MaxFleet) Assert.Null(Ships.Order(0));
+                    Assert.Equal("Your fleet is full (8 ships)", Ships.Order(0));
+                });
+            }
+            finally
+            {
+                DevTools.FreeBuild = free;
+                Ages.Override = age;
+                queue.RemoveRange(queued, queue.Count - queued);
+            }
+
+            var ship = new ShipData { Id = -1 };
+            Assert.Equal("Choose a trading partner first", Ships.StartRoute(ship, -4711));
+            Assert.Equal("Build a Harbor first", Ships.StartExplore(ship));
+            Assert.Null(Ships.ScrapRefusal(ship));
+            ship.Phase = 2;
+            Assert.Equal("Only a ship in the harbor can be scrapped", Ships.ScrapRefusal(ship));
+            ship.Phase = 0; ship.Troops = 3;
+            Assert.Equal("The ship is on war duty", Ships.ScrapRefusal(ship));
+        }
+
+        /// <summary>
+        /// Builds t (instantly) where a ray from the player first meets deep water and the shore
+        /// 18 m from there takes it, with the player moved there so its zones are live; then runs
+        /// check, tears the building down and puts the player and the colony's home back.
+        /// </summary>
+        static void AtCoast(BType t, Action<Ledger.Entry> check)
+        {
+            float w = AnnoWorld.Water;
+            Vector3 me = Player.m_localPlayer.transform.position, at = me;
+            WorldSave data = AnnoWorld.Data;
+            float hx = data.HomeX, hz = data.HomeZ; bool hs = data.HomeSet;
+            bool instant = DevTools.InstantBuild;
+            DevTools.InstantBuild = true;
+            string said = null;
+            for (int i = 0; i < 128 && said?.StartsWith("building") != true; i++)
+            {
+                Vector3 dir = Quaternion.Euler(0f, i * 360f / 128f, 0f) * Vector3.forward;
+                float d = 8f;
+                while (d < 2500f && Coast.H(me.x + dir.x * d, me.z + dir.z * d) > w - 1.8f) d += 8f;
+                for (int j = 0; j < 24 && d < 2500f && said?.StartsWith("building") != true; j++)
+                {
+                    at = me + dir * d + Quaternion.Euler(0f, j * 15f, 0f) * Vector3.forward * 18f;
+                    float h = Coast.H(at.x, at.z);
+                    if (h > w + 0.3f && h < w + 3f) said = AnnoMode.Instance.RemoteBuild(t, at, 0f);
+                }
+            }
+            Assert.StartsWith("building", said);
+            AnnoMode.RemoteTeleport(at);
+            Ledger.Entry e = null;
+            try
+            {
+                for (int f = 0; f < 120 && e?.Live == null; f++)
+                {
+                    GameFixture.Frames(1);
+                    e = Ledger.Of(t).FirstOrDefault(x => (x.Pos - at).magnitude < 40f);
+                }
+                DevTools.InstantBuild = instant;
+                Assert.NotNull(e?.Live);
+                check(e);
+            }
+            finally
+            {
+                DevTools.InstantBuild = instant;
+                if (e?.Live != null) HouseGen.Demolish(e.Live.gameObject, false);
+                GameFixture.Frames(40);     // the ledger drops it within a second
+                AnnoMode.RemoteTeleport(me);
+                GameFixture.Frames(20);     // a teleport blocks the next one for half a second
+                data.HomeX = hx; data.HomeZ = hz; data.HomeSet = hs;
+            }
+        }
+    }
+}
