@@ -396,6 +396,7 @@ public static class GameContent
         bool stacks = type == ItemDrop.ItemData.ItemType.Material || type == ItemDrop.ItemData.ItemType.Consumable
             || type == ItemDrop.ItemData.ItemType.Ammo || type == ItemDrop.ItemData.ItemType.Misc;
         if (Enum.TryParse(e.Get("skill", "None"), out Skills.SkillType skill)) shared.m_skillType = skill;
+        shared.m_damages = new HitData.DamageTypes { m_blunt = F(e.Get("blunt"), 0f), m_slash = F(e.Get("slash"), 0f), m_pierce = F(e.Get("pierce"), 0f) };
         shared.m_maxStackSize = stacks ? (e.Name == "Coins" ? 999 : 50) : 1;
         shared.m_weight = stacks ? 0.5f : 2f;
         string pieces = e.Get("pieces");
