@@ -166,7 +166,8 @@ namespace ValheimAnno
                 X = at.x, Y = at.y, Z = at.z, Yaw = yaw,
                 Sent = party.Count, Power = PowerOf(party), Packed = packed,
             };
-            foreach (var s in party) { var z = s.ZdoRef; Own(z); z.Set(Key, d.Id); }
+            // A soldier trained since the last census is listed now, else the first tick finds nobody.
+            foreach (var s in party) { var z = s.ZdoRef; Own(z); z.Set(Key, d.Id); if (!Roster.SoldierZdos.Contains(z)) Roster.SoldierZdos.Add(z); }
             Runs.Add(d);
             Features.Use("delve.start");
             return null;

@@ -85,15 +85,18 @@ namespace ValheimAnno
         }
 
         /// <summary>
-        /// A field plant (anno_field) grows in Plugin.FieldGrow seconds, at least one; any other
-        /// plant, and null, is left as it is.
+        /// A field plant (anno_field) grows in Plugin.FieldGrow seconds, a regrown sapling
+        /// (anno_regrow) in Plugin.RegrowTime, at least one; any other plant, and null, is left as
+        /// it is.
         /// </summary>
         public static void Tune(Plant plant)
         {
             if (plant == null || Plugin.FieldGrow == null) return;
             var nv = plant.GetComponent<ZNetView>();
-            if (nv == null || !nv.IsValid() || !nv.GetZDO().GetBool("anno_field", false)) return;
-            float t = Mathf.Max(1f, Plugin.FieldGrow.Value);
+            if (nv == null || !nv.IsValid()) return;
+            bool field = nv.GetZDO().GetBool("anno_field", false);
+            if (!field && !nv.GetZDO().GetBool("anno_regrow", false)) return;
+            float t = Mathf.Max(1f, field ? Plugin.FieldGrow.Value : Plugin.RegrowTime.Value);
             plant.m_growTime = t;
             plant.m_growTimeMax = t;
         }

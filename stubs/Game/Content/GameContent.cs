@@ -243,19 +243,14 @@ public static class GameContent
                 break;
             }
             case "sapling":
+            case "plant":
             {
                 NetView(go);
+                Box(go, Size(e, new Vector3(0.5f, 1f, 0.5f)), "piece_nonsolid");
                 Plant p = Add<Plant>(go);
                 p.m_name = e.Name;
                 GameObject grown = Get(e.Get("grown", ""));
                 if (grown != null) p.m_grownPrefabs = new[] { grown };
-                break;
-            }
-            case "plant":
-            {
-                NetView(go);
-                Plant p = Add<Plant>(go);
-                p.m_name = e.Name;
                 break;
             }
             case "rock":
