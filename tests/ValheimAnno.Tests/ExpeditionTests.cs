@@ -119,28 +119,6 @@ namespace ValheimAnno.Tests
             }
         }
 
-        /// <summary>Builds t where a ray from me first meets deep water and the shore 18 m from there takes it (as ShipTests does).</summary>
-        static Vector3 AtCoast(BType t, Vector3 me)
-        {
-            float w = AnnoWorld.Water;
-            Vector3 at = me;
-            string said = null;
-            for (int i = 0; i < 128 && said?.StartsWith("building") != true; i++)
-            {
-                Vector3 dir = Quaternion.Euler(0f, i * 360f / 128f, 0f) * Vector3.forward;
-                float d = 8f;
-                while (d < 2500f && Coast.H(me.x + dir.x * d, me.z + dir.z * d) > w - 1.8f) d += 8f;
-                for (int j = 0; j < 24 && d < 2500f && said?.StartsWith("building") != true; j++)
-                {
-                    at = me + dir * d + Quaternion.Euler(0f, j * 15f, 0f) * Vector3.forward * 18f;
-                    float h = Coast.H(at.x, at.z);
-                    if (h > w + 0.3f && h < w + 3f) said = AnnoMode.Instance.RemoteBuild(t, at, 0f);
-                }
-            }
-            Assert.StartsWith("building", said);
-            return at;
-        }
-
         [Fact]
         public void AShipFromTheYardSailsATradeRouteAndComesHome()
         {
@@ -156,7 +134,7 @@ namespace ValheimAnno.Tests
             DevTools.InstantBuild = DevTools.FreeBuild = true;
             try
             {
-                Vector3 harbour = AtCoast(BType.Hafen, me), yard = AtCoast(BType.Werft, me);
+                Vector3 harbour = GameFixture.BuildAtCoast(BType.Hafen, me), yard = GameFixture.BuildAtCoast(BType.Werft, me);
                 AnnoMode.RemoteTeleport(harbour);
                 for (int f = 0; f < 150 && built.Count < 2; f++)
                 {

@@ -82,26 +82,12 @@ namespace ValheimAnno.Tests
         /// </summary>
         static void AtCoast(BType t, Action<Ledger.Entry> check)
         {
-            float w = AnnoWorld.Water;
-            Vector3 me = Player.m_localPlayer.transform.position, at = me;
+            Vector3 me = Player.m_localPlayer.transform.position;
             WorldSave data = AnnoWorld.Data;
             float hx = data.HomeX, hz = data.HomeZ; bool hs = data.HomeSet;
             bool instant = DevTools.InstantBuild;
             DevTools.InstantBuild = true;
-            string said = null;
-            for (int i = 0; i < 128 && said?.StartsWith("building") != true; i++)
-            {
-                Vector3 dir = Quaternion.Euler(0f, i * 360f / 128f, 0f) * Vector3.forward;
-                float d = 8f;
-                while (d < 2500f && Coast.H(me.x + dir.x * d, me.z + dir.z * d) > w - 1.8f) d += 8f;
-                for (int j = 0; j < 24 && d < 2500f && said?.StartsWith("building") != true; j++)
-                {
-                    at = me + dir * d + Quaternion.Euler(0f, j * 15f, 0f) * Vector3.forward * 18f;
-                    float h = Coast.H(at.x, at.z);
-                    if (h > w + 0.3f && h < w + 3f) said = AnnoMode.Instance.RemoteBuild(t, at, 0f);
-                }
-            }
-            Assert.StartsWith("building", said);
+            Vector3 at = GameFixture.BuildAtCoast(t, me);
             AnnoMode.RemoteTeleport(at);
             Ledger.Entry e = null;
             try
