@@ -354,6 +354,7 @@ public class WaterVolume : MonoBehaviour
         surface.transform.SetParent(transform, false);
         surface.transform.position = new Vector3(transform.position.x, level, transform.position.z);
         m_waterSurface = surface.AddComponent<MeshRenderer>();
+        m_waterSurface.sharedMaterial = new Material(Shader.Find("Standard")) { name = "Water" };
         var box = gameObject.AddComponent<BoxCollider>();
         box.isTrigger = true;
         box.size = new Vector3(64f, 60f, 64f);
