@@ -31,6 +31,10 @@ namespace ValheimAnno.Tests
             var screen = GameFixture.Screen();
             foreach (string t in new[] { "Sculpt", "Forms", "River", "Plants", "Fences & walls", "Paths & roads", "Select & move", "Copy" })
                 Assert.Contains(t, screen);
+            // The Creator opens on the tool last used: the sculpt chips show with Sculpt picked.
+            Assert.StartsWith("picked Sculpt", Cr("pick", "Sculpt"));
+            GameFixture.Frames(1);
+            screen = GameFixture.Screen();
             foreach (string s in new[] { "Raise", "Lower", "Smooth", "Flatten", "Roughen", "Terrace", "Peak" })
                 Assert.Contains(s, screen);
 
