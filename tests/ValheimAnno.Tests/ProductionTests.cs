@@ -194,6 +194,7 @@ namespace ValheimAnno.Tests
         public void AHarvestFestivalCostsFoodAndDoublesGrowthAndTaxes()
         {
             var kept = Take(Defs.FoodT1.Concat(Defs.Mead).ToArray());
+            int coinsWere = Economy.Count("Coins");
             try
             {
                 Town(new[] { BType.Lager, BType.Wohnhaus }, new[] { Store, Home }, true, b =>
@@ -238,6 +239,7 @@ namespace ValheimAnno.Tests
             {
                 if (Events.Active) { AnnoWorld.Data.EventEnd = AnnoWorld.Data.Clock; GameFixture.Frames(40); }
                 Give(kept);
+                Economy.Spend("Coins", Economy.Count("Coins")); Economy.AddAll("Coins", coinsWere);   // the taxes it paid go again
             }
         }
     }

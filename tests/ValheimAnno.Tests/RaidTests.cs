@@ -180,6 +180,7 @@ namespace ValheimAnno.Tests
                     List<Heroes.Candidate> offer = Heroes.Candidates(tavern);
                     Assert.Equal(3, offer.Count);
                     DevTools.FreeBuild = false;
+                    Economy.Spend("Coins", Economy.Count("Coins"));     // Town puts the stock back
                     Assert.Equal("Missing: " + offer[0].Cost + " coins", Heroes.Hire(tavern, offer[0]));
                     DevTools.FreeBuild = true;
                     Assert.Null(Heroes.Hire(tavern, offer[0]));

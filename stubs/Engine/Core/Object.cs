@@ -173,14 +173,22 @@ namespace UnityEngine
 
         // After the shallow copy: fields that referenced objects inside the copied hierarchy point at
         // their copies, and the data the engine copies by value (arrays, List<T>, [Serializable]
-        // classes) is copied instead of shared with the original.
+        // classes) is copied instead of shared with the original. Data the engine does not copy at
+        // all (other classes, dictionaries, delegates) is not shared either: the copy holds what a
+        // new component gets from its field initializers.
         static void Remap(Component c, Dictionary<Object, Object> map)
         {
+            Component fresh = null;
             foreach (var f in FieldsOf(c.GetType()))
             {
                 object v = f.GetValue(c);
                 if (v == null) continue;
                 object copy = CopyValue(v, map, 0);
+                if (ReferenceEquals(copy, v) && !(v is Object) && !(v is string) && !v.GetType().IsValueType)
+                {
+                    fresh ??= (Component)Activator.CreateInstance(c.GetType(), true);
+                    copy = f.GetValue(fresh);
+                }
                 if (!ReferenceEquals(copy, v)) f.SetValue(c, copy);
             }
         }
