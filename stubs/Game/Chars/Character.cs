@@ -147,7 +147,8 @@ public class Character : MonoBehaviour
         if (m_baseAI == null) m_baseAI = GetComponent<BaseAI>();
         return m_baseAI;
     }
-    public bool IsOnGround() => true;
+    /// <summary>True while the feet are within a few centimetres of the ground under the character.</summary>
+    public bool IsOnGround() => transform.position.y - GroundHeight(transform.position) < 0.1f;
 
     public bool InWater() => transform.position.y < WaterLevel();
     public bool InLiquid() => InWater();
