@@ -157,6 +157,13 @@ public static class GameContent
         return box;
     }
 
+    /// <summary>What is seen of it: a renderer whose blank mesh fills the box (bounds, no art).</summary>
+    static void Shape(GameObject go, BoxCollider box)
+    {
+        Add<MeshFilter>(go).sharedMesh = new Mesh { name = go.name, bounds = new Bounds(box.center, box.size) };
+        Add<MeshRenderer>(go);
+    }
+
     /// <summary>Snap points at the eight corners of the piece's box (children tagged "snappoint").</summary>
     static void SnapPoints(GameObject go, Vector3 size)
     {
@@ -229,7 +236,7 @@ public static class GameContent
             case "tree":
             {
                 NetView(go);
-                Box(go, Size(e, new Vector3(0.8f, 8f, 0.8f)), "static_solid");
+                Shape(go, Box(go, Size(e, new Vector3(0.8f, 16f, 0.8f)), "static_solid"));
                 TreeBase t = Add<TreeBase>(go);
                 t.m_dropWhenDestroyed = Drops(e);
                 break;
@@ -256,7 +263,7 @@ public static class GameContent
             case "rock":
             {
                 NetView(go);
-                Box(go, Size(e, new Vector3(2f, 1.5f, 2f)), "static_solid");
+                Shape(go, Box(go, Size(e, new Vector3(2f, 1.5f, 2f)), "static_solid"));
                 MineRock r = Add<MineRock>(go);
                 r.m_name = e.Name;
                 r.m_dropItems = Drops(e);
@@ -265,7 +272,7 @@ public static class GameContent
             case "minerock":
             {
                 NetView(go);
-                Box(go, Size(e, new Vector3(4f, 3f, 4f)), "static_solid");
+                Shape(go, Box(go, Size(e, new Vector3(4f, 3f, 4f)), "static_solid"));
                 MineRock5 r = Add<MineRock5>(go);
                 r.m_name = e.Name;
                 r.m_dropItems = Drops(e);

@@ -1,4 +1,5 @@
-// Stand-in for the game (not the game): EnvMan (time of day and the list of weather setups) and EnvSetup.
+// Stand-in for the game (not the game): EnvMan (time of day, the list of weather setups and the fog of
+// the current one) and EnvSetup.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -81,6 +82,13 @@ public class EnvMan : MonoBehaviour
     {
         m_smoothDayFraction = GetDayFraction();
         m_currentEnv = GetEnv(m_forceEnv) ?? m_environments[0];
+        // the environment's fog for the time of day (night, morning, day, evening), set each frame
+        EnvSetup e = m_currentEnv;
+        float[] fog = { e.m_fogDensityNight, e.m_fogDensityMorning, e.m_fogDensityDay, e.m_fogDensityEvening, e.m_fogDensityNight };
+        float t = m_smoothDayFraction * 4f;
+        int i = Mathf.Min((int)t, 3);
+        RenderSettings.fog = true;
+        RenderSettings.fogDensity = Mathf.Lerp(fog[i], fog[i + 1], t - i);
     }
 
     EnvSetup GetEnv(string name)

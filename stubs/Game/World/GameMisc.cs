@@ -304,7 +304,17 @@ public class ClutterSystem : MonoBehaviour
     Quality m_quality = Quality.High;
     readonly HashSet<Vector2Int> m_resetPatches = new HashSet<Vector2Int>();
 
-    void Awake() { instance = this; }
+    void Awake()
+    {
+        instance = this;
+        // the game's grass kinds (no art: the prefab stays empty)
+        if (m_clutter.Count == 0)
+        {
+            m_clutter.Add(new Clutter { m_name = "grass green", m_biome = Heightmap.Biome.Meadows, m_scaleMin = 0.8f, m_scaleMax = 1.2f });
+            m_clutter.Add(new Clutter { m_name = "grass forest", m_biome = Heightmap.Biome.BlackForest, m_scaleMin = 0.7f, m_scaleMax = 1f });
+            m_clutter.Add(new Clutter { m_name = "heath grass", m_biome = Heightmap.Biome.Plains, m_scaleMin = 0.6f, m_scaleMax = 1f });
+        }
+    }
     void OnDestroy() { if (instance == this) instance = null; }
 
     /// <summary>Marks the grass patches within radius of center for rebuilding.</summary>
