@@ -7,9 +7,10 @@ namespace ValheimAnno
     /// Which buildings are linked by roads to a warehouse (Lager). Every 2 s the road cells
     /// (Roads, 2 m grid, pieces and painted ground) touching a warehouse are flooded along
     /// their four neighbours; a building whose footprint - anno_cx/cz, anno_hw/hd, anno_cyaw on
-    /// its ZDO, grown by 4 m - holds a reached cell is connected. Warehouses always are. The
-    /// result goes to the ZDO key Ledger.Conn ("anno_conn", read by Ledger.Entry.Connected) of
-    /// every building of the ledger, and Connected answers from it.
+    /// its ZDO, grown by 4 m - holds a reached cell is connected. Warehouses always are, and so is
+    /// every building while Plugin.RoadsRequired is off. The result goes to the ZDO key
+    /// Ledger.Conn ("anno_conn", read by Ledger.Entry.Connected) of every building of the
+    /// ledger, and Connected answers from it.
     /// </summary>
     public static class RoadNet
     {
@@ -58,7 +59,7 @@ namespace ValheimAnno
             foreach (Ledger.Entry e in Ledger.Buildings)
             {
                 if (e == null || e.Z == null) continue;
-                bool c = e.Type == BType.Lager;
+                bool c = e.Type == BType.Lager || !Plugin.RoadsRequired.Value;
                 if (!c && reached.Count > 0)
                     foreach (long k in Footprint(e.Z))
                         if (reached.Contains(k)) { c = true; break; }

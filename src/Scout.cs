@@ -165,6 +165,7 @@ namespace ValheimAnno
             {
                 revealT = 0.5f;
                 Fog.Reveal(transform.position, 48f * Tech.ScoutRevealMult);
+                Sites.CheckDiscover(transform.position, 48f * Tech.ScoutRevealMult);
             }
             // Scouts are halted outside watched areas.
             if (!Scouts.Watched(transform.position))

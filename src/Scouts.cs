@@ -375,6 +375,7 @@ namespace ValheimAnno
                 }
                 z.SetPosition(np);
                 Fog.Reveal(np, Scouts.Sight * Tech.ScoutRevealMult);
+                Sites.CheckDiscover(np, Scouts.Sight * Tech.ScoutRevealMult);
             }
         }
 

@@ -1,5 +1,7 @@
+using System;
 using System.Linq;
 using UnityEngine;
+using UnityEngine.InputSystem;
 using Xunit;
 
 namespace ValheimAnno.Tests
@@ -8,6 +10,15 @@ namespace ValheimAnno.Tests
     public class CityTests
     {
         public CityTests(GameFixture game) { }
+
+        static void Click(Func<GUIRecord, bool> which)
+        {
+            Rect b = GUIRecorder.LastFrame.Last(which).Rect;
+            Mouse.current.SetPosition(new Vector2(b.center.x, Screen.height - b.center.y));
+            GameFixture.Frames(1);
+            Mouse.current.SetButton(0, true); GameFixture.Frames(1);
+            Mouse.current.SetButton(0, false); GameFixture.Frames(2);
+        }
 
         [Fact]
         public void TheFirstWarehouseGetsItsVillageZone()
@@ -39,6 +50,74 @@ namespace ValheimAnno.Tests
                 GameFixture.Frames(40);
                 DevTools.InstantBuild = instant;
                 data.HomeX = hx; data.HomeZ = hz; data.HomeSet = hs;
+            }
+        }
+
+        [Fact]
+        public void WoodTakenInTheStorageWindowGoesToTheBackpackAndTheTopBarShowsWhatIsLeft()
+        {
+            Inventory inv = Player.m_localPlayer.GetInventory();
+            string name = ObjectDB.instance.GetItemPrefab("Wood").GetComponent<ItemDrop>().m_itemData.m_shared.m_name;
+            int had = Economy.Count("Wood"), carried = inv.CountItems(name);
+            bool active = AnnoMode.Active;
+            if (!active) GameFixture.Key(Key.F7);
+            try
+            {
+                PlayerWorker.PauseDelivery(60f);
+                AnnoWorld.Add(AnnoWorld.Data.Store, "Wood", 1234 - had);
+                GameFixture.Frames(2);
+                Assert.Contains(GUIRecorder.LastFrame, r => r.Text == "1,234" && r.Rect.y < 100f);
+                Click(r => r.Text == "Storage");
+                Assert.Contains("Settlement Storage", GameFixture.Screen());
+                Click(r => r.Text.Contains("1,234"));     // the Wood cell, drawn after the top bar
+
+                Assert.Equal(1233, Economy.Count("Wood"));
+                Assert.Equal(carried + 1, inv.CountItems(name));
+                Assert.Contains(GUIRecorder.LastFrame, r => r.Text == "1,233" && r.Rect.y < 100f);
+                Assert.Contains("1 Wood taken into your backpack", GameFixture.Screen());
+            }
+            finally
+            {
+                if (GameFixture.Screen().Contains("Close")) Click(r => r.Text == "Close");
+                if (!active) GameFixture.Key(Key.F7);
+                if (inv.CountItems(name) > carried) inv.RemoveItem(name, inv.CountItems(name) - carried);
+                AnnoWorld.Add(AnnoWorld.Data.Store, "Wood", had - Economy.Count("Wood"));
+                AnnoMode.ClearNotes();
+            }
+        }
+
+        [Fact]
+        public void AWorkplaceWantsNoRoadToAWarehouseWhileRoadsAreNotRequired()
+        {
+            Vector3 p = Player.m_localPlayer.transform.position + new Vector3(110f, 0f, 60f);
+            bool instant = DevTools.InstantBuild, roads = Plugin.RoadsRequired.Value;
+            AnnoBuilding hut = null;
+            try
+            {
+                DevTools.InstantBuild = true;
+                Plugin.RoadsRequired.Value = true;
+                Assert.StartsWith("building", AnnoMode.Instance.RemoteBuild(BType.Holzfaeller, p, 0f));
+                for (int f = 0; f < 300 && hut == null; f++)
+                {
+                    GameFixture.Frames(1);
+                    hut = AnnoBuilding.All.FirstOrDefault(b => b != null && b.Valid && b.Type == BType.Holzfaeller && !HouseGen.Building(b.Group) && new Vector2(b.transform.position.x - p.x, b.transform.position.z - p.z).magnitude < 10f);
+                }
+                Assert.NotNull(hut);
+                GameFixture.Frames(100);                  // a road pass (every 2 s) and a worker check (every 3 s)
+                Assert.False(RoadNet.Connected(hut));
+                Assert.Equal("No road to a warehouse", hut.Status);
+
+                Plugin.RoadsRequired.Value = false;
+                GameFixture.Frames(160);
+                Assert.True(RoadNet.Connected(hut));
+                Assert.NotEqual("No road to a warehouse", hut.Status);
+            }
+            finally
+            {
+                Plugin.RoadsRequired.Value = roads;
+                DevTools.InstantBuild = instant;
+                if (hut != null && hut.Valid) HouseGen.Demolish(hut.gameObject, false, false);
+                GameFixture.Frames(70);
             }
         }
     }

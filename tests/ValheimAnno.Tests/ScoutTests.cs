@@ -105,6 +105,49 @@ namespace ValheimAnno.Tests
         }
 
         [Fact]
+        public void AScoutSentOutDiscoversASettlementOnceItComesWithinSight()
+        {
+            Vector3 from = Player.m_localPlayer.transform.position + new Vector3(-70f, 0f, 110f), at = from + new Vector3(0f, 0f, 100f);
+            var vik = new SiteData { Id = -4718, Kind = Sites.Clan, Name = "Testvik", X = at.x, Y = Util.Ground(at), Z = at.z };
+            WorldSave data = AnnoWorld.Data;
+            float knowledge = data.Knowledge, total = data.KnowledgeTotal;
+            var logWas = data.Log.ToList();
+            var undiscovered = Sites.All.Where(x => !x.Discovered).ToList();
+            ZDO scout = ZDOMan.instance.CreateNewZDO(from, 0);
+            scout.Set("anno_scout", true);
+            scout.Set("anno_hbid", -7575);
+            Sites.All.Add(vik);
+            KeepingFog(() =>
+            {
+                try
+                {
+                    // Sent to a point on the map, it sees 48 m around it on the way (6 m/s).
+                    Roster.NoteScout(-7575, scout);
+                    Scouts.Order(scout, SMode.Return, at);
+                    Scouts.Tick(2f);
+                    Assert.False(vik.Discovered);
+                    for (int i = 0; i < 20 && !vik.Discovered; i++) Scouts.Tick(2f);
+                    Assert.True(vik.Discovered && vik.Scouted);
+                    float sight = Scouts.Sight * Tech.ScoutRevealMult;
+                    Assert.InRange(Flat(Scouts.PosOf(scout), at), sight - 15f, sight);
+                    Assert.Equal(knowledge + 15f, data.Knowledge);
+                    GameFixture.Frames(1);
+                    Assert.Contains("Discovered: Testvik  (Viking Clan)", GameFixture.Screen());
+                }
+                finally
+                {
+                    Roster.ScoutZdos.Remove(scout);
+                    ZDOMan.instance.DestroyZDO(scout);
+                    Sites.All.Remove(vik);
+                    foreach (var x in undiscovered) x.Discovered = x.Scouted = false;
+                    data.Knowledge = knowledge; data.KnowledgeTotal = total;
+                    data.Log.Clear(); data.Log.AddRange(logWas);
+                    AnnoMode.ClearNotes();
+                }
+            });
+        }
+
+        [Fact]
         public void AnArmyMarchesOnACampWinsComesHomeAndFallsToAStrongerOne()
         {
             WorldSave data = AnnoWorld.Data;
