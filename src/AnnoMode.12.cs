@@ -92,14 +92,16 @@ namespace ValheimAnno
             // Scanning to i == n closes a run that reaches the last point.
             for (int i = 0; i <= n; i++)
             {
-                // A point is raised when cutting or filling it would move more than 0.25 m, or
-                // when it is water.
-                bool raised = i < n && (refg[i] - chord[i] > 0.25f || hillTop[i] - refg[i] > 0.25f || forced[i]);
+                // A point is raised when cutting or filling it would move more than 0.25 m, when
+                // the ground on the band stands more than 0.25 m above the fill line (a hill raised
+                // on the path, narrower than the skirt, which the reference does not see), or when
+                // it is water.
+                bool raised = i < n && (refg[i] - chord[i] > 0.25f || hillTop[i] - refg[i] > 0.25f || gnd[i] - hillTop[i] > 0.25f || forced[i]);
                 if (raised && start < 0) { start = i; continue; }
                 if (!raised && start >= 0)
                 {
                     int j = i;
-                    while (j < n && j < i + 3 && !(refg[j] - chord[j] > 0.25f) && !(hillTop[j] - refg[j] > 0.25f) && !forced[j]) j++;
+                    while (j < n && j < i + 3 && !(refg[j] - chord[j] > 0.25f) && !(hillTop[j] - refg[j] > 0.25f) && !(gnd[j] - hillTop[j] > 0.25f) && !forced[j]) j++;
                     // Gaps shorter than 3 points before the next raised point are absorbed, and
                     // the run continues.
                     if (j < n && j < i + 3) { i = j; continue; }

@@ -3,6 +3,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using UnityEngine;
+using UnityEngine.InputSystem;
 using Xunit;
 
 namespace ValheimAnno.Tests
@@ -31,6 +32,65 @@ namespace ValheimAnno.Tests
                 .Select(Roads.Vegetation).Where(g => g != null).Distinct()
                 .Select(g => Util.PrefabName(g) + " " + (g.transform.position.x - x).ToString("F1") + " " + (g.transform.position.z - z).ToString("F1"))
                 .OrderBy(s => s).ToList();
+
+        // the left button held on a screen point for some frames (GUI rects count from the top)
+        static void Press(Vector2 at, int frames)
+        {
+            Mouse.current.SetPosition(at); GameFixture.Frames(1);
+            Mouse.current.SetButton(0, true); GameFixture.Frames(frames);
+            Mouse.current.SetButton(0, false); GameFixture.Frames(2);
+        }
+        static void Click(string text) { Rect r = GUIRecorder.LastFrame.First(c => c.Text == text).Rect; Press(new Vector2(r.center.x, Screen.height - r.center.y), 1); }
+        static Vector2 OnScreen(Vector3 p) { p.y = Util.Ground(p); Vector3 s = Camera.main.WorldToScreenPoint(p); return new Vector2(s.x, s.y); }
+
+        [Fact]
+        public void APathDrawnWithTheToolCutsARampThroughAHillRaisedOnItStrokeByStroke()
+        {
+            bool adapt = Plugin.CrPathAdapt.Value;
+            string fence = Plugin.CrFence.Value, ed = Open();
+            Vector3 focus = AnnoMode.Focus, mid = new Vector3(-180, 0, 160);
+            float dist = AnnoMode.CamDist;
+            try
+            {
+                Plugin.CrPathAdapt.Value = true;
+                AnnoMode.RemoteCamera(mid, 40f, float.NaN);
+                GameFixture.Frames(3);
+                Vector3 along = Camera.main.transform.right;
+                along.y = 0f; along.Normalize();
+                float[] Path() => Enumerable.Range(0, 11).Select(i => Util.Ground(mid + along * (2 * i - 10))).ToArray();
+                float[] before = Path();
+                Click("Paths & roads"); Click("Dirt path");
+                foreach (float s in new[] { -10f, 0f, 10f }) Press(OnScreen(mid + along * s), 1);
+                GameFixture.Key(Key.Enter);
+                GameFixture.Frames(15);
+                float[] laid = Path();
+                // 18 strokes of the 6 m brush on the path, each fitted a moment after it ends
+                Click("Sculpt"); Click("Raise");
+                float rose = 0f;
+                for (int i = 0; i < 18; i++)
+                {
+                    float h = Util.Ground(mid);
+                    Press(OnScreen(mid), 9);
+                    rose += Util.Ground(mid) - h;
+                    GameFixture.Frames(15);
+                }
+                Assert.True(rose > 6f, "the strokes raised the path by " + rose);
+                float[] cut = Path();
+                Assert.All(Enumerable.Range(1, 10), i => Assert.InRange(cut[i] - cut[i - 1], -0.8f, 0.8f));
+                // the fit went back with each stroke's undo step
+                for (int i = 0; i < 18; i++) Cr("undo");
+                Assert.Equal(laid, Path());
+                Cr("undo");
+                Assert.Equal(before, Path());
+            }
+            finally
+            {
+                Plugin.CrPathAdapt.Value = adapt;
+                Plugin.CrFence.Value = fence;
+                AnnoMode.RemoteCamera(focus, dist, float.NaN);
+                Close(ed);
+            }
+        }
 
         [Fact]
         public void ARiverDigsItsBedBelowItsWaterAndUndoFillsItIn()
