@@ -80,9 +80,9 @@ namespace Host
         }
 
         /// <summary>Copies the plugin assemblies from the host's folder into the plugins folder (the
-        /// city builder only with city, else it is removed from there) and loads them from the host's
-        /// folder first, so the loader reuses these assemblies and their types are the ones the
-        /// host's other references see.</summary>
+        /// city builder and its blueprints folder only with city, else they are removed from there)
+        /// and loads them from the host's folder first, so the loader reuses these assemblies and
+        /// their types are the ones the host's other references see.</summary>
         static void PreparePlugins(bool city)
         {
             Directory.CreateDirectory(Paths.PluginPath);
@@ -99,6 +99,16 @@ namespace Host
                     File.Copy(source, target, true);
                 Assembly.Load(new AssemblyName(Path.GetFileNameWithoutExtension(dll)));
             }
+            // the city builder's shipped blueprints go beside it, in a "blueprints" folder
+            string shipped = Path.Combine(AppContext.BaseDirectory, "blueprints"), bps = Path.Combine(Paths.PluginPath, "blueprints");
+            if (!city || !Directory.Exists(shipped))
+            {
+                if (Directory.Exists(bps)) Directory.Delete(bps, true);
+                return;
+            }
+            Directory.CreateDirectory(bps);
+            foreach (string f in Directory.GetFiles(shipped))
+                File.Copy(f, Path.Combine(bps, Path.GetFileName(f)), true);
         }
 
         static void Frames(int n)

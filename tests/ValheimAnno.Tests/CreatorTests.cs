@@ -97,14 +97,14 @@ namespace ValheimAnno.Tests
             Assert.Equal(crossAfter, Heights(60, -68, 0, 1, 17));
             Cr("undo");
 
-            var standing = Objects(60, -60, 14);
+            var standing = Objects(-20, -60, 14);   // away from the production tests' town, which clears its ground
             Assert.NotEmpty(standing);
-            Assert.Contains(" gone ", Ed("brush", "clear", "60", "-60", "10", "1"));
+            Assert.Contains(" gone ", Ed("brush", "clear", "-20", "-60", "10", "1"));
             GameFixture.Frames(1);
-            Assert.True(Objects(60, -60, 14).Count < standing.Count);
+            Assert.True(Objects(-20, -60, 14).Count < standing.Count);
             Cr("undo");
             GameFixture.Frames(1);
-            Assert.Equal(standing, Objects(60, -60, 14));
+            Assert.Equal(standing, Objects(-20, -60, 14));
             Cr("off");
         }
 
