@@ -484,6 +484,8 @@ namespace ValheimAnno
             if (upgradeGhostFor != null && (!Active || Time.unscaledTime - upgradeGhostSeen > 0.2f))
                 ClearUpgradeGhost();
             if (cityOn) { try { WalkerTrim.Tick(Time.deltaTime); } catch (Exception ex) { Plugin.Quiet(ex); } }
+            if (cityOn) { try { WarehouseChest.Tick(); } catch (Exception ex) { Plugin.Quiet(ex, "WarehouseChest.Tick"); } }
+            if (cityOn) { try { MapFog.Tick(); } catch (Exception ex) { Plugin.Quiet(ex, "MapFog.Tick"); } }
             // Runs before the typing check so the day is held even while chat or the console is
             // open.
             KeepDay();

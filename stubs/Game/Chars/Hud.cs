@@ -1,7 +1,9 @@
 // Stand-in for the game (not the game): the HUD and UI side. The host adds Hud, Minimap,
 // MessageHud, Chat, EnemyHud and InventoryGui to a GameObject. Messages
 // and chat lines are kept in public lists (chat lines are also written to the console), the map
-// keeps pins and an explored mask, and ZInput reads the engine's keyboard and mouse.
+// keeps pins and an explored mask, and ZInput reads the engine's keyboard and mouse. What the game
+// shows with its own UI, the text of the hovered thing and the inventory screen (Tab), is drawn
+// with IMGUI boxes and labels, so the host's screen lists it; the pointer hovers inventory cells.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -194,6 +196,16 @@ public class Hud : MonoBehaviour
     {
         if (instance == this) instance = null;
     }
+
+    /// <summary>The text of the character or usable thing the local player hovers, beside the crosshair.</summary>
+    void OnGUI()
+    {
+        GameObject hover = Player.m_localPlayer != null ? Player.m_localPlayer.GetHoverObject() : null;
+        Character c = hover != null ? hover.GetComponentInParent<Character>() : null;
+        Component use = hover != null ? hover.GetComponentInParent<Interactable>() as Component : null;
+        if (c == null && use == null) return;
+        GUI.Label(new Rect(Screen.width / 2f + 40f, Screen.height / 2f - 20f, 600f, 120f), c != null ? c.GetHoverText() : Utils.GetPrefabName(use.gameObject) + "\n[E] Use");
+    }
 }
 
 /// <summary>The chat. Lines are kept in m_lines and written to the console.</summary>
@@ -284,6 +296,7 @@ public class InventoryGui : MonoBehaviour
         instance = this;
         m_playerGrid = NewGrid("PlayerGrid");
         m_containerGrid = NewGrid("ContainerGrid");
+        m_playerGrid.m_origin = new Vector2(100f, 120f);
     }
 
     InventoryGrid NewGrid(string name)
@@ -315,8 +328,14 @@ public class InventoryGui : MonoBehaviour
 
     void Update()
     {
-        if (!m_visible) return;
         Player p = Player.m_localPlayer;
+        if (!m_visible)
+        {
+            // Tab opens the player's own inventory, unless the player is busy elsewhere
+            if (p != null && !p.IsDead() && ZInput.GetButtonDown("Inventory") && (Chat.instance == null || !Chat.instance.HasFocus())
+                && !Menu.IsVisible() && !TextInput.IsVisible() && !Minimap.IsOpen()) Show(null);
+            return;
+        }
         if (p == null || ZInput.GetButtonDown("Inventory")) { Hide(); return; }
         if (m_currentContainer != null
             && Vector3.Distance(m_currentContainer.transform.position, p.transform.position) > m_autoCloseDistance)
@@ -332,22 +351,36 @@ public class InventoryGui : MonoBehaviour
         Player p = Player.m_localPlayer;
         if (p == null) return;
         m_playerGrid.UpdateInventory(p.GetInventory(), p, null);
-        if (m_currentContainer != null) m_containerGrid.UpdateInventory(m_currentContainer.GetInventory(), p, null);
+        if (m_currentContainer == null) return;
+        // the chest's grid sits under the player's, below its name
+        m_containerGrid.m_origin = m_playerGrid.m_origin + new Vector2(0f, p.GetInventory().GetHeight() * InventoryGrid.CellSize + 50f);
+        m_containerGrid.UpdateInventory(m_currentContainer.GetInventory(), p, null);
+    }
+
+    void OnGUI()
+    {
+        if (!m_visible || m_playerGrid.GetInventory() == null) return;
+        m_playerGrid.Draw();
+        if (m_currentContainer == null) return;
+        GUI.Label(new Rect(m_containerGrid.m_origin.x, m_containerGrid.m_origin.y - 30f, 600f, 26f), m_currentContainer.GetInventory().GetName());
+        m_containerGrid.Draw();
     }
 }
 
-/// <summary>One grid of the inventory screen; an element per cell.</summary>
+/// <summary>One grid of the inventory screen; an element per cell, laid out from m_origin (screen pixels from the top left).</summary>
 public class InventoryGrid : MonoBehaviour
 {
+    internal const float CellSize = 64f;
+
     public class Element
     {
         public Vector2i m_pos;
         public GameObject m_go;
     }
 
+    internal Vector2 m_origin;
     Inventory m_inventory;
     readonly List<Element> m_elements = new List<Element>();
-    Element m_hovered;
 
     public Inventory GetInventory() => m_inventory;
 
@@ -368,10 +401,35 @@ public class InventoryGrid : MonoBehaviour
             }
     }
 
-    /// <summary>The host may point at a cell (as the mouse would).</summary>
-    public void SetHovered(int x, int y) => m_hovered = m_elements.Find(e => e.m_pos.x == x && e.m_pos.y == y);
+    Rect CellRect(Vector2i pos) => new Rect(m_origin.x + pos.x * CellSize, m_origin.y + pos.y * CellSize, CellSize - 4f, CellSize - 4f);
 
-    Element GetHoveredElement() => m_hovered;
+    /// <summary>Points the mouse at a cell.</summary>
+    public void SetHovered(int x, int y)
+    {
+        Vector2 c = CellRect(new Vector2i(x, y)).center;
+        Mouse.current.SetPosition(new Vector2(c.x, Screen.height - c.y));
+    }
+
+    /// <summary>The cell under the mouse.</summary>
+    Element GetHoveredElement()
+    {
+        Vector2 m = Mouse.current.position.ReadValue();
+        var at = new Vector2(m.x, Screen.height - m.y);
+        return m_elements.Find(e => CellRect(e.m_pos).Contains(at));
+    }
+
+    /// <summary>A box per cell: its item and stack, and the names of the marks shown over it.</summary>
+    internal void Draw()
+    {
+        foreach (Element e in m_elements)
+        {
+            ItemDrop.ItemData item = m_inventory.GetItemAt(e.m_pos.x, e.m_pos.y);
+            string text = item == null ? "" : Localization.instance.Localize(item.m_shared.m_name) + (item.m_stack > 1 ? " x" + item.m_stack : "");
+            foreach (Transform mark in e.m_go.transform)
+                if (mark.gameObject.activeSelf) text += " [" + mark.name + "]";
+            GUI.Box(CellRect(e.m_pos), text);
+        }
+    }
 }
 
 /// <summary>Text shown when looking at an object.</summary>
@@ -465,9 +523,12 @@ public static class ZInput
             case "RotateRight": return kb[Key.R];
             case "Map": return kb[Key.M];
             case "Inventory": return kb[Key.Tab];
+            case "Use": return kb[Key.E];
+            case "AltPlace": return kb[Key.LeftShift];
             case "Attack": return mouse.leftButton;
             case "SecondaryAttack": return mouse.rightButton;
-            default: return null;
+            default:
+                return name.StartsWith("Hotbar") && int.TryParse(name.Substring(6), out int n) && n >= 1 && n <= 8 ? kb[Key.Digit1 + n - 1] : null;
         }
     }
 

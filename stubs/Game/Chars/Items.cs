@@ -170,6 +170,7 @@ public class Inventory
 
     public int GetWidth() => m_width;
     public int GetHeight() => m_height;
+    public string GetName() => m_name;
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
 
     public ItemDrop.ItemData GetItemAt(int x, int y)

@@ -326,7 +326,7 @@ public class WearNTear : MonoBehaviour, IDestructible
 }
 
 /// <summary>A chest: an inventory kept in the object's ZDO.</summary>
-public class Container : MonoBehaviour
+public class Container : MonoBehaviour, Interactable
 {
     public string m_name = "Chest";
     public int m_width = 3;
@@ -361,6 +361,8 @@ public class Container : MonoBehaviour
         InventoryGui.instance.Show(this);
         return true;
     }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 
     void Save()
     {
@@ -448,7 +450,7 @@ public class Vagon : MonoBehaviour
 }
 
 /// <summary>A boss altar: offering enough of its item summons the boss.</summary>
-public class OfferingBowl : MonoBehaviour
+public class OfferingBowl : MonoBehaviour, Interactable
 {
     public string m_name = "";
     public ItemDrop m_bossItem;

@@ -1,6 +1,8 @@
 // Stand-in for the game (not the game): the player's character and its keyboard controller. The
 // host spawns the body and calls SetLocalPlayer/SetPlayerID; PlayerController turns keys and mouse
 // into SetControls each physics step; with a build tool in hand the player places and removes pieces.
+// Otherwise the player hovers what the camera looks at within reach: E interacts with it and the
+// hotbar keys 1-8 use the items of the inventory's first row on it.
 using System.Collections.Generic;
 using System.Reflection;
 using System.Runtime.CompilerServices;
@@ -23,6 +25,7 @@ public class Player : Humanoid
 
     public Dictionary<string, string> m_customData = new Dictionary<string, string>();
     public float m_placeDistance = 5f;
+    public float m_maxInteractDistance = 5f;
 
     Quaternion m_lookYaw = Quaternion.identity;
     Quaternion m_appliedYaw = Quaternion.identity;
@@ -31,6 +34,7 @@ public class Player : Humanoid
     GameObject m_placementGhost;
     PlacementStatus m_placementStatus = PlacementStatus.Invalid;
     PieceTable m_buildPieces;
+    GameObject m_hovering;
     bool m_ghostMode;
     bool m_godMode;
     long m_playerID;
@@ -114,6 +118,13 @@ public class Player : Humanoid
     {
         if (this != m_localPlayer || m_nview == null || !m_nview.IsValid()) return;
         UpdateBuildTable();
+        UpdateHover();
+        if (m_hovering != null && TakeInput())
+        {
+            if (ZInput.GetButtonDown("Use")) Interact(m_hovering, false, ZInput.GetButton("AltPlace"));
+            for (int i = 1; i <= 8; i++)
+                if (ZInput.GetButtonDown("Hotbar" + i)) UseHotbarItem(i);
+        }
         if (InPlaceMode())
         {
             UpdatePlacementGhost(false);
@@ -183,6 +194,43 @@ public class Player : Humanoid
         Message(MessageHud.MessageType.Center, "You died");
         // the stand-in keeps the body: it stands up again with full health
         Revive();
+    }
+
+    // ---- hover and use ------------------------------------------------------------------------
+
+    public GameObject GetHoverObject() => m_hovering;
+
+    /// <summary>The first thing a ray from the camera meets (the player's own body aside), if within reach of the eye.</summary>
+    void UpdateHover()
+    {
+        m_hovering = null;
+        GameCamera cam = GameCamera.instance;
+        if (cam == null || InPlaceMode() || !TakeInput()) return;
+        int mask = LayerMask.GetMask("item", "piece", "piece_nonsolid", "Default", "static_solid", "Default_small",
+            "character", "character_net", "terrain", "vehicle");
+        RaycastHit[] hits = Physics.RaycastAll(cam.transform.position, cam.transform.forward, 50f, mask);
+        System.Array.Sort(hits, (a, b) => a.distance.CompareTo(b.distance));
+        Vector3 eye = transform.position + Vector3.up * GetHeight();
+        foreach (RaycastHit hit in hits)
+        {
+            if (hit.collider.GetComponentInParent<Player>() == this) continue;
+            if (Vector3.Distance(eye, hit.point) < m_maxInteractDistance) m_hovering = hit.collider.gameObject;
+            return;
+        }
+    }
+
+    void Interact(GameObject go, bool hold, bool alt)
+    {
+        Interactable target = go.GetComponentInParent<Interactable>();
+        if (target != null) target.Interact(this, hold, alt);
+    }
+
+    /// <summary>Uses the item in slot index (1-8) of the inventory's first row on the hovered thing.</summary>
+    void UseHotbarItem(int index)
+    {
+        ItemDrop.ItemData item = m_inventory.GetItemAt(index - 1, 0);
+        Interactable target = m_hovering.GetComponentInParent<Interactable>();
+        if (item != null && target != null && !target.UseItem(this, item)) Message(MessageHud.MessageType.Center, "Can't use that on this");
     }
 
     // ---- building ----------------------------------------------------------------------------
