@@ -230,7 +230,7 @@ public class Player : Humanoid
     {
         ItemDrop.ItemData item = m_inventory.GetItemAt(index - 1, 0);
         Interactable target = m_hovering.GetComponentInParent<Interactable>();
-        if (item != null && target != null && !target.UseItem(this, item)) Message(MessageHud.MessageType.Center, "Can't use that on this");
+        if (item != null && target != null) target.UseItem(this, item);
     }
 
     // ---- building ----------------------------------------------------------------------------
