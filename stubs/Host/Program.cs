@@ -198,7 +198,6 @@ namespace Host
                     break;
                 case "log":
                     foreach (string m in MessageHud.instance?.m_messages ?? new List<string>()) System.Console.WriteLine(m);
-                    foreach (string c in Chat.instance?.m_lines ?? new List<string>()) System.Console.WriteLine("[Chat] " + c);
                     break;
                 case "key": case "hold": case "release": case "type": case "mouse": case "click": case "rclick":
                 case "drag": case "scroll": case "frames": case "wait":

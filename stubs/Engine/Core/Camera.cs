@@ -93,18 +93,6 @@ namespace UnityEngine
             return new Vector3(v.x * pixelWidth, v.y * pixelHeight, v.z);
         }
 
-        /// <summary>z is the distance in front of the camera.</summary>
-        public Vector3 ViewportToWorldPoint(Vector3 position)
-        {
-            HalfExtents(out float hx, out float hy);
-            float nx = position.x * 2f - 1f, ny = position.y * 2f - 1f;
-            Vector3 l = orthographic ? new Vector3(nx * hx, ny * hy, position.z) : new Vector3(nx * hx * position.z, ny * hy * position.z, position.z);
-            return transform.position + transform.rotation * l;
-        }
-
-        public Vector3 ScreenToWorldPoint(Vector3 position)
-            => ViewportToWorldPoint(new Vector3(position.x / Math.Max(1, pixelWidth), position.y / Math.Max(1, pixelHeight), position.z));
-
         public Vector3 ScreenToViewportPoint(Vector3 position)
             => new Vector3(position.x / Math.Max(1, pixelWidth), position.y / Math.Max(1, pixelHeight), position.z);
 

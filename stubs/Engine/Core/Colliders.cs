@@ -26,8 +26,6 @@ namespace UnityEngine
         /// <summary>Closest point on (or in) the collider to a world position; the position itself when inside.</summary>
         public virtual Vector3 ClosestPoint(Vector3 position) => bounds.ClosestPoint(position);
 
-        public Vector3 ClosestPointOnBounds(Vector3 position) => bounds.ClosestPoint(position);
-
         // Sphere sweep; the default treats the surface near the ray hit as a plane.
         internal virtual bool SweepSphere(Ray ray, float radius, float maxDistance, out RaycastHit hit)
         {

@@ -45,18 +45,6 @@ namespace UnityEngine
                 if (!objects[i].destroyed) yield return objects[i];
         }
 
-        internal static int RootIndex(Transform t)
-        {
-            int n = 0;
-            foreach (var g in Objects())
-            {
-                if (g.tr.parentV != null) continue;
-                if ((object)g.tr == t) return n;
-                n++;
-            }
-            return -1;
-        }
-
         // Every live object of a type: GameObjects, or components of that type. includeAll also yields
         // inactive objects and assets (prefabs).
         internal static IEnumerable<Object> FindAll(Type type, bool includeAll)
@@ -78,14 +66,6 @@ namespace UnityEngine
         {
             var g = new GameObject(name) { asset = true };
             return g;
-        }
-
-        /// <summary>Turns an existing root GameObject into an asset (see CreatePrefab).</summary>
-        public static void MakePrefab(GameObject root)
-        {
-            root.transform.SetParent(null, true);
-            root.asset = true;
-            SyncTree(root);
         }
 
         // ---- messages ----
@@ -252,11 +232,6 @@ namespace UnityEngine
         }
 
         // Application.Quit: at the end of the current frame, or now between frames
-        internal static void RequestQuit()
-        {
-            if (stepping) quitRequested = true;
-            else Quit();
-        }
 
         static void Run(Func<Messages, MethodInfo> pick)
         {

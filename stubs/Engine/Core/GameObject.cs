@@ -108,12 +108,6 @@ namespace UnityEngine
             return default;
         }
 
-        public Component GetComponent(Type type)
-        {
-            foreach (var c in components) if (type.IsInstanceOfType(c) && !c.destroyed) return c;
-            return null;
-        }
-
         public T[] GetComponents<T>()
         {
             var list = new List<T>();
@@ -211,7 +205,6 @@ namespace UnityEngine.SceneManagement
     {
         readonly bool valid;
         internal Scene(bool valid) { this.valid = valid; }
-        public bool IsValid() => valid;
         public string name => valid ? "main" : null;
         public bool isLoaded => valid;
     }

@@ -65,8 +65,6 @@ namespace UnityEngine.Networking
 
         public static UnityWebRequest Get(string uri) => new UnityWebRequest(uri, "GET", new DownloadHandlerBuffer(), null);
 
-        public static string EscapeURL(string s) => s == null ? null : WebUtility.UrlEncode(s);
-
         public string url { get; set; }
         public string method { get; set; }
         public DownloadHandler downloadHandler { get; set; }

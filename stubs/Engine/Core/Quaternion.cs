@@ -42,12 +42,6 @@ namespace UnityEngine
             return new Quaternion(axis.x * s, axis.y * s, axis.z * s, MathF.Cos(rad * 0.5f));
         }
 
-        public static Quaternion AngleAxis(float angle, Vector3 axis)
-        {
-            Vector3 n = axis.normalized;
-            return n == Vector3.zero ? identity : AxisRad(n, angle * Mathf.Deg2Rad);
-        }
-
         static Vector3 ToEuler(Quaternion q)
         {
             q = q.normalized;

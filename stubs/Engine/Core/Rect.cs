@@ -35,7 +35,6 @@ namespace UnityEngine
         public float yMax { get => Math.Max(yMinV, yMinV + heightV); set => heightV = value - yMinV; }
 
         public bool Contains(Vector2 p) => p.x >= xMin && p.x < xMax && p.y >= yMin && p.y < yMax;
-        public bool Contains(Vector3 p) => Contains((Vector2)p);
         public bool Overlaps(Rect o) => o.xMax > xMin && o.xMin < xMax && o.yMax > yMin && o.yMin < yMax;
 
         public static bool operator ==(Rect a, Rect b) => a.xMinV == b.xMinV && a.yMinV == b.yMinV && a.widthV == b.widthV && a.heightV == b.heightV;

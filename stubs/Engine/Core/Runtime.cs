@@ -87,8 +87,6 @@ namespace UnityEngine
             Debug.Log("[Application.OpenURL] " + url + " (not opened)");
         }
 
-        public static void Quit() => EngineLoop.RequestQuit();
-
         internal static void Raise(string text, string stack, LogType type) => logMessageReceived?.Invoke(text, stack, type);
     }
 
@@ -103,11 +101,8 @@ namespace UnityEngine
         }
 
         public static void Log(object message) => Write(LogType.Log, message, null);
-        public static void Log(object message, Object context) => Write(LogType.Log, message, context);
         public static void LogWarning(object message) => Write(LogType.Warning, message, null);
-        public static void LogWarning(object message, Object context) => Write(LogType.Warning, message, context);
         public static void LogError(object message) => Write(LogType.Error, message, null);
-        public static void LogError(object message, Object context) => Write(LogType.Error, message, context);
         public static void LogException(Exception exception) => LogException(exception, null);
         public static void LogException(Exception exception, Object context)
         {

@@ -116,7 +116,6 @@ namespace UnityEngine
 
         public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
         public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
 
         public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
         public void LookAt(Transform target, Vector3 worldUp) => LookAt(target.position, worldUp);
@@ -126,17 +125,6 @@ namespace UnityEngine
             Vector3 d = worldPosition - position;
             if (d.sqrMagnitude > 1e-12f) rotation = Quaternion.LookRotation(d, worldUp);
         }
-
-        public void Rotate(Vector3 eulers, Space relativeTo = Space.Self)
-        {
-            Quaternion q = Quaternion.Euler(eulers);
-            if (relativeTo == Space.Self) localRotation = localRotationV * q;
-            else rotation = q * rotation;
-        }
-        public void Rotate(float x, float y, float z) => Rotate(new Vector3(x, y, z), Space.Self);
-
-        public void Translate(Vector3 translation, Space relativeTo = Space.Self)
-            => position += relativeTo == Space.Self ? TransformDirection(translation) : translation;
 
         // ---- hierarchy ----
         public Transform parent
@@ -157,7 +145,6 @@ namespace UnityEngine
 
         public int childCount => children.Count;
         public Transform GetChild(int index) => children[index];
-
 
         public void SetParent(Transform p, bool worldPositionStays = true)
         {
@@ -182,12 +169,6 @@ namespace UnityEngine
 
         static Vector3 Div(Vector3 a, Vector3 b) => new Vector3(b.x != 0f ? a.x / b.x : 0f, b.y != 0f ? a.y / b.y : 0f, b.z != 0f ? a.z / b.z : 0f);
 
-        public bool IsChildOf(Transform p)
-        {
-            for (Transform t = this; t != null; t = t.parentV) if ((object)t == p) return true;
-            return false;
-        }
-
         public Transform Find(string n)
         {
             Transform t = this;
@@ -201,13 +182,6 @@ namespace UnityEngine
             }
             return t;
         }
-
-        public void DetachChildren()
-        {
-            foreach (var c in children.ToArray()) c.SetParent(null, true);
-        }
-
-        public int GetSiblingIndex() => parentV == null ? EngineLoop.RootIndex(this) : parentV.children.IndexOf(this);
 
         public void SetSiblingIndex(int index)
         {

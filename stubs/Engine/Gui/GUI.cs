@@ -241,23 +241,7 @@ namespace UnityEngine
         /// <summary>The name (SetNextControlName) of the control with keyboard focus, or "".</summary>
         public static string GetNameOfFocusedControl() => GuiState.NameOf(GuiState.keyboard);
 
-        public static void FocusControl(string name)
-        {
-            int id = GuiState.IdOf(name);
-            if (id != 0) GuiState.keyboard = id;
-            else GuiState.pendingFocus = name;
-        }
-
         // ---- groups, clips, scroll views ----
-
-        public static void BeginGroup(Rect position) => GuiState.PushClip(position, Vector2.zero);
-        public static void BeginGroup(Rect position, GUIStyle style) => BeginGroup(position, GUIContent.none, style);
-        public static void BeginGroup(Rect position, GUIContent content, GUIStyle style)
-        {
-            if (Repaint && style != null && style.name != "none") GUIRecorder.Control("Box", position, Shown(content, style));
-            GuiState.PushClip(position, Vector2.zero);
-        }
-        public static void EndGroup() => GuiState.PopClip();
 
         public static void BeginClip(Rect position) => GuiState.PushClip(position, Vector2.zero);
         public static void EndClip() => GuiState.PopClip();
@@ -268,8 +252,6 @@ namespace UnityEngine
         const float BarWidth = 15f;
 
         public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect)
-            => BeginScrollView(position, scrollPosition, viewRect, false, false);
-        public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect, GUIStyle horizontalScrollbar, GUIStyle verticalScrollbar)
             => BeginScrollView(position, scrollPosition, viewRect, false, false);
         public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect, bool alwaysShowHorizontal, bool alwaysShowVertical)
         {
@@ -379,18 +361,6 @@ namespace UnityEngine
         {
             var w = WindowUnder(screen);
             if (w != null) { windows.Remove(w); windows.Add(w); }
-        }
-
-        public static void FocusWindow(int windowID) => BringWindowToFront(windowID);
-        public static void BringWindowToFront(int windowID)
-        {
-            var w = windows.Find(x => x.id == windowID);
-            if (w != null) { windows.Remove(w); windows.Add(w); }
-        }
-        public static void BringWindowToBack(int windowID)
-        {
-            var w = windows.Find(x => x.id == windowID);
-            if (w != null) { windows.Remove(w); windows.Insert(0, w); }
         }
 
         public static void DragWindow() => DragWindow(new Rect(0f, 0f, 10000f, 10000f));

@@ -14,12 +14,6 @@ namespace UnityEngine
 
         public static GUILayoutOption Width(float width) => new GUILayoutOption(GUILayoutOption.Kind.Width, width);
         public static GUILayoutOption Height(float height) => new GUILayoutOption(GUILayoutOption.Kind.Height, height);
-        public static GUILayoutOption MinWidth(float minWidth) => new GUILayoutOption(GUILayoutOption.Kind.MinWidth, minWidth);
-        public static GUILayoutOption MaxWidth(float maxWidth) => new GUILayoutOption(GUILayoutOption.Kind.MaxWidth, maxWidth);
-        public static GUILayoutOption MinHeight(float minHeight) => new GUILayoutOption(GUILayoutOption.Kind.MinHeight, minHeight);
-        public static GUILayoutOption MaxHeight(float maxHeight) => new GUILayoutOption(GUILayoutOption.Kind.MaxHeight, maxHeight);
-        public static GUILayoutOption ExpandWidth(bool expand) => new GUILayoutOption(GUILayoutOption.Kind.ExpandWidth, expand ? 1f : 0f);
-        public static GUILayoutOption ExpandHeight(bool expand) => new GUILayoutOption(GUILayoutOption.Kind.ExpandHeight, expand ? 1f : 0f);
 
         // ---- controls ----
 
@@ -78,43 +72,9 @@ namespace UnityEngine
         // ---- spacing and groups ----
 
         public static void Space(float pixels) => GUILayoutUtility.Space(pixels);
-        public static void FlexibleSpace() => GUILayoutUtility.Flexible();
 
         public static void BeginHorizontal(params GUILayoutOption[] options) => GUILayoutUtility.BeginGroup(true, GUIStyle.none, options);
-        public static void BeginHorizontal(GUIStyle style, params GUILayoutOption[] options) => GUILayoutUtility.BeginGroup(true, style, options);
         public static void EndHorizontal() => GUILayoutUtility.EndGroup();
-        public static void BeginVertical(params GUILayoutOption[] options) => GUILayoutUtility.BeginGroup(false, GUIStyle.none, options);
-        public static void BeginVertical(GUIStyle style, params GUILayoutOption[] options) => GUILayoutUtility.BeginGroup(false, style, options);
-        public static void EndVertical() => GUILayoutUtility.EndGroup();
-
-        public static void BeginArea(Rect screenRect) => BeginArea(screenRect, GUIContent.none, GUIStyle.none);
-        public static void BeginArea(Rect screenRect, GUIStyle style) => BeginArea(screenRect, GUIContent.none, style);
-        public static void BeginArea(Rect screenRect, string text, GUIStyle style) => BeginArea(screenRect, GUIContent.Of(text), style);
-        public static void BeginArea(Rect screenRect, GUIContent content, GUIStyle style)
-        {
-            GUI.BeginGroup(screenRect, content, style);
-            GUILayoutUtility.BeginArea(new Rect(0f, 0f, screenRect.width, screenRect.height), style);
-        }
-        public static void EndArea()
-        {
-            GUILayoutUtility.EndArea();
-            GUI.EndGroup();
-        }
-
-        public static Vector2 BeginScrollView(Vector2 scrollPosition, params GUILayoutOption[] options)
-            => BeginScrollView(scrollPosition, false, false, options);
-        public static Vector2 BeginScrollView(Vector2 scrollPosition, bool alwaysShowHorizontal, bool alwaysShowVertical, params GUILayoutOption[] options)
-        {
-            var (view, content) = GUILayoutUtility.BeginScroll(options);
-            return GUI.BeginScrollView(view, scrollPosition, content, alwaysShowHorizontal, alwaysShowVertical);
-        }
-        public static Vector2 BeginScrollView(Vector2 scrollPosition, GUIStyle style, params GUILayoutOption[] options)
-            => BeginScrollView(scrollPosition, false, false, options);
-        public static void EndScrollView()
-        {
-            GUILayoutUtility.EndGroup();
-            GUI.EndScrollView();
-        }
 
         // ---- windows ----
 
@@ -216,20 +176,6 @@ namespace UnityEngine
             }
         }
 
-        internal static void BeginArea(Rect area, GUIStyle style)
-        {
-            string ctx = Context;
-            areaCount.TryGetValue(ctx, out int n);
-            areaCount[ctx] = n + 1;
-            OpenRoot(ctx + "/area" + n, area, style?.padding, false);
-        }
-
-        internal static void EndArea()
-        {
-            for (int i = stack.Count - 1; i >= 0; i--)
-                if (stack[i].isRoot && stack[i] != main) { CloseRoot(stack[i]); return; }
-        }
-
         internal static void BeginWindow(GUI.Win w)
         {
             stack.Clear();
@@ -263,31 +209,11 @@ namespace UnityEngine
             return last = Next(false)?.rect ?? Fallback();
         }
 
-        public static Rect GetRect(float width, float height, params GUILayoutOption[] options) => GetRect(width, height, GUIStyle.none, options);
-        public static Rect GetRect(float width, float height, GUIStyle style, params GUILayoutOption[] options)
-        {
-            if (!layoutPass) return last = Next(false)?.rect ?? Fallback();
-            var it = new Item { natW = width, minW = width, natH = height, minH = height, fixW = true, fixH = true, margin = style?.margin ?? new RectOffset() };
-            Apply(it, options);
-            Current.kids.Add(it);
-            return Dummy;
-        }
-
-        /// <summary>The rect of the last control laid out (a dummy rect in the Layout pass).</summary>
-        public static Rect GetLastRect() => layoutPass ? Dummy : last;
-
         internal static void Space(float pixels)
         {
             if (!layoutPass) { Next(false); return; }
             bool h = Current.horizontal;
             Current.kids.Add(new Item { natW = h ? pixels : 0f, minW = h ? pixels : 0f, natH = h ? 0f : pixels, minH = h ? 0f : pixels, fixW = h, fixH = !h });
-        }
-
-        internal static void Flexible()
-        {
-            if (!layoutPass) { Next(false); return; }
-            bool h = Current.horizontal;
-            Current.kids.Add(new Item { stretchW = h, stretchH = !h });
         }
 
         internal static void BeginGroup(bool horizontal, GUIStyle style, GUILayoutOption[] options)

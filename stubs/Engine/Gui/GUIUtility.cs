@@ -15,21 +15,9 @@ namespace UnityEngine
         public static int keyboardControl { get => GuiState.keyboard; set => GuiState.keyboard = value; }
 
         public static int GetControlID(FocusType focus) => GuiState.NextId();
-        public static int GetControlID(int hint, FocusType focus) => GuiState.NextId();
-        public static int GetControlID(FocusType focus, Rect position) => GuiState.NextId();
-        public static int GetControlID(int hint, FocusType focus, Rect position) => GuiState.NextId();
 
         /// <summary>A point in screen GUI coordinates (pixels, y down) to the coordinates of the GUI code running now.</summary>
         public static Vector2 ScreenToGUIPoint(Vector2 screenPoint) => GuiState.ScreenToLocal(screenPoint);
-        public static Vector2 GUIToScreenPoint(Vector2 guiPoint) => GuiState.LocalToScreen(guiPoint);
-
-        public static Rect ScreenToGUIRect(Rect screenRect)
-        {
-            Vector2 a = ScreenToGUIPoint(screenRect.min), b = ScreenToGUIPoint(screenRect.max);
-            return Rect.MinMaxRect(Math.Min(a.x, b.x), Math.Min(a.y, b.y), Math.Max(a.x, b.x), Math.Max(a.y, b.y));
-        }
-
-        public static Rect GUIToScreenRect(Rect guiRect) => GuiState.ToScreen(guiRect, false);
 
         /// <summary>
         /// Runs one frame of OnGUI (called by EngineLoop.Step after LateUpdate; callAll calls OnGUI on
@@ -161,13 +149,6 @@ namespace UnityEngine
 
         internal static string NameOf(int id) => id == 0 ? "" : names.TryGetValue(id, out var n) ? n : prevNames.TryGetValue(id, out n) ? n : "";
 
-        internal static int IdOf(string name)
-        {
-            foreach (var kv in names) if (kv.Value == name) return kv.Key;
-            foreach (var kv in prevNames) if (kv.Value == name) return kv.Key;
-            return 0;
-        }
-
         // ---- coordinates ----
 
         static Clip Top => clips.Count > 0 ? clips[clips.Count - 1] : null;
@@ -189,7 +170,6 @@ namespace UnityEngine
         static Vector2 ToScreenPoint(Vector2 global) => matrix == Matrix4x4.identity ? global : (Vector2)matrix.MultiplyPoint3x4(global);
 
         internal static Vector2 ScreenToLocal(Vector2 screen) => ToGlobal(screen) - Origin;
-        internal static Vector2 LocalToScreen(Vector2 local) => ToScreenPoint(local + Origin);
         internal static Vector2 LocalMouse() => ScreenToLocal(rawMouse);
 
         internal static Rect ToScreen(Rect local, bool clip)

@@ -57,7 +57,6 @@ namespace UnityEngine
         public int horizontal => left + right;
         public int vertical => top + bottom;
 
-        public Rect Add(Rect rect) => new Rect(rect.x - left, rect.y - top, rect.width + horizontal, rect.height + vertical);
         public Rect Remove(Rect rect) => new Rect(rect.x + left, rect.y + top, rect.width - horizontal, rect.height - vertical);
 
         internal RectOffset Copy() => new RectOffset(left, right, top, bottom);
@@ -138,14 +137,6 @@ namespace UnityEngine
             maxWidth = CalcSize(content).x;
             minWidth = wordWrap ? Math.Min(maxWidth, LongestWord(content?.text ?? "") + padding.horizontal) : maxWidth;
         }
-
-        /// <summary>Draws (records) the style's box with the content; nothing else.</summary>
-        public void Draw(Rect position, GUIContent content, bool isHover, bool isActive, bool on, bool hasKeyboardFocus)
-        {
-            if (Event.current != null && Event.current.type == EventType.Repaint) GUIRecorder.Control("Style", position, content?.Shown ?? "", on ? "on" : null);
-        }
-
-        public void Draw(Rect position, bool isHover, bool isActive, bool on, bool hasKeyboardFocus) => Draw(position, GUIContent.none, isHover, isActive, on, hasKeyboardFocus);
 
         static Vector2 ImageSize(GUIContent c) => c?.image != null ? new Vector2(c.image.width, c.image.height) : Vector2.zero;
 
@@ -280,14 +271,6 @@ namespace UnityEngine
             yield return verticalSliderThumb; yield return horizontalScrollbar; yield return verticalScrollbar; yield return scrollView;
             foreach (var s in customStyles) yield return s;
         }
-
-        public GUIStyle FindStyle(string styleName)
-        {
-            foreach (var s in All()) if (s != null && string.Equals(s.name, styleName, StringComparison.OrdinalIgnoreCase)) return s;
-            return null;
-        }
-
-        public GUIStyle GetStyle(string styleName) => FindStyle(styleName) ?? GUIStyle.none;
 
         /// <summary>The built-in skin, made in code: sizes and spacing in the spirit of the engine's dark skin.</summary>
         internal static GUISkin MakeDefault()

@@ -104,13 +104,6 @@ namespace UnityEngine
             }
         }
 
-        public void SetSizeWithCurrentAnchors(RectTransform.Axis axis, float size)
-        {
-            Rect pr = ParentRect;
-            if (axis == Axis.Horizontal) sd.x = size - (aMax.x - aMin.x) * pr.width;
-            else sd.y = size - (aMax.y - aMin.y) * pr.height;
-        }
-
         public enum Axis { Horizontal, Vertical }
 
         /// <summary>World corners: bottom-left, top-left, top-right, bottom-right.</summary>
@@ -141,9 +134,7 @@ namespace UnityEngine.Events
         readonly List<UnityAction> calls = new List<UnityAction>();
 
         public void AddListener(UnityAction call) { if (call != null) calls.Add(call); }
-        public void RemoveListener(UnityAction call) => calls.Remove(call);
         public void RemoveAllListeners() => calls.Clear();
-        public int GetPersistentEventCount() => 0;
 
         public void Invoke()
         {
@@ -160,7 +151,6 @@ namespace UnityEngine.EventSystems
 {
     public abstract class UIBehaviour : MonoBehaviour
     {
-        public bool IsActive() => isActiveAndEnabled;
     }
 }
 
@@ -230,7 +220,6 @@ namespace TMPro
 
         /// <summary>Width and height of the text on one line per line break, by the estimate GUIStyle uses.</summary>
         public Vector2 GetPreferredValues(string text) => GUIStyle.Measure(text ?? "", fontSize, richText);
-        public Vector2 GetPreferredValues() => GetPreferredValues(t);
 
         /// <summary>Box of the text in the object's local space, placed by the alignment in its rect.</summary>
         public Bounds textBounds

@@ -59,12 +59,6 @@ namespace UnityEngine
         public bool isSupported => true;
         public int renderQueue => name.StartsWith("Sprites/") || name.StartsWith("UI/") || name.Contains("Particles") ? 3000 : 2000;
 
-        public int GetPropertyCount() => props.Length;
-        public string GetPropertyName(int propertyIndex) => props[propertyIndex].name;
-        public int GetPropertyNameId(int propertyIndex) => PropertyToID(props[propertyIndex].name);
-        public ShaderPropertyType GetPropertyType(int propertyIndex) => props[propertyIndex].type;
-        public int FindPropertyIndex(string propertyName) => Array.FindIndex(props, p => p.name == propertyName);
-
         internal bool Declares(int id) => props.Any(p => PropertyToID(p.name) == id);
         internal ShaderPropertyType? TypeOf(int id)
         {
@@ -72,17 +66,6 @@ namespace UnityEngine
             return null;
         }
         internal IEnumerable<string> TextureNames => props.Where(p => p.type == ShaderPropertyType.Texture).Select(p => p.name);
-
-        public static float GetGlobalFloat(string name) => globals.GetFloat(PropertyToID(name));
-        public static float GetGlobalFloat(int nameID) => globals.GetFloat(nameID);
-        public static void SetGlobalFloat(string name, float value) => globals.floats[PropertyToID(name)] = value;
-        public static void SetGlobalFloat(int nameID, float value) => globals.floats[nameID] = value;
-        public static Color GetGlobalColor(string name) => globals.GetVector(PropertyToID(name));
-        public static void SetGlobalColor(string name, Color value) => globals.vectors[PropertyToID(name)] = value;
-        public static Vector4 GetGlobalVector(string name) => globals.GetVector(PropertyToID(name));
-        public static void SetGlobalVector(string name, Vector4 value) => globals.vectors[PropertyToID(name)] = value;
-        public static Texture GetGlobalTexture(string name) => globals.GetTexture(PropertyToID(name));
-        public static void SetGlobalTexture(string name, Texture value) => globals.textures[PropertyToID(name)] = value;
     }
 
     // Named values keyed by Shader.PropertyToID; colours and vectors share one store as in the engine.
@@ -99,18 +82,9 @@ namespace UnityEngine
             textures = new Dictionary<int, Texture>(textures),
         };
 
-        public void CopyTo(PropertyBag o)
-        {
-            o.floats = new Dictionary<int, float>(floats);
-            o.vectors = new Dictionary<int, Vector4>(vectors);
-            o.textures = new Dictionary<int, Texture>(textures);
-        }
-
         public bool Has(int id) => floats.ContainsKey(id) || vectors.ContainsKey(id) || textures.ContainsKey(id);
         public bool IsEmpty => floats.Count == 0 && vectors.Count == 0 && textures.Count == 0;
         public void Clear() { floats.Clear(); vectors.Clear(); textures.Clear(); }
-        public float GetFloat(int id) => floats.TryGetValue(id, out var f) ? f : 0f;
-        public Vector4 GetVector(int id) => vectors.TryGetValue(id, out var v) ? v : default;
         public Texture GetTexture(int id) => textures.TryGetValue(id, out var t) ? t : null;
     }
 
@@ -157,16 +131,11 @@ namespace UnityEngine
         static int MainTexId => Shader.PropertyToID("_MainTex");
 
         public string[] shaderKeywords { get => keywords.ToArray(); set => keywords = new List<string>(value ?? Array.Empty<string>()); }
-        public void EnableKeyword(string keyword) { if (!keywords.Contains(keyword)) keywords.Add(keyword); }
-        public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
 
         public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
         public bool HasProperty(int nameID) => (shaderV != null && shaderV.Declares(nameID)) || bag.Has(nameID);
 
-        public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
         public void SetColor(int nameID, Color value) => bag.vectors[nameID] = value;
-        public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
         public Color GetColor(int nameID)
         {
             if (bag.vectors.TryGetValue(nameID, out var v)) return v;
@@ -174,54 +143,19 @@ namespace UnityEngine
             return shaderV != null && shaderV.TypeOf(nameID) == ShaderPropertyType.Color ? Color.white : default;
         }
 
-        public void SetVector(string name, Vector4 value) => SetVector(Shader.PropertyToID(name), value);
-        public void SetVector(int nameID, Vector4 value) => bag.vectors[nameID] = value;
-        public Vector4 GetVector(string name) => GetVector(Shader.PropertyToID(name));
-        public Vector4 GetVector(int nameID) => bag.vectors.ContainsKey(nameID) ? bag.GetVector(nameID) : (Vector4)GetColor(nameID);
-
         public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
         public void SetFloat(int nameID, float value) => bag.floats[nameID] = value;
-        public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
-        public float GetFloat(int nameID) => bag.GetFloat(nameID);
 
         public void SetInt(string name, int value) => SetFloat(name, value);
-        public void SetInt(int nameID, int value) => SetFloat(nameID, value);
-        public int GetInt(string name) => (int)GetFloat(name);
-        public void SetInteger(string name, int value) => SetFloat(name, value);
-        public int GetInteger(string name) => (int)GetFloat(name);
 
-        public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
         public void SetTexture(int nameID, Texture value) => bag.textures[nameID] = value;
-        public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
         public Texture GetTexture(int nameID) => bag.GetTexture(nameID);
 
         public void SetTextureOffset(string name, Vector2 value) { var id = Shader.PropertyToID(name + "_ST"); var st = StOf(id); bag.vectors[id] = new Vector4(st.x, st.y, value.x, value.y); }
         public void SetTextureScale(string name, Vector2 value) { var id = Shader.PropertyToID(name + "_ST"); var st = StOf(id); bag.vectors[id] = new Vector4(value.x, value.y, st.z, st.w); }
-        public Vector2 GetTextureOffset(string name) => Offset(Shader.PropertyToID(name));
-        public Vector2 GetTextureScale(string name) => Scale(Shader.PropertyToID(name));
         Vector4 StOf(int stId) => bag.vectors.TryGetValue(stId, out var v) ? v : new Vector4(1f, 1f, 0f, 0f);
         Vector2 Offset(int texId) { var st = StOf(Shader.PropertyToID(Shader.NameOfID(texId) + "_ST")); return new Vector2(st.z, st.w); }
         Vector2 Scale(int texId) { var st = StOf(Shader.PropertyToID(Shader.NameOfID(texId) + "_ST")); return new Vector2(st.x, st.y); }
-
-        /// <summary>Texture properties: those the shader declares and those set on this material.</summary>
-        public string[] GetTexturePropertyNames()
-        {
-            var names = new List<string>();
-            if (shaderV != null) names.AddRange(shaderV.TextureNames);
-            foreach (var id in bag.textures.Keys)
-            {
-                var n = Shader.NameOfID(id);
-                if (n != null && !names.Contains(n)) names.Add(n);
-            }
-            return names.ToArray();
-        }
-
-        public void CopyPropertiesFromMaterial(Material mat)
-        {
-            if (mat == null) return;
-            mat.bag.CopyTo(bag);
-            keywords = new List<string>(mat.keywords);
-        }
 
         /// <summary>Makes this the material of the next immediate-mode (GL) draws.</summary>
         public bool SetPass(int pass)
@@ -237,26 +171,6 @@ namespace UnityEngine
 
         public bool isEmpty => bag.IsEmpty;
         public void Clear() => bag.Clear();
-
-        public void SetFloat(string name, float value) => bag.floats[Shader.PropertyToID(name)] = value;
-        public void SetFloat(int nameID, float value) => bag.floats[nameID] = value;
-        public float GetFloat(string name) => bag.GetFloat(Shader.PropertyToID(name));
-        public float GetFloat(int nameID) => bag.GetFloat(nameID);
-        public void SetInt(string name, int value) => SetFloat(name, value);
-        public int GetInt(string name) => (int)GetFloat(name);
-        public void SetColor(string name, Color value) => bag.vectors[Shader.PropertyToID(name)] = value;
-        public void SetColor(int nameID, Color value) => bag.vectors[nameID] = value;
-        public Color GetColor(string name) => bag.GetVector(Shader.PropertyToID(name));
-        public Color GetColor(int nameID) => bag.GetVector(nameID);
-        public void SetVector(string name, Vector4 value) => bag.vectors[Shader.PropertyToID(name)] = value;
-        public void SetVector(int nameID, Vector4 value) => bag.vectors[nameID] = value;
-        public Vector4 GetVector(string name) => bag.GetVector(Shader.PropertyToID(name));
-        public Vector4 GetVector(int nameID) => bag.GetVector(nameID);
-        public void SetTexture(string name, Texture value) => bag.textures[Shader.PropertyToID(name)] = value;
-        public void SetTexture(int nameID, Texture value) => bag.textures[nameID] = value;
-        public Texture GetTexture(string name) => bag.GetTexture(Shader.PropertyToID(name));
-        public Texture GetTexture(int nameID) => bag.GetTexture(nameID);
-        public bool HasProperty(string name) => bag.Has(Shader.PropertyToID(name));
     }
 }
 

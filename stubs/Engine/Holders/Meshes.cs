@@ -98,19 +98,10 @@ namespace UnityEngine
             }
         }
 
-        public void GetVertices(List<Vector3> result) { result.Clear(); result.AddRange(verts); }
-        public void SetNormals(List<Vector3> inNormals) => normals = inNormals?.ToArray();
-        public void SetNormals(Vector3[] inNormals) => normals = inNormals;
-        public void GetNormals(List<Vector3> result) { result.Clear(); result.AddRange(norms); }
-        public void SetTangents(List<Vector4> inTangents) => tangents = inTangents?.ToArray();
         public void SetColors(List<Color> inColors) => colors = inColors?.ToArray();
-        public void SetColors(List<Color32> inColors) => colors32 = inColors?.ToArray();
-        public void GetColors(List<Color> result) { result.Clear(); result.AddRange(cols); }
 
         public void SetUVs(int channel, List<Vector2> uvs) => SetUv(channel, uvs?.Select(v => new Vector4(v.x, v.y, 0f, 0f)).ToArray());
         public void SetUVs(int channel, Vector2[] uvs) => SetUv(channel, uvs?.Select(v => new Vector4(v.x, v.y, 0f, 0f)).ToArray());
-        public void SetUVs(int channel, List<Vector3> uvs) => SetUv(channel, uvs?.Select(v => new Vector4(v.x, v.y, v.z, 0f)).ToArray());
-        public void SetUVs(int channel, List<Vector4> uvs) => SetUv(channel, uvs?.ToArray());
 
         void SetUv(int channel, Vector4[] values)
         {
@@ -119,18 +110,10 @@ namespace UnityEngine
             uvs[channel] = values.Length == 0 ? null : values;
         }
 
-        public void GetUVs(int channel, List<Vector2> result) { result.Clear(); if (uvs[channel] != null) result.AddRange(uvs[channel].Select(v => new Vector2(v.x, v.y))); }
-        public void GetUVs(int channel, List<Vector3> result) { result.Clear(); if (uvs[channel] != null) result.AddRange(uvs[channel].Select(v => new Vector3(v.x, v.y, v.z))); }
-        public void GetUVs(int channel, List<Vector4> result) { result.Clear(); if (uvs[channel] != null) result.AddRange(uvs[channel]); }
-
         public void SetTriangles(List<int> triangles, int submesh) => SetIndices(triangles?.ToArray(), MeshTopology.Triangles, submesh, true);
-        public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds) => SetIndices(triangles?.ToArray(), MeshTopology.Triangles, submesh, calculateBounds);
         public void SetTriangles(int[] triangles, int submesh) => SetIndices(triangles, MeshTopology.Triangles, submesh, true);
-        public void SetTriangles(int[] triangles, int submesh, bool calculateBounds) => SetIndices(triangles, MeshTopology.Triangles, submesh, calculateBounds);
-        public int[] GetTriangles(int submesh) => subs[submesh].topo == MeshTopology.Triangles ? (int[])subs[submesh].idx.Clone() : Array.Empty<int>();
 
         public void SetIndices(int[] indices, MeshTopology topology, int submesh) => SetIndices(indices, topology, submesh, true);
-        public void SetIndices(List<int> indices, MeshTopology topology, int submesh) => SetIndices(indices?.ToArray(), topology, submesh, true);
         public void SetIndices(int[] indices, MeshTopology topology, int submesh, bool calculateBounds)
         {
             if (submesh < 0) throw new ArgumentOutOfRangeException(nameof(submesh));
@@ -145,7 +128,6 @@ namespace UnityEngine
 
         public int[] GetIndices(int submesh) => (int[])subs[submesh].idx.Clone();
         public uint GetIndexCount(int submesh) => (uint)subs[submesh].idx.Length;
-        public MeshTopology GetTopology(int submesh) => subs[submesh].topo;
 
         public void RecalculateBounds()
         {
@@ -172,45 +154,6 @@ namespace UnityEngine
             for (int i = 0; i < n.Length; i++) n[i] = n[i].sqrMagnitude > 0f ? n[i].normalized : Vector3.zero;
             norms = n;
         }
-
-        /// <summary>Tangents from the first UV channel (x along u), w = handedness.</summary>
-        public void RecalculateTangents()
-        {
-            int count = verts.Length;
-            var t = new Vector3[count];
-            var bt = new Vector3[count];
-            var uv0 = uvs[0];
-            if (uv0 != null)
-                foreach (var (idx, topo) in subs)
-                {
-                    if (topo != MeshTopology.Triangles) continue;
-                    for (int i = 0; i + 2 < idx.Length; i += 3)
-                    {
-                        int a = idx[i], b = idx[i + 1], c = idx[i + 2];
-                        Vector3 e1 = verts[b] - verts[a], e2 = verts[c] - verts[a];
-                        float du1 = uv0[b].x - uv0[a].x, dv1 = uv0[b].y - uv0[a].y, du2 = uv0[c].x - uv0[a].x, dv2 = uv0[c].y - uv0[a].y;
-                        float det = du1 * dv2 - du2 * dv1;
-                        if (Math.Abs(det) < 1e-12f) continue;
-                        float r = 1f / det;
-                        Vector3 sd = (e1 * dv2 - e2 * dv1) * r, td = (e2 * du1 - e1 * du2) * r;
-                        t[a] += sd; t[b] += sd; t[c] += sd;
-                        bt[a] += td; bt[b] += td; bt[c] += td;
-                    }
-                }
-            tans = new Vector4[count];
-            for (int i = 0; i < count; i++)
-            {
-                Vector3 n = i < norms.Length ? norms[i] : Vector3.up;
-                Vector3 tv = t[i] - n * Vector3.Dot(n, t[i]);
-                if (tv.sqrMagnitude < 1e-12f) tv = Vector3.Cross(n, Math.Abs(n.y) < 0.99f ? Vector3.up : Vector3.right);
-                tv = tv.normalized;
-                float w = Vector3.Dot(Vector3.Cross(n, tv), bt[i]) < 0f ? -1f : 1f;
-                tans[i] = new Vector4(tv.x, tv.y, tv.z, w);
-            }
-        }
-
-        public void MarkDynamic() { }
-        public void UploadMeshData(bool markNoLongerReadable) { if (markNoLongerReadable) isReadable = false; }
 
         // Meshes for GameObject.CreatePrimitive, in the engine's sizes (unit cube, 1x1 quad, 10x10 plane,
         // unit-diameter sphere, cylinder and capsule of height 2).

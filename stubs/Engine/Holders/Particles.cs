@@ -59,12 +59,6 @@ namespace UnityEngine
         public int particleCount { get; private set; }
         public float time { get; set; }
 
-        public void Play() => Play(true);
-        public void Play(bool withChildren)
-        {
-            foreach (var p in Systems(withChildren)) { p.playing = true; p.paused = false; p.started = true; }
-        }
-
         public void Stop() => Stop(true, ParticleSystemStopBehavior.StopEmitting);
         public void Stop(bool withChildren) => Stop(withChildren, ParticleSystemStopBehavior.StopEmitting);
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
@@ -77,11 +71,8 @@ namespace UnityEngine
             }
         }
 
-        public void Pause() => Pause(true);
-        public void Pause(bool withChildren) { foreach (var p in Systems(withChildren)) p.paused = true; }
         public void Clear() => Clear(true);
         public void Clear(bool withChildren) { foreach (var p in Systems(withChildren)) p.particleCount = 0; }
-        public void Emit(int count) => particleCount = Math.Clamp(particleCount + Math.Max(0, count), 0, s.maxParticles);
 
         ParticleSystem[] Systems(bool withChildren) => withChildren && gameObject != null ? GetComponentsInChildren<ParticleSystem>(true) : new[] { this };
 
@@ -104,8 +95,6 @@ namespace UnityEngine
 
             public MinMaxCurve(float constant) : this() { mode = ParticleSystemCurveMode.Constant; constantMin = constantMax = constant; curveMultiplier = 1f; }
             public MinMaxCurve(float min, float max) : this() { mode = ParticleSystemCurveMode.TwoConstants; constantMin = min; constantMax = max; curveMultiplier = 1f; }
-
-            public float Evaluate(float time, float lerpFactor) => mode == ParticleSystemCurveMode.TwoConstants ? Mathf.Lerp(constantMin, constantMax, lerpFactor) : constantMax;
 
             public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
         }

@@ -75,15 +75,6 @@ namespace UnityEngine
             return mats[i];
         }
 
-        public void SetPropertyBlock(MaterialPropertyBlock properties) => block = properties == null || properties.isEmpty ? null : properties.bag.Copy();
-        public void SetPropertyBlock(MaterialPropertyBlock properties, int materialIndex) => SetPropertyBlock(properties);
-        public void GetPropertyBlock(MaterialPropertyBlock properties)
-        {
-            if (block != null) block.CopyTo(properties.bag);
-            else properties.Clear();
-        }
-        public bool HasPropertyBlock() => block != null;
-
         /// <summary>World-space box of what the renderer shows.</summary>
         public Bounds bounds
         {
@@ -139,20 +130,11 @@ namespace UnityEngine
             pts[index] = position;
         }
 
-        public Vector3 GetPosition(int index) => pts[index];
-
         /// <summary>Sets the first positionCount points (the count itself is not changed).</summary>
         public void SetPositions(Vector3[] positions)
         {
             if (positions == null) return;
             Array.Copy(positions, pts, Math.Min(positions.Length, pts.Length));
-        }
-
-        public int GetPositions(Vector3[] positions)
-        {
-            int n = Math.Min(positions.Length, pts.Length);
-            Array.Copy(pts, positions, n);
-            return n;
         }
 
         public bool useWorldSpace { get; set; } = true;
@@ -216,9 +198,6 @@ namespace UnityEngine
         public bool enabled { get; set; } = true;
         public int lodCount => lods.Length;
         public LOD[] GetLODs() => lods.Select(l => new LOD(l.screenRelativeTransitionHeight, (Renderer[])l.renderers.Clone())).ToArray();
-        public void SetLODs(LOD[] scrLods) => lods = (scrLods ?? Array.Empty<LOD>()).Select(l => new LOD(l.screenRelativeTransitionHeight, (Renderer[])l.renderers.Clone())).ToArray();
-        public void RecalculateBounds() { }
-        public void ForceLOD(int index) { }
     }
 }
 

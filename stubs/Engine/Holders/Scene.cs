@@ -62,12 +62,7 @@ namespace UnityEngine
             }
         }
 
-        public void Play() => startedAt = Time.time;
-        public void Play(ulong delay) => Play();
         public void Stop() => startedAt = float.NaN;
-        public void Pause() => startedAt = float.NaN;
-        public void PlayOneShot(AudioClip clip) { }
-        public void PlayOneShot(AudioClip clip, float volumeScale) { }
     }
 
     public struct Keyframe
@@ -102,18 +97,6 @@ namespace UnityEngine
         public WrapMode preWrapMode { get; set; } = WrapMode.ClampForever;
         public WrapMode postWrapMode { get; set; } = WrapMode.ClampForever;
 
-        public int AddKey(float time, float value) => AddKey(new Keyframe(time, value));
-        public int AddKey(Keyframe key)
-        {
-            if (k.Any(x => x.time == key.time)) return -1;
-            int i = k.FindIndex(x => x.time > key.time);
-            if (i < 0) i = k.Count;
-            k.Insert(i, key);
-            return i;
-        }
-
-        public void RemoveKey(int index) => k.RemoveAt(index);
-
         public float Evaluate(float time)
         {
             if (k.Count == 0) return 0f;
@@ -128,10 +111,6 @@ namespace UnityEngine
                 }
             return k[k.Count - 1].value;
         }
-
-        public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd)
-            => new AnimationCurve(new Keyframe(timeStart, valueStart), new Keyframe(timeEnd, valueEnd));
-        public static AnimationCurve Constant(float timeStart, float timeEnd, float value) => Linear(timeStart, value, timeEnd, value);
     }
 
     public struct GradientColorKey
@@ -164,28 +143,6 @@ namespace UnityEngine
             this.colorKeys = colorKeys;
             this.alphaKeys = alphaKeys;
         }
-
-        public Color Evaluate(float time)
-        {
-            Color c = Sample(ck, x => x.time, x => (Vector4)x.color, time, Color.white);
-            float a = Sample(ak, x => x.time, x => new Vector4(x.alpha, 0f, 0f, 0f), time, new Vector4(1f, 0f, 0f, 0f)).x;
-            return new Color(c.r, c.g, c.b, a);
-        }
-
-        Vector4 Sample<T>(T[] keys, Func<T, float> t, Func<T, Vector4> v, float time, Vector4 none)
-        {
-            if (keys.Length == 0) return none;
-            if (time <= t(keys[0])) return v(keys[0]);
-            for (int i = 1; i < keys.Length; i++)
-                if (time <= t(keys[i]))
-                {
-                    if (mode == GradientMode.Fixed) return v(keys[i]);
-                    float span = t(keys[i]) - t(keys[i - 1]);
-                    float f = span <= 0f ? 1f : (time - t(keys[i - 1])) / span;
-                    return Vector4.Lerp(v(keys[i - 1]), v(keys[i]), f);
-                }
-            return v(keys[keys.Length - 1]);
-        }
     }
 
     public enum AnimatorControllerParameterType { Float = 1, Int = 3, Bool = 4, Trigger = 9 }
@@ -212,7 +169,6 @@ namespace UnityEngine
         public float length => len;
         public float speed { get; internal set; }
         public bool loop => true;
-        public bool IsName(string name) => Animator.StringToHash(name) == hash;
     }
 
     /// <summary>
@@ -262,30 +218,8 @@ namespace UnityEngine
         float Get(string name) => pars.TryGetValue(name, out var p) ? p.value : 0f;
 
         public void SetFloat(string name, float value) => Set(name, AnimatorControllerParameterType.Float, value);
-        public void SetFloat(string name, float value, float dampTime, float deltaTime)
-        {
-            float cur = Get(name);
-            float k = dampTime <= 0f ? 1f : Math.Clamp(deltaTime / dampTime, 0f, 1f);
-            SetFloat(name, cur + (value - cur) * k);
-        }
-        public float GetFloat(string name) => Get(name);
-        public void SetInteger(string name, int value) => Set(name, AnimatorControllerParameterType.Int, value);
-        public int GetInteger(string name) => (int)Get(name);
         public void SetBool(string name, bool value) => Set(name, AnimatorControllerParameterType.Bool, value ? 1f : 0f);
-        public bool GetBool(string name) => Get(name) != 0f;
         public void SetTrigger(string name) => Set(name, AnimatorControllerParameterType.Trigger, 1f);
-        public void ResetTrigger(string name) => Set(name, AnimatorControllerParameterType.Trigger, 0f);
-
-        public void Play(string stateName) => Play(stateName, 0, 0f);
-        public void Play(string stateName, int layer) => Play(stateName, layer, 0f);
-        public void Play(string stateName, int layer, float normalizedTime)
-        {
-            state = stateName ?? state;
-            stateTime = float.IsNegativeInfinity(normalizedTime) ? 0f : normalizedTime;
-            syncedAt = Time.time;
-        }
-        public void CrossFade(string stateName, float normalizedTransitionDuration) => Play(stateName);
-        public void CrossFadeInFixedTime(string stateName, float fixedTransitionDuration) => Play(stateName);
 
         /// <summary>Advances the current state by deltaTime (scaled by speed).</summary>
         public void Update(float deltaTime)
@@ -299,12 +233,6 @@ namespace UnityEngine
             float now = Time.time;
             if (!float.IsNaN(syncedAt) && isActiveAndEnabled) stateTime += (now - syncedAt) * speed;
             syncedAt = now;
-        }
-
-        public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex)
-        {
-            Sync();
-            return new AnimatorStateInfo { hash = StringToHash(state), norm = stateTime, len = 1f, speed = speed };
         }
     }
 }

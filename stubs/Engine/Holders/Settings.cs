@@ -60,8 +60,6 @@ namespace UnityEngine
             pixels = true;
             GL.left = left; GL.right = right; GL.bottom = bottom; GL.top = top;
         }
-        public static void LoadOrtho() => pixels = false;
-        public static void LoadIdentity() => pixels = false;
 
         public static void Begin(int mode)
         {
@@ -99,11 +97,6 @@ namespace UnityEngine
         {
             if (source != null && dest != null) dest.CopyFrom(source);
         }
-
-        public static void Blit(Texture source, RenderTexture dest, Material mat) => Blit(source, dest);
-        public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer) { }
-        public static void DrawMesh(Mesh mesh, Vector3 position, Quaternion rotation, Material material, int layer) { }
-        public static void DrawMeshInstanced(Mesh mesh, int submeshIndex, Material material, Matrix4x4[] matrices, int count) { }
     }
 
     public static class ColorUtility
@@ -121,49 +114,19 @@ namespace UnityEngine
             ["navy"] = new Color(0f, 0f, 128 / 255f), ["teal"] = new Color(0f, 128 / 255f, 128 / 255f), ["aqua"] = new Color(0f, 1f, 1f),
         };
 
-        /// <summary>"#RGB", "#RGBA", "#RRGGBB", "#RRGGBBAA" or a colour name.</summary>
-        public static bool TryParseHtmlString(string htmlString, out Color color)
-        {
-            color = new Color(0f, 0f, 0f, 1f);
-            if (string.IsNullOrEmpty(htmlString)) return false;
-            if (htmlString[0] != '#') return named.TryGetValue(htmlString, out color);
-            string h = htmlString.Substring(1);
-            if (h.Length == 3 || h.Length == 4) h = string.Concat(h.Select(c => new string(c, 2)));
-            if ((h.Length != 6 && h.Length != 8) || !uint.TryParse(h, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out uint v)) return false;
-            if (h.Length == 6) v = (v << 8) | 0xFF;
-            color = new Color32((byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v);
-            return true;
-        }
-
         public static string ToHtmlStringRGB(Color color)
         {
             Color32 c = new Color(Mathf.Clamp01(color.r), Mathf.Clamp01(color.g), Mathf.Clamp01(color.b), 1f);
             return c.r.ToString("X2") + c.g.ToString("X2") + c.b.ToString("X2");
         }
-
-        public static string ToHtmlStringRGBA(Color color)
-        {
-            Color32 c = new Color(Mathf.Clamp01(color.r), Mathf.Clamp01(color.g), Mathf.Clamp01(color.b), Mathf.Clamp01(color.a));
-            return c.r.ToString("X2") + c.g.ToString("X2") + c.b.ToString("X2") + c.a.ToString("X2");
-        }
     }
 
     public static class Resources
     {
-        /// <summary>Every object of the type, including inactive ones and assets (prefabs).</summary>
-        public static T[] FindObjectsOfTypeAll<T>() where T : Object => EngineLoop.FindAll(typeof(T), true).OfType<T>().ToArray();
-        public static Object[] FindObjectsOfTypeAll(Type type) => EngineLoop.FindAll(type, true).ToArray();
     }
 
     public class ScriptableObject : Object
     {
-        public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));
-        public static ScriptableObject CreateInstance(Type type)
-        {
-            var o = (ScriptableObject)Activator.CreateInstance(type, true);
-            o.name = "";
-            return o;
-        }
     }
 }
 

@@ -92,43 +92,10 @@ namespace UnityEngine
             return i < 0 ? Color.clear : px[i];
         }
 
-        public Color GetPixelBilinear(float u, float v)
-        {
-            if (w == 0 || h == 0) return Color.clear;
-            float fx = u * w - 0.5f, fy = v * h - 0.5f;
-            int x0 = (int)Math.Floor(fx), y0 = (int)Math.Floor(fy);
-            float tx = fx - x0, ty = fy - y0;
-            Color a = Color.LerpUnclamped(GetPixel(x0, y0), GetPixel(x0 + 1, y0), tx);
-            Color b = Color.LerpUnclamped(GetPixel(x0, y0 + 1), GetPixel(x0 + 1, y0 + 1), tx);
-            return Color.LerpUnclamped(a, b, ty);
-        }
-
-        public Color[] GetPixels() => (Color[])px.Clone();
-
-        public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight)
-        {
-            CheckBlock(x, y, blockWidth, blockHeight);
-            var r = new Color[blockWidth * blockHeight];
-            for (int j = 0; j < blockHeight; j++) Array.Copy(px, (y + j) * w + x, r, j * blockWidth, blockWidth);
-            return r;
-        }
-
         public void SetPixels(Color[] colors)
         {
             if (colors == null || colors.Length < px.Length) throw new ArgumentException("SetPixels: the array must hold width*height colours");
             Array.Copy(colors, px, px.Length);
-        }
-
-        public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors)
-        {
-            CheckBlock(x, y, blockWidth, blockHeight);
-            if (colors == null || colors.Length < blockWidth * blockHeight) throw new ArgumentException("SetPixels: the array is smaller than the block");
-            for (int j = 0; j < blockHeight; j++) Array.Copy(colors, j * blockWidth, px, (y + j) * w + x, blockWidth);
-        }
-
-        void CheckBlock(int x, int y, int bw, int bh)
-        {
-            if (x < 0 || y < 0 || bw < 0 || bh < 0 || x + bw > w || y + bh > h) throw new ArgumentException("Texture block is outside the texture");
         }
 
         public Color32[] GetPixels32()
@@ -146,11 +113,6 @@ namespace UnityEngine
 
         public void Apply() { }
         public void Apply(bool updateMipmaps) { }
-        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { if (makeNoLongerReadable) isReadable = false; }
-
-        public bool Reinitialize(int width, int height) { Alloc(width, height); return true; }
-        public bool Reinitialize(int width, int height, TextureFormat format, bool hasMipMap) { this.format = format; Alloc(width, height); return true; }
-        public bool Resize(int width, int height) => Reinitialize(width, height);
 
         /// <summary>Copies a block of the active RenderTexture (its kept pixels) into this texture.</summary>
         public void ReadPixels(Rect source, int destX, int destY) => ReadPixels(source, destX, destY, true);
@@ -179,7 +141,6 @@ namespace UnityEngine
         }
 
         public byte[] EncodeToPNG() => Png.Encode(w, h, GetPixels32());
-        public byte[] EncodeToJPG() => EncodeToPNG();
         public byte[] EncodeToJPG(int quality) => EncodeToPNG();
 
         internal Color Pixel(int x, int y) => GetPixel(x, y);
@@ -208,11 +169,8 @@ namespace UnityEngine
         public int antiAliasing { get; set; } = 1;
 
         public bool Create() { created = true; return true; }
-        public bool IsCreated() => created;
         public void Release() { created = false; px = null; }
 
-        public static RenderTexture GetTemporary(int width, int height) => GetTemporary(width, height, 0, RenderTextureFormat.Default);
-        public static RenderTexture GetTemporary(int width, int height, int depthBuffer) => GetTemporary(width, height, depthBuffer, RenderTextureFormat.Default);
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format)
         {
             for (int i = 0; i < pool.Count; i++)

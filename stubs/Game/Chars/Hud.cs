@@ -1,7 +1,6 @@
 // Stand-in for the game (not the game): the HUD and UI side. The host adds Hud, Minimap,
-// MessageHud, Chat, EnemyHud and InventoryGui to a GameObject. Messages
-// and chat lines are kept in public lists (chat lines are also written to the console), the map
-// keeps pins and an explored mask, and ZInput reads the engine's keyboard and mouse. What the game
+// MessageHud, Chat, EnemyHud and InventoryGui to a GameObject. Messages are kept in a public
+// list, the map keeps pins and an explored mask, and ZInput reads the engine's keyboard and mouse. What the game
 // shows with its own UI, the text of the hovered thing and the inventory screen (Tab), is drawn
 // with IMGUI boxes and labels, so the host's screen lists it; the pointer hovers inventory cells.
 using System;
@@ -131,8 +130,6 @@ public class Minimap : MonoBehaviour
         return pin;
     }
 
-    public void RemovePin(PinData pin) => m_pins.Remove(pin);
-
     /// <summary>Pins a discovered place once (a pin of that name near pos is not added again).</summary>
     public void DiscoverLocation(Vector3 pos, PinType type, string name, bool showMap)
     {
@@ -208,14 +205,10 @@ public class Hud : MonoBehaviour
     }
 }
 
-/// <summary>The chat. Lines are kept in m_lines and written to the console.</summary>
+/// <summary>The chat (its text field never has focus here).</summary>
 public class Chat : MonoBehaviour
 {
-    const int Keep = 200;
-
     public static Chat instance;
-
-    public readonly List<string> m_lines = new List<string>();
 
     void Awake() => instance = this;
 
@@ -225,21 +218,6 @@ public class Chat : MonoBehaviour
     }
 
     public bool HasFocus() => false;
-
-    public void AddString(string user, string text)
-    {
-        string line = string.IsNullOrEmpty(user) ? text : user + ": " + text;
-        m_lines.Add(line);
-        if (m_lines.Count > Keep) m_lines.RemoveAt(0);
-        System.Console.WriteLine("[Chat] " + line);
-    }
-
-    /// <summary>Says text as the local player.</summary>
-    public void SendText(string text)
-    {
-        Player p = Player.m_localPlayer;
-        AddString(p != null ? p.GetPlayerName() : "", text);
-    }
 }
 
 /// <summary>Health bars over nearby enemies; m_hudRoot holds them.</summary>
@@ -456,8 +434,6 @@ public class Localization : UnityEngine.Object
     public static Localization instance => s_instance ?? (s_instance = new Localization());
 
     readonly Dictionary<string, string> m_words = new Dictionary<string, string>();
-
-    public void AddWord(string key, string value) => m_words[key] = value;
 
     public string Localize(string text)
     {

@@ -112,7 +112,5 @@ public class EnvMan : MonoBehaviour
 
     public int GetDay() => (int)(WorldTime / m_dayLengthSec);
 
-    public static bool IsDay() { float f = instance != null ? instance.GetDayFraction() : 0.5f; return f >= 0.25f && f <= 0.75f; }
-    public static bool IsNight() => !IsDay();
     public static bool IsWet() => instance != null && instance.m_currentEnv != null && instance.m_currentEnv.m_isWet;
 }

@@ -21,8 +21,6 @@ public class PlayerProfile
     public long GetPlayerID() => m_playerID;
     public string GetName() => m_playerName;
     public void SetLogoutPoint(Vector3 point) { m_logoutPoint = point; m_haveLogoutPoint = true; }
-    public bool HaveLogoutPoint() => m_haveLogoutPoint;
-    public Vector3 GetLogoutPoint() => m_logoutPoint;
 }
 
 public class Game : MonoBehaviour
@@ -48,7 +46,6 @@ public class Game : MonoBehaviour
     }
 
     public PlayerProfile GetPlayerProfile() => m_playerProfile;
-    public static bool IsPaused() => false;
 
     public void Logout()
     {
@@ -172,19 +169,6 @@ public static class Utils
     public static float DistanceSqr(Vector3 a, Vector3 b) => (a - b).sqrMagnitude;
     public static Camera GetMainCamera() => Camera.main;
 
-    /// <summary>Depth-first search of the hierarchy below t for a child named name.</summary>
-    public static Transform FindChild(Transform t, string name)
-    {
-        for (int i = 0; i < t.childCount; i++)
-        {
-            Transform c = t.GetChild(i);
-            if (c.name == name) return c;
-            Transform r = FindChild(c, name);
-            if (r != null) return r;
-        }
-        return null;
-    }
-
     /// <summary>The object's name without the "(Clone)" suffix and anything after it.</summary>
     public static string GetPrefabName(string name)
     {
@@ -254,7 +238,6 @@ public class ZSyncAnimation : MonoBehaviour
         if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set("anim_" + name, value);
         if (m_animator != null) m_animator.SetBool(name, value);
     }
-
 }
 
 /// <summary>Grass and small clutter around the camera (no art here: only the list of kinds).</summary>
@@ -395,13 +378,6 @@ public class WaterVolume : MonoBehaviour
 
 public static class Floating
 {
-    public static float GetLiquidLevel(Vector3 p, float waveFactor = 1f, LiquidType type = LiquidType.All)
-    {
-        if (type == LiquidType.Tar) return -10000f;
-        WaterVolume wv = WaterVolume.At(p);
-        return wv != null ? wv.GetWaterSurface(p, waveFactor) : -10000f;
-    }
-
     public static float GetWaterLevel(Vector3 p, ref WaterVolume previousAndOut)
     {
         if (previousAndOut == null || !previousAndOut.Contains(p)) previousAndOut = WaterVolume.At(p);

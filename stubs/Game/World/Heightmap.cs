@@ -249,8 +249,6 @@ public class Heightmap : MonoBehaviour
         }
     }
 
-    public bool HaveQueuedRebuild() => m_dirty;
-
     public static void ForceGenerateAll()
     {
         foreach (Heightmap hm in s_heightmaps.ToArray())
@@ -262,7 +260,6 @@ public class Heightmap : MonoBehaviour
     }
 
     // ---------------------------------------------------------------- lookup
-    public static List<Heightmap> GetAllHeightmaps() => s_heightmaps;
 
     public static Heightmap FindHeightmap(Vector3 point)
     {
@@ -307,23 +304,6 @@ public class Heightmap : MonoBehaviour
             if (sum > bestW) { bestW = sum; best = m_cornerBiomeList[i]; }
         }
         return best;
-    }
-
-    public static Color GetBiomeColor(Biome biome)
-    {
-        switch (biome)
-        {
-            case Biome.Meadows: return new Color(0.45f, 0.6f, 0.25f, 1f);
-            case Biome.BlackForest: return new Color(0.2f, 0.3f, 0.15f, 1f);
-            case Biome.Swamp: return new Color(0.35f, 0.3f, 0.2f, 1f);
-            case Biome.Mountain: return new Color(0.85f, 0.85f, 0.9f, 1f);
-            case Biome.Plains: return new Color(0.75f, 0.7f, 0.35f, 1f);
-            case Biome.Mistlands: return new Color(0.3f, 0.3f, 0.35f, 1f);
-            case Biome.AshLands: return new Color(0.5f, 0.2f, 0.15f, 1f);
-            case Biome.DeepNorth: return new Color(0.9f, 0.95f, 1f, 1f);
-            case Biome.Ocean: return new Color(0.1f, 0.25f, 0.45f, 1f);
-            default: return new Color(0f, 0f, 0f, 1f);
-        }
     }
 
     // ---------------------------------------------------------------- heights

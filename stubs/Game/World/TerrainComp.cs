@@ -410,8 +410,6 @@ public class TerrainOp : MonoBehaviour
         m_onPlacedEffect?.Create(transform.position, Quaternion.identity);
         if (m_spawnOnPlaced) UnityEngine.Object.Instantiate(m_spawnOnPlaced, transform.position, Quaternion.identity);
     }
-
-    public float GetRadius() => m_settings.GetRadius();
 }
 
 public class TerrainModifier : MonoBehaviour

@@ -137,26 +137,21 @@ public class ZDO
 
     // ---- setters
     public void Set(int hash, int value) { ints[hash] = value; Changed(); }
-    public void Set(int hash, int value, bool okForNotOwner) { Set(hash, value); }
     public void Set(int hash, long value) { longs[hash] = value; Changed(); }
     public void Set(int hash, float value) { floats[hash] = value; Changed(); }
     public void Set(int hash, bool value) { Set(hash, value ? 1 : 0); }
     public void Set(int hash, string value) { strings[hash] = value; Changed(); }
     public void Set(int hash, Vector3 value) { vecs[hash] = value; Changed(); }
     public void Set(int hash, Quaternion value) { quats[hash] = value; Changed(); }
-    public void Set(int hash, ZDOID value) { ids[hash] = value; Changed(); }
     public void Set(int hash, byte[] value) { bytes[hash] = value; Changed(); }
 
     public void Set(string name, int value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, int value, bool okForNotOwner) => Set(name.GetStableHashCode(), value);
     public void Set(string name, long value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, float value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, bool value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, string value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, Vector3 value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, Quaternion value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, ZDOID value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, byte[] value) => Set(name.GetStableHashCode(), value);
 
     // ---- getters
     public int GetInt(int hash, int defaultValue = 0) => ints.TryGetValue(hash, out int v) ? v : defaultValue;
@@ -174,9 +169,6 @@ public class ZDO
     public Quaternion GetQuaternion(int hash, Quaternion defaultValue) => quats.TryGetValue(hash, out Quaternion v) ? v : defaultValue;
     public Quaternion GetQuaternion(string name, Quaternion defaultValue) => GetQuaternion(name.GetStableHashCode(), defaultValue);
     public byte[] GetByteArray(int hash, byte[] defaultValue = null) => bytes.TryGetValue(hash, out byte[] v) ? v : defaultValue;
-    public byte[] GetByteArray(string name, byte[] defaultValue = null) => GetByteArray(name.GetStableHashCode(), defaultValue);
-    public ZDOID GetZDOID(int hash) => ids.TryGetValue(hash, out ZDOID v) ? v : ZDOID.None;
-    public ZDOID GetZDOID(string name) => GetZDOID(name.GetStableHashCode());
 
     public override string ToString() => "ZDO " + m_uid + " prefab " + prefab;
 }

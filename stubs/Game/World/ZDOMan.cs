@@ -46,9 +46,6 @@ public class ZDOMan
         RemoveFromSector(zdo);
     }
 
-    public void ForceSendZDO(ZDOID id) { }
-    public void ForceSendZDO(long peerID, ZDOID id) { }
-
     // ---- zone index
     void AddToSector(ZDO zdo)
     {
@@ -157,14 +154,11 @@ public class ZNet : MonoBehaviour
     }
 
     public bool IsServer() => true;
-    public bool IsDedicated() => false;
-    public long GetUID() => ZDOMan.GetSessionID();
     public List<ZNetPeer> GetPeers() => m_peers;
     public ZNetPeer GetPeer(long uid) { foreach (ZNetPeer p in m_peers) if (p.m_uid == uid) return p; return null; }
     public bool LocalPlayerIsAdminOrHost() => true;
     public string GetWorldName() => m_world != null ? m_world.m_name : "";
     public double GetTimeSeconds() => m_netTime;
-    public DateTime GetTime() => new DateTime(2000, 1, 1).AddSeconds(m_netTime);
 
     public void SetReferencePosition(Vector3 pos) { m_referencePosition = pos; }
     /// <summary>The local player's position, else the last set reference position.</summary>
@@ -185,13 +179,7 @@ public class ZRoutedRpc
 
     public ZRoutedRpc() { instance = this; }
 
-    public void Register(string name, Action<long> f) => m_functions[name.GetStableHashCode()] = f;
     public void Register<T>(string name, Action<long, T> f) => m_functions[name.GetStableHashCode()] = f;
-    public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name.GetStableHashCode()] = f;
-    public void Register<T, U, V>(string name, Action<long, T, U, V> f) => m_functions[name.GetStableHashCode()] = f;
-    public void Register<T, U, V, B>(string name, Action<long, T, U, V, B> f) => m_functions[name.GetStableHashCode()] = f;
-
-    public void InvokeRoutedRPC(string methodName, params object[] parameters) => InvokeRoutedRPC(Everybody, methodName, parameters);
 
     /// <summary>The only peer is this one: Everybody and our own id are delivered here.</summary>
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters)
@@ -199,15 +187,6 @@ public class ZRoutedRpc
         if (targetPeerID != Everybody && targetPeerID != ZDOMan.GetSessionID()) return;
         if (m_functions.TryGetValue(methodName.GetStableHashCode(), out Delegate d))
             Call(d, ZDOMan.GetSessionID(), parameters);
-    }
-
-    /// <summary>Delivered to the RPC handlers of the object instance of targetZDO.</summary>
-    public void InvokeRoutedRPC(long targetPeerID, ZDOID targetZDO, string methodName, params object[] parameters)
-    {
-        if (targetZDO.IsNone()) { InvokeRoutedRPC(targetPeerID, methodName, parameters); return; }
-        GameObject go = ZNetScene.instance != null ? ZNetScene.instance.FindInstance(targetZDO) : null;
-        ZNetView nv = go ? go.GetComponent<ZNetView>() : null;
-        if (nv) nv.HandleRPC(methodName.GetStableHashCode(), ZDOMan.GetSessionID(), parameters);
     }
 
     /// <summary>Calls a handler (long sender, args...). ZPackage arguments are rewound for reading.</summary>

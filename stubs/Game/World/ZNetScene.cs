@@ -39,7 +39,6 @@ public class ZNetScene : MonoBehaviour
     // ---- prefabs
     public GameObject GetPrefab(string name) => GetPrefab(name.GetStableHashCode());
     public GameObject GetPrefab(int hash) => m_namedPrefabs.TryGetValue(hash, out GameObject go) ? go : null;
-    public int GetPrefabHash(GameObject go) => go ? Utils.GetPrefabName(go).GetStableHashCode() : 0;
 
     // ---- instances
     internal void AddInstance(ZDO zdo, ZNetView nview)
@@ -109,7 +108,6 @@ public class ZNetScene : MonoBehaviour
         return zs.IsZoneLoaded(zone);
     }
 
-    public bool InActiveArea(Vector2s zone, Vector3 refPoint) => ZoneSystem.InActiveArea(zone, ZoneSystem.GetZone(refPoint));
     public bool OutsideActiveArea(Vector3 point)
     {
         Vector3 refPos = ZNet.instance != null ? ZNet.instance.GetReferencePosition() : point;

@@ -24,25 +24,17 @@ public class ZPackage
 
     public void Clear() { stream.SetLength(0); stream.Position = 0; }
     public int Size() => (int)stream.Length;
-    public int GetPos() => (int)stream.Position;
-    public void SetPos(int pos) { stream.Position = pos; }
     public byte[] GetArray() { writer.Flush(); return stream.ToArray(); }
-    public string GetBase64() => Convert.ToBase64String(GetArray());
 
     public void Write(int v) => writer.Write(v);
-    public void Write(uint v) => writer.Write(v);
     public void Write(long v) => writer.Write(v);
-    public void Write(ulong v) => writer.Write(v);
     public void Write(float v) => writer.Write(v);
-    public void Write(double v) => writer.Write(v);
     public void Write(bool v) => writer.Write(v);
     public void Write(byte v) => writer.Write(v);
     public void Write(string v) => writer.Write(v ?? "");
     public void Write(Vector3 v) { writer.Write(v.x); writer.Write(v.y); writer.Write(v.z); }
-    public void Write(Quaternion v) { writer.Write(v.x); writer.Write(v.y); writer.Write(v.z); writer.Write(v.w); }
     public void Write(ZDOID v) { writer.Write(v.UserID); writer.Write(v.ID); }
     public void Write(byte[] v) { v = v ?? Array.Empty<byte>(); writer.Write(v.Length); writer.Write(v); }
-    public void Write(ZPackage pkg) => Write(pkg?.GetArray());
 
     public void WriteCompressed(ZPackage pkg)
     {
@@ -56,19 +48,14 @@ public class ZPackage
     }
 
     public int ReadInt() => reader.ReadInt32();
-    public uint ReadUInt() => reader.ReadUInt32();
     public long ReadLong() => reader.ReadInt64();
-    public ulong ReadULong() => reader.ReadUInt64();
     public float ReadSingle() => reader.ReadSingle();
-    public double ReadDouble() => reader.ReadDouble();
     public bool ReadBool() => reader.ReadBoolean();
     public byte ReadByte() => reader.ReadByte();
     public string ReadString() => reader.ReadString();
     public Vector3 ReadVector3() => new Vector3(reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle());
-    public Quaternion ReadQuaternion() => new Quaternion(reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle());
     public ZDOID ReadZDOID() => new ZDOID(reader.ReadInt64(), reader.ReadUInt32());
     public byte[] ReadByteArray() { int n = reader.ReadInt32(); return reader.ReadBytes(n); }
-    public ZPackage ReadPackage() => new ZPackage(ReadByteArray());
 
     public ZPackage ReadCompressedPackage()
     {

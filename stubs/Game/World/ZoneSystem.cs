@@ -109,8 +109,6 @@ public class ZoneSystem : MonoBehaviour
         return Math.Abs(zone.x - refCenterZone.x) <= n && Math.Abs(zone.y - refCenterZone.y) <= n;
     }
 
-    public static bool InActiveArea(Vector2s zone, Vector3 refPoint) => InActiveArea(zone, GetZone(refPoint));
-
     /// <summary>A zone is loaded while its heightmap exists.</summary>
     public bool IsZoneLoaded(Vector2s zone) => m_zones.ContainsKey(zone);
     public bool IsZoneLoaded(Vector3 point) => IsZoneLoaded(GetZone(point));
@@ -281,18 +279,6 @@ public class ZoneSystem : MonoBehaviour
         normal = Vector3.Cross(new Vector3(0f, hz - h, 0.5f), new Vector3(0.5f, hx - h, 0f)).normalized;
         p.y = h;
         return true;
-    }
-
-    /// <summary>Height of the first solid surface below p (pieces and ground), via the physics raycast.</summary>
-    public bool FindFloor(Vector3 p, out float height)
-    {
-        if (Physics.Raycast(p + Vector3.up, Vector3.down, out RaycastHit hit, 1000f, LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "terrain")))
-        {
-            height = hit.point.y;
-            return true;
-        }
-        height = -10000f;
-        return false;
     }
 
     // ---------------------------------------------------------------- global keys
