@@ -48,7 +48,9 @@ namespace ValheimAnno.Tests
             {
                 DevTools.InstantBuild = instant; DevTools.FreeBuild = free;
                 var bids = built.Where(b => b != null).Select(b => b.Bid).ToList();
-                foreach (ZDO z in Roster.SoldierZdos.Where(z => z.IsValid() && bids.Contains(z.GetInt("anno_hbid", 0))).ToList())
+                // the census lists soldiers up to 3 s late: a tower's second archer may be newer
+                var theirs = Roster.SoldierZdos.Concat(Soldier.All.Where(x => x != null).Select(x => x.GetComponent<ZNetView>().GetZDO()));
+                foreach (ZDO z in theirs.Where(z => z != null && z.IsValid() && bids.Contains(z.GetInt("anno_hbid", 0))).Distinct().ToList())
                 {
                     ZNetView nv = ZNetScene.instance.FindInstance(z);
                     if (nv != null) ZNetScene.instance.Destroy(nv.gameObject); else ZDOMan.instance.DestroyZDO(z);
