@@ -126,7 +126,9 @@ namespace ValheimAnno.Tests
             WorldSave data = AnnoWorld.Data;
             float hx = data.HomeX, hz = data.HomeZ, scale = Ships.TimeScale, knowledge = data.Knowledge, total = data.KnowledgeTotal;
             bool hs = data.HomeSet, instant = DevTools.InstantBuild, free = DevTools.FreeBuild, barter = data.Techs.Contains("barter");
-            int ships = Ships.All.Count, queued = data.ShipQueue.Count;
+            bool seaDone = data.SeaClansDone;
+            for (int f = 0; f < 600 && !data.SitesMade; f++) GameFixture.Frames(1);
+            int ships = Ships.All.Count, queued = data.ShipQueue.Count, sites = Sites.All.Count;
             List<KV> store = data.Store, had = store.Select(kv => new KV(kv.K, kv.V)).ToList();
             var built = new List<Ledger.Entry>();
             Settler wright = null;
@@ -198,7 +200,9 @@ namespace ValheimAnno.Tests
                 Ships.TimeScale = scale;
                 data.Techs.Remove("barter");
                 if (barter) data.Techs.Add("barter");
-                Sites.All.Remove(site);
+                // the harbour also brings the sea clans of this coast
+                Sites.All.RemoveRange(sites, Sites.All.Count - sites);
+                data.SeaClansDone = seaDone;
                 data.Knowledge = knowledge; data.KnowledgeTotal = total;
                 Ships.All.RemoveRange(ships, Ships.All.Count - ships);
                 data.ShipQueue.RemoveRange(queued, data.ShipQueue.Count - queued);

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
+using UnityEngine.InputSystem;
 using Xunit;
 
 namespace ValheimAnno.Tests
@@ -75,17 +76,108 @@ namespace ValheimAnno.Tests
             Assert.Equal("The ship is on war duty", Ships.ScrapRefusal(ship));
         }
 
+        [Fact]
+        public void AHarbourNearTheStartBringsASeaClanThatAShipTradesWith()
+        {
+            for (int f = 0; f < 600 && !AnnoWorld.Data.SitesMade; f++) GameFixture.Frames(1);
+            Vector3 me = Player.m_localPlayer.transform.position;
+            WorldSave data = AnnoWorld.Data;
+            float hx = data.HomeX, hz = data.HomeZ, scale = Ships.TimeScale, knowledge = data.Knowledge, total = data.KnowledgeTotal;
+            bool hs = data.HomeSet, instant = DevTools.InstantBuild, free = DevTools.FreeBuild, barter = data.Techs.Contains("barter"),
+                 seaDone = data.SeaClansDone, active = AnnoMode.Active;
+            int ships = Ships.All.Count, sites = Sites.All.Count;
+            List<KV> store = data.Store, had = store.Select(kv => new KV(kv.K, kv.V)).ToList();
+            var built = new List<Ledger.Entry>();
+            Settler wright = null;
+            DevTools.InstantBuild = DevTools.FreeBuild = true;
+            data.SeaClansDone = false;
+            try
+            {
+                Vector3 harbour = GameFixture.BuildAtCoast(BType.Hafen, me), yard = GameFixture.BuildAtCoast(BType.Werft, me);
+                AnnoMode.RemoteTeleport(harbour);
+                for (int f = 0; f < 150 && built.Count < 2; f++)
+                {
+                    GameFixture.Frames(1);
+                    built = new[] { Ledger.Of(BType.Hafen).FirstOrDefault(x => (x.Pos - harbour).magnitude < 40f),
+                                    Ledger.Of(BType.Werft).FirstOrDefault(x => (x.Pos - yard).magnitude < 40f) }
+                        .Where(x => x?.Live != null).ToList();
+                }
+                Assert.Equal(2, built.Count);
+
+                // Once the sea before the harbour is charted, seafarers settle on its coast and the
+                // first of them sails in.
+                for (int f = 0; f < 900 && Sites.All.Count == sites; f++) GameFixture.Frames(1);
+                SiteData clan = Assert.IsType<SiteData>(Sites.All.ElementAtOrDefault(sites));
+                Assert.Equal(Sites.Clan, clan.Kind);
+                Assert.True(clan.Discovered);
+                Assert.Contains("Seafarers from " + clan.Name + " sailed into your harbor – they want to trade [Open]", AnnoMode.NotesText());
+
+                // A raft from the yard; its panel takes the clan as partner and starts the route.
+                Ships.TimeScale = 20f;
+                Assert.Null(Ships.Order(0));
+                Settler.Spawn(built[1].Live);
+                wright = UnityEngine.Object.FindObjectsOfType<Settler>().Single(x => x.HutBid == built[1].Bid);
+                for (int f = 0; f < 900 && Ships.All.Count == ships; f++) GameFixture.Frames(1);
+                ShipData ship = Assert.Single(Ships.All.Skip(ships));
+                data.Techs.Add("barter");
+                if (!active) GameFixture.Key(Key.F7);
+                AnnoMode.OpenShip(ship.Id);
+                GameFixture.Frames(1);
+                for (int i = 0; i < 12 && ship.Site != clan.Id; i++) Click(">");
+                Assert.Equal(clan.Id, ship.Site);
+                string good = Assert.Single(ship.Import).K;
+                int had0 = Economy.Count(good);
+                Click("Start route");
+                Assert.True(ship.Active);
+                for (int f = 0; f < 3000 && ship.Trips == 0; f++) GameFixture.Frames(1);
+                Assert.StartsWith("At " + clan.Name + ": ", ship.Last);
+                Assert.True(Economy.Count(good) > had0, "the hold brought " + good + " home");
+            }
+            finally
+            {
+                if (!active && AnnoMode.Active) GameFixture.Key(Key.F7);
+                DevTools.InstantBuild = instant;
+                DevTools.FreeBuild = free;
+                Ships.TimeScale = scale;
+                data.Techs.Remove("barter");
+                if (barter) data.Techs.Add("barter");
+                Sites.All.RemoveRange(sites, Sites.All.Count - sites);
+                data.SeaClansDone = seaDone;
+                data.Knowledge = knowledge; data.KnowledgeTotal = total;
+                Ships.All.RemoveRange(ships, Ships.All.Count - ships);
+                if (wright != null) ZNetScene.instance.Destroy(wright.gameObject);
+                foreach (var e in built) if (e.Live != null) HouseGen.Demolish(e.Live.gameObject, false);
+                GameFixture.Frames(40);
+                AnnoMode.RemoteTeleport(me);
+                GameFixture.Frames(20);
+                data.HomeX = hx; data.HomeZ = hz; data.HomeSet = hs;
+                store.Clear(); store.AddRange(had);
+            }
+        }
+
+        /// <summary>Clicks the first control drawn with exactly this text.</summary>
+        static void Click(string text)
+        {
+            Rect b = GUIRecorder.LastFrame.First(r => r.Text == text).Rect;
+            Mouse.current.SetPosition(new Vector2(b.center.x, Screen.height - b.center.y));
+            GameFixture.Frames(1);
+            Mouse.current.SetButton(0, true); GameFixture.Frames(1);
+            Mouse.current.SetButton(0, false); GameFixture.Frames(2);
+        }
+
         /// <summary>
         /// Builds t (instantly) where a ray from the player first meets deep water and the shore
         /// 18 m from there takes it, with the player moved there so its zones are live; then runs
-        /// check, tears the building down and puts the player and the colony's home back.
+        /// check, tears the building down and puts the player, the colony's home and the sites back.
         /// </summary>
         static void AtCoast(BType t, Action<Ledger.Entry> check)
         {
             Vector3 me = Player.m_localPlayer.transform.position;
             WorldSave data = AnnoWorld.Data;
             float hx = data.HomeX, hz = data.HomeZ; bool hs = data.HomeSet;
-            bool instant = DevTools.InstantBuild;
+            bool instant = DevTools.InstantBuild, seaDone = data.SeaClansDone;
+            for (int f = 0; f < 600 && !data.SitesMade; f++) GameFixture.Frames(1);
+            int sites = Sites.All.Count;
             DevTools.InstantBuild = true;
             Vector3 at = GameFixture.BuildAtCoast(t, me);
             AnnoMode.RemoteTeleport(at);
@@ -109,6 +201,9 @@ namespace ValheimAnno.Tests
                 AnnoMode.RemoteTeleport(me);
                 GameFixture.Frames(20);     // a teleport blocks the next one for half a second
                 data.HomeX = hx; data.HomeZ = hz; data.HomeSet = hs;
+                // a harbour's charted sea brings sea clans
+                Sites.All.RemoveRange(sites, Sites.All.Count - sites);
+                data.SeaClansDone = seaDone;
             }
         }
     }

@@ -34,6 +34,8 @@ public class WorldGenerator
     public const float worldSize = 10000f;
     public const float waterEdge = 10500f;
     const float ZoneSize = 64f;
+    /// <summary>The continent value of the shore line: below it is the Ocean biome.</summary>
+    const float OceanLevel = 0.02f;
 
     static WorldGenerator m_instance;
     public static WorldGenerator instance => m_instance;
@@ -79,7 +81,7 @@ public class WorldGenerator
     // ------------------------------------------------------------------ biomes
     public Heightmap.Biome GetBiome(Vector3 point) => GetBiome(point.x, point.z);
 
-    public Heightmap.Biome GetBiome(float wx, float wy, float oceanLevel = 0.02f, bool waterAlwaysOcean = false)
+    public Heightmap.Biome GetBiome(float wx, float wy, float oceanLevel = OceanLevel, bool waterAlwaysOcean = false)
     {
         float d = Mathf.Sqrt(wx * wx + wy * wy);
         if (d > waterEdge) return Heightmap.Biome.Ocean;
@@ -112,8 +114,10 @@ public class WorldGenerator
     /// <summary>The shape shared by every biome: continent level plus mountains.</summary>
     public float GetBaseHeight(float wx, float wy, bool menuTerrain = false)
     {
-        float c = Continent(wx, wy);
-        float h = waterLevel + (c > 0f ? c * 30f : c * 60f);
+        float c = Continent(wx, wy), s = c - OceanLevel;
+        // the shore: the beach climbs a few metres within some 40 m of the water, and the sea floor
+        // falls away as fast (a few steps of wading, then swimming)
+        float h = waterLevel + (s > 0f ? s * 30f + 4f * s / (s + 0.01f) : s * 60f + 7f * s / (0.008f - s));
         if (c > 0.2f)
         {
             float m = Mathf.Clamp01((MountainField(wx, wy) - 0.55f) / 0.25f);
@@ -145,9 +149,10 @@ public class WorldGenerator
         }
     }
 
-    float GetOceanHeight(float wx, float wy, float b) => Mathf.Min(b, waterLevel + 0.5f) - 2f + Detail(wx, wy, 0.01f) * 2f;
-    // land biomes: a share of the shared shape above the sea plus their own roughness
-    float Land(float b, float share) => waterLevel + Mathf.Max(0f, b - waterLevel) * share;
+    float GetOceanHeight(float wx, float wy, float b) => b - 1f + Detail(wx, wy, 0.01f) * 2f;
+    // land biomes: the beach (the shared shape's first 3 m over the sea) whole, a share of the rest
+    // plus their own roughness; below the sea (a corner of the blend off the shore) the sea floor
+    float Land(float b, float share) => b < waterLevel + 3f ? b : waterLevel + 3f + (b - waterLevel - 3f) * share;
     float GetMeadowsHeight(float wx, float wy, float b) => Land(b, 0.4f) + 1.5f + Detail(wx, wy, 0.008f) * 2.5f;
     float GetForestHeight(float wx, float wy, float b) => Land(b, 0.6f) + 2.5f + Detail(wx, wy, 0.01f) * 5f;
     float GetPlainsHeight(float wx, float wy, float b) => Land(b, 0.3f) + 1.5f + Detail(wx, wy, 0.006f) * 1.5f;
