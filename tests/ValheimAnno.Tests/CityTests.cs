@@ -11,14 +11,7 @@ namespace ValheimAnno.Tests
     {
         public CityTests(GameFixture game) { }
 
-        static void Click(Func<GUIRecord, bool> which)
-        {
-            Rect b = GUIRecorder.LastFrame.Last(which).Rect;
-            Mouse.current.SetPosition(new Vector2(b.center.x, Screen.height - b.center.y));
-            GameFixture.Frames(1);
-            Mouse.current.SetButton(0, true); GameFixture.Frames(1);
-            Mouse.current.SetButton(0, false); GameFixture.Frames(2);
-        }
+        static void Click(Func<GUIRecord, bool> which) => GameFixture.Click(GUIRecorder.LastFrame.Last(which).Rect);
 
         [Fact]
         public void TheFirstWarehouseGetsItsVillageZone()

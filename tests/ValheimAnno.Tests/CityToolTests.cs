@@ -21,27 +21,17 @@ namespace ValheimAnno.Tests
         static Vector3 Right => Vector3.Cross(Vector3.up, Fwd);
         static Vector3 OnGround(Vector3 p) { p.y = Util.Ground(p); return p; }
 
-        static void ClickAt(Vector2 at)
-        {
-            Mouse.current.SetPosition(at);
-            GameFixture.Frames(1);
-            Mouse.current.SetButton(0, true); GameFixture.Frames(1);
-            Mouse.current.SetButton(0, false); GameFixture.Frames(2);
-        }
-
-        static void ClickGui(Rect r) => ClickAt(new Vector2(r.center.x, Screen.height - r.center.y));
-        static void Click(string text) => ClickGui(GUIRecorder.LastFrame.First(r => r.Text == text).Rect);
         static void ClickNamed(string name)
         {
             Rect r = AnnoMode.Named[name];
-            ClickGui(new Rect(r.x * UI.S, r.y * UI.S, r.width * UI.S, r.height * UI.S));
+            GameFixture.Click(new Rect(r.x * UI.S, r.y * UI.S, r.width * UI.S, r.height * UI.S));
         }
 
         static void ClickGround(Vector3 p)
         {
             Vector3 s = Cam.WorldToScreenPoint(p);
             Assert.True(s.z > 0f && s.y > Screen.height * 0.55f && s.y < Screen.height * 0.9f, "ground point off the free screen: " + s);
-            ClickAt(new Vector2(s.x, s.y));
+            GameFixture.ClickAt(new Vector2(s.x, s.y));
         }
 
         static Vector3 Centre(AnnoBuilding b) { HouseGen.CenterOf(b, out Vector3 c, out _); return c; }
@@ -161,11 +151,11 @@ namespace ValheimAnno.Tests
                     // Short of the goods the button does nothing.
                     var cost2 = Levels.Cost(hut.Def, 2);
                     Assert.StartsWith("Missing: ", Levels.Blocker(hut));
-                    Click("Upgrade to Lv 2");
+                    GameFixture.Click("Upgrade to Lv 2");
                     Assert.Equal(1, Levels.Of(hut));
 
                     foreach (var kv in cost2) Economy.AddAll(kv.Key, kv.Value);
-                    Click("Upgrade to Lv 2");
+                    GameFixture.Click("Upgrade to Lv 2");
                     Assert.Equal(2, Levels.Of(hut));
                     Assert.All(cost2, kv => Assert.Equal(0, Economy.Count(kv.Key)));
                     for (int f = 0; f < 300 && HouseGen.GroupViews(hut.gameObject, grp).Count < before.Count + 2; f++) GameFixture.Frames(1);
@@ -181,7 +171,7 @@ namespace ValheimAnno.Tests
                     var cost3 = Levels.Cost(hut.Def, 3);
                     foreach (var kv in cost3) Economy.AddAll(kv.Key, kv.Value);
                     GameFixture.Frames(2);
-                    Click("Upgrade to Lv 3");
+                    GameFixture.Click("Upgrade to Lv 3");
                     Assert.All(cost3, kv => Assert.Equal(0, Economy.Count(kv.Key)));
                     hut = Await(() => AnnoBuilding.All.FirstOrDefault(b => b != null && b.Valid && b.Group == grp && !HouseGen.Building(grp)));
                     Assert.Equal(3, Levels.Of(hut));
@@ -219,7 +209,7 @@ namespace ValheimAnno.Tests
 
                     AnnoMode.Instance.RemoteSelect(hut);
                     GameFixture.Frames(2);
-                    Click("Duplicate");
+                    GameFixture.Click("Duplicate");
                     ClickGround(copyTo);
                     AnnoBuilding copy = Await(() => Near(BType.Holzfaeller, copyTo));
                     made.Add(copy);
@@ -230,7 +220,7 @@ namespace ValheimAnno.Tests
 
                     AnnoMode.Instance.RemoteSelect(hut);
                     GameFixture.Frames(2);
-                    Click("Move");
+                    GameFixture.Click("Move");
                     ClickGround(moveTo);
                     AnnoBuilding moved = Await(() => Near(BType.Holzfaeller, moveTo));
                     made.Add(moved);

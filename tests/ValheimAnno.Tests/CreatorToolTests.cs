@@ -40,7 +40,6 @@ namespace ValheimAnno.Tests
             Mouse.current.SetButton(0, true); GameFixture.Frames(frames);
             Mouse.current.SetButton(0, false); GameFixture.Frames(2);
         }
-        static void Click(string text) { Rect r = GUIRecorder.LastFrame.First(c => c.Text == text).Rect; Press(new Vector2(r.center.x, Screen.height - r.center.y), 1); }
         static Vector2 OnScreen(Vector3 p) { p.y = Util.Ground(p); Vector3 s = Camera.main.WorldToScreenPoint(p); return new Vector2(s.x, s.y); }
 
         [Fact]
@@ -59,13 +58,13 @@ namespace ValheimAnno.Tests
                 along.y = 0f; along.Normalize();
                 float[] Path() => Enumerable.Range(0, 11).Select(i => Util.Ground(mid + along * (2 * i - 10))).ToArray();
                 float[] before = Path();
-                Click("Paths & roads"); Click("Dirt path");
+                GameFixture.Click("Paths & roads"); GameFixture.Click("Dirt path");
                 foreach (float s in new[] { -10f, 0f, 10f }) Press(OnScreen(mid + along * s), 1);
                 GameFixture.Key(Key.Enter);
                 GameFixture.Frames(15);
                 float[] laid = Path();
                 // 18 strokes of the 6 m brush on the path, each fitted a moment after it ends
-                Click("Sculpt"); Click("Raise");
+                GameFixture.Click("Sculpt"); GameFixture.Click("Raise");
                 float rose = 0f;
                 for (int i = 0; i < 18; i++)
                 {

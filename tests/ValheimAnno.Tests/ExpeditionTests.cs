@@ -122,46 +122,26 @@ namespace ValheimAnno.Tests
         [Fact]
         public void AShipFromTheYardSailsATradeRouteAndComesHome()
         {
-            Vector3 me = Player.m_localPlayer.transform.position;
             WorldSave data = AnnoWorld.Data;
-            float hx = data.HomeX, hz = data.HomeZ, scale = Ships.TimeScale, knowledge = data.Knowledge, total = data.KnowledgeTotal;
-            bool hs = data.HomeSet, instant = DevTools.InstantBuild, free = DevTools.FreeBuild, barter = data.Techs.Contains("barter");
-            bool seaDone = data.SeaClansDone;
-            for (int f = 0; f < 600 && !data.SitesMade; f++) GameFixture.Frames(1);
-            int ships = Ships.All.Count, queued = data.ShipQueue.Count, sites = Sites.All.Count;
-            List<KV> store = data.Store, had = store.Select(kv => new KV(kv.K, kv.V)).ToList();
-            var built = new List<Ledger.Entry>();
-            Settler wright = null;
-            SiteData site = null;
-            DevTools.InstantBuild = DevTools.FreeBuild = true;
-            try
+            int ships = Ships.All.Count, queued = data.ShipQueue.Count;
+            List<KV> store = data.Store;
+            GameFixture.AtHarbourAndYard((harbour, yard) =>
             {
-                Vector3 harbour = GameFixture.BuildAtCoast(BType.Hafen, me), yard = GameFixture.BuildAtCoast(BType.Werft, me);
-                AnnoMode.RemoteTeleport(harbour);
-                for (int f = 0; f < 150 && built.Count < 2; f++)
-                {
-                    GameFixture.Frames(1);
-                    built = new[] { Ledger.Of(BType.Hafen).FirstOrDefault(x => (x.Pos - harbour).magnitude < 40f),
-                                    Ledger.Of(BType.Werft).FirstOrDefault(x => (x.Pos - yard).magnitude < 40f) }
-                        .Where(x => x?.Live != null).ToList();
-                }
-                Assert.Equal(2, built.Count);
-
                 // The order is built once a shipwright works at the yard, and launched at the harbour.
                 Ships.TimeScale = 20f;
                 Assert.Null(Ships.Order(0));
                 Assert.Equal("Raft: waiting for a shipwright", Ships.YardStatus);
-                Settler.Spawn(built[1].Live);
-                wright = UnityEngine.Object.FindObjectsOfType<Settler>().Single(x => x.HutBid == built[1].Bid);
+                Settler.Spawn(yard.Live);
+                Assert.Single(UnityEngine.Object.FindObjectsOfType<Settler>(), x => x.HutBid == yard.Bid);
                 for (int f = 0; f < 900 && Ships.All.Count == ships; f++) GameFixture.Frames(1);
                 ShipData ship = Assert.Single(Ships.All.Skip(ships));
                 Assert.Equal(queued, data.ShipQueue.Count);
-                Assert.Equal((0, built[0].Bid), (ship.Phase, ship.Home));
+                Assert.Equal((0, harbour.Bid), (ship.Phase, ship.Home));
 
                 // A clan on this sea's coast, with a port: the hold takes wood there and brings their honey.
                 for (int f = 0; f < 900 && !Coast.BasinReady; f++) GameFixture.Frames(1);
-                Vector3 berth = Ships.Harbors().Single(h => h.E.Z == built[0].Z).Berth, port = Vector3.zero;
-                site = new SiteData { Id = -4712, Kind = Sites.Clan, Name = "Testvik", Makes = { "Honey" } };
+                Vector3 berth = Ships.Harbors().Single(h => h.E.Z == harbour.Z).Berth, port = Vector3.zero;
+                SiteData site = new SiteData { Id = -4712, Kind = Sites.Clan, Name = "Testvik", Makes = { "Honey" } };
                 AnnoWorld.Add(site.Stock, "Coins", 1000);
                 AnnoWorld.Add(site.Stock, "Honey", 30);
                 Vector3 shore = Coast.ShoreSpots(berth, 300f, 1500f).First(x => { site.X = x.x; site.Z = x.z; return Coast.Port(site, out port); });
@@ -192,28 +172,7 @@ namespace ValheimAnno.Tests
                 Assert.True(ship.Profit > 0);
                 Assert.Equal(honey + 3, Economy.Count("Honey"));
                 Assert.Empty(ship.Cargo.Where(kv => kv.K != "Coins"));
-            }
-            finally
-            {
-                DevTools.InstantBuild = instant;
-                DevTools.FreeBuild = free;
-                Ships.TimeScale = scale;
-                data.Techs.Remove("barter");
-                if (barter) data.Techs.Add("barter");
-                // the harbour also brings the sea clans of this coast
-                Sites.All.RemoveRange(sites, Sites.All.Count - sites);
-                data.SeaClansDone = seaDone;
-                data.Knowledge = knowledge; data.KnowledgeTotal = total;
-                Ships.All.RemoveRange(ships, Ships.All.Count - ships);
-                data.ShipQueue.RemoveRange(queued, data.ShipQueue.Count - queued);
-                if (wright != null) ZNetScene.instance.Destroy(wright.gameObject);
-                foreach (var e in built) if (e.Live != null) HouseGen.Demolish(e.Live.gameObject, false);
-                GameFixture.Frames(40);
-                AnnoMode.RemoteTeleport(me);
-                GameFixture.Frames(20);
-                data.HomeX = hx; data.HomeZ = hz; data.HomeSet = hs;
-                store.Clear(); store.AddRange(had);
-            }
+            });
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using BepInEx;
@@ -62,6 +63,79 @@ namespace ValheimAnno.Tests
             Assert.StartsWith("building", said);
             return at;
         }
+
+        /// <summary>
+        /// Builds a harbour and a shipyard at the coast (instantly, for free), moves the player
+        /// there and runs body with both; then tears them down with the yard's workers and puts
+        /// back the view, ships, orders, sites, sea clans, knowledge, barter, the store, the
+        /// colony's home and the player. The harbour's charted sea brings this coast's sea clans.
+        /// </summary>
+        public static void AtHarbourAndYard(Action<Ledger.Entry, Ledger.Entry> body)
+        {
+            for (int f = 0; f < 600 && !AnnoWorld.Data.SitesMade; f++) Frames(1);
+            Vector3 me = Player.m_localPlayer.transform.position;
+            WorldSave data = AnnoWorld.Data;
+            float hx = data.HomeX, hz = data.HomeZ, scale = Ships.TimeScale, knowledge = data.Knowledge, total = data.KnowledgeTotal;
+            bool hs = data.HomeSet, instant = DevTools.InstantBuild, free = DevTools.FreeBuild, barter = data.Techs.Contains("barter"),
+                 seaDone = data.SeaClansDone, active = AnnoMode.Active;
+            int ships = Ships.All.Count, queued = data.ShipQueue.Count, sites = Sites.All.Count;
+            List<KV> store = data.Store, had = store.Select(kv => new KV(kv.K, kv.V)).ToList();
+            var built = new List<Ledger.Entry>();
+            DevTools.InstantBuild = DevTools.FreeBuild = true;
+            data.SeaClansDone = false;
+            try
+            {
+                Vector3 harbour = BuildAtCoast(BType.Hafen, me), yard = BuildAtCoast(BType.Werft, me);
+                AnnoMode.RemoteTeleport(harbour);
+                for (int f = 0; f < 150 && built.Count < 2; f++)
+                {
+                    Frames(1);
+                    built = new[] { Ledger.Of(BType.Hafen).FirstOrDefault(x => (x.Pos - harbour).magnitude < 40f),
+                                    Ledger.Of(BType.Werft).FirstOrDefault(x => (x.Pos - yard).magnitude < 40f) }
+                        .Where(x => x?.Live != null).ToList();
+                }
+                Assert.Equal(2, built.Count);
+                body(built[0], built[1]);
+            }
+            finally
+            {
+                if (!active && AnnoMode.Active) Key(UnityEngine.InputSystem.Key.F7);
+                DevTools.InstantBuild = instant;
+                DevTools.FreeBuild = free;
+                Ships.TimeScale = scale;
+                data.Techs.Remove("barter");
+                if (barter) data.Techs.Add("barter");
+                Sites.All.RemoveRange(sites, Sites.All.Count - sites);
+                data.SeaClansDone = seaDone;
+                data.Knowledge = knowledge; data.KnowledgeTotal = total;
+                Ships.All.RemoveRange(ships, Ships.All.Count - ships);
+                data.ShipQueue.RemoveRange(queued, data.ShipQueue.Count - queued);
+                if (built.Count == 2)
+                    foreach (Settler s in UnityEngine.Object.FindObjectsOfType<Settler>().Where(x => x.HutBid == built[1].Bid).ToList())
+                        ZNetScene.instance.Destroy(s.gameObject);
+                foreach (var e in built) if (e.Live != null) HouseGen.Demolish(e.Live.gameObject, false);
+                Frames(40);     // the ledger drops them within a second
+                AnnoMode.RemoteTeleport(me);
+                Frames(20);     // a teleport blocks the next one for half a second
+                data.HomeX = hx; data.HomeZ = hz; data.HomeSet = hs;
+                store.Clear(); store.AddRange(had);
+            }
+        }
+
+        /// <summary>The left button pressed on a screen point (counted from the bottom) and released.</summary>
+        public static void ClickAt(Vector2 at)
+        {
+            Mouse.current.SetPosition(at);
+            Frames(1);
+            Mouse.current.SetButton(0, true); Frames(1);
+            Mouse.current.SetButton(0, false); Frames(2);
+        }
+
+        /// <summary>Clicks the middle of a control's rect (GUI rects count from the top).</summary>
+        public static void Click(Rect r) => ClickAt(new Vector2(r.center.x, UnityEngine.Screen.height - r.center.y));
+
+        /// <summary>Clicks the first control drawn in the last frame with exactly this text.</summary>
+        public static void Click(string text) => Click(GUIRecorder.LastFrame.First(r => r.Text == text).Rect);
 
         /// <summary>The texts of the IMGUI controls drawn in the last frame.</summary>
         public static string[] Screen() => GUIRecorder.LastFrame.Select(r => r.Text).Where(t => t.Length > 0).ToArray();

@@ -45,15 +45,6 @@ namespace ValheimAnno.Tests
             return p;
         }
 
-        static void Click(string text)
-        {
-            Rect b = GUIRecorder.LastFrame.First(r => r.Text == text).Rect;
-            Mouse.current.SetPosition(new Vector2(b.center.x, Screen.height - b.center.y));
-            GameFixture.Frames(1);
-            Mouse.current.SetButton(0, true); GameFixture.Frames(1);
-            Mouse.current.SetButton(0, false); GameFixture.Frames(2);
-        }
-
         [Fact]
         public void AnotherColonysHelloIsKeptAndItsAllianceOfferIsTakenOnlyFromItsOwnSession()
         {
@@ -73,7 +64,7 @@ namespace ValheimAnno.Tests
                 From(Peer, Diplo.Rpc, Request("ally?"));
                 GameFixture.Frames(2);
                 Assert.Contains("Tester offers you an alliance", GameFixture.Screen());
-                Click("Accept");
+                GameFixture.Click("Accept");
                 Assert.True(Diplo.Allied(Col.Me, Them));
                 Assert.Contains(AnnoWorld.Data.Relations, r => r.K == Them.ToString() && r.V == (int)Diplo.Stance.Ally);
 

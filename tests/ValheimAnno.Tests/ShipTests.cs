@@ -80,30 +80,9 @@ namespace ValheimAnno.Tests
         public void AHarbourNearTheStartBringsASeaClanThatAShipTradesWith()
         {
             for (int f = 0; f < 600 && !AnnoWorld.Data.SitesMade; f++) GameFixture.Frames(1);
-            Vector3 me = Player.m_localPlayer.transform.position;
-            WorldSave data = AnnoWorld.Data;
-            float hx = data.HomeX, hz = data.HomeZ, scale = Ships.TimeScale, knowledge = data.Knowledge, total = data.KnowledgeTotal;
-            bool hs = data.HomeSet, instant = DevTools.InstantBuild, free = DevTools.FreeBuild, barter = data.Techs.Contains("barter"),
-                 seaDone = data.SeaClansDone, active = AnnoMode.Active;
             int ships = Ships.All.Count, sites = Sites.All.Count;
-            List<KV> store = data.Store, had = store.Select(kv => new KV(kv.K, kv.V)).ToList();
-            var built = new List<Ledger.Entry>();
-            Settler wright = null;
-            DevTools.InstantBuild = DevTools.FreeBuild = true;
-            data.SeaClansDone = false;
-            try
+            GameFixture.AtHarbourAndYard((harbour, yard) =>
             {
-                Vector3 harbour = GameFixture.BuildAtCoast(BType.Hafen, me), yard = GameFixture.BuildAtCoast(BType.Werft, me);
-                AnnoMode.RemoteTeleport(harbour);
-                for (int f = 0; f < 150 && built.Count < 2; f++)
-                {
-                    GameFixture.Frames(1);
-                    built = new[] { Ledger.Of(BType.Hafen).FirstOrDefault(x => (x.Pos - harbour).magnitude < 40f),
-                                    Ledger.Of(BType.Werft).FirstOrDefault(x => (x.Pos - yard).magnitude < 40f) }
-                        .Where(x => x?.Live != null).ToList();
-                }
-                Assert.Equal(2, built.Count);
-
                 // Once the sea before the harbour is charted, seafarers settle on its coast and the
                 // first of them sails in.
                 for (int f = 0; f < 900 && Sites.All.Count == sites; f++) GameFixture.Frames(1);
@@ -115,54 +94,24 @@ namespace ValheimAnno.Tests
                 // A raft from the yard; its panel takes the clan as partner and starts the route.
                 Ships.TimeScale = 20f;
                 Assert.Null(Ships.Order(0));
-                Settler.Spawn(built[1].Live);
-                wright = UnityEngine.Object.FindObjectsOfType<Settler>().Single(x => x.HutBid == built[1].Bid);
+                Settler.Spawn(yard.Live);
+                Assert.Single(UnityEngine.Object.FindObjectsOfType<Settler>(), x => x.HutBid == yard.Bid);
                 for (int f = 0; f < 900 && Ships.All.Count == ships; f++) GameFixture.Frames(1);
                 ShipData ship = Assert.Single(Ships.All.Skip(ships));
-                data.Techs.Add("barter");
-                if (!active) GameFixture.Key(Key.F7);
+                AnnoWorld.Data.Techs.Add("barter");
+                if (!AnnoMode.Active) GameFixture.Key(Key.F7);
                 AnnoMode.OpenShip(ship.Id);
                 GameFixture.Frames(1);
-                for (int i = 0; i < 12 && ship.Site != clan.Id; i++) Click(">");
+                for (int i = 0; i < 12 && ship.Site != clan.Id; i++) GameFixture.Click(">");
                 Assert.Equal(clan.Id, ship.Site);
                 string good = Assert.Single(ship.Import).K;
                 int had0 = Economy.Count(good);
-                Click("Start route");
+                GameFixture.Click("Start route");
                 Assert.True(ship.Active);
                 for (int f = 0; f < 3000 && ship.Trips == 0; f++) GameFixture.Frames(1);
                 Assert.StartsWith("At " + clan.Name + ": ", ship.Last);
                 Assert.True(Economy.Count(good) > had0, "the hold brought " + good + " home");
-            }
-            finally
-            {
-                if (!active && AnnoMode.Active) GameFixture.Key(Key.F7);
-                DevTools.InstantBuild = instant;
-                DevTools.FreeBuild = free;
-                Ships.TimeScale = scale;
-                data.Techs.Remove("barter");
-                if (barter) data.Techs.Add("barter");
-                Sites.All.RemoveRange(sites, Sites.All.Count - sites);
-                data.SeaClansDone = seaDone;
-                data.Knowledge = knowledge; data.KnowledgeTotal = total;
-                Ships.All.RemoveRange(ships, Ships.All.Count - ships);
-                if (wright != null) ZNetScene.instance.Destroy(wright.gameObject);
-                foreach (var e in built) if (e.Live != null) HouseGen.Demolish(e.Live.gameObject, false);
-                GameFixture.Frames(40);
-                AnnoMode.RemoteTeleport(me);
-                GameFixture.Frames(20);
-                data.HomeX = hx; data.HomeZ = hz; data.HomeSet = hs;
-                store.Clear(); store.AddRange(had);
-            }
-        }
-
-        /// <summary>Clicks the first control drawn with exactly this text.</summary>
-        static void Click(string text)
-        {
-            Rect b = GUIRecorder.LastFrame.First(r => r.Text == text).Rect;
-            Mouse.current.SetPosition(new Vector2(b.center.x, Screen.height - b.center.y));
-            GameFixture.Frames(1);
-            Mouse.current.SetButton(0, true); GameFixture.Frames(1);
-            Mouse.current.SetButton(0, false); GameFixture.Frames(2);
+            });
         }
 
         /// <summary>

@@ -12,14 +12,7 @@ namespace ValheimAnno.Tests
         public ToolTests(GameFixture game) { }
 
         /// <summary>Clicks the first control drawn whose text starts with this (tooltips come later).</summary>
-        static void Click(string text)
-        {
-            Rect b = GUIRecorder.LastFrame.First(r => r.Text.TrimStart().StartsWith(text)).Rect;
-            Mouse.current.SetPosition(new Vector2(b.center.x, Screen.height - b.center.y));
-            GameFixture.Frames(1);
-            Mouse.current.SetButton(0, true); GameFixture.Frames(1);
-            Mouse.current.SetButton(0, false); GameFixture.Frames(2);
-        }
+        static void Click(string text) => GameFixture.Click(GUIRecorder.LastFrame.First(r => r.Text.TrimStart().StartsWith(text)).Rect);
 
         [Fact]
         public void ResearchingInThePanelSpendsKnowledgeAndUnlocksTheScoutsLodge()

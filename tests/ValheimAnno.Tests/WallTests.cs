@@ -13,25 +13,11 @@ namespace ValheimAnno.Tests
 
         static Camera Cam => GameCamera.instance?.GetComponent<Camera>() ?? Camera.main;
 
-        /// <summary>Moves the mouse to screen pixels (y up), presses in one frame and releases in the next.</summary>
-        static void ClickAt(Vector2 at)
-        {
-            Mouse.current.SetPosition(at);
-            GameFixture.Frames(1);
-            Mouse.current.SetButton(0, true); GameFixture.Frames(1);
-            Mouse.current.SetButton(0, false); GameFixture.Frames(2);
-        }
-
-        /// <summary>Clicks the label drawn with exactly this text.</summary>
-        static void Click(string text) => ClickGui(GUIRecorder.LastFrame.First(r => r.Text == text).Rect);
-
-        static void ClickGui(Rect r) => ClickAt(new Vector2(r.center.x, Screen.height - r.center.y));
-
         static void ClickGround(Vector3 p)
         {
             Vector3 s = Cam.WorldToScreenPoint(p);
             Assert.True(s.z > 0f && s.y > Screen.height * 0.55f && s.y < Screen.height * 0.9f, "ground point off the free screen: " + s);
-            ClickAt(new Vector2(s.x, s.y));
+            GameFixture.ClickAt(new Vector2(s.x, s.y));
         }
 
         [Fact]
@@ -51,8 +37,8 @@ namespace ValheimAnno.Tests
                 AnnoMode.RemoteCamera(spot, 40f, float.NaN);
                 GameFixture.Frames(3);
                 Rect cat = AnnoMode.Named["cat:Military"];
-                ClickGui(new Rect(cat.x * UI.S, cat.y * UI.S, cat.width * UI.S, cat.height * UI.S));
-                Click("Palisade");
+                GameFixture.Click(new Rect(cat.x * UI.S, cat.y * UI.S, cat.width * UI.S, cat.height * UI.S));
+                GameFixture.Click("Palisade");
 
                 // Ahead of the focus (upper half of the screen, clear of the build tray), 16 m across.
                 Vector3 fwd = Cam.transform.forward; fwd.y = 0f; fwd.Normalize();
@@ -131,14 +117,14 @@ namespace ValheimAnno.Tests
                 AnnoMode.RemoteCamera((s1.transform.position + s2.transform.position) / 2f, 50f, float.NaN);
                 GameFixture.Frames(3);
                 Assert.Equal(2, GameFixture.Screen().Count(t => t == "Squad"));
-                ClickGui(Banner(s1));
+                GameFixture.Click(Banner(s1));
                 Assert.Contains("Squad  1 soldier", GameFixture.Screen());
                 Keyboard.current.Press(Key.LeftShift);
-                ClickGui(Banner(s2));
+                GameFixture.Click(Banner(s2));
                 Keyboard.current.Release(Key.LeftShift);
                 Assert.Contains("Squad  2 soldiers", GameFixture.Screen());
                 // A plain click selects that squad alone again.
-                ClickGui(Banner(s2));
+                GameFixture.Click(Banner(s2));
                 Assert.Contains("Squad  1 soldier", GameFixture.Screen());
             }
             finally
