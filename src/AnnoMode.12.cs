@@ -89,19 +89,19 @@ namespace ValheimAnno
             float[] band = (float[])refg.Clone();
             int[] kind = new int[n];
             int start = -1;
+            // A point is raised when cutting or filling it would move more than 0.25 m, when the
+            // ground on the band stands more than 0.25 m above the fill line (a hill raised on the
+            // path, narrower than the skirt, which the reference does not see), or when it is water.
+            bool Raised(int k) => refg[k] - chord[k] > 0.25f || hillTop[k] - refg[k] > 0.25f || gnd[k] - hillTop[k] > 0.25f || forced[k];
             // Scanning to i == n closes a run that reaches the last point.
             for (int i = 0; i <= n; i++)
             {
-                // A point is raised when cutting or filling it would move more than 0.25 m, when
-                // the ground on the band stands more than 0.25 m above the fill line (a hill raised
-                // on the path, narrower than the skirt, which the reference does not see), or when
-                // it is water.
-                bool raised = i < n && (refg[i] - chord[i] > 0.25f || hillTop[i] - refg[i] > 0.25f || gnd[i] - hillTop[i] > 0.25f || forced[i]);
+                bool raised = i < n && Raised(i);
                 if (raised && start < 0) { start = i; continue; }
                 if (!raised && start >= 0)
                 {
                     int j = i;
-                    while (j < n && j < i + 3 && !(refg[j] - chord[j] > 0.25f) && !(hillTop[j] - refg[j] > 0.25f) && !(gnd[j] - hillTop[j] > 0.25f) && !forced[j]) j++;
+                    while (j < n && j < i + 3 && !Raised(j)) j++;
                     // Gaps shorter than 3 points before the next raised point are absorbed, and
                     // the run continues.
                     if (j < n && j < i + 3) { i = j; continue; }
