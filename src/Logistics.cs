@@ -161,6 +161,7 @@ public static class Economy
         {
             Container c = b.Chest;
             if (c == null || !b.NV.IsOwner()) continue;
+            if (WarehouseChest.IsOpen(c)) continue;                 // die offene Kiste zeigt gerade das Lager
             Inventory inv = c.GetInventory();
             List<ItemDrop.ItemData> items = inv.GetAllItems();
             if (items.Count == 0) continue;

@@ -153,6 +153,51 @@ namespace ValheimAnno.Tests
             });
         }
         [Fact]
+        public void TheVikingClearsATreeAndARockInTheCityViewAndDeliversWhatHePicksUpToTheWarehouse()
+        {
+            Building(BType.Lager, warehouse =>
+            {
+                Player p = Player.m_localPlayer;
+                Inventory inv = p.GetInventory();
+                string wood = Economy.SharedName("Wood"), stone = Economy.SharedName("Stone");
+                int hadWood = inv.CountItems(wood), hadStone = inv.CountItems(stone);
+                Vector3 was = p.transform.position;
+                var things = new List<GameObject>();
+                foreach ((string prefab, float east) in new[] { ("Beech1", 8f), ("Rock_3", 14f) })
+                {
+                    Vector3 at = was + Vector3.right * east;
+                    at.y = ZoneSystem.instance.GetGroundHeight(at);
+                    things.Add(UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), at, Quaternion.identity));
+                }
+                GameFixture.Key(Key.F7);
+                try
+                {
+                    int before = Economy.Count("Wood") + Economy.Count("Stone");
+                    PlayerWorker.Order(things);
+                    string done = null;
+                    for (int f = 0; f < 30 * 180 && done == null; f++)
+                    {
+                        GameFixture.Frames(1);
+                        done = GameFixture.Screen().FirstOrDefault(t => t.EndsWith(" goods delivered to the warehouse"));
+                    }
+                    Assert.NotNull(done);
+                    int n = int.Parse(done.Substring(1, done.IndexOf(' ') - 1));
+                    Assert.True(n > 0);
+                    Assert.Equal(before + n, Economy.Count("Wood") + Economy.Count("Stone"));
+                }
+                finally
+                {
+                    PlayerWorker.Stop();
+                    foreach (GameObject g in things) if (g != null) ZNetScene.instance.Destroy(g);
+                    inv.RemoveItem(wood, inv.CountItems(wood) - hadWood);
+                    inv.RemoveItem(stone, inv.CountItems(stone) - hadStone);
+                    p.TeleportTo(was, Quaternion.identity, false);
+                    GameFixture.Frames(20);
+                }
+            });
+        }
+
+        [Fact]
         public void EOpensTheOwnWarehouseChestWithTheSharedStockAndTheGameMapShowsLandRevealedInTheCity()
         {
             Building(BType.Lager, warehouse =>
@@ -161,6 +206,7 @@ namespace ValheimAnno.Tests
                 Container chest = warehouse.Chest;
                 string wood = Economy.SharedName("Wood");
                 Vector3 was = p.transform.position;
+                int had = p.GetInventory().CountItems(wood), taken = 0;
                 try
                 {
                     Economy.AddAll("Wood", 30);
@@ -169,16 +215,25 @@ namespace ValheimAnno.Tests
                     Assert.Same(chest, p.GetHoverObject().GetComponentInParent<Container>());
                     GameFixture.Key(Key.E);
                     Assert.True(InventoryGui.IsVisible());
+                    GameFixture.Frames(150);
                     Assert.Contains("Warehouse  (shared stock)", GameFixture.Screen());
                     Assert.Equal(stock, chest.GetInventory().CountItems(wood));
                     Assert.Equal(0, Economy.Count("Wood"));
+
+                    // A click on the Wood cell moves that stack into the Viking's inventory; the rest goes back on Tab.
+                    ItemDrop.ItemData stack = chest.GetInventory().GetAllItems().First(i => i.m_shared.m_name == wood);
+                    taken = stack.m_stack;
+                    InventoryGui.instance.m_containerGrid.SetHovered(stack.m_gridPos.x, stack.m_gridPos.y);
+                    GameFixture.ClickAt(Mouse.current.position.ReadValue());
+                    Assert.Equal(had + taken, p.GetInventory().CountItems(wood));
                     GameFixture.Key(Key.Tab);
                     Assert.Equal(0, chest.GetInventory().CountItems(wood));
-                    Assert.Equal(stock, Economy.Count("Wood"));
+                    Assert.Equal(stock - taken, Economy.Count("Wood"));
                 }
                 finally
                 {
                     InventoryGui.instance.Hide();
+                    p.GetInventory().RemoveItem(wood, p.GetInventory().CountItems(wood) - had);
                     p.TeleportTo(was, Quaternion.identity, false);
                     GameFixture.Frames(20);
                 }

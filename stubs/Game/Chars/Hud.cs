@@ -2,7 +2,8 @@
 // MessageHud, Chat, EnemyHud and InventoryGui to a GameObject. Messages are kept in a public
 // list, the map keeps pins and an explored mask, and ZInput reads the engine's keyboard and mouse. What the game
 // shows with its own UI, the text of the hovered thing and the inventory screen (Tab), is drawn
-// with IMGUI boxes and labels, so the host's screen lists it; the pointer hovers inventory cells.
+// with IMGUI boxes and labels, so the host's screen lists it; the pointer hovers inventory cells,
+// and while a chest is shown a left click on a filled cell moves that stack into the other grid.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -322,6 +323,18 @@ public class InventoryGui : MonoBehaviour
             return;
         }
         UpdateGrids();
+        if (m_currentContainer != null && Mouse.current.leftButton.wasPressedThisFrame
+            && !MoveHovered(m_playerGrid, m_currentContainer.GetInventory())) MoveHovered(m_containerGrid, p.GetInventory());
+    }
+
+    /// <summary>Moves the stack in the hovered cell of a grid into another inventory, if it fits there; false when no filled cell is hovered.</summary>
+    bool MoveHovered(InventoryGrid from, Inventory to)
+    {
+        InventoryGrid.Element e = from.GetHoveredElement();
+        ItemDrop.ItemData item = e == null ? null : from.GetInventory().GetItemAt(e.m_pos.x, e.m_pos.y);
+        if (item == null) return false;
+        if (to.AddItem(item.Clone())) from.GetInventory().RemoveItem(item);
+        return true;
     }
 
     void UpdateGrids()
@@ -389,7 +402,7 @@ public class InventoryGrid : MonoBehaviour
     }
 
     /// <summary>The cell under the mouse.</summary>
-    Element GetHoveredElement()
+    internal Element GetHoveredElement()
     {
         Vector2 m = Mouse.current.position.ReadValue();
         var at = new Vector2(m.x, Screen.height - m.y);

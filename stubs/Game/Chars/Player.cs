@@ -2,7 +2,8 @@
 // host spawns the body and calls SetLocalPlayer/SetPlayerID; PlayerController turns keys and mouse
 // into SetControls each physics step; with a build tool in hand the player places and removes pieces.
 // Otherwise the player hovers what the camera looks at within reach: E interacts with it and the
-// hotbar keys 1-8 use the items of the inventory's first row on it.
+// hotbar keys 1-8 use the items of the inventory's first row on it. Item drops within
+// m_autoPickupRange of the player go into the inventory, where they fit, and leave the world.
 using System.Collections.Generic;
 using System.Reflection;
 using System.Runtime.CompilerServices;
@@ -26,6 +27,7 @@ public class Player : Humanoid
     public Dictionary<string, string> m_customData = new Dictionary<string, string>();
     public float m_placeDistance = 5f;
     public float m_maxInteractDistance = 5f;
+    public float m_autoPickupRange = 2f;
 
     Quaternion m_lookYaw = Quaternion.identity;
     Quaternion m_appliedYaw = Quaternion.identity;
@@ -119,6 +121,7 @@ public class Player : Humanoid
         if (this != m_localPlayer || m_nview == null || !m_nview.IsValid()) return;
         UpdateBuildTable();
         UpdateHover();
+        if (!IsDead()) AutoPickup();
         if (m_hovering != null && TakeInput())
         {
             if (ZInput.GetButtonDown("Use")) Interact(m_hovering, false, ZInput.GetButton("AltPlace"));
@@ -216,6 +219,17 @@ public class Player : Humanoid
             if (hit.collider.GetComponentInParent<Player>() == this) continue;
             if (Vector3.Distance(eye, hit.point) < m_maxInteractDistance) m_hovering = hit.collider.gameObject;
             return;
+        }
+    }
+
+    void AutoPickup()
+    {
+        foreach (Collider c in Physics.OverlapSphere(transform.position, m_autoPickupRange, LayerMask.GetMask("item"), QueryTriggerInteraction.Collide))
+        {
+            ItemDrop drop = c.GetComponentInParent<ItemDrop>();
+            if (drop == null || !m_inventory.AddItem(drop.m_itemData.Clone())) continue;
+            ZNetView nview = drop.GetComponent<ZNetView>();
+            if (nview != null && nview.IsValid()) nview.Destroy(); else Destroy(drop.gameObject);
         }
     }
 
