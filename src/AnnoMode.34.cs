@@ -211,7 +211,7 @@ namespace ValheimAnno
         {
             bool canAttack = Sites.CanAttack(s, out string why);
             // Marches and battles against this site.
-            foreach (var e in Expeditions.All.Where(e => e.Target == "site" && e.TX == s.X && e.TZ == s.Z).ToList())
+            foreach (var e in Expeditions.All.Where(e => e.Target == "site" && e.Site == s.Id).ToList())
             {
                 // Order matters here. Fighting wins over every sea phase. Sea 1, 2 and 5 come
                 // before the plain homeward check, and a sea-borne army on its way back (Sea 3)

@@ -109,6 +109,48 @@ namespace ValheimAnno.Tests
         }
 
         [Fact]
+        public void AnArmySentBySeaStaysInTheClansAttackTabWhileItBoards()
+        {
+            for (int f = 0; f < 600 && !AnnoWorld.Data.SitesMade; f++) GameFixture.Frames(1);
+            int sites = Sites.All.Count, expeditions = Expeditions.All.Count, age = Ages.Override;
+            GameFixture.AtHarbourAndYard((harbour, yard) =>
+            {
+                // A sea clan at war, a Karve from the yard in the harbour and a spearman from a barracks inland.
+                for (int f = 0; f < 900 && Sites.All.Count == sites; f++) GameFixture.Frames(1);
+                SiteData clan = Sites.All[sites];
+                clan.Status = Sites.StWar;
+                Ships.TimeScale = 20f;
+                Vector3 inland = harbour.Pos - Ships.Harbors()[0].Berth;
+                inland.y = 0f;
+                WithBarracks(inland.normalized * 45f, b =>
+                {
+                    try
+                    {
+                        TrainOne(b);
+                        Ages.Override = 1;
+                        Assert.Null(Ships.Order(1));
+                        Settler.Spawn(yard.Live);
+                        for (int f = 0; f < 900 && Ships.TroopShip() == null; f++) GameFixture.Frames(1);
+                        if (!AnnoMode.Active) GameFixture.Key(UnityEngine.InputSystem.Key.F7);
+                        AnnoMode.OpenSite(clan.Id);
+                        GameFixture.Frames(1);
+                        GameFixture.Click("Attack");
+                        GameFixture.Click(GUIRecorder.LastFrame.First(r => r.Text.StartsWith("Squad")).Rect);
+                        GameFixture.Click("Sail!");
+                        Assert.Contains("Your army  1 soldiers  ·  boarding the ship", GameFixture.Screen());
+                        GameFixture.Click("Retreat");
+                        Assert.Contains("Your army  1 soldiers  ·  marching home", GameFixture.Screen());
+                    }
+                    finally
+                    {
+                        Ages.Override = age;
+                        Expeditions.All.RemoveRange(expeditions, Expeditions.All.Count - expeditions);
+                    }
+                });
+            });
+        }
+
+        [Fact]
         public void ADiscoveredTribeCanBeAttackedByFreeSoldiers()
         {
             Assert.True(AnnoWorld.Data.SitesMade);
