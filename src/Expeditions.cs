@@ -427,7 +427,7 @@ namespace ValheimAnno
             foreach (ExpeditionData e in All.Where(x => x.Kind == Raid && x.Site == siteId).ToList())
             {
                 // Raids whose raiders are on the map are left alone and played out.
-                if (onlyUnseen && raiders.ContainsKey(e.Id)) continue;
+                if (onlyUnseen && raiders.TryGetValue(e.Id, out var seen) && seen.Count > 0) continue;
                 EndRaid(e);
             }
         }

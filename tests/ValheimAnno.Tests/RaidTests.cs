@@ -132,6 +132,43 @@ namespace ValheimAnno.Tests
         }
 
         [Fact]
+        public void AVictoryOverAClanCallsOffItsRaidThatStillMarchesUnseen()
+        {
+            WorldSave data = AnnoWorld.Data;
+            var clan = new SiteData { Id = -4718, Kind = Sites.Clan, Name = "Testfjord", X = -1500f, Z = 0f,
+                                      Status = Sites.StWar, Relation = -100f, Discovered = true };
+            var relations = Sites.All.ToDictionary(x => x, x => x.Relation);
+            var logWas = data.Log.ToList();
+            const int bid = -7575;
+            ZDO soldier = ZDOMan.instance.CreateNewZDO(new Vector3(-1490f, 0f, 0f), 0);
+            soldier.Set("anno_hbid", bid);
+            int expeditions = Expeditions.All.Count;
+            Sites.All.Add(clan);
+            Roster.SoldierZdos.Add(soldier);
+            try
+            {
+                // Their raid sets out far from town; an army at their gates wins before it is seen.
+                Expeditions.StartRaid(clan, 2);
+                ExpeditionData raid = Expeditions.All.Last();
+                Assert.Null(Expeditions.StartAttack(clan, new List<int> { bid }));
+                for (int i = 0; i < 6 && !data.Log.Last().EndsWith("Victory at Testfjord"); i++) Expeditions.Tick(5f);
+                Assert.EndsWith("Victory at Testfjord", data.Log.Last());
+                Assert.DoesNotContain(raid, Expeditions.All);
+            }
+            finally
+            {
+                Expeditions.CancelRaids(clan.Id);
+                Expeditions.All.RemoveRange(expeditions, Expeditions.All.Count - expeditions);
+                Roster.SoldierZdos.Remove(soldier);
+                ZDOMan.instance.DestroyZDO(soldier);
+                Sites.All.Remove(clan);
+                data.Deliveries.RemoveAll(d => d.From == clan.Id);
+                foreach (var kv in relations) kv.Key.Relation = kv.Value;
+                data.Log.Clear(); data.Log.AddRange(logWas);
+            }
+        }
+
+        [Fact]
         public void AWatchtowerRecruitsTwoArchersWhoShootAMonsterInRangeButNotADeer()
         {
             Town(new[] { BType.Wachturm }, new[] { Tower }, b =>
