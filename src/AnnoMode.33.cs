@@ -259,7 +259,7 @@ public partial class AnnoMode : MonoBehaviour
         if (hoverSite != null)
             tip = "<b>" + hoverSite.Name + "</b>\n" + Sites.KindNames[hoverSite.Kind] + "  ·  " + Sites.StatusName(hoverSite)
                 + "\n<color=#b3b0a3>Click to open</color>";
-        else if (inMap)
+        else if (inMap && tip == null)
             tip = scoutTargeting != null ? "<b>Click where the scout should go</b>"
                 : "<color=#b3b0a3>Drag to move  ·  Wheel to zoom  ·  Right click: camera there</color>";
 
