@@ -152,6 +152,7 @@ namespace ValheimAnno.Tests
                 }
             });
         }
+
         [Fact]
         public void TheVikingClearsATreeAndARockInTheCityViewAndDeliversWhatHePicksUpToTheWarehouse()
         {
@@ -206,7 +207,7 @@ namespace ValheimAnno.Tests
                 Container chest = warehouse.Chest;
                 string wood = Economy.SharedName("Wood");
                 Vector3 was = p.transform.position;
-                int had = p.GetInventory().CountItems(wood), taken = 0;
+                int had = p.GetInventory().CountItems(wood);
                 try
                 {
                     Economy.AddAll("Wood", 30);
@@ -222,7 +223,7 @@ namespace ValheimAnno.Tests
 
                     // A click on the Wood cell moves that stack into the Viking's inventory; the rest goes back on Tab.
                     ItemDrop.ItemData stack = chest.GetInventory().GetAllItems().First(i => i.m_shared.m_name == wood);
-                    taken = stack.m_stack;
+                    int taken = stack.m_stack;
                     InventoryGui.instance.m_containerGrid.SetHovered(stack.m_gridPos.x, stack.m_gridPos.y);
                     GameFixture.ClickAt(Mouse.current.position.ReadValue());
                     Assert.Equal(had + taken, p.GetInventory().CountItems(wood));

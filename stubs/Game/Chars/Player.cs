@@ -227,9 +227,7 @@ public class Player : Humanoid
         foreach (Collider c in Physics.OverlapSphere(transform.position, m_autoPickupRange, LayerMask.GetMask("item"), QueryTriggerInteraction.Collide))
         {
             ItemDrop drop = c.GetComponentInParent<ItemDrop>();
-            if (drop == null || !m_inventory.AddItem(drop.m_itemData.Clone())) continue;
-            ZNetView nview = drop.GetComponent<ZNetView>();
-            if (nview != null && nview.IsValid()) nview.Destroy(); else Destroy(drop.gameObject);
+            if (drop != null && m_inventory.AddItem(drop.m_itemData.Clone())) ZNetScene.instance.Destroy(drop.gameObject);
         }
     }
 
