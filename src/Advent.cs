@@ -501,7 +501,8 @@ namespace ValheimAnno
             // removed. The count check ensures the removal happens once and not on every frame.
             if (!Plugin.CityMod || !AnnoWorld.Loaded)
             {
-                if (decor.Count > 0 || wreaths.Count > 0) ClearAll();
+                if (decor.Count > 0 || wreaths.Count > 0 || peerDecor.Count > 0
+                    || (snow != null && snow.activeSelf) || (citySnow != null && citySnow.activeSelf)) ClearAll();
                 return;
             }
             // Sync runs before anything else, so every IsOpen call below sees this season's data.
