@@ -512,6 +512,8 @@ namespace ValheimAnno
             return crSelU.Any(u => u.Objs.Contains(go));
         }
 
+        static Material crLRMat;
+
         static LineRenderer CrNewLR()
         {
             Shader shader = Shader.Find("Sprites/Default");
@@ -522,7 +524,11 @@ namespace ValheimAnno
             LineRenderer lr = go.AddComponent<LineRenderer>();
             if (shader != null)
             {
-                lr.sharedMaterial = new Material(shader);
+                if (crLRMat == null)
+                {
+                    crLRMat = new Material(shader);
+                }
+                lr.sharedMaterial = crLRMat;
             }
             lr.useWorldSpace = true;
             lr.loop = false;
