@@ -94,7 +94,17 @@ namespace ValheimAnno
                         }
                 }
             }
-            catch (Exception e) { Plugin.Warn("Presets: " + e.Message); }
+            catch (Exception e)
+            {
+                Plugin.Warn("Presets: " + e.Message);
+                // Keep a copy of the unreadable file so the next save cannot erase its presets.
+                try
+                {
+                    var bad = PresetFile(kind);
+                    if (File.Exists(bad)) File.Copy(bad, bad + ".bak", true);
+                }
+                catch (Exception e2) { Plugin.Warn("Presets backup: " + e2.Message); }
+            }
             return list;
         }
 
