@@ -24,6 +24,19 @@ namespace ValheimAnno
             return n > 0 ? sum / n : Util.Ground(new Vector3(r.center.x, 0, r.center.y));
         }
 
+        // Mean of the snapshot heights at a point and its four 1 m neighbours, falling back to the
+        // live heightmap for keys the snapshot lacks.
+        float SnapAvg(Dictionary<long, float> snap, int x, int z, float cur)
+        {
+            float sum = 0f; int n = 0;
+            for (int k = 0; k < 5; k++)
+            {
+                int ox = k == 1 ? 1 : k == 2 ? -1 : 0, oz = k == 3 ? 1 : k == 4 ? -1 : 0;
+                if (snap.TryGetValue(VKey(x + ox, z + oz), out float s) || Heightmap.GetHeight(new Vector3(x + ox, 0, z + oz), out s)) { sum += s; n++; }
+            }
+            return n > 0 ? sum / n : cur;
+        }
+
         /// <summary>
         /// Runs one named area action as a single undo step and returns the status text that is
         /// also shown; an unknown name still opens and commits an empty step.
@@ -98,8 +111,7 @@ namespace ValheimAnno
                             EdWrite(RectPts(r, 5f), new TerrainWriter.Target((x, z, cur) =>
                             {
                                 float t = Util.OvalK(U(x), F(z)); if (t <= 0f) return float.NaN;
-                                if (!snap.TryGetValue(VKey(x, z), out float s))
-                                    if (!Heightmap.GetHeight(new Vector3(x, 0, z), out s)) s = cur;
+                                float s = SnapAvg(snap, x, z, cur);
                                 return Mathf.Lerp(cur, s, 0.6f * Smooth01(t));
                             }));
                         }

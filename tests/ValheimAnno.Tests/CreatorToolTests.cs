@@ -159,6 +159,12 @@ namespace ValheimAnno.Tests
             Assert.Equal(before[9] + 5f * Mathf.Sin(Mathf.PI / 4f), hill[9], 2);
             Assert.Equal(before.Take(4), hill.Take(4));
             Assert.Equal(before.Skip(25), hill.Skip(25));
+            // Smooth pulls the top down toward the ground around it.
+            Ed("sel", "-160", "100", "-140", "120");
+            Ed("op", "Smooth");
+            float top = Heights(-164, 110, 1, 0, 29)[14];
+            Assert.True(top < hill[14] - 0.05f, "top " + top + " after Smooth, " + hill[14] + " before");
+            Cr("undo");
             Cr("undo");
 
             Cr("form", "Crater");
