@@ -84,7 +84,7 @@ public partial class AnnoMode : MonoBehaviour
         // height comes out wrong for that tool. Select needs six rows with a selection (label,
         // Amount, three op rows, plus one), two with only a clipboard (hint and Paste), and one
         // otherwise.
-        if (ed == Ed.Roughen || ed == Ed.Terrace || ed == Ed.Forest) rows = 4;
+        if (ed == Ed.Roughen || ed == Ed.Terrace || ed == Ed.Forest || ed == Ed.Clear) rows = 4;
         if (ed == Ed.Paint) rows = 2;
         if (ed == Ed.Select) rows = edSelHas ? 6 : edClip != null ? 2 : 1;
         if (ed == Ed.Line) rows = 3;
