@@ -24,6 +24,9 @@ namespace ValheimAnno
             // is counted when the building's parts are from a later age than its own, and an
             // upgrade slot when the type has levels.
             int extra = (age > built ? 1 : 0) + (canUpg ? 1 : 0);
+            // A ruin's Rebuild button takes the first slot, so the restyle and upgrade slots
+            // move down by one.
+            float rb = Ruins.Is(b) ? 36f : 0f;
             // With a repair button plus two other slots, the left column needs at least 412 px,
             // even for the short panel types.
             if (ShowFix(b) && extra >= 2)
@@ -35,7 +38,7 @@ namespace ValheimAnno
             // The panel must be tall enough for the lowest left-column button. For example, with
             // all three slots above it (below = 3), the height becomes at least 340 + 36 * 3 =
             // 448.
-            if (showGround) h = Mathf.Max(h, 340f + 36f * below);
+            h = Mathf.Max(h, 340f + 36f * below);
             var r = Reg(new Rect((UI.W - w) / 2f, (UI.H - h) / 2f, w, h));
             panelRect = r;
             UI.Frame(r);
@@ -92,7 +95,7 @@ namespace ValheimAnno
             }
             if (age > built && !d.Coastal)
             {
-                var res = new Rect(crow.x, crow.yMax + 8f, crow.width, 28f);
+                var res = new Rect(crow.x, crow.yMax + 8f + rb, crow.width, 28f);
                 if (UI.Button(res, "Restyle"))
                 {
                     string err = HouseGen.Rebuild(b, this);
@@ -106,8 +109,8 @@ namespace ValheimAnno
             if (canUpg)
             {
                 // The upgrade button goes in the second slot (44 = 8 + 36) when the restyle button
-                // above it is counted, otherwise in the first.
-                var ub = new Rect(crow.x, crow.yMax + (age > built ? 44f : 8f), crow.width, 28f);
+                // above it is counted, otherwise in the first, below a ruin's Rebuild button if any.
+                var ub = new Rect(crow.x, crow.yMax + rb + (age > built ? 44f : 8f), crow.width, 28f);
                 if (lvl >= 3)
                     UI.Button(ub, "Max level", false, false);
                 else
