@@ -376,8 +376,10 @@ namespace ValheimAnno
                 if (fiPins == null) fiPins = AccessTools.Field(typeof(Minimap), "m_pins");
                 // Pins live in a non-public field of the minimap, read through reflection.
                 var pins = fiPins.GetValue(Minimap.instance) as System.Collections.IEnumerable;
+                int next = Next;
                 var pin = pins?.Cast<Minimap.PinData>()
-                               .FirstOrDefault(p => p != null && p.m_type == (Minimap.PinType)9 && Pins.Contains(p.m_name));
+                               .FirstOrDefault(p => p != null && p.m_type == (Minimap.PinType)9 &&
+                                               (next >= 0 && next < Pins.Length ? p.m_name == Pins[next] : Pins.Contains(p.m_name)));
                 if (pin == null) return "no boss pin";
                 var me = Player.m_localPlayer;
                 // Distance is measured on the ground plane only; -1 means no local player.
