@@ -185,7 +185,7 @@ namespace ValheimAnno
                 VillageZones.Reset(); Territory.Reset();
                 Plugin.Log("[Welt] Anno-Stand geladen: " + Key + " (" + Data.Sites.Count + " Siedlungen, " + Data.Techs.Count + " Techs, Wissen " + Mathf.FloorToInt(Data.Knowledge) + ")");
             }
-            catch (Exception e) { Plugin.Warn("Welt laden: " + e); Data = new WorldSave(); Loaded = true; Features.NewSession(); }
+            catch (Exception e) { Plugin.Warn("Welt laden: " + e); Data = new WorldSave(); Loaded = false; Features.NewSession(); }
         }
 
         /// <summary>Uebernimmt den alten gemeinsamen Welt-Stand (ohne Spieler-Kennung) in den
