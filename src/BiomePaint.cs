@@ -225,18 +225,17 @@ namespace ValheimAnno
 
             var old = map;
             var status = new Dictionary<long, Heightmap.Biome>();
-            // The cap is checked only between columns, so one long column can push the count past
-            // 400000 before iteration stops.
+            // The cap is checked for every cell, so iteration stops once the count reaches 400000.
             int cap = 400000;                     // Endlos-Iteration bei kaputtem Rechteck
             foreach (var p in list)
             {
                 // Seq follows the highest sequence seen, so a new painting can take the next
                 // number and sort after all existing ones.
                 Seq = Mathf.Max(Seq, p.Seq);
-                for (int x = p.X0; x <= p.X1 && status.Count < cap; x++)
-                for (int z = p.Z0; z <= p.Z1; z++)
+                for (long x = p.X0; x <= p.X1 && status.Count < cap; x++)
+                for (long z = p.Z0; z <= p.Z1 && status.Count < cap; z++)
                 {
-                    long k = Key(x, z);
+                    long k = Key((int)x, (int)z);
                     // A painting with biome None erases earlier paintings in its rectangle rather
                     // than painting it.
                     if (p.B == Heightmap.Biome.None) status.Remove(k);
