@@ -169,6 +169,7 @@ namespace ValheimAnno
             foreach (var k in old) wanted.Remove(k);
             if (pick == null) return;
             wanted.Remove(pick);
+            if (cache.ContainsKey(pick.File)) return;
 
             var sw = Stopwatch.StartNew();
             try
