@@ -663,7 +663,7 @@ public static class Conquest
     {
         // Drops the per-world memory: finished razes, holds, taken towns, the told flag and the
         // fall, the keep memory, the unwatched time and the immunity.
-        razed.Clear(); holdBy.Clear(); tookT.Clear(); told = false; FellTo = 0; noOverseer = 0f; keySeen = false; immuneUntil = 0f;
+        razed.Clear(); keyZero.Clear(); holdBy.Clear(); tookT.Clear(); told = false; FellTo = 0; noOverseer = 0f; keySeen = false; immuneUntil = 0f;
     }
 
     /// <summary>
