@@ -75,10 +75,17 @@ public partial class AnnoMode
 
     private static void CoKill(CoPeer p)
     {
-        if (p.Ring != null) Destroy(p.Ring.gameObject);
-        if (p.GhostLR != null) Destroy(p.GhostLR.gameObject);
-        foreach (var l in p.BoxLR) if (l != null) Destroy(l.gameObject);
+        CoFree(p.Ring);
+        CoFree(p.GhostLR);
+        foreach (var l in p.BoxLR) CoFree(l);
         p.Ring = null; p.GhostLR = null; p.BoxLR.Clear();
+    }
+
+    private static void CoFree(LineRenderer l)
+    {
+        if (l == null) return;
+        if (l.sharedMaterial != null) Destroy(l.sharedMaterial);
+        Destroy(l.gameObject);
     }
 
     private void CoTick()
