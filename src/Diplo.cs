@@ -455,6 +455,7 @@ namespace ValheimAnno {
           case "peace?":
             AnnoMode.Notify(nm + " offers peace", "Accept", () => {
               if (StanceOf(Col.Me, from) == Stance.War) SetMine(from, null);
+              if (StanceOf(from, Col.Me) == Stance.War) Theirs(i, null);
               Send(i, "peace!", null, 0, null, 0);
               AnnoMode.Toast("Peace with " + i.Name);
             });
@@ -587,6 +588,7 @@ namespace ValheimAnno {
       // Outgoing offers are kept 10 s past their deadline so a late "accept" can still find them
       // and be answered with "fail".
       Outgoing.RemoveAll(o => now > o.Until + 10);                       // nobody answered
+      foreach (var o in Incoming.Where(x => now > x.Until)) AnnoMode.DropNote(o.Note);
       Incoming.RemoveAll(o => now > o.Until);                            // you didn't answer
       // Walked backwards because entries are removed while looping; each expired one is counted as
       // done.

@@ -74,6 +74,14 @@ namespace ValheimAnno.Tests
                 From(Peer, Diplo.Rpc, Request("allyend"));
                 Assert.Equal(Diplo.Stance.None, Diplo.StanceOf(Col.Me, Them));
                 Assert.DoesNotContain(AnnoWorld.Data.Relations, r => r.K == Them.ToString());
+
+                // They declared war and then offer peace: accepting ends their war too.
+                From(Peer, Diplo.Rpc, Request("war"));
+                Assert.Equal(Diplo.Stance.War, Diplo.StanceOf(Them, Col.Me));
+                From(Peer, Diplo.Rpc, Request("peace?"));
+                GameFixture.Frames(2);
+                GameFixture.Click("Accept");
+                Assert.Equal(Diplo.Stance.None, Diplo.StanceOf(Them, Col.Me));
             }
             finally
             {
