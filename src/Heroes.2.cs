@@ -278,8 +278,8 @@ namespace ValheimAnno
             h.Id = AnnoWorld.NewId();
             h.Owner = Col.PlayerId();
             h.Mode = 0;
-            // The hero joins the list before the rally index is taken, so All.Count puts him in
-            // the next spot of four.
+            // The hero joins the list before the rally index is taken, so All.IndexOf(h) puts him
+            // in his own spot of four.
             All.Add(h);
             ZDO nv = tavern.NV.GetZDO();
             int day = Day();
@@ -288,7 +288,7 @@ namespace ValheimAnno
             tavern.NV.ClaimOwnership();
             nv.Set("anno_tv_day", day);
             nv.Set("anno_tv_hired", taken | (1 << c.Slot));
-            Spawn(h, Rally(tavern, All.Count));
+            Spawn(h, Rally(tavern, All.IndexOf(h)));
             Features.Use("hero.hire");
             AnnoWorld.Save();
             return null;

@@ -229,6 +229,9 @@ namespace ValheimAnno.Tests
                     Hero body = null;
                     for (int f = 0; f < 60 && (body == null || body.S.Hum.m_name != h.Name); f++) { GameFixture.Frames(1); body = Heroes.Body(h); }
                     Assert.NotNull(body);
+                    // He stands at his own spot of the tavern's four.
+                    Vector3 spot = Heroes.Rally(tavern, Heroes.All.IndexOf(h));
+                    Assert.True(Flat(body.transform.position, spot) < 0.9f, "hero at " + body.transform.position + ", his spot " + spot);
                     Assert.Equal("guarding the town", Heroes.ModeText(h));
 
                     // The Viking comes to the tavern and calls: the hero follows him where he walks.
