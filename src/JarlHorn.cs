@@ -867,7 +867,7 @@ namespace ValheimAnno
             if (leader == null || !followers.Contains(s)) return false;
             // A dead leader or an expedition removes the warrior from the party, which shifts the
             // slots of those behind it.
-            if (leader.IsDead() || s.OnExpedition) { followers.Remove(s); return false; }
+            if (leader.IsDead() || s.OnExpedition) { followers.Remove(s); NoPush(s, Player.m_localPlayer, false, 0f); return false; }
             // the chosen foe is dropped once it died or is out of range
             if (focus != null && (focus.IsDead() || Flat(focus.transform.position - leader.transform.position) > OrderRange)) { focus = null; foreach (Soldier o in followers) if (o != null && o.Valid) o.ClearTarget(); }
             // stuck in liquid? get them out first: see CatchUp below
@@ -1049,6 +1049,7 @@ namespace ValheimAnno
                     Vector3 stand = s.transform.position;
                     s.MoveTo(stand);
                     waiting[Id(s)] = stand;
+                    noPushUntil[s] = Time.time;
                     // Each frozen warrior stays in waiting and is marked in cityPaused, so it can
                     // rejoin without a horn call.
                     cityPaused.Add(Id(s));
