@@ -100,11 +100,10 @@ namespace ValheimAnno
                 try {
                     // clicking the Town tab again switches back to the build pieces without detaching the piece in hand
                     int want = idx;
-                    // When the tab object is inactive, the click toggles between list idx-1 and
-                    // list 0 instead of selecting Town. Example with n=5: if the current list is
-                    // 4, it selects 0; from any other list it selects 4. A missing current-list
-                    // field counts as 0.
-                    if (!go.activeSelf) want = ((fCur != null ? (int)fCur.GetValue(bu) : 0) == idx - 1) ? 0 : idx - 1;
+                    // When the Town list is already the current list, the click selects list 0
+                    // instead of Town. Example with n=5: if the current list is 5, it selects 0;
+                    // from any other list it selects 5. A missing current-list field selects Town.
+                    if (fCur != null && (int)fCur.GetValue(bu) == idx) want = 0;
                     select.Invoke(bu, pars == 2 ? new object[] { want, false } : new object[] { want });
                 } catch (Exception ex) { Plugin.Quiet(ex, "TownTab.click"); }
             });
@@ -144,7 +143,7 @@ namespace ValheimAnno
         public static string TestClick(Component bu)
         {
             if (button == null) return "no Town tab";
-            // Runs the real listeners, so the inactive-tab branch of the click handler applies
+            // Runs the real listeners, so the switch back from an already shown Town list applies
             // here too.
             button.GetComponent<Button>().onClick.Invoke();
             return "clicked Town tab " + index;
