@@ -151,7 +151,7 @@ namespace ValheimAnno
             // loading screen OUTSIDE the jump (a portal, a dungeon, a ship back
             // to the home) is not flagged, and takes its full list - tripping
             // there would only let things linger a little longer than they did.
-            if (inst.Count - near.Count - distant.Count <= RemoveMax) return;
+            if (inst.Count <= RemoveMax) return;
 
             // A HashSet turns the per-instance membership test into a hash lookup instead of a
             // list scan.
