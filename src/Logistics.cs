@@ -32,11 +32,12 @@ public static class Economy
     public static string SharedName(string prefab)
     {
         string s;
-        // A failed lookup is cached as null, so an unknown item is warned about only once.
+        // While ObjectDB exists, a failed lookup is cached as null, so an unknown item is warned about only once.
         if (shared.TryGetValue(prefab, out s)) return s;
         GameObject go = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(prefab) : null;
         ItemDrop d = go != null ? go.GetComponent<ItemDrop>() : null;
         s = d != null ? d.m_itemData.m_shared.m_name : null;
+        if (ObjectDB.instance == null) return s;
         if (s == null) Plugin.Warn("Unbekanntes Item: " + prefab);
         shared[prefab] = s;
         return s;
