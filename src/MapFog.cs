@@ -74,6 +74,12 @@ namespace ValheimAnno
             if (m == null || p == null || !Fog.On || !AnnoWorld.Loaded || !Plugin.CityActive)
             {
                 // Abandons any pass in progress; the next pass restarts from row 0.
+                if (row >= 0)
+                {
+                    if (changed && tex != null) tex.Apply();
+                    changed = false;
+                    ver = -1;
+                }
                 row = -1;
                 return;
             }
