@@ -116,6 +116,8 @@ namespace ValheimAnno
             // non-number becomes 0.
             if (t == typeof(int)) return v is double ? (int)(double)v : 0;
             if (t == typeof(long)) return v is double ? (long)(double)v : 0L;
+            if (t == typeof(short)) return v is double ? (short)(double)v : (short)0;
+            if (t == typeof(byte)) return v is double ? (byte)(double)v : (byte)0;
             if (t == typeof(float)) return v is double ? (float)(double)v : 0f;
             if (t == typeof(double)) return v is double ? (double)v : 0d;
             if (t == typeof(bool)) return v is bool && (bool)v;
