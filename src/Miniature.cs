@@ -90,6 +90,7 @@ namespace ValheimAnno {
                 bm.threshold = 1.1f; bm.softKnee = 0.5f; bm.radius = Mathf.Max(bm.radius, 4f);
                 bs.bloom = bm; p.bloom.settings = bs;
             } catch (Exception e) { Plugin.Quiet(e, "Miniature.cs:81"); } }
+            else { p.bloom.enabled = oBloom; p.bloom.settings = oBloomS; }
 
             if (tint) {
                 p.vignette.enabled = true;
