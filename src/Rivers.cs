@@ -206,7 +206,7 @@ public static class Rivers
             // object still exists; a destroyed object compares false in Unity, so a lost build is
             // redone on the next tick.
             if (had && b.Key == sig && (sig.Length == 0 || b.Value)) continue; // unverändert & vorhanden
-            if (had && b.Value) UnityEngine.Object.Destroy(b.Value);
+            if (had && b.Value) DestroyBuilt(b.Value);
             GameObject go = null;
             // A parse or build exception is logged and stored with a null object, so the same text
             // is not retried every tick; with the text unchanged it is skipped until it changes or
@@ -216,9 +216,15 @@ public static class Rivers
         }
         // Entries whose TerrainComp was destroyed or is no longer listed get their water destroyed
         // and are dropped, so the dictionary only tracks loaded zones.
-        foreach (var tc in built.Keys.Where(k => k == null || !seen.Contains(k)).ToList()) { var b2 = built[tc]; if (b2.Value) UnityEngine.Object.Destroy(b2.Value); built.Remove(tc); }
+        foreach (var tc in built.Keys.Where(k => k == null || !seen.Contains(k)).ToList()) { var b2 = built[tc]; if (b2.Value) DestroyBuilt(b2.Value); built.Remove(tc); }
     }
     public static void Refresh() { nextTick = 0; }
+    private static void DestroyBuilt(GameObject go)
+    {
+        foreach (var mf in go.GetComponentsInChildren<MeshFilter>(true))
+            if (mf.sharedMesh) UnityEngine.Object.Destroy(mf.sharedMesh);
+        UnityEngine.Object.Destroy(go);
+    }
 
     private static Material waterMat;
     private static int waterLayer = -1;
