@@ -59,6 +59,7 @@ namespace ValheimAnno
         public static void Apply(Transform cam)
         {
             if (!On) return;
+            if (hudRect == null) Hud(true);                 // the HUD may appear (or be recreated) after the mode was switched on
             Camera c = cam.GetComponent<Camera>();
             if (c == null) return;
             // Our own last write is the sentinel: a camera that reads back something we did not set is an option change.
