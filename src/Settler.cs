@@ -245,6 +245,7 @@ public class Settler : MonoBehaviour
         All.Remove(this);
         if (hum != null) Bodies.Remove(hum);
         Release();
+        if (levelSpot != null) { Leveling.Release(levelSpot); levelSpot = null; levelT = 0f; }
     }
 
     /// <summary>Sets the health to a fraction of the maximum, for testing the regeneration.</summary>
