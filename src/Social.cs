@@ -457,6 +457,7 @@ namespace ValheimAnno {
         public static void Search(string text, string sort) {
             // Searching lets the menu show a wait state; it is cleared on every answer, but Listed
             // is replaced only on a 200.
+            if (ident == null || string.IsNullOrEmpty(ident.secret)) { Searching = false; return; }
             Searching = true;
             // Both values are URL-escaped, with sort defaulting to active and search to empty, and
             // at most 40 players are requested.
@@ -600,7 +601,7 @@ namespace ValheimAnno {
                 // Metadata goes first and the snapshot bytes follow only once it is accepted, so a
                 // refused metadata upload sends no snapshot.
                 Send("PUT", "/v1/worlds/" + WorldId, Json(meta), delegate(long c1, string t1, byte[] d1) {
-                    if (c1 != 200) { Status = Err(t1).error; if (done != null) done(Status); return; }
+                    if (c1 != 200) { string e1 = Err(t1).error; Status = e1 != "" ? e1 : (c1 == 0 ? L.T("The friends server can't be reached right now") : L.T("Sharing didn't work")); if (done != null) done(Status); return; }
                     SendBytes("PUT", "/v1/worlds/" + WorldId + "/snapshot", gz, delegate(long c2, string t2, byte[] d2) {
                         // The page is reloaded whatever the upload's result, so MyWorld reflects
                         // what the server now holds.
