@@ -582,7 +582,8 @@ public static class SocialSnap
                     || y < -200f || y > 2000f) continue;
                 float maxS = Mathf.Max(o.Scale.x, o.Scale.y, o.Scale.z);
                 // A bad scale resets to one instead of dropping the object.
-                if (float.IsNaN(maxS) || maxS > 20f || Mathf.Min(o.Scale.x, o.Scale.y, o.Scale.z) < 0.01f) o.Scale = Vector3.one;
+                if (float.IsNaN(maxS) || float.IsNaN(o.Scale.y) || float.IsNaN(o.Scale.z)
+                    || maxS > 20f || Mathf.Min(o.Scale.x, o.Scale.y, o.Scale.z) < 0.01f) o.Scale = Vector3.one;
                 float qm = q.x * q.x + q.y * q.y + q.z * q.z + q.w * q.w;
                 o.Pos = new Vector3(x, y, z);
                 // A near-zero quaternion becomes identity rather than being normalised.
