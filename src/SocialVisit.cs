@@ -104,6 +104,8 @@ namespace ValheimAnno
         /// Owned here: created in TerrainMaterial and destroyed in Leave.
         /// </summary>
         private static Texture2D paintTex;
+        private static Mesh terrainMesh;
+        private static Material terrainMat;
         /// <summary>
         /// Reflection handles to Heightmap's renderer and paint-mask fields, looked up lazily by
         /// whichever of DebugHeightmap, ApplyBlock or TerrainMaterial runs first.
@@ -200,6 +202,7 @@ namespace ValheimAnno
             if (!Active && root == null) { if (wasWalk) AnnoMode.BackFromVisitWalk(); return; }
             Active = false;
             Loading = false;
+            Version++;
             // Stopped before the root is destroyed; Spawn also checks Active and root on each
             // object.
             if (co != null && AnnoMode.Instance != null) { try { AnnoMode.Instance.StopCoroutine(co); } catch (Exception e) { Plugin.Quiet(e, "SocialVisit.Stop"); } }
@@ -216,6 +219,8 @@ namespace ValheimAnno
             // than walked.
             solid.Clear(); doors.Clear();
             if (paintTex != null) { UnityEngine.Object.Destroy(paintTex); paintTex = null; }
+            if (terrainMesh != null) { UnityEngine.Object.Destroy(terrainMesh); terrainMesh = null; }
+            if (terrainMat != null) { UnityEngine.Object.Destroy(terrainMat); terrainMat = null; }
             // A walking visitor is returned by BackFromVisitWalk instead of a camera move.
             if (wasWalk) { AnnoMode.BackFromVisitWalk(); return; }
             if (cameraHome && AnnoMode.Active)
@@ -809,6 +814,7 @@ namespace ValheimAnno
                 tris[t++] = iR; tris[t++] = iUp; tris[t++] = iUR;
             }
             var mesh = new Mesh { name = "SocialVisitTerrain" };
+            terrainMesh = mesh;
             // Over 65,000 vertices the 16-bit index range is not enough; N = 256 gives 65,536 and
             // switches to 32-bit indices.
             if (n * n > 65000) mesh.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32;
@@ -822,6 +828,7 @@ namespace ValheimAnno
             // The material can be null when neither a host heightmap nor the fallback shader is
             // found.
             mr.sharedMaterial = TerrainMaterial(s);
+            terrainMat = mr.sharedMaterial;
             terrainR = mr;
             // With blockT at 0, Tick also refreshes the block on its next run.
             blockT = 0f;
