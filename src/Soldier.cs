@@ -820,11 +820,11 @@ namespace ValheimAnno
         {
             if (c == null) return;
             // v7.9: eindringender Gegner: hinter dem Feind her, danach zurück auf den Platz
-            bool home = !Fighting && hasOrder && !patrolling && !backSet;
-            var keep = orderPoint;
+            bool home = (!Fighting && hasOrder && !patrolling) || backSet;
+            var keep = backSet ? backPoint : orderPoint;
             Attack(c);
-            // The return is armed only for a calm unit holding a point, so a nested Defend does
-            // not replace the original post.
+            // The return is armed only for a calm unit holding a point, or kept when already
+            // armed, so a nested Defend does not replace the original post.
             if (home) { backPoint = keep; backSet = true; }
         }
 
