@@ -317,7 +317,6 @@ namespace ValheimAnno
         /// </summary>
         public static void Sweep(float dt)
         {
-            if (sweepT > -1f) return;
             sweepT -= dt;
             if (sweepT > 0f || ZNetScene.instance == null) return;
             sweepT = 1f;
