@@ -264,8 +264,8 @@ namespace ValheimAnno
                     float dx = Mathf.Max(Mathf.Abs(l.x) - halfW, 0), dz = Mathf.Max(Mathf.Abs(l.z) - halfD, 0);
                     // Distance is measured from the rectangle edge in the local frame. Points at
                     // band distance or beyond are not collected, and the core has distance 0. With
-                    // a band of 0 no point passes, so nothing is written.
-                    if (dx * dx + dz * dz >= band * band) continue;
+                    // a band of 0 only the core is collected.
+                    if (dx * dx + dz * dz > 0f && dx * dx + dz * dz >= band * band) continue;
                     pts.Add(new Vector2Int(x, z));
                 }
             return Write(pts, (x, z, cur) =>
