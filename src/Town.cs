@@ -728,6 +728,7 @@ namespace ValheimAnno {
                                 var person = PeerOfPlayer(target);
                                 if (nrank == Rank.None) break;                // already out
                                 if (person == null || !person.Online) { Send(i, "fail", a: "The player has to be online"); break; }
+                                if (Diplo.AtWar(Col.Me, person.Colony) || Diplo.WarComing(Col.Me, person.Colony)) { Send(i, "fail", a: "Make peace first"); break; }
                                 if (Members.Count >= MaxMembers) { Send(i, "fail", a: "The town is full"); break; }
                                 SendInvite(person, nrank);
                                 Send(i, "ok", a: "Invitation sent to " + person.Owner);
