@@ -154,7 +154,7 @@ namespace ValheimAnno
             // a join is confirmed.
             int backoff = 2;
             var rnd = new Random();
-            while (!stop)
+            while (!stop && thread == Thread.CurrentThread)
             {
                 // A snapshot of the channel; the read loop ends as soon as the channel field
                 // differs from it.
@@ -187,12 +187,12 @@ namespace ValheimAnno
                             wtr.WriteLine("JOIN #" + ch);
 
                             string l;
-                            while (!stop && ch == channel && (l = engine.ReadLine()) != null)
+                            while (!stop && ch == channel && thread == Thread.CurrentThread && (l = engine.ReadLine()) != null)
                             {
                                 // The reply echoes everything after "PING", so "PING :x" is
                                 // answered with "PONG :x".
                                 if (l.StartsWith("PING", StringComparison.Ordinal)) { wtr.WriteLine("PONG" + l.Substring(4)); continue; }
-                                if (l.Contains(" RECONNECT")) break;  // Twitch asks for a restart
+                                if (IsReconnect(l)) break;  // Twitch asks for a restart
                                 // Numeric 366, the end of the names list, or the echo of our own
                                 // JOIN confirms membership; this is the only place the delay
                                 // resets.
@@ -213,8 +213,9 @@ namespace ValheimAnno
                 {
                     // Errors caused by Stop closing the client are not reported as an error
                     // status.
-                    if (!stop) status = "error: " + e.Message;
+                    if (!stop && thread == Thread.CurrentThread) status = "error: " + e.Message;
                 }
+                if (thread != Thread.CurrentThread) return;
                 connected = false;
                 client = null;
                 if (stop) break;
@@ -226,7 +227,16 @@ namespace ValheimAnno
                 for (int i = 0; i < backoff * 10 && !stop; i++) Thread.Sleep(100);  // backoff, but stoppable
                 backoff = Math.Min(60, backoff * 2);
             }
-            connected = false;
+            if (thread == Thread.CurrentThread) connected = false;
+        }
+
+        static bool IsReconnect(string l)
+        {
+            string[] parts = l.Split(' ');
+            int i = 0;
+            if (i < parts.Length && parts[i].StartsWith("@", StringComparison.Ordinal)) i++;
+            if (i < parts.Length && parts[i].StartsWith(":", StringComparison.Ordinal)) i++;
+            return i < parts.Length && parts[i] == "RECONNECT";
         }
 
         // ---------------------------------------------------------------- parsing
