@@ -253,6 +253,7 @@ namespace ValheimAnno
             // Seen below now means the tag was not drawn this frame.
             foreach (var kv in tags)
             {
+                if (kv.Value.Go == null) { (drop ?? (drop = new List<ZDOID>())).Add(kv.Key); continue; }
                 if (kv.Value.Seen >= now) continue;
                 if (kv.Value.Go.activeSelf) kv.Value.Go.SetActive(false);
                 if (now - kv.Value.Seen > 60f) (drop ?? (drop = new List<ZDOID>())).Add(kv.Key);
