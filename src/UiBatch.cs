@@ -28,6 +28,7 @@ namespace ValheimAnno
         public static bool Begin(Texture t)
         {
             on = false;
+            tex = t;
             // With on left false, every Quad falls back to a direct draw.
             if (!UI.Repaint || UI.Pass != null || t == null) return false;
             if (mat == null)
@@ -37,7 +38,6 @@ namespace ValheimAnno
                 mat = new Material(sh) { name = "AnnoUiBatch" };
                 mat.SetInt("unity_GUIZTestMode", (int)UnityEngine.Rendering.CompareFunction.Always);
             }
-            tex = t;
             n = 0;
             on = true;
             return true;
