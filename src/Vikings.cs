@@ -53,7 +53,7 @@ namespace ValheimAnno
             var pHum = go.GetComponent<Player>();
             var dHum = dverger.GetComponent<Humanoid>();
             var daiSrc = dverger.GetComponent<MonsterAI>();
-            if (pHum == null || dHum == null || daiSrc == null) { Plugin.Warn("Vikings: components missing"); return null; }
+            if (pHum == null || dHum == null || daiSrc == null) { Plugin.Warn("Vikings: components missing"); UnityEngine.Object.Destroy(holder); holder = null; return null; }
             // Character and Humanoid fields are read from the Player before it is destroyed and
             // written onto the new Humanoid, so model, animation and body settings carry over.
             var savedH = new List<KeyValuePair<FieldInfo, object>>();
@@ -71,12 +71,14 @@ namespace ValheimAnno
             if (go.GetComponent<Player>() != null)
             {
                 Plugin.Warn("Vikings: could not remove Player component");
+                UnityEngine.Object.Destroy(holder); holder = null;
                 return null;
             }
             var hum = go.AddComponent<Humanoid>();
             if (hum == null)
             {
                 Plugin.Warn("Vikings: could not add Humanoid");
+                UnityEngine.Object.Destroy(holder); holder = null;
                 return null;
             }
             foreach (var kv in savedH) { try { kv.Key.SetValue(hum, kv.Value); } catch (Exception e) { Plugin.Quiet(e, "Vikings.cs:76"); } }
