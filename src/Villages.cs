@@ -1025,7 +1025,7 @@ namespace ValheimAnno
             // The old building's own group is ignored here because it will be removed before
             // construction.
             if (HouseGen.BlockedExcept(bp, pos, rot, oldGrp)) { Fail(s, i, old); yield break; }
-            if (old > 0)
+            if (old > 0 || oldGrp != 0)
             {
                 var got = RemoveGroup(s, p.W(pl.Center ? Vector2.zero : pl.F + pl.N * (pl.D / 2f)),
                     Mathf.Max(pl.W, pl.D) + 4f, oldGrp);       // demolish it before building the bigger one
@@ -1062,6 +1062,9 @@ namespace ValheimAnno
                 if (slow) { if (++k % 2 == 0) yield return new WaitForSeconds(0.05f); }
                 else if (++k % 40 == 0) yield return null;
             }
+            // An interrupted placement keeps the old level, so the plot is built again later and
+            // its placed parts are removed first.
+            if (!AnnoWorld.Live(p.Center)) { s.PlotGrp[i] = group; yield break; }
             if (role == "house" && !pl.Center)
                 try { Yard(s, p, pl, i, bp, group); } catch (Exception e) { Plugin.Warn("Zaun: " + e.Message); }
             if (role == "house" || role.StartsWith("work:"))
