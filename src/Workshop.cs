@@ -141,8 +141,20 @@ namespace ValheimAnno
             if (HouseGen.Building(b.Group)) { b.Status = L.N("Setting up the benches"); return; }
             List<CraftStation> miss = Missing(b);
             if (miss.Count == 0) { b.Status = Due.Count().ToString() + " work benches ready"; return; }
-            // A station is ready only if its whole cost is in stock, unless free build is on.
-            var ready = miss.Where(s => DevTools.FreeBuild || Economy.Has(Cost(s.Prefab))).ToList();
+            // A station is ready only if its whole cost is in stock after the ready stations
+            // before it, unless free build is on.
+            var ready = new List<CraftStation>();
+            var used = new Dictionary<string, int>();
+            foreach (var s in miss)
+            {
+                var c = Cost(s.Prefab);
+                if (!DevTools.FreeBuild)
+                {
+                    if (c.Any(kv => Economy.Count(kv.Key) < kv.Value + (used.ContainsKey(kv.Key) ? used[kv.Key] : 0))) continue;
+                    foreach (var kv in c) used[kv.Key] = (used.ContainsKey(kv.Key) ? used[kv.Key] : 0) + kv.Value;
+                }
+                ready.Add(s);
+            }
             if (ready.Count == 0)
             {
                 var miss0 = Cost(miss[0].Prefab).Where(kv => Economy.Count(kv.Key) < kv.Value);
