@@ -173,7 +173,7 @@ namespace ValheimAnno
                         if (!iar.AsyncWaitHandle.WaitOne(10000)) throw new IOException("timeout");
                         tc.EndConnect(iar);
                         using (var stream = tc.GetStream())
-                        using (var engine = new StreamReader(stream, new UTF8Encoding(false)))
+                        using (var reader = new StreamReader(stream, new UTF8Encoding(false)))
                         using (var wtr = new StreamWriter(stream, new UTF8Encoding(false)) { NewLine = "\r\n", AutoFlush = true })
                         {
                             // Requests the tags and commands capabilities, without which the @-tag
@@ -187,7 +187,7 @@ namespace ValheimAnno
                             wtr.WriteLine("JOIN #" + ch);
 
                             string l;
-                            while (!stop && ch == channel && thread == Thread.CurrentThread && (l = engine.ReadLine()) != null)
+                            while (!stop && ch == channel && thread == Thread.CurrentThread && (l = reader.ReadLine()) != null)
                             {
                                 // The reply echoes everything after "PING", so "PING :x" is
                                 // answered with "PONG :x".
