@@ -230,8 +230,8 @@ namespace ValheimAnno
             int swapped = 0;
             try
             {
-                Vector3 center; float radius;
-                HouseGen.CenterOf(b, out center, out radius);
+                Vector3 center; float yaw;
+                HouseGen.CenterOf(b, out center, out yaw);
 
                 var byChange = new Dictionary<string, Orig>();
                 int anonId = 0;
