@@ -244,8 +244,8 @@ namespace ValheimAnno
 
             // Zone changes are timed against unscaled time, so the 3 s window is not affected by
             // the game's time scale.
-            var zone = ZNet.instance.GetReferencePosition();
-            var z0 = ZoneSystem.GetZone(zone);
+            var refPos = ZNet.instance.GetReferencePosition();
+            var z0 = ZoneSystem.GetZone(refPos);
             if (z0.x != lastZx || z0.y != lastZy)
             {
                 lastZx = z0.x; lastZy = z0.y;
@@ -288,7 +288,7 @@ namespace ValheimAnno
                 var p = z.GetPosition();
                 // Squared XZ distance is used because only the order matters for Select, so no
                 // square root is needed.
-                float dx = p.x - zone.x, dz = p.z - zone.z;
+                float dx = p.x - refPos.x, dz = p.z - refPos.z;
                 cand[n] = z; cd[n] = dx * dx + dz * dz;
                 n++;
             }
