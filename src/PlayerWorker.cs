@@ -710,11 +710,11 @@ namespace ValheimAnno
                 int free = ItemRules.Deliverable(group.Key, group.Sum(i => i.m_stack));
                 if (free <= 0) continue; // keine Annahmebereitschaft – behalten
                 string name = group.First().m_shared.m_name;
-                int wanted = Economy.Add(group.Key, free, pl.transform.position);
+                int refused = Economy.Add(group.Key, free, pl.transform.position);
                 // Items are removed by display name, so every stack sharing that name pays toward
                 // the amount.
-                if (free - wanted > 0) inv.RemoveItem(name, free - wanted);
-                moved += free - wanted;
+                if (free - refused > 0) inv.RemoveItem(name, free - refused);
+                moved += free - refused;
             }
             if (moved > 0) AnnoMode.Toast("+" + moved + " goods delivered to the warehouse");
             return moved;
