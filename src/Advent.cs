@@ -1200,26 +1200,26 @@ namespace ValheimAnno
         /// </summary>
         private static readonly int HatHash = "HelmetYule".GetStableHashCode();
         /// <summary>
-        /// Only the owner of the character's network object changes the helmet. The value want is
+        /// Only the owner of the character's network object changes the helmet. The value shown is
         /// the helmet hash currently shown. While hats are on the target is the hat. Otherwise only
         /// the code's own hat is taken off, by restoring the equipped helmet's prefab hash, or 0
-        /// for none. Nothing is called when want already equals the target.
+        /// for none. Nothing is called when shown already equals the target.
         /// </summary>
         public static void Hat(Humanoid hum, ZNetView nv)
         {
             if (hum == null || nv == null || !nv.IsValid() || !nv.IsOwner()) return;
             var ve = hum.GetComponent<VisEquipment>();
             if (ve == null) return;
-            int want = nv.GetZDO().GetInt(ZDOVars.s_helmetItem, 0);
+            int shown = nv.GetZDO().GetInt(ZDOVars.s_helmetItem, 0);
             int target;
             if (HatsOn) target = HatHash;
             else
             {
-                if (want != HatHash) return; // nur unsere Muetze wieder abnehmen
-                var wz = fHumHelmet != null ? fHumHelmet.GetValue(hum) as ItemDrop.ItemData : null;
-                target = wz != null && wz.m_dropPrefab != null ? wz.m_dropPrefab.name.GetStableHashCode() : 0;
+                if (shown != HatHash) return; // nur unsere Muetze wieder abnehmen
+                var helmet = fHumHelmet != null ? fHumHelmet.GetValue(hum) as ItemDrop.ItemData : null;
+                target = helmet != null && helmet.m_dropPrefab != null ? helmet.m_dropPrefab.name.GetStableHashCode() : 0;
             }
-            if (want == target) return;
+            if (shown == target) return;
             try { ve.SetHelmetItem(target); } catch (Exception ex) { Plugin.Quiet(ex, "Advent.Hat"); }
         }
 
