@@ -149,7 +149,7 @@ public static class HouseGen
 
         // Ridge cap along the ridge, at the top edges of both slopes.
         var rtP = PieceInfo.Get(RoofTop);
-        float capY = 0; Vector3 atCenter = Vector3.zero; float capYaw = 0;
+        float capHalf = 0; Vector3 atCenter = Vector3.zero; float capYaw = 0;
         bool hasCap = rtP.Ok && rtP.Snaps.Count >= 2;
         if (hasCap)
         {
@@ -161,7 +161,7 @@ public static class HouseGen
             float len = (alongX ? lowRing.Max(s => s.z) - lowRing.Min(s => s.z) : lowRing.Max(s => s.x) - lowRing.Min(s => s.x)) / 2f;
             capYaw = alongX ? 90f : 0f;
             if (len > 1.5f) { hasCap = false; len = 0; }
-            capY = len;
+            capHalf = len;
         }
 
         float atFlat = wallTop + halfW * riseFlat + 0.06f;
@@ -188,10 +188,10 @@ public static class HouseGen
 
         if (roofP.Ok)
         {
-            int across = Mathf.Max(1, Mathf.CeilToInt((halfW + 0.5f - capY) / courseLen));
+            int across = Mathf.Max(1, Mathf.CeilToInt((halfW + 0.5f - capHalf) / courseLen));
             int rows = Mathf.Max(1, Mathf.CeilToInt((D + 0.8f) / courseStep));
             float z0 = -rows * courseStep / 2f;
-            Vector3 ridgeRot = hasSlope ? pinCenter : Vector3.zero;
+            Vector3 roofAnchor = hasSlope ? pinCenter : Vector3.zero;
             float yawUp = YawFor(slopeDir, Vector3.left);
             float yawDn = YawFor(slopeDir, Vector3.right);
             for (int j = 0; j < rows; j++)
@@ -199,13 +199,13 @@ public static class HouseGen
                 float z = z0 + courseStep * (j + 0.5f);
                 for (int i = 0; i < across; i++)
                 {
-                    float d = capY + i * courseLen;
+                    float d = capHalf + i * courseLen;
                     float y = atFlat - d * riseFlat;
-                    Add(bp, Roof, ridgeRot, new Vector3(d, y, z), yawUp);        // its pin centre toward the ridge
-                    Add(bp, Roof, ridgeRot, new Vector3(-d, y, z), yawDn);
+                    Add(bp, Roof, roofAnchor, new Vector3(d, y, z), yawUp);        // its pin centre toward the ridge
+                    Add(bp, Roof, roofAnchor, new Vector3(-d, y, z), yawDn);
                 }
                 if (hasCap)
-                    Add(bp, RoofTop, atCenter, new Vector3(0, atFlat - capY * riseFlat, z), capYaw);
+                    Add(bp, RoofTop, atCenter, new Vector3(0, atFlat - capHalf * riseFlat, z), capYaw);
             }
         }
 
