@@ -106,7 +106,7 @@ namespace ValheimAnno
             int upgradeNow = upgradeable.Count(ReadyToUpgrade);
             int busy = clearable.Count(ClearOrders.Contains);
             var town = kinds.Count > 0 ? ClearTownFor(clearable) : null;
-            float listH = Mathf.Min(grouped.Count, 8) * SelRowH;
+            float listH = Mathf.Min(grouped.Count, SelMaxRows) * SelRowH;
             // The panel height must match the sections drawn below it, so every term here mirrors
             // a y step or a fixed row in the building part: the list is capped at 8 rows because
             // it scrolls past that.
@@ -190,8 +190,8 @@ namespace ValheimAnno
                 }
                 y += 6f;
                 var rStump = new Rect(x, y, cw, 26f);
-                bool wasStump = UI.Checkbox(rStump, Plugin.ClearStumps.Value, "Remove tree stumps");
-                if (wasStump != Plugin.ClearStumps.Value) Plugin.ClearStumps.Value = wasStump;
+                bool clearStumps = UI.Checkbox(rStump, Plugin.ClearStumps.Value, "Remove tree stumps");
+                if (clearStumps != Plugin.ClearStumps.Value) Plugin.ClearStumps.Value = clearStumps;
                 if (UI.Hover(rStump)) tip = "<b>Remove tree stumps</b>\nFelled trees leave a stump, and lumberjacks plant new trees on stumps. With this on, the stumps are removed too, so the area stays clear.";
                 y += 34f;
                 bool any = clearable.Count > 0;
@@ -261,7 +261,7 @@ namespace ValheimAnno
         AnnoBuilding BuildingList(List<AnnoBuilding> list, Rect area)
         {
             // Scrolls once there are more than 8 rows.
-            bool scroll = list.Count > 8;
+            bool scroll = list.Count > SelMaxRows;
             // 24 px are kept free for the scrollbar when the list scrolls.
             var inner = new Rect(0f, 0f, area.width - (scroll ? 24f : 0f), list.Count * SelRowH);
             AnnoBuilding picked = null;
@@ -348,7 +348,7 @@ namespace ValheimAnno
             UI.Tex(new Rect(mapRect.center.x - 7f, mapRect.center.y - 7f, 14f, 14f), UI.Ring, new Color(1f, 1f, 1f, 0.8f));
 
             // Zoom buttons
-            Reg(new Rect(r.x + 12f, r.y - 30f, CrLeftMin, 24f));
+            Reg(new Rect(r.x + 12f, r.y - 30f, 64f, 24f));
             // Each zoom step scales the range by 0.7, kept within 60 to 600: from 100, "+" gives
             // 70 and "–" gives about 143.
             if (UI.Button(new Rect(r.x + 12f, r.y - 30f, 30f, 24f), "+", false, true)) AnnoMap.Range = Mathf.Max(60f, AnnoMap.Range * 0.7f);
@@ -364,8 +364,8 @@ namespace ValheimAnno
                     // px right of centre gives x = 0.5.
                     Vector2 fromCenter = (e.mousePosition - mapRect.center) / (mapRect.width / 2f);
                     // Offset in map space back into the world around the focus.
-                    Vector3 hind = new Vector3(fromCenter.x, 0f, -fromCenter.y) * AnnoMap.Range;
-                    focusTarget = Focus + Quaternion.Euler(0f, yaw, 0f) * hind;
+                    Vector3 offset = new Vector3(fromCenter.x, 0f, -fromCenter.y) * AnnoMap.Range;
+                    focusTarget = Focus + Quaternion.Euler(0f, yaw, 0f) * offset;
                     // The event is used up so the click does not also reach the world behind the
                     // map.
                     e.Use();
@@ -379,8 +379,8 @@ namespace ValheimAnno
         {
             // The inverse of the click mapping: undo the yaw, scale by the range and flip z into
             // screen y.
-            Vector3 hind = Quaternion.Euler(0f, -yaw, 0f) * (w - Focus);
-            Vector2 f = new Vector2(hind.x, -hind.z) / AnnoMap.Range;
+            Vector3 offset = Quaternion.Euler(0f, -yaw, 0f) * (w - Focus);
+            Vector2 f = new Vector2(offset.x, -offset.z) / AnnoMap.Range;
             p = mapRect.center + f * (mapRect.width / 2f);
             // Points beyond 97% of the range count as outside, so markers are not drawn half over
             // the frame.
