@@ -140,7 +140,7 @@ namespace ValheimAnno {
       if (broken >= 3) return "Damaged (" + broken + " parts broken) – repair it";
       // Warehouses, watchtowers, expedition halls and taverns are exempt from the road check.
       if (b.Type != BType.Lager && b.Type != BType.Wachturm && b.Type != BType.Expeditionshalle && b.Type != BType.Taverne && !RoadNet.Connected(b)) return "No road to a warehouse";
-      if (b.Type == BType.Wachturm && Roster.Soldiers(b.Bid) < 2 && b.Status != null && (b.Status.StartsWith("No ") || b.Status.StartsWith("Missing"))) return b.Status;
+      if (b.Type == BType.Wachturm && Roster.Soldiers(b.Bid) < Towers.Archers && b.Status != null && (b.Status.StartsWith("No ") || b.Status.StartsWith("Missing"))) return b.Status;
       if (b.Def.IsHouse) { var m = Colony.MissingNow(b.Def.HouseTier); return m == null ? null : "Not enough " + m; }
       // An unstaffed building is only flagged when no free worker of its tier exists. Otherwise a
       // worker is assumed to be on the way.
@@ -153,14 +153,14 @@ namespace ValheimAnno {
       if (tool != Tool.Road || road == null || !road.Level || levelCells == null || levelCells.Count == 0 || !UI.Repaint) return;
       var cam = Cam(); if (!cam) return;
       bool at = MouseGround(out var mouse);
-      var drain = levelCells[0]; foreach (var c in levelCells) if (c.y < drain.y) drain = c; // lowest cell
-      var peaks = levelCells[0]; foreach (var c in levelCells) if (c.y > peaks.y) peaks = c; // highest cell
+      var lowest = levelCells[0]; foreach (var c in levelCells) if (c.y < lowest.y) lowest = c; // lowest cell
+      var highest = levelCells[0]; foreach (var c in levelCells) if (c.y > highest.y) highest = c; // highest cell
       int shown = 0;
       foreach (var c in levelCells) {
         float d = levelY - c.y;
         // The lowest and highest cells are always labelled, even far from the mouse. Other cells
         // are labelled only within 7 m of the mouse. Changes under 0.25 m are always skipped.
-        if (Mathf.Abs(d) < 0.25f || c != drain && c != peaks && (!at || FlatDist(c - mouse) > 7f)) continue;
+        if (Mathf.Abs(d) < 0.25f || c != lowest && c != highest && (!at || FlatDist(c - mouse) > 7f)) continue;
         // Post-increment: at most 81 labels are drawn. The method then returns instead of
         // continuing, to cap the cost of drawing.
         if (shown++ > 80) return;
@@ -199,10 +199,10 @@ namespace ValheimAnno {
       UI.Text(new Rect(pr.x + 24f, y, 90f, 26f), "Height", UI.Small);
       // Steps are 0.5 m, clamped to levelLo..levelHi. The 0.01 margins keep float error from
       // leaving a button enabled at the limit.
-      if (UI.Button(new Rect(pr.x + 110f, y, SelRowH, 26f), "-", false, levelY > levelLo + 0.01f)) levelY = Mathf.Max(levelY - 0.5f, levelLo);
+      if (UI.Button(new Rect(pr.x + 110f, y, 30f, 26f), "-", false, levelY > levelLo + 0.01f)) levelY = Mathf.Max(levelY - 0.5f, levelLo);
       float dl = levelY - levelMid;
       UI.Text(new Rect(pr.x + 142f, y, 130f, 26f), "<b>" + levelY.ToString("0.0") + " m</b>" + (Mathf.Abs(dl) > 0.01f ? "  <color=#b3b0a3>(" + (dl > 0 ? "+" : "") + dl.ToString("0.0") + ")</color>" : ""), UI.SmallC);
-      if (UI.Button(new Rect(pr.x + 274f, y, SelRowH, 26f), "+", false, levelY < levelHi - 0.01f)) levelY = Mathf.Min(levelY + 0.5f, levelHi);
+      if (UI.Button(new Rect(pr.x + 274f, y, 30f, 26f), "+", false, levelY < levelHi - 0.01f)) levelY = Mathf.Min(levelY + 0.5f, levelHi);
       if (UI.Button(new Rect(pr.x + 314f, y, 122f, 26f), "Middle", false, Mathf.Abs(dl) > 0.01f)) levelY = levelMid;
       // The range is only quoted when it spans less than 1000 m, so very large limits are not
       // spelled out.
@@ -214,7 +214,7 @@ namespace ValheimAnno {
       // Setting levelCells to null here ends the plan. The later buttons check levelCells again,
       // so a second order cannot be added in the same frame.
       if (UI.Button(ew, "Level with your settlers", false, walk)) { Leveling.Add(levelCells, levelY, false); Toast("Free residents level the ground (" + levelCells.Count + " spots)"); levelCells = null; }
-      if (UI.Hover(ew)) tip = "<b>Level with your settlers</b>\nFree residents walking through town (up to " + Mathf.RoundToInt(150f) + " m from their home) take a spot each, dig and flatten it. Clearing orders come first." + (walk ? "" : "\n\n<color=#ff7a62>Residents walking around is switched off in the settings (BewohnerLaufen).</color>");
+      if (UI.Hover(ew)) tip = "<b>Level with your settlers</b>\nFree residents walking through town (up to " + Mathf.RoundToInt(Leveling.ResidentRange) + " m from their home) take a spot each, dig and flatten it. Clearing orders come first." + (walk ? "" : "\n\n<color=#ff7a62>Residents walking around is switched off in the settings (BewohnerLaufen).</color>");
       if (levelCells != null && UI.Button(ev, "Level with your Viking")) { Leveling.Add(levelCells, levelY, true); Toast("Your Viking levels the ground (" + levelCells.Count + " spots)"); levelCells = null; }
       if (UI.Hover(ev)) tip = "<b>Level with your Viking</b>\nYour Viking walks from spot to spot and flattens the ground, faster than the residents. He works while the city view is open, after any clearing orders.";
       y += 46f;
@@ -288,7 +288,7 @@ namespace ValheimAnno {
 
     void DrawVikingBanner(Camera cam) { // small banner above the player, clickable like the squad banners
       var pl = Player.m_localPlayer;
-      if (Creator || pl == null || pl.IsDead() || !ToScreen(cam, pl.transform.position + Vector3.up * 3.4f, out var p)) return;
+      if (Creator || pl == null || pl.IsDead() || !ToScreen(cam, pl.transform.position + Vector3.up * SquadBannerHeight, out var p)) return;
       string l1 = selViking ? "<color=#f5d07a>You</color>" : "You";
       string l2 = PlayerWorker.Busy ? PlayerWorker.StateText : PlayerWorker.Held ? "waiting here" : "ready";
       var w1 = UI.Small.CalcSize(new GUIContent(l1));
@@ -346,7 +346,7 @@ namespace ValheimAnno {
         var bk = hero ? null : el.Barracks();
         string l2 = hero ? "Hero" : (bk != null && bk.Def != null ? bk.Def.Name : "Squad") + " · " + members.Count;
         Vector2 t1 = UI.Small.CalcSize(new GUIContent(StripTags(l1))), t2 = UI.Tiny.CalcSize(new GUIContent(l2));
-        float pw = Mathf.Max(t1.x, t2.x) + RowH;
+        float pw = Mathf.Max(t1.x, t2.x) + 34f;
         const float ph = 40f;
         var banner = Reg(new Rect(scr.x - pw / 2, scr.y - ph - 10, pw, ph));
         UI.Tex(new Rect(scr.x - 1, banner.yMax, 2, 10), UI.White, new Color(0.3f, 0.22f, 0.14f, 0.9f));
