@@ -32,9 +32,8 @@ namespace ValheimAnno
         public static void Tick(AnnoBuilding b, float dt)
         {
             var have = Roster.Soldiers(b.Bid);
-            // The literal 2 matches Archers, and if the count ever goes above it the tower still
-            // counts as fully manned.
-            if (have >= 2) { b.Status = "On watch"; b.ProdTimer = 0; return; }
+            // If the count ever goes above Archers the tower still counts as fully manned.
+            if (have >= Archers) { b.Status = "On watch"; b.ProdTimer = 0; return; }
             // Recruiting needs one free Viking and the cost; the timer only runs while both are
             // there, and it pauses rather than resets when one is missing.
             if (!DevTools.FreeBuild && Economy.FreeWorkers(1) <= 0) { b.Status = "No free Vikings for the archers"; return; }
@@ -65,7 +64,7 @@ namespace ValheimAnno
             z.Set("anno_soldier", true);
             Col.Stamp(z);
             z.Set("anno_hbid", b.Bid);
-            z.Set("anno_job", 9);
+            z.Set("anno_job", (int)Job.Archer);
             z.Set("anno_tier", 2);
             z.Set(Towers.ArcherKey, true);
             z.Set(Towers.PostKey, pos);                       // his place to stand, replicated so it survives him
