@@ -25,7 +25,7 @@ namespace ValheimAnno
 
         public MonsterAI AI;
         public Humanoid Hum;
-        public bool Archer; // Phase 18: als Schütze auf dem Turm
+        public bool Archer; // als Schütze auf dem Turm
         public int Kind;     // siehe Military.KindName
         private Character rangedTarget;
         private float rangedScanT;
@@ -36,12 +36,12 @@ namespace ValheimAnno
         /// open.
         /// </summary>
         public bool Ranged => Kind == 2 && !Archer;
-        public int HutBid; // Phase 32: 0 = aus einer älteren Welt, ohne Bindung
+        public int HutBid; // 0 = aus einer älteren Welt, ohne Bindung
         public Character OrderTarget;
         private Vector3 orderPoint;
-        private bool hasOrder; // Phase 40: ZDO-Kopie
+        private bool hasOrder; // ZDO-Kopie
 
-        // Haltung (Phase 20): patrouilliert er zwischen zwei Punkten
+        // Haltung: patrouilliert er zwischen zwei Punkten
         private int perk = -1;
         private bool patrolling;
         private bool patrolToB;
@@ -469,7 +469,7 @@ namespace ValheimAnno
             return true;
         }
 
-        // Schütze im Freien (Phase 48)
+        // Schütze im Freien
         public const float RangedReach = 28f;
         private bool ControlRanged(float dt)
         {
@@ -483,8 +483,8 @@ namespace ValheimAnno
             // das Ziel, das Valheims KI selbst gewählt hat
             if (t == null)
             {
-                var ai = Target;
-                if (ai != null && !ai.IsDead() && Military.Hostile(ai)) t = ai;
+                var aiTarget = Target;
+                if (aiTarget != null && !aiTarget.IsDead() && Military.Hostile(aiTarget)) t = aiTarget;
             }
             // ohne den Blick ringsum steht der Bogenschütze wehrlos neben der Hütte
             if (t == null)
@@ -539,7 +539,7 @@ namespace ValheimAnno
             return best;
         }
 
-        // Phase 47: der erwählte Feind ersetzt das bisherige Ziel
+        // der erwählte Feind ersetzt das bisherige Ziel
         private void ForceTarget(Character c)
         {
             if (AI == null || c == null) return;
@@ -638,7 +638,7 @@ namespace ValheimAnno
                 return;
             }
             orphanT = 0f;
-            // Phase 36: die Lage der Hütte merken
+            // die Lage der Hütte merken
             try
             {
                 var z = ZdoRef;
@@ -688,7 +688,7 @@ namespace ValheimAnno
                 siegeScanT = 2f;
                 // Scans 16 m around the unit every 2 s, or at once when the piece is gone.
                 siegeT = Diplo.EnemyPiece(transform.position, transform.position, 16f, long.MinValue); // eigene Reichweite
-                // Phase 51: vom Posten her
+                // vom Posten her
                 if (siegeT == null && hasOrder && Flat(orderPoint - transform.position) < 20f) siegeT = Diplo.EnemyPiece(orderPoint, transform.position, 30f, long.MinValue);
             }
             if (siegeT == null) return;
@@ -750,7 +750,7 @@ namespace ValheimAnno
             }
         }
 
-        // Patrouillement zwischen zwei Punkten (Phase 20)
+        // Patrouillement zwischen zwei Punkten
         public void Patrol(Vector3 a, Vector3 b)
         {
             Features.Use("mil.patrol");
