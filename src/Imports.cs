@@ -136,11 +136,11 @@ namespace ValheimAnno
                             // the same name.
                             if (sig.Count < 20000)
                             {
-                                string[] relw = line.Split(';');
+                                string[] fields = line.Split(';');
                                 // Signature per piece is field 0 plus fields 2..8, skipping field
                                 // 1 (the category column Capture writes as "Building"); lines with
                                 // fewer than 9 fields are hashed as they stand.
-                                sig.Add(relw.Length < 9 ? line : relw[0] + ";" + string.Join(";", relw, 2, 7));
+                                sig.Add(fields.Length < 9 ? line : fields[0] + ";" + string.Join(";", fields, 2, 7));
                             }
                         }
                         // Checksum over the NORMALISED piece lines, so files that differ only
@@ -272,8 +272,7 @@ namespace ValheimAnno
                         // .vbuild lines are space separated: name, rotation x y z w, then position
                         // x y z; shorter lines are skipped.
                         if (t.Length < 8) continue;
-                        Quaternion rawQ = new Quaternion(F(t[1]), F(t[2]), F(t[3]), F(t[4]));
-                        Quaternion rot = rawQ.normalized;
+                        Quaternion rot = new Quaternion(F(t[1]), F(t[2]), F(t[3]), F(t[4])).normalized;
                         // A name like "wood_wall(Clone)" is cut at the first '(' so it matches the
                         // prefab name.
                         all.Add(new KeyValuePair<string, Pose>(t[0].Split('(')[0], new Pose(new Vector3(F(t[5]), F(t[6]), F(t[7])), rot)));
@@ -284,8 +283,7 @@ namespace ValheimAnno
                         // .blueprint lines are ';' separated: name, category, position x y z,
                         // rotation x y z w; shorter lines are skipped.
                         if (t.Length < 9) continue;
-                        Quaternion rawQ = new Quaternion(F(t[5]), F(t[6]), F(t[7]), F(t[8]));
-                        Quaternion rot = rawQ.normalized;
+                        Quaternion rot = new Quaternion(F(t[5]), F(t[6]), F(t[7]), F(t[8])).normalized;
                         all.Add(new KeyValuePair<string, Pose>(t[0].Split('(')[0], new Pose(new Vector3(F(t[2]), F(t[3]), F(t[4])), rot)));
                     }
                 }
