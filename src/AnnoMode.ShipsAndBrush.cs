@@ -130,8 +130,7 @@ namespace ValheimAnno
                     tripSec > 0 ? $"<color=#b3b0a3>Round trip about {Mathf.CeilToInt(tripSec / 60f)} min</color>" : "<color=#b3b0a3>The course is charted when the route starts</color>", UI.Tiny);
             }
 
-            float brY2 = r.yMax - 52;
-            Rect go = new Rect(r.xMax - 224, brY2, 200, 34);
+            Rect go = new Rect(r.xMax - 224, brY, 200, 34);
             Name("btn:route", go);
             if (s.Active)
             { if (UI.Button(go, "Stop route", true)) { Ships.StopRoute(s); Toast(s.Name + " returns to the harbor after this trip"); } }
@@ -393,7 +392,7 @@ namespace ValheimAnno
             if (strokeT > 0f) return;
             // Bigger brushes paint less often, between 0.07 s and 0.2 s per tick. This bounds the
             // work per second, since the cell count grows with r squared.
-            float tick = Mathf.Lerp(0.07f, 0.2f, Mathf.InverseLerp(MinDist, BrushMax, r));
+            float tick = Mathf.Lerp(0.07f, 0.2f, Mathf.InverseLerp(15f, BrushMax, r));
             strokeT = tick;
             try { BrushStep(c, r, tick); }
             catch (Exception e) { Plugin.Warn("Gelaende-Pinsel: " + e.Message); }
