@@ -171,11 +171,11 @@ namespace ValheimAnno
                 mouths.Add(new Vector2Int(oa, ia));
                 mouths.Add(new Vector2Int(oi, ii));
                 // run the tunnel out to open ground at each end
-                for (int k = c.x; k <= c.y && k < c.x + 30 && tunCover(k) < 5.6f; k++)
+                for (int k = c.x; k <= c.y && k < c.x + 30 && tunCover(k) < AdTunnel; k++)
                 { drillRI.Add(k); drillK.Add(c.x); drillDir.Add(1f); }
                 // Walking in from each end, points with less than 5.6 m of cover, at most 30 of
                 // them, get earth raised over the bore.
-                for (int k = c.y; k >= c.x && k > c.y - 30 && tunCover(k) < 5.6f; k--)
+                for (int k = c.y; k >= c.x && k > c.y - 30 && tunCover(k) < AdTunnel; k--)
                 { drillRI.Add(k); drillK.Add(c.y); drillDir.Add(-1f); }
                 // terrain holes at the mouths reach 1.65 m past the band edge
                 float hwh = hw + 1.65f;
@@ -237,7 +237,7 @@ namespace ValheimAnno
                 dirv *= drillDir[di];
                 Vector3 cross = pts[mk];
                 // The cover target is the roof height 4 m above the floor plus 1.3 m of earth.
-                float bottom = band[k] + 4f + 1.3f;
+                float bottom = band[k] + AdTunH + 1.3f;
                 float core = hw + 2.05f, ring = 3f;
                 int reach = Mathf.CeilToInt(core + ring) + 1;
                 int px = Mathf.RoundToInt(pts[k].x), pz = Mathf.RoundToInt(pts[k].z);
@@ -426,8 +426,8 @@ namespace ValheimAnno
             int lamps = 0;
             // The tunnel is extended over both mouth spans. The mouths are assumed to be m0 at the
             // start and m1 at the end.
-            int sa = Mathf.Min(a, Mathf.Min(m0.x, m0.y)), sb = Mathf.Max(b, Mathf.Max(m1.x, m1.y));
-            a = sa; b = sb;
+            a = Mathf.Min(a, Mathf.Min(m0.x, m0.y));
+            b = Mathf.Max(b, Mathf.Max(m1.x, m1.y));
 
             // floor tiles are 2 m wide
             float tunFloorE = 2f;
@@ -458,7 +458,7 @@ namespace ValheimAnno
                     Vector3 r = mid + side * o;
                     // Roof tiles sit 4 m above the floor. Each tile is offset by half a metre so
                     // its surface lies at the floor and roof heights.
-                    r.y = ground + 4f + 0.5f;
+                    r.y = ground + AdTunH + 0.5f;
                     if (CrSpawn("stone_floor_2x2", r, tilt, true) != null) spawned++;
                 }
             }
@@ -483,7 +483,7 @@ namespace ValheimAnno
                 {
                     Vector3 w = mid + side * o * tunHW;
                     // This equals ceil(4.2 / step): 3 rows of 2 m walls, or 5 rows of 1 m walls.
-                    int tunl = Mathf.CeilToInt((ground+4f+0.2f-ground)/stoneWallStep);
+                    int tunl = Mathf.CeilToInt((ground+AdTunH+0.2f-ground)/stoneWallStep);
                     for (int tik = 0; tik < tunl; tik++)
                     {
                         Vector3 ww = w;
@@ -520,7 +520,7 @@ namespace ValheimAnno
                 {
                     float o = (i - (k - 1) * 0.5f) * 2f;
                     Vector3 u = c + side * o;
-                    u.y = g + 4f + 1.5f;
+                    u.y = g + AdTunH + 1.5f;
                     if (CrSpawn("stone_wall_2x1", u, facing, true) != null) spawned++;
                 }
             }
