@@ -231,9 +231,8 @@ namespace ValheimAnno
             {
                 // Typing is only reported when a control has the keyboard and one of the
                 // text-entry views is open; other controls with focus do not block hotkeys.
-                bool typing = GUIUtility.keyboardControl != 0 &&
+                uiTyping = GUIUtility.keyboardControl != 0 &&
                     ((tab == "Blueprints" && !Creator) || (Creator && crTyping) || bpbTyping);
-                uiTyping = typing;
                 // The swap to this frame's rectangles happens only on Repaint, the pass where Name
                 // and the lists are filled, so a layout pass cannot leave them empty.
                 if (UI.Repaint)
@@ -333,7 +332,7 @@ namespace ValheimAnno
             int sec = Mathf.CeilToInt(Colony.NextNeedIn);
             UI.Text(new Rect(x, cy - 3, 110, 20), "Needs check", UI.Tiny);
             // The bar fills as the 60-second countdown runs: 15 s left gives 0.75.
-            UI.Bar(new Rect(x, cy + 17, 96, 11f), 1f - Colony.NextNeedIn / 60f, null);
+            UI.Bar(new Rect(x, cy + 17, 96, 11f), 1f - Colony.NextNeedIn / Colony.NeedInterval, null);
             if (UI.Hover(new Rect(x, cy, 110, 34)))
                 tip = "<b>Needs check in " + sec + " s</b>\nEvery minute your residents consume goods from the warehouses. Satisfied homes grow and pay taxes.";
         }
