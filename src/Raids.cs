@@ -58,7 +58,7 @@ namespace ValheimAnno
                 var land = new UnityEngine.Vector3(last.x, 0, last.y) - home; land.y = 0;
                 // Boats are taken to cover 9 units a second, so e.T is the sea time already spent;
                 // the walk counts from 25 m out, at 2.8 per second.
-                return UnityEngine.Mathf.Max(0, e.Wait) + UnityEngine.Mathf.Max(0, total - e.T * 9f) / 9f + UnityEngine.Mathf.Max(0, land.magnitude - 25f) / 2.8f;
+                return UnityEngine.Mathf.Max(0, e.Wait) + UnityEngine.Mathf.Max(0, total - e.T * Expeditions.RaidShipSpeed) / Expeditions.RaidShipSpeed + UnityEngine.Mathf.Max(0, land.magnitude - 25f) / 2.8f;
             }
             return UnityEngine.Mathf.Max(0, e.Wait) + UnityEngine.Mathf.Max(0, dock.magnitude - 25f) / 2.8f;
         }
