@@ -52,9 +52,7 @@ namespace ValheimAnno
     public static bool Check(Rect r, out float h, out string why, bool ignoreBuildings = false)
     {
       h = 0f; why = null;
-      // The minimum side is a literal 8 here rather than MinSide, so changing MinSide alone does
-      // not move this check.
-      if (r.width < 8f - 0.01f || r.height < 8f - 0.01f) { why = "Too small – at least " + MinSide.ToString() + " × " + MinSide.ToString() + " m"; return false; }
+      if (r.width < MinSide - 0.01f || r.height < MinSide - 0.01f) { why = "Too small – at least " + MinSide.ToString() + " × " + MinSide.ToString() + " m"; return false; }
       if (r.width > MaxSide + 0.01f || r.height > MaxSide + 0.01f) { why = "Too big – at most " + MaxSide.ToString() + " × " + MaxSide.ToString() + " m per zone"; return false; }
       Vector3 c = new Vector3(r.center.x, 0f, r.center.y);
       if (!Fog.AreaExplored(c, Mathf.Max(r.width, r.height) * 0.5f))
@@ -268,11 +266,9 @@ namespace ValheimAnno
         }
         if (spots.Count > 0)
         {
-          // The lambda captures a copy of the zone reference for this iteration.
-          ZoneData zz = z;
           // Plot rectangles are refreshed before each write, because TargetOf reads them through
           // the static field.
-          try { plots = TerrainWriter.Plots(); TerrainWriter.Write(spots, (int x, int y, float cur) => TargetOf(zz, x, y, cur)); }
+          try { plots = TerrainWriter.Plots(); TerrainWriter.Write(spots, (int x, int y, float cur) => TargetOf(z, x, y, cur)); }
           catch (Exception e) { Plugin.Warn("Dorfzone: " + e.Message); }
         }
         j.Site.Done = z.Next;
