@@ -170,10 +170,10 @@ namespace ValheimAnno
 
             origW = inv.GetWidth(); origH = inv.GetHeight();
             origName = fName != null ? fName.GetValue(inv) as string : null;
-            int cols = Mathf.Max(origW, 8);
+            int cols = Mathf.Max(origW, Cols);
             // Example: need 30 with 8 columns gives ceil(3.75)+2 = 6 rows, clamped between
             // max(origH, 4) and 40.
-            int rows = Mathf.Clamp(Mathf.CeilToInt((float)need / cols) + 2, Mathf.Max(origH, 4), 40);
+            int rows = Mathf.Clamp(Mathf.CeilToInt((float)need / cols) + 2, Mathf.Max(origH, 4), MaxRows);
             fW.SetValue(inv, cols);
             fH.SetValue(inv, rows);
             if (fName != null) fName.SetValue(inv, L.T("Warehouse  (shared stock)"));
@@ -186,7 +186,7 @@ namespace ValheimAnno
             // Room is every cell minus existing items, minus one row at the 40-row cap; for
             // example, 8x40 with 10 items gives 320-10-8 = 302.
             List<int> show = Budget(goods.Select(p => Mathf.CeilToInt((float)p.Value / Mathf.Max(1, p.Key.m_itemData.m_shared.m_maxStackSize))).ToList(),
-                                    Mathf.Max(0, cols * rows - inv.GetAllItems().Count - (rows < 40 ? 0 : cols)));  // bei voller Hoehe bleibt eine Zeile frei
+                                    Mathf.Max(0, cols * rows - inv.GetAllItems().Count - (rows < MaxRows ? 0 : cols)));  // bei voller Hoehe bleibt eine Zeile frei
             int shown = 0, left = 0;
             Flows.Ignore = true;
             try
