@@ -240,8 +240,8 @@ namespace ValheimAnno
                 // age, when there is one; a move always keeps the captured plan.
                 if (!move && Levels.Upgradeable(b.Def) && Levels.Of(b) >= 3)
                 {
-                    var done = Imports.Choices(b.Def, Ages.ForBuilding(b.Def));
-                    if (done.Count > 0) bp = done[0].Plan;
+                    var choices = Imports.Choices(b.Def, Ages.ForBuilding(b.Def));
+                    if (choices.Count > 0) bp = choices[0].Plan;
                 }
                 // A plan with no parts adds nothing to the bounds or the clip.
                 if (bp.Parts.Count == 0) continue;

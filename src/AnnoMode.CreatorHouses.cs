@@ -35,10 +35,10 @@ namespace ValheimAnno
             {
                 // 1.42 covers the footprint's half-diagonal at any yaw, and 4 more units fit the
                 // blend band.
-                float ree = Mathf.Max(hw, hd) * 1.42f + 4f;
+                float reach = Mathf.Max(hw, hd) * 1.42f + 4f;
                 var cols = new List<Vector2Int>();
-                for (int x = Mathf.FloorToInt(p.x - ree); x <= Mathf.CeilToInt(p.x + ree); x++)
-                    for (int z = Mathf.FloorToInt(p.z - ree); z <= Mathf.CeilToInt(p.z + ree); z++) cols.Add(new Vector2Int(x, z));
+                for (int x = Mathf.FloorToInt(p.x - reach); x <= Mathf.CeilToInt(p.x + reach); x++)
+                    for (int z = Mathf.FloorToInt(p.z - reach); z <= Mathf.CeilToInt(p.z + reach); z++) cols.Add(new Vector2Int(x, z));
                 EdWrite(cols, delegate (int x, int z, float cur)
                 {
                     Vector3 c = inv * new Vector3(x - p.x, 0f, z - p.z);

@@ -443,8 +443,8 @@ namespace ValheimAnno
         void CrBrowser()
         {
             if (ed != Ed.Fence && ed != Ed.Veg && ed != Ed.Rocks) return;
-            float there = CrLW, there2 = CrRW;
-            var panel = Reg(new Rect(there, UI.H - CrBottomH, UI.W - there - there2, CrBottomH));
+            float leftW = CrLW, rightW = CrRW;
+            var panel = Reg(new Rect(leftW, UI.H - CrBottomH, UI.W - leftW - rightW, CrBottomH));
             UI.Frame(panel);
             float x = panel.x + 16, y = panel.y + 10;
             UI.Text(new Rect(x, y, 400, 22), "<color=#f5d07a>" + (ed == Ed.Fence ? (crLineGroup == "Paths" ? "PATHS & ROADS" : crLineGroup == "Plants" ? "HEDGES & LIGHTS" : "FENCES & WALLS") : ed == Ed.Rocks ? "ROCKS" : "PLANT MIXES") + "</color>", UI.Tiny);

@@ -230,11 +230,11 @@ namespace ValheimAnno
         {
             var list = new List<Candidate>();
             if (tavern == null || !tavern.Valid) return list;
-            ZDO nv = tavern.NV.GetZDO();
+            ZDO z = tavern.NV.GetZDO();
             int day = Day();
             // The hire mask is only valid for the day stored with it; on a new day every slot is
             // open again.
-            int taken = nv.GetInt("anno_tv_day", -1) == day ? nv.GetInt("anno_tv_hired", 0) : 0;
+            int taken = z.GetInt("anno_tv_day", -1) == day ? z.GetInt("anno_tv_hired", 0) : 0;
             int age = Mathf.Clamp(Ages.Current, 1, 6);
             for (int s = 0; s < 3; s++)
             {
@@ -281,13 +281,13 @@ namespace ValheimAnno
             // The hero joins the list before the rally index is taken, so All.IndexOf(h) puts him
             // in his own spot of four.
             All.Add(h);
-            ZDO nv = tavern.NV.GetZDO();
+            ZDO z = tavern.NV.GetZDO();
             int day = Day();
-            int taken = nv.GetInt("anno_tv_day", -1) == day ? nv.GetInt("anno_tv_hired", 0) : 0;
+            int taken = z.GetInt("anno_tv_day", -1) == day ? z.GetInt("anno_tv_hired", 0) : 0;
             // The mask is written to the tavern's ZDO, so this peer takes ownership of it first.
             tavern.NV.ClaimOwnership();
-            nv.Set("anno_tv_day", day);
-            nv.Set("anno_tv_hired", taken | (1 << c.Slot));
+            z.Set("anno_tv_day", day);
+            z.Set("anno_tv_hired", taken | (1 << c.Slot));
             Spawn(h, Rally(tavern, All.IndexOf(h)));
             Features.Use("hero.hire");
             AnnoWorld.Save();

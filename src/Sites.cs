@@ -807,12 +807,12 @@ namespace ValheimAnno
         public static string DemandTribute(SiteData s)
         {
             if (s.Kind != Clan) return "Only clans pay tribute";
-            float theirs = Expeditions.HomePower();
-            float mine = Strength(s);
+            float mine = Expeditions.HomePower();
+            float theirs = Strength(s);
             s.Relation -= 15f;                           // demands sting, peace-loving or not
-            if (theirs > mine * 1.6f)
+            if (mine > theirs * 1.6f)
             {
-                int paid = Mathf.Min(Stock(s, "Coins"), 50 + Mathf.RoundToInt(theirs - mine));
+                int paid = Mathf.Min(Stock(s, "Coins"), 50 + Mathf.RoundToInt(mine - theirs));
                 Net.Stock(s, "Coins", -paid);
                 AddDelivery("Coins", paid, s, TravelSeconds(s));
                 return "They pay " + paid + " coins, grudgingly";

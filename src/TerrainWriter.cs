@@ -255,10 +255,10 @@ namespace ValheimAnno
             var inv = Quaternion.Inverse(rot);
             // The scan radius covers the rotated rectangle. Example: half sizes 3 and 4 with band
             // 2 give 5 + 2 + 1 = 8.
-            float bnds = Mathf.Sqrt(halfW * halfW + halfD * halfD) + band + 1f;
+            float reach = Mathf.Sqrt(halfW * halfW + halfD * halfD) + band + 1f;
             var pts = new List<Vector2Int>();
-            for (int x = Mathf.FloorToInt(center.x - bnds); x <= Mathf.CeilToInt(center.x + bnds); x++)
-                for (int z = Mathf.FloorToInt(center.z - bnds); z <= Mathf.CeilToInt(center.z + bnds); z++)
+            for (int x = Mathf.FloorToInt(center.x - reach); x <= Mathf.CeilToInt(center.x + reach); x++)
+                for (int z = Mathf.FloorToInt(center.z - reach); z <= Mathf.CeilToInt(center.z + reach); z++)
                 {
                     var l = inv * new Vector3(x - center.x, 0, z - center.z);
                     float dx = Mathf.Max(Mathf.Abs(l.x) - halfW, 0), dz = Mathf.Max(Mathf.Abs(l.z) - halfD, 0);

@@ -102,11 +102,11 @@ namespace ValheimAnno
                 string old = z.GetString(HBook);
                 if (!have && old.Length == 0) continue;                 // own nothing and hold no copy: nothing to write under a different name
                 body ??= Body(); raw = Head(now) + body; meta = MetaOf(body);
-                var hold = old.Length > 0 ? Parse(old) : null;
-                if (!force && hold != null && hold.Colony == Col.Me)
+                var oldBook = old.Length > 0 ? Parse(old) : null;
+                if (!force && oldBook != null && oldBook.Colony == Col.Me)
                 {
                     string oldBody = BodyOf(old);
-                    double age = now - hold.T;
+                    double age = now - oldBook.T;
                     bool same = oldBody == body;
                     bool sameMeta = MetaOf(oldBody) == meta;
                     if ((same && age < RewriteAfter) || (sameMeta && age < 60 && age >= 0)) continue;
@@ -131,20 +131,20 @@ namespace ValheimAnno
         static Book Parse(string raw)
         {
             if (string.IsNullOrEmpty(raw)) return null;
-            string[] L = raw.Split('\n');
-            if (L.Length < 9) return null;
-            int v; if (!int.TryParse(L[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out v) || v > Version) return null;
-            long c, o; if (!long.TryParse(L[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out c) ||
-                          !long.TryParse(L[2], NumberStyles.Integer, CultureInfo.InvariantCulture, out o)) return null;
-            double t; if (!double.TryParse(L[3], NumberStyles.Float, CultureInfo.InvariantCulture, out t)) return null;
-            var b = new Book { Colony = c, Owner = o, T = t, OwnerName = L[4], Town = L[5] };
-            foreach (var id in L[6].Split(',')) if (id.Length > 0) b.Techs.Add(id);
-            foreach (var m in L[7].Split(','))
+            string[] lines = raw.Split('\n');
+            if (lines.Length < 9) return null;
+            int v; if (!int.TryParse(lines[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out v) || v > Version) return null;
+            long c, o; if (!long.TryParse(lines[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out c) ||
+                          !long.TryParse(lines[2], NumberStyles.Integer, CultureInfo.InvariantCulture, out o)) return null;
+            double t; if (!double.TryParse(lines[3], NumberStyles.Float, CultureInfo.InvariantCulture, out t)) return null;
+            var b = new Book { Colony = c, Owner = o, T = t, OwnerName = lines[4], Town = lines[5] };
+            foreach (var id in lines[6].Split(',')) if (id.Length > 0) b.Techs.Add(id);
+            foreach (var m in lines[7].Split(','))
             {
                 int k = m.IndexOf(':'); long per; int r;
                 if (k > 0 && long.TryParse(m.Substring(0, k), NumberStyles.Integer, CultureInfo.InvariantCulture, out per) && int.TryParse(m.Substring(k + 1), NumberStyles.Integer, CultureInfo.InvariantCulture, out r)) b.Ranks[per] = r;
             }
-            b.Stock = ParseCost(L[8], ';');
+            b.Stock = ParseCost(lines[8], ';');
             return b;
         }
 
@@ -321,7 +321,7 @@ namespace ValheimAnno
         {
             if (openC == colony && Time.time - openT < 1f) return open;
             openC = colony; openT = Time.time; open.Clear();
-            var tot = new HashSet<string>();
+            var counted = new HashSet<string>();
             foreach (var b in AnnoBuilding.Others)
             {
                 if (b == null || !b.Valid || b.Colony != colony) continue;
@@ -330,11 +330,11 @@ namespace ValheimAnno
                 foreach (var part in raw.Split('\n'))
                 {
                     var f = part.Split('|');
-                    if (f.Length < 6 || !tot.Add(f[0])) continue;    // already counted from another building of the same colony's
+                    if (f.Length < 6 || !counted.Add(f[0])) continue;    // already counted from another building of the same colony's
                     foreach (var kv in ParseCost(f[5], ',')) { open.TryGetValue(kv.Key, out int o); open[kv.Key] = o + kv.Value; }
                 }
             }
-            foreach (var h in holds) if (h.Colony == colony && !tot.Contains(h.Id))
+            foreach (var h in holds) if (h.Colony == colony && !counted.Contains(h.Id))
                     foreach (var kv in h.Cost) { open.TryGetValue(kv.Key, out int o); open[kv.Key] = o + kv.Value; }
             return open;
         }
