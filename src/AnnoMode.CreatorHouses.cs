@@ -108,8 +108,8 @@ namespace ValheimAnno
             }
 
             y += 4f;
-            UI.Text(new Rect(x, y, w, BrushMax), "<color=#b3b0a3>Free in World Edit. Grid on (G): click start and end. Grid off: hold the mouse and paint, " + In.SizeKeys + " width. Right click stops.</color>", UI.TinyWrap);
-            y += BrushMax;
+            UI.Text(new Rect(x, y, w, 60f), "<color=#b3b0a3>Free in World Edit. Grid on (G): click start and end. Grid off: hold the mouse and paint, " + In.SizeKeys + " width. Right click stops.</color>", UI.TinyWrap);
+            y += 60f;
         }
     }
 }

@@ -89,7 +89,7 @@ namespace ValheimAnno
             if (!narrow && y + 60 < panel.yMax)
             {
                 y += 6;
-                UI.Text(new Rect(x + 4, y, iw, CrTopH), "<color=#b3b0a3>Coming next: villages & places, erosion, mountain ranges.</color>", UI.TinyWrap);
+                UI.Text(new Rect(x + 4, y, iw, 56), "<color=#b3b0a3>Coming next: villages & places, erosion, mountain ranges.</color>", UI.TinyWrap);
             }
             // The panel edge can be dragged to make the panel wider or narrower.
             CrGrip(new Rect(panel.xMax - 5, panel.y, 10, panel.height), "L");
@@ -231,7 +231,7 @@ namespace ValheimAnno
             var shown = tool == Tool.Road ? Ed.Road : ed;
             UI.TextShadow(new Rect(panel.x + pad, panel.y + 10, panel.width - 2 * pad - 26, SelRowH), CrToolName(shown), UI.Head);
             var selTip = CrActive();
-            UI.Text(new Rect(panel.x + pad, panel.y + 42, panel.width - 2 * pad, CrLeftMin), selTip != null && selTip.Tip != null ? selTip.Tip : EdTip(shown), UI.TinyWrap);
+            UI.Text(new Rect(panel.x + pad, panel.y + 42, panel.width - 2 * pad, 64), selTip != null && selTip.Tip != null ? selTip.Tip : EdTip(shown), UI.TinyWrap);
             UI.Divider(panel.x + pad, panel.y + 110, panel.width - 2 * pad);
             var body = new Rect(panel.x + 6, panel.y + 118, panel.width - 12, panel.height - 124);
             float iw = body.width - 28;

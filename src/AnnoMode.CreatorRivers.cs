@@ -254,7 +254,7 @@ namespace ValheimAnno
                 v => Mathf.RoundToInt(v) + " m", "Width of the water."));
             crRiverD = Mathf.Round(CrSlider(x, ref y, w, "Depth", "brush_crrd", crRiverD, 0.5f, 8f,
                 v => v.ToString("0.0") + " m", "How deep the water is in the middle.") * 2) / 2;
-            crRiverBank = Mathf.Round(CrSlider(x, ref y, w, "Banks", "brush_crrb", crRiverBank, 1f, SelRowH,
+            crRiverBank = Mathf.Round(CrSlider(x, ref y, w, "Banks", "brush_crrb", crRiverBank, 1f, 30f,
                 v => Mathf.RoundToInt(v) + " m", "How wide the sloped banks are. Wide = gentle, narrow = steep."));
             CrLabel(x, ref y, w, "Water level");
             Rect a = new Rect(x, y, (w - 6) / 2, SelRowH);
@@ -568,9 +568,9 @@ namespace ValheimAnno
         private void CrLakeOptions(float x, ref float y, float w)
         {
             CrLabel(x, ref y, w, "Size");
-            crLakeD = Mathf.Round(CrSlider(x, ref y, w, "Depth", "brush_crld", crLakeD, 0.5f, MinDist,
+            crLakeD = Mathf.Round(CrSlider(x, ref y, w, "Depth", "brush_crld", crLakeD, 0.5f, 15f,
                 v => v.ToString("0.0") + " m", "How deep the lake gets in the middle.") * 2) / 2;
-            crLakeBank = Mathf.Round(CrSlider(x, ref y, w, "Shore", "brush_crlb", crLakeBank, 1f, SelRowH,
+            crLakeBank = Mathf.Round(CrSlider(x, ref y, w, "Shore", "brush_crlb", crLakeBank, 1f, 30f,
                 v => Mathf.RoundToInt(v) + " m", "How wide the sloped shore is. Wide = gentle beach."));
             CrLabel(x, ref y, w, "Water level");
             Rect a = new Rect(x, y, (w - 6) / 2, SelRowH);

@@ -338,7 +338,7 @@ namespace ValheimAnno
             float f = Mathf.InverseLerp(min, max, value);
             UI.Bar(track, f, null);
             UI.PlateBox(new Rect(track.x + track.width * f - 7f, track.y - 5f, 14f, 22f));
-            UI.Text(new Rect(track.xMax + 12f, y, BrushMax, RowH), fmt(value), UI.Small);
+            UI.Text(new Rect(track.xMax + 12f, y, 60f, RowH), fmt(value), UI.Small);
             y += RowH;
             return value;
         }
@@ -463,7 +463,7 @@ namespace ValheimAnno
                 if (hov) UI.Nine(row, UI.SlotHi, 9);
                 UI.Icon(new Rect(x + 4f, y + 2f, 26f, 26f), Icons.Piece(Ships.Kind(s.Kind).Prefab), 1f);
                 UI.Text(new Rect(x + 36f, y, 170f, SelRowH), "<color=#f5d07a>" + s.Name + "</color>", UI.Small);
-                UI.Text(new Rect(x + EdMaxSel, y, cw - EdMaxSel, SelRowH), Ships.StatusText(s), UI.Tiny);
+                UI.Text(new Rect(x + 200f, y, cw - 200f, SelRowH), Ships.StatusText(s), UI.Tiny);
                 if (hov) tip = "<b>" + s.Name + "</b>  (" + Ships.Kind(s.Kind).Name + ")\n"
                     + "Click to open the ship and set up a trade route.";
                 // Returns right away so the rest of the panel is not drawn on the frame the

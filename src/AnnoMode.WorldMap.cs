@@ -14,8 +14,8 @@ public partial class AnnoMode : MonoBehaviour
         float H = Mathf.Min(760f, UI.H - 160f);
         var r = Reg(new Rect((UI.W - W) / 2f, (UI.H - H) / 2f - 20f, W, H));
         UI.Frame(r);
-        UI.TextShadow(new Rect(r.x, r.y + 10f, W, SelRowH), "World Map", UI.Title);
-        if (UI.CloseButton(new Rect(r.xMax - SelRowH - 16f, r.y + 12f, SelRowH, SelRowH))) { mapOpen = false; scoutTargeting = null; return; }
+        UI.TextShadow(new Rect(r.x, r.y + 10f, W, 30f), "World Map", UI.Title);
+        if (UI.CloseButton(new Rect(r.xMax - 30f - 16f, r.y + 12f, 30f, 30f))) { mapOpen = false; scoutTargeting = null; return; }
 
         var mr = new Rect(r.x + 24f, r.y + 54f, W - 300f, H - 78f);
         Vector3 home = AnnoWorld.Home;
@@ -100,10 +100,10 @@ public partial class AnnoMode : MonoBehaviour
                 for (int i = 1; i < pts.Count; i++)
                 {
                     Vector2 b = toS(new Vector3(pts[i].x, 0f, pts[i].y)) - o;
-                    // A path point is only joined once it is at least CrLeftMin (squared screen
+                    // A path point is only joined once it is at least 64 (squared screen
                     // distance) from the last drawn point, so dense paths don't stack dashes; the
                     // last point is always joined so the line reaches the end.
-                    if ((b - a).sqrMagnitude >= CrLeftMin || i == pts.Count - 1)
+                    if ((b - a).sqrMagnitude >= 64f || i == pts.Count - 1)
                     { DrawDashes(a, b, shipCol); a = b; }
                 }
             }
@@ -170,8 +170,8 @@ public partial class AnnoMode : MonoBehaviour
             {
                 new Rect(sp.x - w / 2f, sp.y + 13f, w, lh),
                 new Rect(sp.x - w / 2f, sp.y - 13f - lh, w, lh),
-                new Rect(sp.x + MinDist, sp.y - lh / 2f, w, lh),
-                new Rect(sp.x - MinDist - w, sp.y - lh / 2f, w, lh),
+                new Rect(sp.x + 15f, sp.y - lh / 2f, w, lh),
+                new Rect(sp.x - 15f - w, sp.y - lh / 2f, w, lh),
             };
             Rect? at = null;
             // Takes the first of below, above, right, left that touches nothing solid.
@@ -339,7 +339,7 @@ public partial class AnnoMode : MonoBehaviour
         UI.TextShadow(new Rect(r.x, r.y + 12f, W, 32f), s.Name, UI.Title);
         UI.Text(new Rect(r.x, r.y + 44f, W, 18f), Sites.KindNames[s.Kind] + (s.Kind == 1 ? "  ·  " + s.Leader + "  ·  " + Sites.PersonalityNames[s.Personality] : ""), UI.TinyC);
         UI.Divider(r.x + 40f, r.y + 70f, W - 80f);
-        if (UI.CloseButton(new Rect(r.xMax - SelRowH - 16f, r.y + 14f, SelRowH, SelRowH))) { siteOpen = 0; return; }
+        if (UI.CloseButton(new Rect(r.xMax - 30f - 16f, r.y + 14f, 30f, 30f))) { siteOpen = 0; return; }
         if (UI.Button(new Rect(r.x + 20f, r.y + 16f, 92f, 26f), "Map")) { siteOpen = 0; mapOpen = true; return; }
 
         var medal = new Rect(r.x + 28f, r.y + 92f, 112f, 112f);
@@ -347,22 +347,22 @@ public partial class AnnoMode : MonoBehaviour
         UI.Icon(new Rect(medal.x + 23f, medal.y + 23f, 66f, 66f), SiteIcon(s));
         if (UI.Hover(medal)) tip = "Click to focus the camera"; if (UI.Click(medal)) { LookAt(Sites.Pos(s)); siteOpen = 0; return; }
         float x = r.x + 18f, y = medal.yMax + 12f;
-        var st = new Rect(x, y, CrBottomH, 28f); UI.PlateBox(st);
+        var st = new Rect(x, y, 132f, 28f); UI.PlateBox(st);
         UI.Tex(new Rect(st.x + 10f, st.y + 8f, 12f, 12f), UI.Dot, Sites.KindColor(s));
         UI.Text(new Rect(st.x + 28f, st.y, st.width - 30f, st.height), "<size=13>" + Sites.StatusName(s) + "</size>", UI.Small); y += 38f;
         // Relation is only shown for kinds 1, 2 and 4; bosses and kind 3 have none.
         if (s.Kind == 1 || s.Kind == 4 || s.Kind == 2)
         {
-            var rel = new Rect(x, y, CrBottomH, 18f);
+            var rel = new Rect(x, y, 132f, 18f);
             UI.Text(rel, "Relation " + Mathf.RoundToInt(s.Relation), UI.TinyC);
             // Maps the -100..100 relation onto the bar fill by offsetting by 100 and dividing by
-            // EdMaxSel.
-            UI.Bar(new Rect(x + 4f, y + 18f, 124f, 10f), (s.Relation + 100f) / EdMaxSel, s.Relation >= 0 ? UI.FillGreen : UI.FillRed); y += 36f;
+            // 200.
+            UI.Bar(new Rect(x + 4f, y + 18f, 124f, 10f), (s.Relation + 100f) / 200f, s.Relation >= 0 ? UI.FillGreen : UI.FillRed); y += 36f;
         }
         float dist = (Sites.Pos(s) - AnnoWorld.Home).magnitude;
-        var di = new Rect(x, y, CrBottomH, 18f);
+        var di = new Rect(x, y, 132f, 18f);
         UI.Text(di, Mathf.RoundToInt(dist) + " m away", UI.TinyC);
-        var ct = new Rect(x, y + 16f, CrBottomH, 18f);
+        var ct = new Rect(x, y + 16f, 132f, 18f);
         UI.Text(ct, "<color=#b3b0a3>caravan " + Mathf.RoundToInt(Sites.TravelSeconds(s)) + " s</color>", UI.TinyC);
 
         // tabs

@@ -399,10 +399,10 @@ namespace ValheimAnno {
         // by this session.
         if (ZNetScene.instance.FindInstance(z) != null) continue;                          // loaded ones got their order above
         var p = z.GetVec3("anno_ord", Vector3.zero); p.y = 0;
-        // A soldier counts as ordered to that colony when its order point lies within OfferSecs
-        // (90) metres of the colony's town on the ground plane; height is zeroed on both sides so
+        // A soldier counts as ordered to that colony when its order point lies within 90
+        // metres of the colony's town on the ground plane; height is zeroed on both sides so
         // terrain doesn't push a target out of range.
-        if ((p - new Vector3(from.X, 0, from.Z)).magnitude > OfferSecs) continue;   // not ordered to that colony
+        if ((p - new Vector3(from.X, 0, from.Z)).magnitude > 90f) continue;   // not ordered to that colony
         z.SetOwner(me); z.Set("anno_ord", home); z.Set("anno_patrol", false); z.Set(ReturnKey, true); n++;
       }
       if (n > 0) Features.Use("fix.war_recall");
@@ -615,7 +615,7 @@ namespace ValheimAnno {
                  // Soldiers whose orders point within 90 m of that colony's home, plus the
                  // unloaded ones Recall finds, are sent home.
                  Recall(Soldier.All.Where(s => s != null && s.Valid && !s.Archer && Col.Mine(s.gameObject)
-                                         && s.OrderedNear(i.Home, OfferSecs)).ToList(), i); }
+                                         && s.OrderedNear(i.Home, 90f)).ToList(), i); }
         }
       }
     }
@@ -687,7 +687,7 @@ namespace ValheimAnno {
     static Peers.Info WarTarget(Vector3 p) {
       foreach (var i in Peers.All.Values)
         if (i != null && MayHurt(Col.Me, i.Colony))
-          if (new Vector2(i.X - p.x, i.Z - p.z).magnitude < OfferSecs) return i;
+          if (new Vector2(i.X - p.x, i.Z - p.z).magnitude < 90f) return i;
       return null;
     }
 

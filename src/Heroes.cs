@@ -216,7 +216,7 @@ namespace ValheimAnno
         /// e.g. a level 2 hero with age-3 gear: 50 + 80 + 80 = 210 coins.
         /// </summary>
         public static int HireCost(HeroData h) => 50 + 40 * h.Level + 40 * (Mathf.Clamp(h.GearAge, 1, 6) - 1);
-        public static int HealCost(HeroData h) => 15 + MaxLevel * h.Level;
+        public static int HealCost(HeroData h) => 15 + 10 * h.Level;
         public static int GearCost(HeroData h) => 40 * Mathf.Clamp(Ages.Current, 1, 6);
 
         // The same three arrive at a tavern for the whole day, so there is a real
@@ -1045,9 +1045,9 @@ namespace ValheimAnno
             ZDOID deadId = dnv != null && dnv.IsValid() ? dnv.GetZDO().m_uid : ZDOID.None;
             ZDOID killerId = anv != null && anv.IsValid() ? anv.GetZDO().m_uid : ZDOID.None;
 
-            // Experience is a fifth of the foe's max health, kept between 2 and DownSeconds (600);
+            // Experience is a fifth of the foe's max health, kept between 2 and 600;
             // a boss then gets three times that.
-            float baseXp = Mathf.Clamp(dead.GetMaxHealth() / 5f, 2f, DownSeconds);
+            float baseXp = Mathf.Clamp(dead.GetMaxHealth() / 5f, 2f, 600f);
             if (dead.IsBoss()) baseXp *= 3f;
             Vector3 pos = dead.transform.position;
 

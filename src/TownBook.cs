@@ -369,7 +369,7 @@ namespace ValheimAnno
             {
                 if (b == null || !b.Valid || b.Colony != colony) continue;
                 float d = new Vector2(b.transform.position.x - p.x, b.transform.position.z - p.z).magnitude;
-                if (b.Type == BType.Lager) d += WriteEvery;
+                if (b.Type == BType.Lager) d += 20f;
                 if (d < bd) { bd = d; best = b; }
             }
             return best;
