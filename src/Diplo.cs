@@ -448,7 +448,7 @@ namespace ValheimAnno {
             Theirs(i, new Rel { S = Stance.War, WarAt = until });
             // Declaring war on you ends your alliance with that colony.
             if (StanceOf(Col.Me, from) == Stance.Ally) SetMine(from, null);   // you can't be at war with your own ally
-            AnnoMode.Notify(nm + " declares war on you! The fighting starts in " + Mathf.RoundToInt((float)WarDelay) + " s", "Open",
+            AnnoMode.Notify(nm + " declares war on you! The fighting starts in " + Mathf.RoundToInt(WarDelay) + " s", "Open",
                             () => AnnoMode.OpenPlayer(from));
             break;
 

@@ -25,12 +25,12 @@ namespace ValheimAnno
 
         public static int Queue(AnnoBuilding b)
         {
-            if ((UnityEngine.Object)b != (UnityEngine.Object)null && b.Valid) return b.NV.GetZDO().GetInt("anno_queue", 0);
+            if (b != null && b.Valid) return b.NV.GetZDO().GetInt("anno_queue", 0);
             return 0;
         }
         static void SetQueue(AnnoBuilding b, int n)
         {
-            if ((UnityEngine.Object)b != (UnityEngine.Object)null && b.Valid && b.NV.IsOwner()) b.NV.GetZDO().Set("anno_queue", Mathf.Max(0, n));
+            if (b != null && b.Valid && b.NV.IsOwner()) b.NV.GetZDO().Set("anno_queue", Mathf.Max(0, n));
         }
         // training queued across every lodge
         public static int QueuedTotal()
@@ -91,12 +91,12 @@ namespace ValheimAnno
         }
         static void Spawn(AnnoBuilding b)
         {
-            GameObject prefab = (UnityEngine.Object)ZNetScene.instance != (UnityEngine.Object)null ? ZNetScene.instance.GetPrefab("AnnoViking") : (GameObject)null;
-            if ((UnityEngine.Object)prefab == (UnityEngine.Object)null) return;
+            GameObject prefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab("AnnoViking") : null;
+            if (prefab == null) return;
             Vector3 pos = b.transform.position + b.transform.right * 2f; pos.y = Util.Ground(pos) + .3f;
             GameObject go = UnityEngine.Object.Instantiate(prefab, pos, Quaternion.identity);
             var nv = go.GetComponent<ZNetView>();
-            if ((UnityEngine.Object)nv == (UnityEngine.Object)null || !nv.IsValid()) return;
+            if (nv == null || !nv.IsValid()) return;
             ZDO z = nv.GetZDO();
             z.Set("anno_scout", true); Col.Stamp(z);
             z.Set("anno_hbid", b.Bid); z.Set("anno_job", (int)Job.Scout); z.Set("anno_tier", 2);
@@ -113,13 +113,13 @@ namespace ValheimAnno
         {
             p.y = AnnoWorld.Height(p) + 0.3f;
             Own(z);
-            ZNetView nv = (UnityEngine.Object)ZNetScene.instance != (UnityEngine.Object)null ? ZNetScene.instance.FindInstance(z) : (ZNetView)null;
-            if ((UnityEngine.Object)nv != (UnityEngine.Object)null)
+            ZNetView nv = ZNetScene.instance != null ? ZNetScene.instance.FindInstance(z) : null;
+            if (nv != null)
             {
                 ZNetView n = nv.GetComponent<ZNetView>();
                 // Claiming the live view first lets MoveBody change the body this session does not
                 // yet own.
-                if ((UnityEngine.Object)n != (UnityEngine.Object)null && n.IsValid() && !n.IsOwner()) n.ClaimOwnership();
+                if (n != null && n.IsValid() && !n.IsOwner()) n.ClaimOwnership();
                 Expeditions.MoveBody(nv.gameObject, p);
             }
             // The ZDO is set as well so the position also holds when the zone is unloaded.
@@ -157,15 +157,15 @@ namespace ValheimAnno
         // the live view's position when its zone is loaded, else the stored one
         public static Vector3 PosOf(ZDO z)
         {
-            ZNetView nv = (UnityEngine.Object)ZNetScene.instance != (UnityEngine.Object)null ? ZNetScene.instance.FindInstance(z) : (ZNetView)null;
-            if ((UnityEngine.Object)nv == (UnityEngine.Object)null) return z.GetPosition();
+            ZNetView nv = ZNetScene.instance != null ? ZNetScene.instance.FindInstance(z) : null;
+            if (nv == null) return z.GetPosition();
             return nv.transform.position;
         }
 
         public static void Order(ZDO z, int mode, Vector3 target)
         {
             // Aboard scouts ignore orders; they leave the ship only through Disembark or Land.
-            if ((object)z == null || IsAboard(z)) return;
+            if (z == null || IsAboard(z)) return;
             Own(z); z.Set("anno_smode", mode);
             // Return stores the target directly; Roam clears it so the next Goal call picks a new
             // frontier.
@@ -197,7 +197,7 @@ namespace ValheimAnno
                 AnnoBuilding lodge = LodgeOf(hb);
                 // The position is refreshed here as well as in TickLodge; the goal is 3 m in front
                 // of the lodge.
-                if ((UnityEngine.Object)lodge != (UnityEngine.Object)null) { lp = lodge.transform.position + lodge.transform.forward * 3f; lodgePos[hb] = lodge.transform.position; }
+                if (lodge != null) { lp = lodge.transform.position + lodge.transform.forward * 3f; lodgePos[hb] = lodge.transform.position; }
                 else if (!lodgePos.TryGetValue(hb, out lp)) lp = AnnoWorld.Home;
                 goal = lp; return true;
             }
@@ -215,7 +215,7 @@ namespace ValheimAnno
 
         public static AnnoBuilding LodgeOf(int bid)
         {
-            return AnnoBuilding.All.FirstOrDefault(b => (UnityEngine.Object)b != (UnityEngine.Object)null && b.Valid && b.Bid == bid && b.Type == BType.Spaeherhuette);
+            return AnnoBuilding.All.FirstOrDefault(b => b != null && b.Valid && b.Bid == bid && b.Type == BType.Spaeherhuette);
         }
         // an unloaded zone fakes nothing, so an unexplained 'missing' could be just
         // its own zone having gone quiet - only the recorded position counts
@@ -224,14 +224,14 @@ namespace ValheimAnno
             Vector3 p;
             // Counts as gone only when the lodge's remembered spot is in a loaded zone and no
             // lodge with that id exists; an unloaded zone proves nothing.
-            return lodgePos.TryGetValue(bid, out p) && (UnityEngine.Object)ZoneSystem.instance != (UnityEngine.Object)null
-                && ZoneSystem.instance.IsZoneLoaded(p) && LodgeOf(bid) == (UnityEngine.Object)null;
+            return lodgePos.TryGetValue(bid, out p) && ZoneSystem.instance != null
+                && ZoneSystem.instance.IsZoneLoaded(p) && LodgeOf(bid) == null;
         }
 
         // scouts trained by the given lodge
         public static List<ZDO> Of(int bid)
         {
-            return Roster.ScoutZdos.Where(z => (object)z != null && z.IsValid() && z.GetInt("anno_hbid", 0) == bid).ToList();
+            return Roster.ScoutZdos.Where(z => z != null && z.IsValid() && z.GetInt("anno_hbid", 0) == bid).ToList();
         }
 
         public static void Reached(ZDO z, Vector3 pos)
@@ -296,7 +296,7 @@ namespace ValheimAnno
         /// <summary>
         /// A base exists only while anno_sbx holds a number; NaN is the "no base" marker.
         /// </summary>
-        public static bool HasBase(ZDO z) { return (object)z != null && !float.IsNaN(z.GetFloat("anno_sbx", float.NaN)); }
+        public static bool HasBase(ZDO z) { return z != null && !float.IsNaN(z.GetFloat("anno_sbx", float.NaN)); }
         public static Vector3 Base(ZDO z)
         {
             // Callers check HasBase first; the 0 defaults are used only when no base is stored.
@@ -305,12 +305,12 @@ namespace ValheimAnno
             return b;
         }
 
-        public static bool IsAboard(ZDO z) { return (object)z != null && z.GetInt("anno_smode", SMode.Guard) == SMode.Aboard; }
+        public static bool IsAboard(ZDO z) { return z != null && z.GetInt("anno_smode", SMode.Guard) == SMode.Aboard; }
 
         // scouts currently on board a given ship
         public static List<ZDO> Crew(int ship)
         {
-            return Roster.ScoutZdos.Where(z => (object)z != null && z.IsValid() && z.GetInt("anno_sship", 0) == ship).ToList();
+            return Roster.ScoutZdos.Where(z => z != null && z.IsValid() && z.GetInt("anno_sship", 0) == ship).ToList();
         }
 
         // up to `max` scouts not on any ship, those at home first
@@ -318,7 +318,7 @@ namespace ValheimAnno
         {
             // Scouts with no ship; Guard ones sort first because OrderBy is stable, keeping roster
             // order inside each group.
-            return Roster.ScoutZdos.Where(z => (object)z != null && z.IsValid() && z.GetInt("anno_sship", 0) == 0)
+            return Roster.ScoutZdos.Where(z => z != null && z.IsValid() && z.GetInt("anno_sship", 0) == 0)
                 .OrderBy(z => z.GetInt("anno_smode", SMode.Guard) != SMode.Guard ? 1 : 0)
                 .Take(max).ToList();
         }
@@ -335,7 +335,7 @@ namespace ValheimAnno
 
         public static void Tick(float dt)
         {
-            if (!AnnoWorld.Loaded || (UnityEngine.Object)ZNetScene.instance == (UnityEngine.Object)null) return;
+            if (!AnnoWorld.Loaded || ZNetScene.instance == null) return;
             t += dt;
             if (t < 0.5f) return;   // half-second steps
             float step = t; t = 0f;
@@ -344,15 +344,15 @@ namespace ValheimAnno
             // s step at 6 m/s moves at most 3.6 m.
             foreach (ZDO z in Roster.ScoutZdos.ToList())
             {
-                if ((object)z == null || !z.IsValid()) continue;
+                if (z == null || !z.IsValid()) continue;
                 ZNetView ln = ZNetScene.instance.FindInstance(z);
                 // A loaded body has the current position; otherwise the stored ZDO position is
                 // used, so unloaded scouts keep moving.
-                Vector3 goal, pos = (UnityEngine.Object)ln != (UnityEngine.Object)null ? ln.transform.position : z.GetPosition();
+                Vector3 goal, pos = ln != null ? ln.transform.position : z.GetPosition();
                 Watchdog(z, pos, step);
                 // a scout in a live zone that is being watched walks on its own body;
                 // everywhere else its ZDO is moved here
-                if ((UnityEngine.Object)ln != (UnityEngine.Object)null && AnnoWorld.Live(ln.transform.position)
+                if (ln != null && AnnoWorld.Live(ln.transform.position)
                     && Watched(ln.transform.position)) continue;
                 if (!Goal(z, pos, out goal)) continue;
                 Vector3 p = pos, d = new Vector3(goal.x - p.x, 0f, goal.z - p.z);
@@ -367,10 +367,10 @@ namespace ValheimAnno
                 if (h < shore + 0.4f) { Blocked(z, p); continue; }
                 np.y = h + 0.2f;
                 Own(z);
-                if ((UnityEngine.Object)ln != (UnityEngine.Object)null)
+                if (ln != null)
                 {
                     ZNetView n = ln.GetComponent<ZNetView>();
-                    if ((UnityEngine.Object)n != (UnityEngine.Object)null && n.IsValid() && !n.IsOwner()) n.ClaimOwnership();
+                    if (n != null && n.IsValid() && !n.IsOwner()) n.ClaimOwnership();
                     Expeditions.MoveBody(ln.gameObject, np);
                 }
                 z.SetPosition(np);

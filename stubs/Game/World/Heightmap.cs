@@ -395,8 +395,7 @@ public class Heightmap : MonoBehaviour
                 if (hm == null || hm.m_heights.Count == 0) return base.bounds;
                 float size = hm.m_width * hm.m_scale;
                 Vector3 c = hm.transform.position;
-                var b = new Bounds(new Vector3(c.x, (hm.m_minHeight + hm.m_maxHeight) / 2f, c.z), new Vector3(size, hm.m_maxHeight - hm.m_minHeight, size));
-                return b;
+                return new Bounds(new Vector3(c.x, (hm.m_minHeight + hm.m_maxHeight) / 2f, c.z), new Vector3(size, hm.m_maxHeight - hm.m_minHeight, size));
             }
         }
 
