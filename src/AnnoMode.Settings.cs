@@ -523,7 +523,7 @@ namespace ValheimAnno
             if (q.Count == 0)
             {
                 UI.Text(new Rect(x, y, cw, 22f),
-                    "<color=#b3b0a3>Nothing ordered  ·  fleet " + Ships.All.Count + " / " + 8 + "</color>",
+                    "<color=#b3b0a3>Nothing ordered  ·  fleet " + Ships.All.Count + " / " + Ships.MaxFleet + "</color>",
                     UI.Small);
             }
             else

@@ -14,17 +14,17 @@ namespace ValheimAnno
         private void SiteOverview(SiteData s, float x, float y, float cw)
         {
             // Kinds 0–3 are named. Any other value is treated as an outpost.
-            Section(x, ref y, cw, s.Kind == 0 ? "The boss and his host" : s.Kind == 1 ? "The clan" : s.Kind == 2 ? "The trader" : s.Kind == 3 ? "The camp" : "The outpost");
-            string purpose = s.Kind == 0 ? (s.Defeated ? "Defeated. The way into the next age is open." : "The boss waits at his altar, guarded by his host. As long as the guards stand he cannot be harmed. Summoning at the altar does not work here – lead your army against the camp.")
-                : s.Kind == 1 ? s.Pop + " people  ·  " + (s.Tier >= 3 ? "a town of Jarls" : s.Tier >= 2 ? "a village of Karls" : "a hamlet of Vikings") + (s.Style > 0 ? "  ·  " + Villages.Summary(s) : "") + "\nThey make: " + string.Join(", ", s.Makes.Select(Defs.Nice).ToArray()) + "\nThey need: " + string.Join(", ", s.Wants.Select(Defs.Nice).ToArray())
-                : s.Kind == 2 ? "Buys and sells goods for coins. Traders are under the protection of the gods and cannot be attacked."
-                : s.Kind == 3 ? (s.Defeated ? "Wiped out. They will be back one day." : "Hostile creatures. They raid nearby settlements now and then. Wipe them out to take their loot.")
+            Section(x, ref y, cw, s.Kind == Sites.Boss ? "The boss and his host" : s.Kind == Sites.Clan ? "The clan" : s.Kind == Sites.Trader ? "The trader" : s.Kind == Sites.Tribe ? "The camp" : "The outpost");
+            string purpose = s.Kind == Sites.Boss ? (s.Defeated ? "Defeated. The way into the next age is open." : "The boss waits at his altar, guarded by his host. As long as the guards stand he cannot be harmed. Summoning at the altar does not work here – lead your army against the camp.")
+                : s.Kind == Sites.Clan ? s.Pop + " people  ·  " + (s.Tier >= 3 ? "a town of Jarls" : s.Tier >= 2 ? "a village of Karls" : "a hamlet of Vikings") + (s.Style > 0 ? "  ·  " + Villages.Summary(s) : "") + "\nThey make: " + string.Join(", ", s.Makes.Select(Defs.Nice).ToArray()) + "\nThey need: " + string.Join(", ", s.Wants.Select(Defs.Nice).ToArray())
+                : s.Kind == Sites.Trader ? "Buys and sells goods for coins. Traders are under the protection of the gods and cannot be attacked."
+                : s.Kind == Sites.Tribe ? (s.Defeated ? "Wiped out. They will be back one day." : "Hostile creatures. They raid nearby settlements now and then. Wipe them out to take their loot.")
                 : "The Dvergr trade rare goods and remember every slight.";
             UI.Text(new Rect(x, y, cw, 90), purpose, WrapL);
             // The description box is a fixed 90 px tall plus a 6 px gap, so longer text is
             // clipped.
             y += 96;
-            if (s.Kind != 2)
+            if (s.Kind != Sites.Trader)
             {
                 Section(x, ref y, cw, s.Scouted ? "Garrison" : "Garrison (unknown)");
                 float gx = x;
@@ -39,7 +39,7 @@ namespace ValheimAnno
                 }
                 // The boss slot is shown only while the boss still stands and has an index into
                 // BossAltar.Names.
-                if (s.Kind == 0 && !s.Defeated && s.Boss >= 0)
+                if (s.Kind == Sites.Boss && !s.Defeated && s.Boss >= 0)
                 {
                     var bslot = new Rect(gx, y, 52, 52);
                     UI.GoodSlot(bslot, SiteIcon(s), "", 0, true);
@@ -50,7 +50,7 @@ namespace ValheimAnno
                 UI.Text(new Rect(x, y, cw, 20), "Their strength  <color=#ff7a62>" + Mathf.RoundToInt(theirs) + "</color>     Your soldiers at home  <color=#9ee377>" + Mathf.RoundToInt(mine) + "</color>", UI.Small);
                 y += 26;
             }
-            if (s.Kind == 1 && s.News.Count > 0)
+            if (s.Kind == Sites.Clan && s.News.Count > 0)
             {
                 Section(x, ref y, cw, "Recently in " + s.Name);
                 // Newest three news items first.
@@ -164,9 +164,9 @@ namespace ValheimAnno
         private void SiteDiplomacy(SiteData s, float x, float y, float cw)
         {
             // Only clans (1) and outposts (4) have diplomacy.
-            if (s.Kind != 1 && s.Kind != 4)
+            if (s.Kind != Sites.Clan && s.Kind != Sites.Dvergr)
             {
-                UI.Text(new Rect(x, y, cw, 60), s.Kind == 2 ? "Traders don't take sides. Trade with them to build trust." : "There is nothing to talk about. Only steel speaks here.", WrapL);
+                UI.Text(new Rect(x, y, cw, 60), s.Kind == Sites.Trader ? "Traders don't take sides. Trade with them to build trust." : "There is nothing to talk about. Only steel speaks here.", WrapL);
                 return;
             }
             Section(x, ref y, cw, "Relation  " + Mathf.RoundToInt(s.Relation) + "  ·  " + Sites.StatusName(s));
@@ -175,7 +175,7 @@ namespace ValheimAnno
             UI.Bar(new Rect(x, y, cw, 12), (s.Relation + 100) / 200f, s.Relation >= 0 ? UI.FillGreen : UI.FillRed);
             y += 26;
             // Sites with Personality 1 go to war sooner, at -35 instead of -55.
-            UI.Text(new Rect(x, y, cw, 36), "<color=#b3b0a3>Trade and gifts improve the relation, attacks and demands hurt it. Below " + (s.Personality == 1 ? "-35" : "-55") + " they declare war.</color>", WrapL);
+            UI.Text(new Rect(x, y, cw, 36), "<color=#b3b0a3>Trade and gifts improve the relation, attacks and demands hurt it. Below " + (s.Personality == Sites.PWarrior ? "-35" : "-55") + " they declare war.</color>", WrapL);
             y += 44;
             float bw = (cw - 12) / 2;
             // Buttons fill two columns. The lambda captures col and y and moves y down one row
@@ -194,16 +194,16 @@ namespace ValheimAnno
             row("Gift 50 coins", "Raises the relation" + (Tech.Has("hospitality") ? " (twice as much thanks to Hospitality)" : "") + ".", Economy.Count("Coins") < 50 && !DevTools.FreeBuild ? "Not enough coins" : null, () => Sites.Gift(s, 50));
             row("Gift 200 coins", "A generous gift.", Economy.Count("Coins") < 200 && !DevTools.FreeBuild ? "Not enough coins" : null, () => Sites.Gift(s, 200));
             // At war the only treaty action is peace, and gifts stay available.
-            if (s.Status == -1)
+            if (s.Status == Sites.StWar)
             {
                 row("Offer peace", "End the war. They want compensation unless they offered peace themselves.", null, () => Sites.OfferPeace(s));
             }
             else
             {
                 row("Trade agreement (100)", "Better prices and +1 knowledge per minute. Needs relation 30 and Envoys.", !Tech.Has("envoys") ? "Research Envoys" : s.Relation < 30 ? "Relation too low" : null, () => Sites.Agreement(s));
-                row("Alliance (300)", "No raids, +2 knowledge per minute. Needs a trade agreement, relation 70 and Envoys.", !Tech.Has("envoys") ? "Research Envoys" : s.Status != 1 ? "Needs a trade agreement" : s.Relation < 70 ? "Relation too low" : null, () => Sites.Alliance(s));
+                row("Alliance (300)", "No raids, +2 knowledge per minute. Needs a trade agreement, relation 70 and Envoys.", !Tech.Has("envoys") ? "Research Envoys" : s.Status != Sites.StAgreement ? "Needs a trade agreement" : s.Relation < 70 ? "Relation too low" : null, () => Sites.Alliance(s));
                 // Tribute can only be demanded from clans, not outposts.
-                if (s.Kind == 1) row("Demand tribute", "If your army is much stronger they pay. Hurts the relation either way.", null, () => Sites.DemandTribute(s));
+                if (s.Kind == Sites.Clan) row("Demand tribute", "If your army is much stronger they pay. Hurts the relation either way.", null, () => Sites.DemandTribute(s));
                 row("Declare war", "Ends all agreements. They will raid you.", null, () => { Sites.DeclareWar(s); return "You are at war with " + s.Name; });
             }
         }
@@ -286,7 +286,7 @@ namespace ValheimAnno
             // Thresholds are relative to their strength. With theirs 100, above 160 is sure,
             // 100–160 good, above 70 risky, and 70 or less hopeless. A zero army is caught first.
             string chance = mine <= 0 ? "Pick at least one squad or hero" : mine > theirs * 1.6f ? "A sure victory" : mine >= theirs ? "Good chances" : mine > theirs * 0.7f ? "Risky" : "Hopeless";
-            UI.Text(new Rect(x, y, cw, 20), "<color=#b3b0a3>" + chance + (s.Kind == 0 ? "  ·  the boss can only be hurt once his guards are dead" : "") + (s.Kind == 1 && s.Status != -1 ? "  ·  this declares war" : "") + "</color>", UI.Tiny);
+            UI.Text(new Rect(x, y, cw, 20), "<color=#b3b0a3>" + chance + (s.Kind == Sites.Boss ? "  ·  the boss can only be hurt once his guards are dead" : "") + (s.Kind == Sites.Clan && s.Status != Sites.StWar ? "  ·  this declares war" : "") + "</color>", UI.Tiny);
             y += 30;
             var mbtn = new Rect(x + cw - 200, y, 200, 36);
             var harbor = Expeditions.SeaShip(s, out _);

@@ -160,9 +160,9 @@ public partial class AnnoMode : MonoBehaviour
                                .ThenBy(k => (Sites.Pos(k.Key) - home).sqrMagnitude))
         {
             var s = d.Key; var sp = d.Value;
-            var label = "<size=12><color=" + (s.Kind == 0 ? "#f5d07a" : "#efe6cf") + ">" + s.Name + "</color></size>";
+            var label = "<size=12><color=" + (s.Kind == Sites.Boss ? "#f5d07a" : "#efe6cf") + ">" + s.Name + "</color></size>";
             float lh = 17f;
-            if (s.Kind == 0) { label += "\n<size=11><color=" + (s.Defeated ? "#9ee377" : "#e8a090") + ">"
+            if (s.Kind == Sites.Boss) { label += "\n<size=11><color=" + (s.Defeated ? "#9ee377" : "#e8a090") + ">"
                 + (s.Defeated ? "Defeated" : "Strength " + Mathf.RoundToInt(Sites.Strength(s)).ToString("N0", System.Globalization.CultureInfo.InvariantCulture))
                 + "</color></size>"; lh = 31f; }
             float w = UI.TinyC.CalcSize(new GUIContent(label)).x + 10f;
@@ -178,7 +178,7 @@ public partial class AnnoMode : MonoBehaviour
             foreach (var c in cand) { bool bad = false; foreach (var t in solid) if (t.Overlaps(c)) { bad = true; break; } if (!bad) { at = c; break; } }
             // Boss labels are two lines tall, so they also try spots farther out, and as a last
             // try accept overlapping dots as long as they miss other labels.
-            if (!at.HasValue && s.Kind == 0)
+            if (!at.HasValue && s.Kind == Sites.Boss)
             {
                 var alt = new Rect[] {
                     new Rect(sp.x - w / 2f, sp.y + 30f, w, lh), new Rect(sp.x - w / 2f, sp.y - 30f - lh, w, lh),
@@ -233,7 +233,7 @@ public partial class AnnoMode : MonoBehaviour
                 Vector3 clicked = toW(e.mousePosition);
                 if (Scouts.IsAboard(scoutTargeting)) Toast("This scout is on a ship right now");
                 else if (!Scouts.OnFoot(Scouts.PosOf(scoutTargeting), clicked)) Toast("Scouts can't cross the sea – open a ship at your harbor and send it out to explore");
-                else { Scouts.Order(scoutTargeting, 2, clicked); Toast("Scout sent out"); }
+                else { Scouts.Order(scoutTargeting, SMode.Return, clicked); Toast("Scout sent out"); }
                 // Targeting ends after any click in the map, whether the order went through or
                 // not.
                 scoutTargeting = null; e.Use(); return;
@@ -314,14 +314,14 @@ public partial class AnnoMode : MonoBehaviour
     {
         switch (s.Kind)
         {
-            case 0: // boss
+            case Sites.Boss: // boss
                 string[] tr = { "TrophyEikthyr", "TrophyTheElder", "TrophyBonemass", "TrophyDragonQueen", "TrophyGoblinKing", "TrophySeekerQueen", "TrophyFader" };
                 // Boss index is clamped, so values past the end show the last trophy.
                 return Icons.Item(tr[Mathf.Clamp(s.Boss, 0, tr.Length - 1)]);
-            case 2: return Icons.Item("Coins");
-            case 3: return Icons.Item(s.Name.StartsWith("Fuling") ? "TrophyGoblin" : s.Name.StartsWith("Draugr") ? "TrophyDraugr" : s.Name.StartsWith("Drake") ? "TrophyHatchling" : "TrophyGreydwarf");
+            case Sites.Trader: return Icons.Item("Coins");
+            case Sites.Tribe: return Icons.Item(s.Name.StartsWith("Fuling") ? "TrophyGoblin" : s.Name.StartsWith("Draugr") ? "TrophyDraugr" : s.Name.StartsWith("Drake") ? "TrophyHatchling" : "TrophyGreydwarf");
             // Falls back to Iron if the Dvergr trophy icon isn't found.
-            case 4: return Icons.Item("TrophyDvergr") ?? Icons.Item("Iron");
+            case Sites.Dvergr: return Icons.Item("TrophyDvergr") ?? Icons.Item("Iron");
             // Banner number is clamped to 1..10 and zero-padded to two digits, so 3 gives
             // "piece_banner03".
             default: return Icons.Piece("piece_banner" + Mathf.Clamp(s.Banner, 1, 10).ToString("00")) ?? Icons.Item("ShieldWood");
@@ -351,7 +351,7 @@ public partial class AnnoMode : MonoBehaviour
         UI.Tex(new Rect(st.x + 10f, st.y + 8f, 12f, 12f), UI.Dot, Sites.KindColor(s));
         UI.Text(new Rect(st.x + 28f, st.y, st.width - 30f, st.height), "<size=13>" + Sites.StatusName(s) + "</size>", UI.Small); y += 38f;
         // Relation is only shown for kinds 1, 2 and 4; bosses and kind 3 have none.
-        if (s.Kind == 1 || s.Kind == 4 || s.Kind == 2)
+        if (s.Kind == Sites.Clan || s.Kind == Sites.Dvergr || s.Kind == Sites.Trader)
         {
             var rel = new Rect(x, y, 132f, 18f);
             UI.Text(rel, "Relation " + Mathf.RoundToInt(s.Relation), UI.TinyC);

@@ -202,7 +202,7 @@ namespace ValheimAnno
             Quaternion r = Quaternion.Euler(0, z.GetFloat("anno_cyaw", 0), 0);
             float hd = z.GetFloat("anno_hd", 4);
             // Building id 23 gets a shorter berth offset than the rest.
-            float at = b == 23 ? 3.5f : 4.5f;
+            float at = b == (int)BType.Hafen ? 3.5f : 4.5f;
             pos = c + r * new Vector3(0, 0, hd + dock + at);
             pos.y = W;
             // The ship lies at 90° to the dock direction, side-on to the dock end.

@@ -52,18 +52,18 @@ namespace ValheimAnno
                 new[] { "BattleaxeCrystal", "", "ArmorFenringChest", "ArmorFenringLegs", "HelmetFenring", "CapeWolf" },
                 new[] { "AtgeirBlackmetal", "", "ArmorPaddedCuirass", "ArmorPaddedGreaves", "HelmetPadded", "CapeLox" },
                 new[] { "THSwordKrom", "", "ArmorCarapaceChest", "ArmorCarapaceLegs", "HelmetCarapace", "CapeFeather" },
-                new[] { "THSwordSlayer", "", "ArmorAshlandsMediumChest|ArmorMediumAshlandsChest|ArmorMediumChest_Ashlands",
-                    "ArmorAshlandsMediumlegs|ArmorMediumAshlandsLegs|ArmorMediumLegs_Ashlands",
-                    "HelmetAshlandsMediumHood|HelmetAshlandsMedium|HelmetMedium_Ashlands", "CapeAsh" } },
+                new[] { "THSwordSlayer", "", AshChest,
+                    AshLegs,
+                    AshHelm, "CapeAsh" } },
             new[] { null,  // Hunter
                 new[] { "BowFineWood", "ArrowBronze", "ArmorTrollLeatherChest", "ArmorTrollLeatherLegs", "HelmetTrollLeather", "CapeTrollHide" },
                 new[] { "BowHuntsman", "ArrowIron", "ArmorRootChest", "ArmorRootLegs", "HelmetRoot", "CapeTrollHide" },
                 new[] { "BowDraugrFang", "ArrowSilver", "ArmorFenringChest", "ArmorFenringLegs", "HelmetFenring", "CapeWolf" },
                 new[] { "BowDraugrFang", "ArrowNeedle", "ArmorPaddedCuirass", "ArmorPaddedGreaves", "HelmetPadded", "CapeLinen" },
                 new[] { "BowSpineSnap", "ArrowCarapace", "ArmorCarapaceChest", "ArmorCarapaceLegs", "HelmetCarapace", "CapeFeather" },
-                new[] { "BowAshlands", "ArrowCharred", "ArmorAshlandsMediumChest|ArmorMediumAshlandsChest|ArmorMediumChest_Ashlands",
-                    "ArmorAshlandsMediumlegs|ArmorMediumAshlandsLegs|ArmorMediumLegs_Ashlands",
-                    "HelmetAshlandsMediumHood|HelmetAshlandsMedium|HelmetMedium_Ashlands", "CapeAsh" } },
+                new[] { "BowAshlands", "ArrowCharred", AshChest,
+                    AshLegs,
+                    AshHelm, "CapeAsh" } },
             new[] { null,  // Volva
                 new[] { "MaceBronze", "ShieldWood", "ArmorTrollLeatherChest", "ArmorTrollLeatherLegs", "HelmetTrollLeather", "CapeDeerHide" },
                 new[] { "MaceIron", "ShieldWood", "ArmorRootChest", "ArmorRootLegs", "HelmetRoot", "CapeTrollHide" },
@@ -335,7 +335,7 @@ namespace ValheimAnno
             z.Set(Key, h.Id);
             Col.Stamp(z);
             z.Set("anno_hbid", h.Tavern);
-            z.Set("anno_job", 8);
+            z.Set("anno_job", (int)Job.Soldier);
             z.Set("anno_tier", 3);
             z.Set("anno_kind", h.Cls == Hunter ? 2 : 0);
             z.Set("anno_look", h.Look);
@@ -583,7 +583,7 @@ namespace ValheimAnno
             // DownSeconds is 600, which is the 10 minutes in the message.
             h.Back = Now + DownSeconds;
             h.Mode = 0;
-            AnnoMode.Notify(h.Name + " has fallen – back at the tavern in " + Mathf.RoundToInt(10f) + " minutes");
+            AnnoMode.Notify(h.Name + " has fallen – back at the tavern in " + Mathf.RoundToInt(DownSeconds / 60f) + " minutes");
             AnnoWorld.Save();
         }
 

@@ -1229,8 +1229,8 @@ namespace ValheimAnno
             var s = Get(u.Site);
             if (s == null) return;
             // Killing a villager costs 5 relation. It does not change the garrison.
-            if (u.Villager) { Net.Event(s, 4, "", -1f); s.Relation -= 5f; return; }
-            if (u.IsBoss) { Net.Event(s, 5, "", 1f); Expeditions.BossKilled(s); return; }
+            if (u.Villager) { Net.Event(s, Net.EvPop, "", -1f); s.Relation -= 5f; return; }
+            if (u.IsBoss) { Net.Event(s, Net.EvDefeated, "", 1f); Expeditions.BossKilled(s); return; }
             Net.Garrison(s, u.Unit, -1);
             // Each warrior killed costs a clan 2 relation. Other kinds lose none.
             if (s.Kind == Clan) s.Relation -= 2f;   // hurting their warriors costs, even without war

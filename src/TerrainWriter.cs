@@ -51,7 +51,7 @@ namespace ValheimAnno
             // Cache key packs the heightmap instance ID into the high 32 bits and the vertex index
             // into the low 32. An entry holds the base height in x and its write time in y, and is
             // honoured for under one second.
-            if (baseH.TryGetValue(((long)hm.GetInstanceID() << 32) | (uint)idx, out var cached) && Time.time - cached.y < 1f)
+            if (baseH.TryGetValue(((long)hm.GetInstanceID() << 32) | (uint)idx, out var cached) && Time.time - cached.y < BaseKeep)
                 return cached.x;
 
             var tc = TerrainComp.FindTerrainCompiler(hm.transform.position);
@@ -159,7 +159,7 @@ namespace ValheimAnno
                     // A base remembered within the last second is reused. Without it, a second
                     // write right after a first one would treat the fresh delta as ground and
                     // stack on it.
-                    float b = baseH.TryGetValue(key, out var cached) && Time.time - cached.y < 1f ? cached.x : cur - c.L[i] - c.S[i];
+                    float b = baseH.TryGetValue(key, out var cached) && Time.time - cached.y < BaseKeep ? cached.x : cur - c.L[i] - c.S[i];
                     baseH[key] = new Vector2(b, Time.time); // Sockelhöhe für kurz folgende Schreibvorgänge merken
                     // Example: base 10 and target 14 give a level delta of 4, kept inside the
                     // TerrainLimit range.
