@@ -52,18 +52,18 @@ namespace ValheimAnno
                 new[] { "BattleaxeCrystal", "", "ArmorFenringChest", "ArmorFenringLegs", "HelmetFenring", "CapeWolf" },
                 new[] { "AtgeirBlackmetal", "", "ArmorPaddedCuirass", "ArmorPaddedGreaves", "HelmetPadded", "CapeLox" },
                 new[] { "THSwordKrom", "", "ArmorCarapaceChest", "ArmorCarapaceLegs", "HelmetCarapace", "CapeFeather" },
-                new[] { "THSwordSlayer", "", "ArmorAshlandsMediumChest|ArmorMediumAshlandsChest|ArmorMediumChest_Ashlands",
-                    "ArmorAshlandsMediumlegs|ArmorMediumAshlandsLegs|ArmorMediumLegs_Ashlands",
-                    "HelmetAshlandsMediumHood|HelmetAshlandsMedium|HelmetMedium_Ashlands", "CapeAsh" } },
+                new[] { "THSwordSlayer", "", AshChest,
+                    AshLegs,
+                    AshHelm, "CapeAsh" } },
             new[] { null,  // Hunter
                 new[] { "BowFineWood", "ArrowBronze", "ArmorTrollLeatherChest", "ArmorTrollLeatherLegs", "HelmetTrollLeather", "CapeTrollHide" },
                 new[] { "BowHuntsman", "ArrowIron", "ArmorRootChest", "ArmorRootLegs", "HelmetRoot", "CapeTrollHide" },
                 new[] { "BowDraugrFang", "ArrowSilver", "ArmorFenringChest", "ArmorFenringLegs", "HelmetFenring", "CapeWolf" },
                 new[] { "BowDraugrFang", "ArrowNeedle", "ArmorPaddedCuirass", "ArmorPaddedGreaves", "HelmetPadded", "CapeLinen" },
                 new[] { "BowSpineSnap", "ArrowCarapace", "ArmorCarapaceChest", "ArmorCarapaceLegs", "HelmetCarapace", "CapeFeather" },
-                new[] { "BowAshlands", "ArrowCharred", "ArmorAshlandsMediumChest|ArmorMediumAshlandsChest|ArmorMediumChest_Ashlands",
-                    "ArmorAshlandsMediumlegs|ArmorMediumAshlandsLegs|ArmorMediumLegs_Ashlands",
-                    "HelmetAshlandsMediumHood|HelmetAshlandsMedium|HelmetMedium_Ashlands", "CapeAsh" } },
+                new[] { "BowAshlands", "ArrowCharred", AshChest,
+                    AshLegs,
+                    AshHelm, "CapeAsh" } },
             new[] { null,  // Volva
                 new[] { "MaceBronze", "ShieldWood", "ArmorTrollLeatherChest", "ArmorTrollLeatherLegs", "HelmetTrollLeather", "CapeDeerHide" },
                 new[] { "MaceIron", "ShieldWood", "ArmorRootChest", "ArmorRootLegs", "HelmetRoot", "CapeTrollHide" },
@@ -216,7 +216,7 @@ namespace ValheimAnno
         /// e.g. a level 2 hero with age-3 gear: 50 + 80 + 80 = 210 coins.
         /// </summary>
         public static int HireCost(HeroData h) => 50 + 40 * h.Level + 40 * (Mathf.Clamp(h.GearAge, 1, 6) - 1);
-        public static int HealCost(HeroData h) => 15 + MaxLevel * h.Level;
+        public static int HealCost(HeroData h) => 15 + 10 * h.Level;
         public static int GearCost(HeroData h) => 40 * Mathf.Clamp(Ages.Current, 1, 6);
 
         // The same three arrive at a tavern for the whole day, so there is a real
@@ -230,11 +230,11 @@ namespace ValheimAnno
         {
             var list = new List<Candidate>();
             if (tavern == null || !tavern.Valid) return list;
-            ZDO nv = tavern.NV.GetZDO();
+            ZDO z = tavern.NV.GetZDO();
             int day = Day();
             // The hire mask is only valid for the day stored with it; on a new day every slot is
             // open again.
-            int taken = nv.GetInt("anno_tv_day", -1) == day ? nv.GetInt("anno_tv_hired", 0) : 0;
+            int taken = z.GetInt("anno_tv_day", -1) == day ? z.GetInt("anno_tv_hired", 0) : 0;
             int age = Mathf.Clamp(Ages.Current, 1, 6);
             for (int s = 0; s < 3; s++)
             {
@@ -281,13 +281,13 @@ namespace ValheimAnno
             // The hero joins the list before the rally index is taken, so All.IndexOf(h) puts him
             // in his own spot of four.
             All.Add(h);
-            ZDO nv = tavern.NV.GetZDO();
+            ZDO z = tavern.NV.GetZDO();
             int day = Day();
-            int taken = nv.GetInt("anno_tv_day", -1) == day ? nv.GetInt("anno_tv_hired", 0) : 0;
+            int taken = z.GetInt("anno_tv_day", -1) == day ? z.GetInt("anno_tv_hired", 0) : 0;
             // The mask is written to the tavern's ZDO, so this peer takes ownership of it first.
             tavern.NV.ClaimOwnership();
-            nv.Set("anno_tv_day", day);
-            nv.Set("anno_tv_hired", taken | (1 << c.Slot));
+            z.Set("anno_tv_day", day);
+            z.Set("anno_tv_hired", taken | (1 << c.Slot));
             Spawn(h, Rally(tavern, All.IndexOf(h)));
             Features.Use("hero.hire");
             AnnoWorld.Save();
@@ -335,7 +335,7 @@ namespace ValheimAnno
             z.Set(Key, h.Id);
             Col.Stamp(z);
             z.Set("anno_hbid", h.Tavern);
-            z.Set("anno_job", 8);
+            z.Set("anno_job", (int)Job.Soldier);
             z.Set("anno_tier", 3);
             z.Set("anno_kind", h.Cls == Hunter ? 2 : 0);
             z.Set("anno_look", h.Look);
@@ -583,7 +583,7 @@ namespace ValheimAnno
             // DownSeconds is 600, which is the 10 minutes in the message.
             h.Back = Now + DownSeconds;
             h.Mode = 0;
-            AnnoMode.Notify(h.Name + " has fallen – back at the tavern in " + Mathf.RoundToInt(10f) + " minutes");
+            AnnoMode.Notify(h.Name + " has fallen – back at the tavern in " + Mathf.RoundToInt(DownSeconds / 60f) + " minutes");
             AnnoWorld.Save();
         }
 
@@ -1045,9 +1045,9 @@ namespace ValheimAnno
             ZDOID deadId = dnv != null && dnv.IsValid() ? dnv.GetZDO().m_uid : ZDOID.None;
             ZDOID killerId = anv != null && anv.IsValid() ? anv.GetZDO().m_uid : ZDOID.None;
 
-            // Experience is a fifth of the foe's max health, kept between 2 and DownSeconds (600);
+            // Experience is a fifth of the foe's max health, kept between 2 and 600;
             // a boss then gets three times that.
-            float baseXp = Mathf.Clamp(dead.GetMaxHealth() / 5f, 2f, DownSeconds);
+            float baseXp = Mathf.Clamp(dead.GetMaxHealth() / 5f, 2f, 600f);
             if (dead.IsBoss()) baseXp *= 3f;
             Vector3 pos = dead.transform.position;
 

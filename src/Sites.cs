@@ -807,12 +807,12 @@ namespace ValheimAnno
         public static string DemandTribute(SiteData s)
         {
             if (s.Kind != Clan) return "Only clans pay tribute";
-            float theirs = Expeditions.HomePower();
-            float mine = Strength(s);
+            float mine = Expeditions.HomePower();
+            float theirs = Strength(s);
             s.Relation -= 15f;                           // demands sting, peace-loving or not
-            if (theirs > mine * 1.6f)
+            if (mine > theirs * 1.6f)
             {
-                int paid = Mathf.Min(Stock(s, "Coins"), 50 + Mathf.RoundToInt(theirs - mine));
+                int paid = Mathf.Min(Stock(s, "Coins"), 50 + Mathf.RoundToInt(mine - theirs));
                 Net.Stock(s, "Coins", -paid);
                 AddDelivery("Coins", paid, s, TravelSeconds(s));
                 return "They pay " + paid + " coins, grudgingly";
@@ -1229,8 +1229,8 @@ namespace ValheimAnno
             var s = Get(u.Site);
             if (s == null) return;
             // Killing a villager costs 5 relation. It does not change the garrison.
-            if (u.Villager) { Net.Event(s, 4, "", -1f); s.Relation -= 5f; return; }
-            if (u.IsBoss) { Net.Event(s, 5, "", 1f); Expeditions.BossKilled(s); return; }
+            if (u.Villager) { Net.Event(s, Net.EvPop, "", -1f); s.Relation -= 5f; return; }
+            if (u.IsBoss) { Net.Event(s, Net.EvDefeated, "", 1f); Expeditions.BossKilled(s); return; }
             Net.Garrison(s, u.Unit, -1);
             // Each warrior killed costs a clan 2 relation. Other kinds lose none.
             if (s.Kind == Clan) s.Relation -= 2f;   // hurting their warriors costs, even without war
