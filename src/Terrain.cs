@@ -126,7 +126,7 @@ namespace ValheimAnno
             near = new HashSet<long>();
             // For a band of 160 m this gives 4 zones, one more than Height scans, so that near
             // also covers points whose distance reaches past the zone grid.
-            int rad = Mathf.CeilToInt(Band / 64f) + 1;
+            int rad = Mathf.CeilToInt(Band / Size) + 1;
             foreach (var k in set)
             {
                 // The cast back to int restores a negative z from the unsigned low bits.
