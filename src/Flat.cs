@@ -207,10 +207,10 @@ namespace ValheimAnno
             // 6 × 0.5.
             if (d < Coast)      return Water + d * 0.5f;
             // With factor 0.2 and range 40 a height of 50 (d=20) gives 33 + 14 × 0.2 = 35.8.
-            if (d < rng)        return 33f + (d - Coast) * factor;
+            if (d < rng)        return Water + Lift + (d - Coast) * factor;
             // Above the range the slope is original again, shifted down: d=50 with factor 0.2
             // gives 33 + 6.8 + 10 = 49.8, so the curve has no step.
-            return 33f + (rng - Coast) * factor + (d - rng);
+            return Water + Lift + (rng - Coast) * factor + (d - rng);
         }
     }
 }
