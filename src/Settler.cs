@@ -582,7 +582,7 @@ public class Settler : MonoBehaviour
                 // Walkers deliver after a 15 s stall or 90 s even if not at the warehouse.
                 // Whatever does not fit is then dropped, because walkers carry only order
                 // leftovers.
-                if (!arrived && Job == Job.Walker && (Stalled(store.transform.position, dt, 15f) || timer > AvoidSeconds)) arrived = true;
+                if (!arrived && Job == Job.Walker && (Stalled(store.transform.position, dt, 15f) || timer > 90f)) arrived = true;
                 if (arrived)
                 {
                     Stop();
@@ -1225,7 +1225,7 @@ public class Settler : MonoBehaviour
             levelCd = 2f;
             // Claims a spot within 150 m of home, so the claim has to be released if it is
             // abandoned.
-            levelSpot = Leveling.Claim(transform.position, hutPos, 150f, false);
+            levelSpot = Leveling.Claim(transform.position, hutPos, Leveling.ResidentRange, false);
             if (levelSpot == null) return false;
             levelT = 0f;
             timer = 0f;
@@ -1257,7 +1257,7 @@ public class Settler : MonoBehaviour
         }
         levelT += dt * Mathf.Clamp(Plugin.ResidentWork.Value, 0.1f, 2f);
         // A spot takes 3 s of work, scaled by the resident work factor. At 0.5 that is 6 s.
-        if (levelT >= 3f)
+        if (levelT >= Leveling.SpotSeconds)
         {
             Leveling.Finish(levelSpot);
             levelSpot = null;
