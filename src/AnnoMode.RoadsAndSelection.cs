@@ -220,14 +220,14 @@ namespace ValheimAnno {
             bool afford = road.CostItem == null || Economy.Count(road.CostItem) >= cost;
             // For Level Ground the stock does not matter; affordability here only means staying
             // within 1200 cells.
-            if (road.Level) afford = cells.Count <= 1200;
+            if (road.Level) afford = cells.Count <= Leveling.MaxSpots;
             Roads.Preview(cells, road.Area, afford);
             // A route counts each cell as 2 m, matching the 2 m grid shown by the overlay.
-            hoverText = road.Name + " – " + (road.Area ? cells.Count + (road.Level ? " spots" : " tiles") : cells.Count * 2 + " m") + (cost > 0 ? ", " + cost + " " + Defs.Nice(road.CostItem) : "") + (road.Level && !afford ? " – too big, at most " + 1200 : "");
+            hoverText = road.Name + " – " + (road.Area ? cells.Count + (road.Level ? " spots" : " tiles") : cells.Count * 2 + " m") + (cost > 0 ? ", " + cost + " " + Defs.Nice(road.CostItem) : "") + (road.Level && !afford ? " – too big, at most " + Leveling.MaxSpots : "");
 
             if (In.LeftDown && !MouseOverUI()) {
                 if (road.Level) {
-                    if (!afford) { Toast("Too big – mark at most " + 1200 + " spots at once"); return; }
+                    if (!afford) { Toast("Too big – mark at most " + Leveling.MaxSpots + " spots at once"); return; }
                     // Cells next to buildings or paths are taken out, and their number goes to
                     // levelSkipped.
                     List<Vector3> work = Leveling.FreeCells(cells, out levelSkipped);
@@ -319,7 +319,7 @@ namespace ValheimAnno {
                 foreignHover = Peers.NameOf(owner) + (pe != null ? (pe.Online ? "  (" + pe.Owner + ", online)" : "  (" + pe.Owner + ", offline – resting)") : "");
                 return null;
             }
-            AnnoBuilding b = BuildingOf(hit.collider.gameObject); return b;
+            return BuildingOf(hit.collider.gameObject);
         }
 
         // Another player's building is neither selected nor demolished. For
@@ -500,7 +500,7 @@ namespace ValheimAnno {
             HashSet<GameObject> hit = new HashSet<GameObject>();
             // Trees are only searched around Focus; the radius grows with dist, so a box drawn
             // from far away still finds trees.
-            float reach = Mathf.Max(BrushMax, dist * 1.6f);
+            float reach = Mathf.Max(60f, dist * 1.6f);
             foreach (Collider c in Physics.OverlapSphere(Focus, reach, ~0, QueryTriggerInteraction.Collide)) {
                 GameObject tree = PlayerWorker.Clearable(c);
                 if (tree != null && inside(tree.transform.position)) hit.Add(tree);
