@@ -164,8 +164,8 @@ namespace ValheimAnno
             if (revealT <= 0f)
             {
                 revealT = 0.5f;
-                Fog.Reveal(transform.position, 48f * Tech.ScoutRevealMult);
-                Sites.CheckDiscover(transform.position, 48f * Tech.ScoutRevealMult);
+                Fog.Reveal(transform.position, Scouts.Sight * Tech.ScoutRevealMult);
+                Sites.CheckDiscover(transform.position, Scouts.Sight * Tech.ScoutRevealMult);
             }
             // Scouts are halted outside watched areas.
             if (!Scouts.Watched(transform.position))
