@@ -192,7 +192,7 @@ namespace ValheimAnno
                     else if (zdo.GetBool("anno_settler", false))
                     {
                         int bid = zdo.GetInt("anno_hbid", 0);
-                        bool walker = zdo.GetInt("anno_job", 0) == 7;
+                        bool walker = zdo.GetInt("anno_job", 0) == (int)Job.Walker;
                         bool foreign = Vikings.Enabled && prefab != "AnnoViking";
                         // Settlers with no building, or of a non-default prefab while custom
                         // vikings are enabled, are removed.
