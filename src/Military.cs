@@ -19,7 +19,7 @@ namespace ValheimAnno
         /// </summary>
         public static int SquadMaxFor(int lv)
         {
-            return SquadMax + 2 * (Mathf.Clamp(lv, 1, 3) - 1);
+            return SquadMax + 2 * (Mathf.Clamp(lv, 1, Levels.Max) - 1);
         }
         public static int SquadMaxOf(AnnoBuilding b)
         {
@@ -110,8 +110,7 @@ namespace ValheimAnno
             // Spearmen get the shared Gear dictionary itself. Every other kind gets a fresh copy
             // of its cost on each call, with Coins removed.
             if (k == Spear) return Gear;
-            Dictionary<string, int> c = CostOf(k);
-            return c.Where(kv => kv.Key != "Coins").ToDictionary(kv => kv.Key, kv => kv.Value);
+            return CostOf(k).Where(kv => kv.Key != "Coins").ToDictionary(kv => kv.Key, kv => kv.Value);
         }
         /// <summary>
         /// Steps forward with wraparound to the next unlocked kind. For example, 4 gives 0. Spear
@@ -323,9 +322,9 @@ namespace ValheimAnno
             s.HutBid = b.Bid;
             // take a slot in rows of 4 behind the rally spot
             int slot = Roster.Soldiers(b.Bid) - 1;
-            Vector3 go2 = Rally(b) + b.transform.right * ((slot % 4) - 1.5f) * 1.8f
+            Vector3 spot = Rally(b) + b.transform.right * ((slot % 4) - 1.5f) * 1.8f
                 - b.transform.forward * (slot / 4) * 1.8f;
-            s.MoveTo(go2);
+            s.MoveTo(spot);
             AnnoMode.Toast("A new " + KindName(kind) + " joined the squad");
             return s;
         }
