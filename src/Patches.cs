@@ -159,7 +159,7 @@ namespace ValheimAnno
                 if (nm.Length == 0) return;
                 // Without the flat-worlds option a new world is always recorded as normal terrain.
                 TerrainStyle st = Plugin.FlatNewWorlds.Value
-                    ? (TerrainStyle)((int)Plugin.NewWorldTerrain.Value) : TerrainStyle.Valheim;
+                    ? Plugin.NewWorldTerrain.Value : TerrainStyle.Valheim;
                 Flat.Record(nm, st);
                 Plugin.Log("Neue Welt '" + nm + "': Gelaende " + st);
             }
@@ -347,13 +347,13 @@ namespace ValheimAnno
             var mine = (aSol ? a : b).GetComponent<Soldier>();
             // A soldier is always allowed to fight the target it was ordered to attack, even a
             // neutral or otherwise friendly one.
-            bool tywarOptOut = mine != null && mine.OrderTarget == other;
+            bool isOrderTarget = mine != null && mine.OrderTarget == other;
 
             // Non-enemies become enemies only for an order target or a colony marked as a foe by
             // diplomacy.
             if (!__result)
             {
-                if (tywarOptOut || Diplo.Foe(other)) __result = true;
+                if (isOrderTarget || Diplo.Foe(other)) __result = true;
                 return;
             }
             // Soldiers ignore wildlife and training dummies unless ordered to attack them.
@@ -361,7 +361,7 @@ namespace ValheimAnno
             {
                 case Character.Faction.AnimalsVeg:
                 case Character.Faction.TrainingDummy:
-                    if (!tywarOptOut) __result = false;
+                    if (!isOrderTarget) __result = false;
                     return;
             }
         }
@@ -498,7 +498,7 @@ namespace ValheimAnno
                 {
                     // Perk 2 adds 30% on top of the damage multiplier against undead and mountain
                     // monsters.
-                    if (Military.HasPerk(hit, 2)) hit.ApplyModifier(1.3f);
+                    if (Military.HasPerk(hit, Military.PerkSilver)) hit.ApplyModifier(1.3f);
                 }
                 if (Soldier.Bodies.Contains(__instance))
                 {
@@ -519,7 +519,7 @@ namespace ValheimAnno
                 if (!BossCamp.IsSitePiece(__instance.GetComponent<ZNetView>()))
                     return true;
                 // Perk 1 lets any attacker hit camp pieces, with 50% more damage.
-                if (Military.HasPerk(__1, 1))
+                if (Military.HasPerk(__1, Military.PerkSiege))
                 {
                     __1.ApplyModifier(1.5f);
                     return true;
