@@ -306,14 +306,13 @@ namespace ValheimAnno
             }
             // The title row is a smaller copy of the name placed above it,
             // hidden until a title line arrives.
-            var bar = label.gameObject;
             label.gameObject.SetActive(true);
             label.richText = true;
             label.enableWordWrapping = false;
             label.overflowMode = TextOverflowModes.Overflow;
             label.alignment = TextAlignmentOptions.Bottom;
             label.maxVisibleLines = 1;
-            GameObject titleGo = Instantiate(bar, label.transform.parent);
+            GameObject titleGo = Instantiate(label.gameObject, label.transform.parent);
             titleGo.name = "twitch_title";
             TextMeshProUGUI title = titleGo.GetComponent<TextMeshProUGUI>();
             // With a label font size of 20, the title is 13.6.
@@ -332,8 +331,8 @@ namespace ValheimAnno
         {
             try
             {
-                top = p.Body != null ? ((Character)p.Body).GetTopPoint() : p.T.position + Vector3.up * 2f;
-                mid = p.Body != null ? ((Character)p.Body).GetCenterPoint() : p.T.position + Vector3.up * 1f;
+                top = p.Body != null ? p.Body.GetTopPoint() : p.T.position + Vector3.up * 2f;
+                mid = p.Body != null ? p.Body.GetCenterPoint() : p.T.position + Vector3.up * 1f;
             }
             catch
             {
@@ -420,11 +419,11 @@ namespace ValheimAnno
                 c = Color.Lerp(c, new Color(1f, 0.85f, 0.45f), Mathf.Round(pulse * 10f) / 10f);
             }
             string nm = TwitchTown.Safe(p.Name);
-            string row = "<color=#" + ColorUtility.ToHtmlStringRGB(c) + ">" + ((months > 0 || (flags & 1) != 0) && titles ? "<b>" + nm + "</b>" : nm) + "</color>";
+            string row = "<color=#" + ColorUtility.ToHtmlStringRGB(c) + ">" + ((months > 0 || (flags & TwitchTown.FCaster) != 0) && titles ? "<b>" + nm + "</b>" : nm) + "</color>";
             if (!titles) return row;
             var badges = new List<string>();
-            if ((flags & 2) != 0) badges.Add("<color=#5fd35f>MOD</color>");
-            if ((flags & 4) != 0) badges.Add("<color=#ff7ad9>VIP</color>");
+            if ((flags & TwitchTown.FMod) != 0) badges.Add("<color=#5fd35f>MOD</color>");
+            if ((flags & TwitchTown.FVip) != 0) badges.Add("<color=#ff7ad9>VIP</color>");
             string title = TwitchTown.Title(months, flags);
             if (title != null) badges.Add("<color=" + TwitchTown.MetalHex(months, flags) + ">" + title.ToUpperInvariant() + (months > 0 ? " " + months : "") + "</color>");
             if (badges.Count > 0) titleLine = string.Join("  ", badges.ToArray());
