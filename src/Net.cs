@@ -123,9 +123,9 @@ namespace ValheimAnno {
                 SiteData mine = Sites.Get(id);
                 if (mine == null) {
                     mine = obj; mine.Discovered = false; mine.Scouted = false;
-                    mine.Relation = mine.Kind == 0 || mine.Kind == 3 ? -100f : mine.Kind == 2 ? 20f : mine.Kind == 4 ? 0f : (mine.Personality == 0 ? 15f : mine.Personality == 1 ? -15f : 0f);
-                    mine.Status = mine.Kind == 0 || mine.Kind == 3 ? -1 : 0;
-                    mine.RaidT = mine.Kind == 3 ? 600f + UnityEngine.Random.Range(0f, 900f) : 0f;
+                    mine.Relation = mine.Kind == Sites.Boss || mine.Kind == Sites.Tribe ? -100f : mine.Kind == Sites.Trader ? 20f : mine.Kind == Sites.Dvergr ? 0f : (mine.Personality == Sites.PTrader ? 15f : mine.Personality == Sites.PWarrior ? -15f : 0f);
+                    mine.Status = mine.Kind == Sites.Boss || mine.Kind == Sites.Tribe ? Sites.StWar : Sites.StNeutral;
+                    mine.RaidT = mine.Kind == Sites.Tribe ? 600f + UnityEngine.Random.Range(0f, 900f) : 0f;
                     Sites.All.Add(mine);
                     AnnoWorld.Data.NextId = Mathf.Max(AnnoWorld.Data.NextId, id + 1);
                 } else if (!Authority(mine)) {
