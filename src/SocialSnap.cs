@@ -352,7 +352,7 @@ public static class SocialSnap
             int at = j * N + i;
             s.H[at] = h;
             // The biome always comes from the world generator, even for live zones.
-            var b = wg != null ? wg.GetBiome(pos.x, pos.z, HStep, false) : Heightmap.Biome.Meadows;
+            var b = wg != null ? wg.GetBiome(pos.x, pos.z, 0.02f, false) : Heightmap.Biome.Meadows;
             int bi = Array.IndexOf(Biomes, b);
             s.B[at] = (byte)(bi < 0 ? 0 : bi);
             if (generator) continue;
@@ -538,7 +538,7 @@ public static class SocialSnap
             int ver = r.ReadByte();
             if (ver > Ver) { error = L.T("This town was shared with a newer version of the mod – update to visit it"); return null; }
             // The town name is cut to 60 characters and the age is clamped to 0–6.
-            var s = new Snap { Town = Clip(r.ReadString(), 60), Age = Mathf.Clamp(r.ReadInt32(), 0, 6),
+            var s = new Snap { Town = Clip(r.ReadString(), 60), Age = Mathf.Clamp(r.ReadInt32(), 0, Ages.Max),
                 Residents = Mathf.Max(0, r.ReadInt32()), Buildings = Mathf.Max(0, r.ReadInt32()) };
             s.Water = r.ReadSingle(); s.Half = r.ReadSingle(); s.N = r.ReadInt32();
             // Comparisons in the !(x > y) form also reject NaN, because every comparison with NaN
@@ -587,7 +587,7 @@ public static class SocialSnap
                 float qm = q.x * q.x + q.y * q.y + q.z * q.z + q.w * q.w;
                 o.Pos = new Vector3(x, y, z);
                 // A near-zero quaternion becomes identity rather than being normalised.
-                o.Rot = qm > 1e-2f ? new Quaternion(q.x, q.y, q.z, q.w).normalized : Quaternion.identity;
+                o.Rot = qm > 1e-2f ? q.normalized : Quaternion.identity;
                 raw[i] = s.Objs.Count;
                 s.Objs.Add(o);
             }
