@@ -11,20 +11,20 @@ namespace ValheimAnno
     {
       Section(x, ref y, cw, "Archers");
 
-      var bown = Military.Squad(b.Bid);
+      var archers = Military.Squad(b.Bid);
       int staff = Roster.Soldiers(b.Bid);
       var bow = Icons.Item(Vikings.Tool(Job.Archer)) ?? Icons.Item("Bow");
-      for (int i = 0; i < 2; i++)
+      for (int i = 0; i < Towers.Archers; i++)
       {
         var slot = new Rect(x + i * 60, y, 52, 52);
-        bool filled = i < bown.Count;
+        bool filled = i < archers.Count;
         UI.Nine(slot, filled ? UI.SlotHi : UI.Slot, 9);
         if (filled)
         {
           UI.Icon(new Rect(slot.x + 10, slot.y + 7, 32, 32), bow);
-          UI.Bar(new Rect(slot.x + 4, slot.yMax - 9, slot.width - 8, 6), bown[i].Hp, bown[i].Hp > 0.4f ? UI.FillGreen : UI.FillRed);
-          var t = bown[i].Target;
-          if (UI.Hover(slot)) tip = "<b>Archer</b>\n" + Mathf.RoundToInt(bown[i].Hp * 100) + "% health  ·  " + ((t != null && !t.IsDead()) ? "shooting at " + Military.NameOf(t) : "on watch");
+          UI.Bar(new Rect(slot.x + 4, slot.yMax - 9, slot.width - 8, 6), archers[i].Hp, archers[i].Hp > 0.4f ? UI.FillGreen : UI.FillRed);
+          var t = archers[i].Target;
+          if (UI.Hover(slot)) tip = "<b>Archer</b>\n" + Mathf.RoundToInt(archers[i].Hp * 100) + "% health  ·  " + ((t != null && !t.IsDead()) ? "shooting at " + Military.NameOf(t) : "on watch");
         }
         else if (i < staff)
         {
@@ -36,7 +36,7 @@ namespace ValheimAnno
 
       Section(x, ref y, cw, "Watch");
       UI.Text(new Rect(x, y, cw, 22), string.IsNullOrEmpty(b.Status) ? "On watch" : b.Status, UI.Small);
-      if (b.ProdTimer > 0) UI.Bar(new Rect(x, y + 24, cw - 10, 8), b.ProdTimer / 12f, UI.FillGreen);
+      if (b.ProdTimer > 0) UI.Bar(new Rect(x, y + 24, cw - 10, 8), b.ProdTimer / Towers.RecruitSeconds, UI.FillGreen);
       y += 40;
 
       var enemy = Towers.Nearest(b.transform.position, Towers.Range);
@@ -48,7 +48,7 @@ namespace ValheimAnno
     void DrawAlerts(bool compact)
     {
       // Only raids (Kind 1) that still have enemies are listed.
-      var live = Expeditions.All.Where(e => e.Kind == 1 && Raids.Count(e) > 0).ToList();
+      var live = Expeditions.All.Where(e => e.Kind == Expeditions.Raid && Raids.Count(e) > 0).ToList();
 
       float aw = compact ? 460 : 560;
       float ah = RowH;
@@ -71,7 +71,7 @@ namespace ValheimAnno
         bool here = left < 6f && e.Wait <= 0f;
 
         string text;
-        if (e.State == 3) text = "Raiders from " + name + " are retreating";
+        if (e.State == Expeditions.Leave) text = "Raiders from " + name + " are retreating";
         else if (here) text = "<b>Raiders from " + name + " are in the settlement!</b>";
         else
         {
@@ -79,7 +79,7 @@ namespace ValheimAnno
           int min = Mathf.FloorToInt(left / 60f), sec = Mathf.FloorToInt(left % 60f);
           text = (e.Label.StartsWith("Blood moon") ? "Blood moon horde" : (e.Label.Contains("wave") ? "Next wave" : "Raid") + " from " + name)
             + "  ·  <b>" + min + ":" + sec.ToString("00") + "</b>  ·  "
-            + (e.Sea == 2 || e.Sea == 1 ? "by sea from the " : "from the ") + Raids.Compass(where, home);
+            + (e.Sea == Expeditions.SeaOut || e.Sea == Expeditions.SeaBoard ? "by sea from the " : "from the ") + Raids.Compass(where, home);
         }
         text += "  ·  " + Raids.Count(e) + " enemies";
 
@@ -92,7 +92,7 @@ namespace ValheimAnno
         UI.Tex(new Rect(rect.x + 12, rect.y + ah / 2 - 8, 16, 16), UI.Diamond, UI.Red);
 
         // To arms: every soldier turns on the raiders already inside the settlement.
-        bool defend = !compact && here && e.State != 3 && Soldier.All.Count > 0;
+        bool defend = !compact && here && e.State != Expeditions.Leave && Soldier.All.Count > 0;
         var arm = new Rect(rect.xMax - 108, rect.y + 4, 100, ah - 8);
         // The text narrows by 110 to leave room for the button.
         UI.Text(new Rect(rect.x + 36, rect.y, aw - 44 - (defend ? 110 : 0), ah), text, UI.Small);
@@ -244,8 +244,7 @@ namespace ValheimAnno
 
     static List<string> GiveGoods()
     {
-      var found = AllGoods().Concat(TradeExtras).Distinct().Where(g => Economy.Count(g) > 0).ToList();
-      return found;
+      return AllGoods().Concat(TradeExtras).Distinct().Where(g => Economy.Count(g) > 0).ToList();
     }
 
     // Anything at all - you can ask for whatever you are short of.
@@ -331,8 +330,8 @@ namespace ValheimAnno
         // War needs them online, and both sides must have war between players enabled.
         bool ready = pi.Online && pi.Pvp && Diplo.PvpOn;
         if (UI.Button(peace, "Declare war", true, ready))
-          err = Diplo.DeclareWar(cid) ?? ("War declared – the fighting starts in " + 60 + " s");
-        if (UI.Hover(peace)) tip = "<b>Declare war</b>\n" + (Diplo.PvpOn ? (pi.Pvp ? (pi.Online ? "After " + 60 + " s your towns are no longer protected from each other. Only while both of you are online – offline towns stay safe. Destroyed buildings become ruins." : "Only while they are online.") : pi.Owner + " has turned off war between players.") : "Turned off in your settings (War between players).");
+          err = Diplo.DeclareWar(cid) ?? ("War declared – the fighting starts in " + Mathf.RoundToInt(Diplo.WarDelay) + " s");
+        if (UI.Hover(peace)) tip = "<b>Declare war</b>\n" + (Diplo.PvpOn ? (pi.Pvp ? (pi.Online ? "After " + Mathf.RoundToInt(Diplo.WarDelay) + " s your towns are no longer protected from each other. Only while both of you are online – offline towns stay safe. Destroyed buildings become ruins." : "Only while they are online.") : pi.Owner + " has turned off war between players.") : "Turned off in your settings (War between players).");
       }
       ly += 40;
 
@@ -380,20 +379,18 @@ namespace ValheimAnno
       GoodsRow(rx, ref ry, rw2, "You give", giveItem, ref giveIdx, ref giveN, give.Count, giveItem == null ? "your warehouse is empty" : "you have " + Economy.Count(giveItem));
       GoodsRow(rx, ref ry, rw2, "You want", wantItem, ref wantIdx, ref wantN, want.Count, "you have " + Economy.Count(wantItem));
 
-      float third = (rw2 - 10) / 2;
-      var gift = new Rect(rx, ry, third, RowH);
+      float half = (rw2 - 10) / 2;
+      var gift = new Rect(rx, ry, half, RowH);
       if (UI.Button(gift, "Send as gift", false, giveItem != null && pi.Online))
       {
         err = Diplo.Gift(cid, giveItem, giveN) ?? (giveN + " " + Defs.Nice(giveItem) + " sent to " + pi.Name);
       }
       if (UI.Hover(gift)) tip = "<b>Gift</b>\nThe goods go straight into their warehouse. Nothing comes back.";
 
-      var offer = new Rect(rx + third + 10, ry, third, RowH);
+      var offer = new Rect(rx + half + 10, ry, half, RowH);
       if (UI.Button(offer, "Offer trade", false, giveItem != null && pi.Online))
       {
-        string o = Diplo.MakeOffer(cid, giveItem, giveN, wantItem, wantN);
-        if (o == null) o = "Offer sent – " + pi.Owner + " has " + 90 + " s to accept";
-        err = o;
+        err = Diplo.MakeOffer(cid, giveItem, giveN, wantItem, wantN) ?? ("Offer sent – " + pi.Owner + " has " + Mathf.RoundToInt(Diplo.OfferSecs) + " s to accept");
       }
       if (UI.Hover(offer)) tip = "<b>Trade offer</b>\n" + (giveItem != null ? giveN + " " + Defs.Nice(giveItem) : "?") + " for " + wantN + " " + Defs.Nice(wantItem) + ". Nothing leaves your warehouse until they accept.";
       ry += 46;
