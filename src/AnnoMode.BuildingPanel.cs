@@ -48,7 +48,7 @@ namespace ValheimAnno
             int lvl = canUpg ? Levels.Of(b) : 1;
             int sty = Styles.Of(b);
             UI.Text(new Rect(r.x, r.y + 44f, w, 18f),
-                Subtitle(d) + (canUpg ? "  ·  Level " + lvl + " / " + 3 : "") +
+                Subtitle(d) + (canUpg ? "  ·  Level " + lvl + " / " + Levels.Max : "") +
                 (sty > 0 ? "  ·  " + Ages.Lands[sty] + " style" : ""), UI.TinyC);
             UI.Divider(r.x + 40f, r.y + 70f, w - 80f);
             if (UI.CloseButton(new Rect(r.xMax - 46f, r.y + 14f, 30f, 30f)))
@@ -111,7 +111,7 @@ namespace ValheimAnno
                 // The upgrade button goes in the second slot (44 = 8 + 36) when the restyle button
                 // above it is counted, otherwise in the first, below a ruin's Rebuild button if any.
                 var ub = new Rect(crow.x, crow.yMax + rb + (age > built ? 44f : 8f), crow.width, 28f);
-                if (lvl >= 3)
+                if (lvl >= Levels.Max)
                     UI.Button(ub, "Max level", false, false);
                 else
                 {
@@ -149,8 +149,8 @@ namespace ValheimAnno
                     }
                 }
                 // This sits outside the else branch so the maxed-out button still gets a tooltip.
-                if (lvl >= 3 && UI.Hover(ub))
-                    tip = "<b>Fully upgraded</b>\n" + Levels.Effect(d, 3);
+                if (lvl >= Levels.Max && UI.Hover(ub))
+                    tip = "<b>Fully upgraded</b>\n" + Levels.Effect(d, Levels.Max);
             }
             // The repair button is placed after every counted restyle and upgrade slot. A true
             // result means the selection changed, so the rest of the panel is skipped this frame.
@@ -340,8 +340,8 @@ namespace ValheimAnno
             }
             // Without a plan, repair falls back to a full rebuild at the ruin rebuild cost.
             int broken = p.Broken;
-            var d2 = Ruins.RebuildCost(d);
-            bool ok2 = DevTools.FreeBuild || Economy.Has(d2);
+            var rebuildCost = Ruins.RebuildCost(d);
+            bool ok2 = DevTools.FreeBuild || Economy.Has(rebuildCost);
             if (UI.Button(rr, "Rebuild (" + broken + ")", false, ok2))
             {
                 string err = Ruins.Rebuild(b, this);
@@ -352,7 +352,7 @@ namespace ValheimAnno
             if (UI.Hover(rr))
                 tip = "<b>Rebuild</b>\nRaiders or monsters broke " + broken + " parts of this building. " +
                     "It is torn down and built again on the same plot. Residents and level stay; the design can change.\n\n" +
-                    Req(ok2, "Cost: " + Defs.CostText(d2));
+                    Req(ok2, "Cost: " + Defs.CostText(rebuildCost));
             return false;
         }
 
@@ -379,7 +379,7 @@ namespace ValheimAnno
             if (b.Type == BType.Spaeherhuette) return Scouts.Queue(b) > 0 ? "Training" : "Ready";
             if (b.Type == BType.Skaldenfeuer) return "Telling sagas";
             if (b.Type == BType.Hafen) return Ships.All.Count + " ships";
-            if (b.Type == BType.Wachturm) return Roster.Soldiers(b.Bid) >= 2 ? "On watch" : "Recruiting";
+            if (b.Type == BType.Wachturm) return Roster.Soldiers(b.Bid) >= Towers.Archers ? "On watch" : "Recruiting";
             if (b.Type == BType.Werft) return AnnoWorld.Data.ShipQueue.Count > 0 ? "Building" : "Ready";
             if (b.Type == BType.Expeditionshalle) return Delves.OfHall(b.Bid) != null ? "Party out" : "Ready";
             if (d.Seconds > 0) return b.Status.StartsWith("Producing") ? "Producing" : "Waiting";
