@@ -21,11 +21,11 @@ public partial class AnnoMode : MonoBehaviour
         var done = new HashSet<GameObject>();
         var center = new Vector3(r.center.x, 0, r.center.y);
         float ground = Util.Ground(center);
-        // The box reaches one brush radius (BrushMax) above and below the ground at the rect's
+        // The box reaches 60 m above and below the ground at the rect's
         // centre and one metre past each side, so objects on sloped edges are still caught;
         // triggers are included because vegetation may carry only trigger colliders.
         foreach (var col in Physics.OverlapBox(new Vector3(center.x, ground, center.z),
-            new Vector3(r.width * 0.5f + 1f, BrushMax, r.height * 0.5f + 1f), Quaternion.identity, ~0, QueryTriggerInteraction.Collide))
+            new Vector3(r.width * 0.5f + 1f, 60f, r.height * 0.5f + 1f), Quaternion.identity, ~0, QueryTriggerInteraction.Collide))
         {
             var g = Roads.Vegetation(col);
             // One object can own several colliders; the set makes sure each is handled once.
@@ -77,11 +77,11 @@ public partial class AnnoMode : MonoBehaviour
             "Levels the ground to the height where you start the stroke.",
             "Drag out an area and your Vikings level it over time, with soft slopes at the edges. "
             + "Trees on it are cut down for wood.\n\n<color=#b3b0a3>1 Wood per 25 m², up to "
-            + Mathf.RoundToInt(CrLeftMin) + " × " + Mathf.RoundToInt(CrLeftMin) + " m, on empty land.</color>",
+            + Mathf.RoundToInt(VillageZones.MaxSide) + " × " + Mathf.RoundToInt(VillageZones.MaxSide) + " m, on empty land.</color>",
         };
         for (int i = 0; i < cols; i++)
         {
-            var rect = new Rect(tr.x + 22 + i * (116f + gap), tr.y + 58, 116f, CrBottomH);
+            var rect = new Rect(tr.x + 22 + i * (116f + gap), tr.y + 58, 116f, 132f);
             Name("terrain:" + i, rect);
             // The first four slots map straight onto BrushMode by index, so their order in names,
             // icon and desc must match the enum; the fifth slot is the zone tool, not a brush
@@ -89,8 +89,8 @@ public partial class AnnoMode : MonoBehaviour
             bool on = i < 4 ? tool == Tool.Brush && brushMode == (BrushMode)i : tool == Tool.Zone;
             bool h = UI.Hover(rect);
             UI.Nine(rect, on ? UI.SlotOn : h ? UI.SlotHi : UI.Slot, 9);
-            UI.Icon(new Rect(rect.x + (rect.width - CrTopH) / 2, rect.y + 10, CrTopH, CrTopH), icon[i], 1f);
-            GUI.Label(new Rect(rect.x + 6, rect.y + CrTopH + 14, rect.width - 12, 36), names[i], WrapC);
+            UI.Icon(new Rect(rect.x + (rect.width - 56f) / 2, rect.y + 10, 56f, 56f), icon[i], 1f);
+            GUI.Label(new Rect(rect.x + 6, rect.y + 56f + 14, rect.width - 12, 36), names[i], WrapC);
             UI.Text(new Rect(rect.x, rect.y + 104, rect.width, 20), i < 4 ? "<color=#9ee377>free</color>" : "<color=#b3b0a3>1 Wood / 25 m²</color>", UI.TinyC);
             if (h)
             {
@@ -108,7 +108,7 @@ public partial class AnnoMode : MonoBehaviour
                 else SetTool(Tool.Zone);
             }
         }
-        float cx = tr.x + SelRowH, ry = tr.y + 58 + CrBottomH + 14, cw = tr.width - BrushMax;
+        float cx = tr.x + 30f, ry = tr.y + 58 + 132f + 14, cw = tr.width - 60f;
         var shapeLabel = new Rect(cx, ry, LabelW, RowH);
         UI.Text(shapeLabel, "Brush shape", UI.Small);
         if (UI.Hover(shapeLabel))
@@ -185,7 +185,7 @@ public partial class AnnoMode : MonoBehaviour
         UI.Nine(btn, h ? UI.SlotHi : UI.Slot, 6);
         UI.Tex(new Rect(btn.x + 6, btn.y + 6, 14, 14), UI.Diamond, h || (townOn && townOpen == Col.Me) ? Color.white : UI.Gold);
         if (h)
-            tip = "<b>Town members</b>  <color=#b3b0a3>(" + Town.Members.Count + " / " + 8 + ")</color>\nInvite other players into your town and give them a rank. Towns you are a member of are listed here too.";
+            tip = "<b>Town members</b>  <color=#b3b0a3>(" + Town.Members.Count + " / " + Town.MaxMembers + ")</color>\nInvite other players into your town and give them a rank. Towns you are a member of are listed here too.";
         if (UI.Click(btn))
         {
             if (townOn && townOpen == Col.Me) { townOn = false; return; }
@@ -224,7 +224,7 @@ public partial class AnnoMode : MonoBehaviour
             if (UI.Button(new Rect(mem.x + 218, mem.y, mem.width - 218, 28), "Invite", interactable: i.Online))
             {
                 var err = Town.InviteOrRank(colony, inviteRank);
-                msg = err ?? "Invitation sent – " + i.Owner + " has " + 120 + " s to accept";
+                msg = err ?? "Invitation sent – " + i.Owner + " has " + Mathf.RoundToInt(Town.InviteSecs) + " s to accept";
             }
             if (UI.Hover(new Rect(mem.x, mem.y, w / 2 - 10, SelRowH)))
                 tip = "<b>Invite into your town as " + Town.RankName((int)inviteRank) + "</b>\n" + Town.RankRights[(int)inviteRank]
@@ -271,21 +271,21 @@ public partial class AnnoMode : MonoBehaviour
         UI.Frame(win);
         string owner = mine ? Peers.ColonyName() : i.Name;
         UI.TextShadow(new Rect(win.x, win.y + 12, w, 32), "<color=#f2bfff>" + owner + "</color>", UI.Title);
-        string sub = mine ? "Your town  ·  " + Town.Members.Count + " / " + 8 + " members"
+        string sub = mine ? "Your town  ·  " + Town.Members.Count + " / " + Town.MaxMembers + " members"
             : i.Owner + "  ·  " + (i.Online ? "online" : "offline – resting, nothing can be done")
               + "  ·  you are " + Town.RankName((int)rank);
         UI.Text(new Rect(win.x, win.y + 44, w, 18), sub, UI.TinyC);
         UI.Divider(win.x + 40, win.y + 70, w - 80);
-        if (UI.CloseButton(new Rect(win.xMax - 46, win.y + 14, SelRowH, SelRowH))) { townOn = false; return; }
+        if (UI.CloseButton(new Rect(win.xMax - 46, win.y + 14, 30f, 30f))) { townOn = false; return; }
         if (!mine && UI.Button(new Rect(win.x + 20, win.y + 16, 92, 26), "Look")) { LookAt(i.Home); townOn = false; return; }
 
-        float cx = win.x + SelRowH, cy = win.y + 84;
-        float cw = w - BrushMax;
+        float cx = win.x + 30f, cy = win.y + 84;
+        float cw = w - 60f;
         if (!mine)
         {
-            // The tab width divides the row evenly among TownTabs, leaving SelRowH px for the
+            // The tab width divides the row evenly among TownTabs, leaving 30 px for the
             // gaps.
-            float tab = (cw - SelRowH) / TownTabs.Length;
+            float tab = (cw - 30f) / TownTabs.Length;
             for (int t = 0; t < TownTabs.Length; t++)
             {
                 var r = new Rect(cx + t * (tab + 10), cy, tab, SelRowH);
@@ -410,7 +410,7 @@ public partial class AnnoMode : MonoBehaviour
         // The amount stays between 1 and 500.
         if (UI.Button(new Rect(mx, row.y + 8, RowH, 28), "-")) townN = Mathf.Max(1, townN - step);
         UI.Text(new Rect(mx + 36, row.y, 74, 44), "<size=16>" + townN + "</size>", UI.SmallC);
-        if (UI.Button(new Rect(mx + 112, row.y + 8, RowH, 28), "+")) townN = Mathf.Min(500, townN + step);
+        if (UI.Button(new Rect(mx + 112, row.y + 8, RowH, 28), "+")) townN = Mathf.Min(Town.MaxTransfer, townN + step);
         y += 52;
     }
 }
