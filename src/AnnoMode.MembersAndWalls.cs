@@ -29,7 +29,7 @@ namespace ValheimAnno
             bool mayManage = Town.May(actor, Town.Right.Manage);
 
             Section(bw, ref y, w, (own ? "Members of your town" : "Members of " + i.Name) +
-                "  <color=#b3b0a3>(" + rows.Count + " / " + 8 + ")</color>");
+                "  <color=#b3b0a3>(" + rows.Count + " / " + Town.MaxMembers + ")</color>");
             if (!own) { UI.Text(new Rect(bw, y, w, 26f), "<color=#f5d07a>Owner</color>   " + i.Owner, UI.Small); y += 28f; }
 
             if (rows.Count == 0)
@@ -59,7 +59,7 @@ namespace ValheimAnno
                 // lowering never reaches None; that is left to Remove.
                 if (mayManage && pid != me && Town.MaySetRank(actor, rk, rk))
                 {
-                    float bx = row.xMax - LabelW;
+                    float bx = row.xMax - 250f;
                     if (UI.Button(new Rect(bx, row.y + 2f, 30f, 26f), "<", false, (int)rk > 1))
                         flash = SetRankFrom(own, i, pid, (Rank)((int)rk - 1));
                     if (UI.Button(new Rect(bx + 34f, row.y + 2f, 30f, 26f), ">", false, Town.MaySetRank(actor, rk, (Rank)((int)rk + 1))))
@@ -327,14 +327,14 @@ namespace ValheimAnno
         private void ForeignSquadPanel()
         {
             var squad = ForeignSquad();
-            var w = Reg(new Rect(18f, UI.H - 196f, 452f, CrBottomH));
+            var w = Reg(new Rect(18f, UI.H - 196f, 452f, 132f));
             UI.Frame(w);
-            UI.TextShadow(new Rect(w.x + 20f, w.y + 10f, CrLeftMax, 26f),
+            UI.TextShadow(new Rect(w.x + 20f, w.y + 10f, 380f, 26f),
                 "Squad  <size=14><color=#b3b0a3>of " + Peers.NameOf(fSquadColony) + " · " + squad.Count + " here</color></size>", UI.Head);
             if (UI.CloseButton(new Rect(w.xMax - 44f, w.y + 10f, 28f, 28f))) { ClearForeignSquad(); return; }
             UI.Text(new Rect(w.x + 20f, w.y + 44f, w.width - 40f, 36f),
                 "<color=#b3b0a3>Right click on the ground to send them there. The owner's PC gives the order; soldiers far from the owner move once the owner comes near.</color>", UI.TinyWrap);
-            if (UI.Button(new Rect(w.x + 18f, w.y + 88f, 190f, SelRowH), "Back to barracks", false, true))
+            if (UI.Button(new Rect(w.x + 18f, w.y + 88f, 190f, 30f), "Back to barracks", false, true))
                 Toast(Town.Order(fSquadColony, fSquadBid, Vector3.zero, true) ?? "Order sent");
         }
 
@@ -364,7 +364,7 @@ namespace ValheimAnno
                 string l1 = selg ? "<color=#f5d07a>Squad</color>" : "Squad";
                 string l2 = "<color=#f2bfff>" + Peers.NameOf(grp.Key.Key) + "</color> · " + squad.Count;
                 Vector2 t1 = UI.Small.CalcSize(new GUIContent(l1)), t2 = UI.Tiny.CalcSize(new GUIContent(StripTags(l2)));
-                float pw = Mathf.Max(t1.x, t2.x) + RowH;
+                float pw = Mathf.Max(t1.x, t2.x) + 34f;
                 const float ph = 40f;
 
                 var banner = Reg(new Rect(scr.x - pw / 2, scr.y - ph - 10, pw, ph));
@@ -391,7 +391,7 @@ namespace ValheimAnno
             // A town counts when the things' centre lies within its radius plus 150 m; for radius
             // 60 a centre 200 m away counts, 220 m does not.
             return Town.MemberTowns().Where(i => Town.May(Town.MyRankIn(i.Colony), Town.Right.Clear) &&
-                    new Vector2(i.X - c.x, i.Z - c.z).magnitude < i.Radius + 150f)
+                    new Vector2(i.X - c.x, i.Z - c.z).magnitude < i.Radius + MemberClearReach)
                 .OrderBy(i => new Vector2(i.X - c.x, i.Z - c.z).magnitude).FirstOrDefault();
         }
 
