@@ -10,10 +10,10 @@ namespace ValheimAnno
             int n = Cats.Length + 4;
             float sz = 66f, gap = 18f;
             // The width counts every category button plus four extras (terrain, editor, copy,
-            // demolish) whether or not the editor button is shown, and BrushMax is added as slack
-            // on top. With 5 categories, n = 9: 9*66 + 8*18 = 738, plus BrushMax.
-            float width = n * sz + (n - 1) * gap + BrushMax;
-            Rect bar = Reg(new Rect((UI.W - width) / 2f, UI.Portrait ? UI.H * PortraitBarY : UI.H - BrushMax, width, 50f));
+            // demolish) whether or not the editor button is shown, and 60 is added as slack
+            // on top. With 5 categories, n = 9: 9*66 + 8*18 = 738, plus 60.
+            float width = n * sz + (n - 1) * gap + 60f;
+            Rect bar = Reg(new Rect((UI.W - width) / 2f, UI.Portrait ? UI.H * PortraitBarY : UI.H - 60f, width, 50f));
             Name("buildbar", bar);
             UI.Frame(bar);
             // Buttons start 30 px inside the frame and 30 px above it, so the 66 px round buttons
@@ -149,7 +149,7 @@ namespace ValheimAnno
         void DrawRoadTray()
         {
             int cols;
-            Rect r = Tray(Roads.All.Length, 116f, CrBottomH, "Roads", out cols);
+            Rect r = Tray(Roads.All.Length, 116f, 132f, "Roads", out cols);
             if (!Plugin.GridOn.Value)
             {
                 // The width controls fall back to road definition 3 when no road with paint ops is
@@ -174,12 +174,12 @@ namespace ValheimAnno
                 Roads.RDef d = Roads.All[i];
                 // The row stride of 142 is tied to CrBottomH plus the gap. The cards use the same
                 // 126 px column stride as the building tray.
-                Rect c = new Rect(r.x + 22f + (i % cols) * 126f, r.y + 58f + (i / cols) * 142f, 116f, CrBottomH);
+                Rect c = new Rect(r.x + 22f + (i % cols) * 126f, r.y + 58f + (i / cols) * 142f, 116f, 132f);
                 Name("road:" + i, c);
                 bool lit = tool == Tool.Road && road == d;
                 bool hot = UI.Hover(c);
                 UI.Nine(c, lit ? UI.SlotOn : (hot ? UI.SlotHi : UI.Slot), 9);
-                UI.Icon(new Rect(c.x + (c.width - CrTopH) / 2, c.y + 10, CrTopH, CrTopH), Icons.Item(d.Icon), 1);
+                UI.Icon(new Rect(c.x + (c.width - 56f) / 2, c.y + 10, 56f, 56f), Icons.Item(d.Icon), 1);
                 GUI.Label(new Rect(c.x + 6, c.y + 70, c.width - 12, 36), d.Name, WrapC);
                 if (d.CostItem != null)
                     UI.CostRow(c.x + 14, c.y + 104, new Dictionary<string, int> { { d.CostItem, d.CostPerTile } }, 18f, UI.Tiny);
@@ -226,9 +226,9 @@ namespace ValheimAnno
             }
             int cols = 2;
             float cw = (vp.width - 24 - (cols - 1) * 10) / cols;
-            // At least 3 columns for community builds. More fit once the width passes EdMaxSel per
+            // At least 3 columns for community builds. More fit once the width passes 200 per
             // column. The 24 px leaves room for the scrollbar.
-            int cols2 = Mathf.Max(3, Mathf.FloorToInt((vp.width - 24) / EdMaxSel));
+            int cols2 = Mathf.Max(3, Mathf.FloorToInt((vp.width - 24) / 200f));
             // Card height follows a 1.6:1 preview plus 48 px for text.
             float cw2 = (vp.width - 24 - (cols2 - 1) * 10) / cols2, ch2 = cw2 / 1.6f + 48;
             int rows = Mathf.CeilToInt((float)mine.Count / cols);
@@ -246,15 +246,15 @@ namespace ValheimAnno
                 for (int i = 0; i < mine.Count; i++)
                 {
                     Rect c = new Rect((i % cols) * (cw + 10), 28f + (i / cols) * 52, cw, 46);
-                    var L = mine[i];
+                    var layout = mine[i];
                     // Inside the scroll view, the mouse position is already in content
                     // coordinates, so Contains is used directly.
                     bool hot = c.Contains(Event.current.mousePosition);
                     UI.Nine(c, hot ? UI.SlotHi : UI.Slot, 9);
                     UI.Tex(new Rect(c.x + 12, c.y + 13, 20, 20), UI.Copy, UI.Gold);
-                    UI.Text(new Rect(c.x + 40, c.y + 4, c.width - 50, 22), L.Name, UI.Small);
-                    UI.Text(new Rect(c.x + 40, c.y + 24, c.width - 50, 18), L.Buildings + " buildings  ·  " + L.Roads + " road tiles", UI.Tiny);
-                    if (UI.Click(c)) LoadLayout(L);
+                    UI.Text(new Rect(c.x + 40, c.y + 4, c.width - 50, 22), layout.Name, UI.Small);
+                    UI.Text(new Rect(c.x + 40, c.y + 24, c.width - 50, 18), layout.Buildings + " buildings  ·  " + layout.Roads + " road tiles", UI.Tiny);
+                    if (UI.Click(c)) LoadLayout(layout);
                 }
                 UI.Text(new Rect(0, top2, content.width, 24), "<color=#f5d07a>Community builds</color>", UI.Small);
             }
