@@ -20,8 +20,8 @@ public partial class AnnoMode : MonoBehaviour
 		// Reads argument i as an invariant-culture float so "1.5" parses the same on every locale;
 		// a missing argument yields 0. A malformed number throws out of the whole command.
 		Func<int, float> f = (int i) => (i < a.Length) ? float.Parse(a[i], System.Globalization.CultureInfo.InvariantCulture) : 0f;
-		string text = ((a.Length > 1) ? a[1] : "info");
-		switch (text)
+		string action = ((a.Length > 1) ? a[1] : "info");
+		switch (action)
 		{
 		case "near":
 		{
@@ -32,19 +32,19 @@ public partial class AnnoMode : MonoBehaviour
 			// Compares squared distances to skip square roots. Shrinking r2 to each hit makes the
 			// loop end on the closest selectable view, e.g. hits at 6 m and 3 m leave r2 = 9.
 			float r2 = r * r;
-			foreach (ZNetView allView in CrAllViews())
+			foreach (ZNetView view in CrAllViews())
 			{
-				Vector3 vector = allView.transform.position;
-				float num = (vector.x - p.x) * (vector.x - p.x) + (vector.z - p.z) * (vector.z - p.z);
+				Vector3 pos = view.transform.position;
+				float distSq = (pos.x - p.x) * (pos.x - p.x) + (pos.z - p.z) * (pos.z - p.z);
 				// With a sixth argument, "house" keeps only objects carrying a non-empty cb_deco
 				// string, and any other word keeps only objects without one.
-				if (num < r2 && CrSelectable(allView) && (a.Length < 6 || ((a[5] == "house") == (allView.GetZDO().GetString("cb_deco", "").Length > 0))))
+				if (distSq < r2 && CrSelectable(view) && (a.Length < 6 || ((a[5] == "house") == (view.GetZDO().GetString(DecoKey, "").Length > 0))))
 				{
-					r2 = num;
-					best = allView;
+					r2 = distSq;
+					best = view;
 				}
 			}
-			if ((Object)best == (Object)null)
+			if (best == null)
 			{
 				return "nothing near";
 			}
@@ -105,7 +105,7 @@ public partial class AnnoMode : MonoBehaviour
 			CrUnit p = crSelU[0];
 			SelectEd(Ed.Eyedrop);
 			CrPipette(p);
-			return "pipette ed=" + ed + " bp=" + ((crBp != null) ? crBp.Name : "-") + " piece=" + (((Object)crPiece != (Object)null) ? ((Object)crPiece).name : "-") + " stamp=" + (crStamp ?? "-");
+			return "pipette ed=" + ed + " bp=" + ((crBp != null) ? crBp.Name : "-") + " piece=" + ((crPiece != null) ? crPiece.name : "-") + " stamp=" + (crStamp ?? "-");
 		}
 		}
 		// Vector3.zero stands in when nothing is selected, so the status line never calls
@@ -193,8 +193,7 @@ public partial class AnnoMode : MonoBehaviour
 			// not just the mode.
 			return CrPalette.FirstOrDefault((CrTool t) => t.E == Ed.Fence && t.Group == crLineGroup);
 		}
-		CrTool[] crPalette = CrPalette;
-		foreach (CrTool crTool in crPalette)
+		foreach (CrTool crTool in CrPalette)
 		{
 			if (crTool.E == ed || (crTool.Eds != null && Array.IndexOf(crTool.Eds, ed) >= 0))
 			{
@@ -249,16 +248,16 @@ public partial class AnnoMode : MonoBehaviour
 		{
 			return false;
 		}
-		bool flag = CrAreaOn;
+		bool areaOn = CrAreaOn;
 		Rect r = new Rect(x, y, (w - 6f) / 2f, 30f);
 		Rect r2 = new Rect(r.xMax + 6f, y, r.width, 30f);
 		// Each chip changes the set only when clicked while not already active, so clicking the
 		// lit chip does nothing.
-		if (EdChip(r, "Brush", !flag, "crarea:brush", "Paint with the brush, as long as you hold the mouse.") && flag)
+		if (EdChip(r, "Brush", !areaOn, "crarea:brush", "Paint with the brush, as long as you hold the mouse.") && areaOn)
 		{
 			crAreaEds.Remove(AreaKey(ed));
 		}
-		if (EdChip(r2, "Area", flag, "crarea:area", "Drag out a rectangle – the whole area is done at once.") && !flag)
+		if (EdChip(r2, "Area", areaOn, "crarea:area", "Drag out a rectangle – the whole area is done at once.") && !areaOn)
 		{
 			crAreaEds.Add(AreaKey(ed));
 			// Starting area mode hides the brush ring and ends any open brush stroke, so a
@@ -268,13 +267,13 @@ public partial class AnnoMode : MonoBehaviour
 		}
 		y += 38f;
 		// Read again because the chip clicks above may have changed it this frame.
-		flag = CrAreaOn;
-		if (flag)
+		areaOn = CrAreaOn;
+		if (areaOn)
 		{
-			UI.Text(new Rect(x, y, w, 40f), "<color=#b3b0a3>Drag out an area on the map (up to " + Mathf.RoundToInt(200f) + " m). It's applied as soon as you let go.</color>", UI.TinyWrap);
+			UI.Text(new Rect(x, y, w, 40f), "<color=#b3b0a3>Drag out an area on the map (up to " + Mathf.RoundToInt(EdMaxSel) + " m). It's applied as soon as you let go.</color>", UI.TinyWrap);
 			y += 42f;
 		}
-		return flag;
+		return areaOn;
 	}
 
 	private bool CrOptionsMerged(float x, ref float y, float w)
@@ -282,10 +281,10 @@ public partial class AnnoMode : MonoBehaviour
 		if (IsSculpt(ed))
 		{
 			CrLabel(x, ref y, w, "Mode");
-			int num = CrChips(x, ref y, w, SculptNames, Array.IndexOf(SculptEds, ed), "crsculpt", SculptEds.Select(EdTip).ToArray());
-			if (num >= 0 && SculptEds[num] != ed)
+			int pick = CrChips(x, ref y, w, SculptNames, Array.IndexOf(SculptEds, ed), "crsculpt", SculptEds.Select(EdTip).ToArray());
+			if (pick >= 0 && SculptEds[pick] != ed)
 			{
-				SelectEd(SculptEds[num]);
+				SelectEd(SculptEds[pick]);
 				// Stores the new mode only after SelectEd, so ed already holds the chosen entry.
 				crLastSculpt = ed;
 			}
@@ -297,12 +296,12 @@ public partial class AnnoMode : MonoBehaviour
 				}
 				if (ed == Ed.Terrace)
 				{
-					float num2 = CrSlider(x, ref y, w, "Step height", "brush_crstep", Plugin.EdStepH.Value, 1f, 20f, (float v) => Mathf.RoundToInt(v) + " m", "Height of each terrace step.");
-					if (Mathf.Abs(num2 - Plugin.EdStepH.Value) > 0.01f)
+					float stepH = CrSlider(x, ref y, w, "Step height", "brush_crstep", Plugin.EdStepH.Value, 1f, 20f, (float v) => Mathf.RoundToInt(v) + " m", "Height of each terrace step.");
+					if (Mathf.Abs(stepH - Plugin.EdStepH.Value) > 0.01f)
 					{
 						// Saved rounded to whole metres, and only when the slider moved more than
 						// 0.01, so an idle slider never rewrites the setting.
-						Plugin.EdStepH.Value = Mathf.Round(num2);
+						Plugin.EdStepH.Value = Mathf.Round(stepH);
 					}
 				}
 			}
@@ -346,10 +345,10 @@ public partial class AnnoMode : MonoBehaviour
 			if (ed == Ed.Forest)
 			{
 				CrLabel(x, ref y, w, "Trees");
-				int num3 = CrChips(x, ref y, w, TreeTypes, Array.IndexOf(TreeTypes, Plugin.EdTree.Value), "crtree", null);
-				if (num3 >= 0)
+				int pick = CrChips(x, ref y, w, TreeTypes, Array.IndexOf(TreeTypes, Plugin.EdTree.Value), "crtree", null);
+				if (pick >= 0)
 				{
-					Plugin.EdTree.Value = TreeTypes[num3];
+					Plugin.EdTree.Value = TreeTypes[pick];
 				}
 				if (!CrAreaChips(x, ref y, w))
 				{
@@ -374,22 +373,22 @@ public partial class AnnoMode : MonoBehaviour
 
 	private void CrFormOptions(float x, ref float y, float w)
 	{
-		string text = CrCurForm();
+		string form = CrCurForm();
 		CrLabel(x, ref y, w, "Form");
-		int num = CrChips(x, ref y, w, FormNames, Array.IndexOf(FormNames, text), "crform", FormTips);
-		if (num >= 0)
+		int pick = CrChips(x, ref y, w, FormNames, Array.IndexOf(FormNames, form), "crform", FormTips);
+		if (pick >= 0)
 		{
-			CrSetForm(FormNames[num]);
+			CrSetForm(FormNames[pick]);
 			// The rest of the panel uses the form just clicked, so the width slider and hint
 			// update in the same frame.
-			text = FormNames[num];
+			form = FormNames[pick];
 		}
-		if (IsLineForm(text))
+		if (IsLineForm(form))
 		{
 			CrSizeSlider(x, ref y, w, "Width", "Half the width of the line. Keys: " + In.SizeKeys + ".");
 		}
 		CrAmount(x, ref y, w);
-		UI.Text(new Rect(x, y, w, 40f), "<color=#b3b0a3>" + (IsLineForm(text) ? "Click the start point, then the end point." : ("Drag out an area on the map (up to " + Mathf.RoundToInt(200f) + " m). The " + text.ToLowerInvariant() + " appears as soon as you let go.")) + "</color>", UI.TinyWrap);
+		UI.Text(new Rect(x, y, w, 40f), "<color=#b3b0a3>" + (IsLineForm(form) ? "Click the start point, then the end point." : ("Drag out an area on the map (up to " + Mathf.RoundToInt(EdMaxSel) + " m). The " + form.ToLowerInvariant() + " appears as soon as you let go.")) + "</color>", UI.TinyWrap);
 		y += 42f;
 	}
 
@@ -397,7 +396,7 @@ public partial class AnnoMode : MonoBehaviour
 	{
 		if (!edSelHas)
 		{
-			UI.Text(new Rect(x, y, w, 44f), "Drag out an area on the map (up to " + Mathf.RoundToInt(200f) + " m) – ground, plants, rocks and built pieces.", UI.TinyWrap);
+			UI.Text(new Rect(x, y, w, 44f), "Drag out an area on the map (up to " + Mathf.RoundToInt(EdMaxSel) + " m) – ground, plants, rocks and built pieces.", UI.TinyWrap);
 			y += 48f;
 		}
 		else
@@ -422,9 +421,9 @@ public partial class AnnoMode : MonoBehaviour
 
 	private void CrAfterSelect()
 	{
-		bool flag = ed == Ed.Select && crSelFor == "Forms";
-		bool flag2 = ed != Ed.Select && CrAreaOn;
-		if (flag || flag2)
+		bool forForms = ed == Ed.Select && crSelFor == "Forms";
+		bool areaMode = ed != Ed.Select && CrAreaOn;
+		if (forForms || areaMode)
 		{
 			// Waits while the rectangle is still being dragged; the work runs once on the first
 			// frame after release.
@@ -434,14 +433,14 @@ public partial class AnnoMode : MonoBehaviour
 			}
 			if (!edSelHas)
 			{
-				hoverText = ((flag ? crForm : ((CrActive() != null) ? (CrActive().Name + " · " + ed) : ed.ToString())) + "  ·  drag out an area");
+				hoverText = ((forForms ? crForm : ((CrActive() != null) ? (CrActive().Name + " · " + ed) : ed.ToString())) + "  ·  drag out an area");
 				return;
 			}
 			try
 			{
 				// A failure is logged and swallowed so the selection is still cleared below.
 				// Otherwise a bad area would retry every frame.
-				if (flag)
+				if (forForms)
 				{
 					EdSelOp(crForm);
 				}
@@ -469,12 +468,12 @@ public partial class AnnoMode : MonoBehaviour
 	{
 		Rect r = new Rect(x, y, (w - 6f) / 2f, 30f);
 		Rect rect = new Rect(r.xMax + 6f, y, r.width, 30f);
-		bool flag = tool == Tool.Road;
-		if (EdChip(r, "Curved", !flag, "crpathkind:curved", "Draw a path with smooth curves. Ramps, tunnels and bridges come by themselves.") && flag)
+		bool grid = tool == Tool.Road;
+		if (EdChip(r, "Curved", !grid, "crpathkind:curved", "Draw a path with smooth curves. Ramps, tunnels and bridges come by themselves.") && grid)
 		{
 			CrPick(CrPalette.First((CrTool q) => q.Group == "Paths"));
 		}
-		if (EdChip(rect, "Straight (grid)", flag, "crpathkind:grid", "Straight paths snapped to the building grid, like in the City Builder.") && !flag)
+		if (EdChip(rect, "Straight (grid)", grid, "crpathkind:grid", "Straight paths snapped to the building grid, like in the City Builder.") && !grid)
 		{
 			Roads.RDef rDef = Roads.All.FirstOrDefault((Roads.RDef road) => !road.Area);
 			if (rDef != null)
@@ -501,7 +500,7 @@ public partial class AnnoMode : MonoBehaviour
 			{
 				return 0f;
 			}
-			return Mathf.Clamp(crLW, 64f, 380f);
+			return Mathf.Clamp(crLW, CrLeftMin, CrLeftMax);
 		}
 	}
 
@@ -517,7 +516,7 @@ public partial class AnnoMode : MonoBehaviour
 			{
 				return 0f;
 			}
-			return Mathf.Clamp(crRW, 300f, 640f);
+			return Mathf.Clamp(crRW, CrRightMin, CrRightMax);
 		}
 	}
 
@@ -528,11 +527,11 @@ public partial class AnnoMode : MonoBehaviour
 			ZoneSystem instance = ZoneSystem.instance;
 			try
 			{
-				if ((Object)instance != (Object)null)
+				if (instance != null)
 				{
 					// Any server-side global key cb_nocreator locks the editor. An exception
 					// during lookup counts as unlocked.
-					return instance.GetGlobalKey("cb_nocreator");
+					return instance.GetGlobalKey(CrBlockKey);
 				}
 				return false;
 			}
@@ -547,7 +546,7 @@ public partial class AnnoMode : MonoBehaviour
 	{
 		get
 		{
-			if ((Object)ZNet.instance != (Object)null)
+			if (ZNet.instance != null)
 			{
 				return !ZNet.IsSinglePlayer;
 			}
@@ -562,7 +561,7 @@ public partial class AnnoMode : MonoBehaviour
 			ZNet instance = ZNet.instance;
 			// Offline, in single player or on the host, the player is always treated as admin.
 			// Only a remote client is checked, and an error there denies access.
-			if ((Object)instance == (Object)null || ZNet.IsSinglePlayer || instance.IsServer())
+			if (instance == null || ZNet.IsSinglePlayer || instance.IsServer())
 			{
 				return true;
 			}
@@ -593,7 +592,7 @@ public partial class AnnoMode : MonoBehaviour
 	private static void CrSay(string s)
 	{
 		Player localPlayer = Player.m_localPlayer;
-		if ((Object)localPlayer != (Object)null)
+		if (localPlayer != null)
 		{
 			localPlayer.Message(MessageHud.MessageType.Center, s);
 		}
@@ -616,7 +615,7 @@ public partial class AnnoMode : MonoBehaviour
 			if (!CanEnter(out var miss))
 			{
 				Player localPlayer = Player.m_localPlayer;
-				if ((Object)localPlayer != (Object)null)
+				if (localPlayer != null)
 				{
 					localPlayer.Message(MessageHud.MessageType.Center, miss);
 				}
@@ -665,11 +664,11 @@ public partial class AnnoMode : MonoBehaviour
 		{
 			ed = Ed.Raise;
 		}
-		if ((Object)crBpGhost != (Object)null)
+		if (crBpGhost != null)
 		{
 			crBpGhost.SetActive(false);
 		}
-		if ((Object)crPieceGhost != (Object)null)
+		if (crPieceGhost != null)
 		{
 			crPieceGhost.SetActive(false);
 		}
@@ -703,7 +702,7 @@ public partial class AnnoMode : MonoBehaviour
 		SetTool(Tool.None);
 		SetActive(on: false);
 		Player localPlayer = Player.m_localPlayer;
-		if ((Object)localPlayer != (Object)null)
+		if (localPlayer != null)
 		{
 			localPlayer.Message(MessageHud.MessageType.Center, "Test run  ·  " + Plugin.CreatorKey.Value + " back to the Creator");
 		}
@@ -715,11 +714,11 @@ public partial class AnnoMode : MonoBehaviour
 		crTyping = false;
 		// Ghost previews stay visible only in their own mode; this is checked every frame because
 		// the mode can change anywhere.
-		if ((Object)crBpGhost != (Object)null && ed != Ed.House && crBpGhost.activeSelf)
+		if (crBpGhost != null && ed != Ed.House && crBpGhost.activeSelf)
 		{
 			crBpGhost.SetActive(value: false);
 		}
-		if ((Object)crPieceGhost != (Object)null && ed != Ed.Piece && crPieceGhost.activeSelf)
+		if (crPieceGhost != null && ed != Ed.Piece && crPieceGhost.activeSelf)
 		{
 			crPieceGhost.SetActive(value: false);
 		}
@@ -754,33 +753,33 @@ public partial class AnnoMode : MonoBehaviour
 
 	private void CrTopBar()
 	{
-		UI.Frame(Reg(new Rect(0f, 0f, UI.W, 56f)));
-		UI.TextShadow(new Rect(18f, -7f, 200f, 56f), "WORLD EDIT", UI.Head);
-		string text = ((Object)ZNet.instance != (Object)null) ? ZNet.instance.GetWorldName() : "";
-		UI.Text(new Rect(20f, 15f, 228f, 44f), "<color=#b3b0a3>" + text + "</color>", UI.Tiny);
-		float x = 254f;
-		float num = 11f;
-		Rect r = new Rect(x, num, 150f, 34f);
-		if (EdChip(r, "Undo  (Ctrl+Z)", on: false, "cr:undo", (edUndo.Count > 0) ? ("Undo: " + edUndo[edUndo.Count - 1].What) : "Nothing to undo"))
+		UI.Frame(Reg(new Rect(0f, 0f, UI.W, CrTopH)));
+		UI.TextShadow(new Rect(18f, -7f, 200f, CrTopH), "WORLD EDIT", UI.Head);
+		string world = (ZNet.instance != null) ? ZNet.instance.GetWorldName() : "";
+		UI.Text(new Rect(20f, 15f, 228f, 44f), "<color=#b3b0a3>" + world + "</color>", UI.Tiny);
+		float x = CrTopX;
+		float y = 11f;
+		Rect undoBtn = new Rect(x, y, 150f, 34f);
+		if (EdChip(undoBtn, "Undo  (Ctrl+Z)", on: false, "cr:undo", (edUndo.Count > 0) ? ("Undo: " + edUndo[edUndo.Count - 1].What) : "Nothing to undo"))
 		{
 			EdUndoLast();
 		}
-		Rect rect = new Rect(r.xMax + 6f, num, 110f, 34f);
-		if (EdChip(rect, "Redo  (Ctrl+Y)", on: false, "cr:redo", (edRedo.Count > 0) ? ("Redo: " + edRedo[edRedo.Count - 1].What) : "Nothing to redo"))
+		Rect redoBtn = new Rect(undoBtn.xMax + 6f, y, 110f, 34f);
+		if (EdChip(redoBtn, "Redo  (Ctrl+Y)", on: false, "cr:redo", (edRedo.Count > 0) ? ("Redo: " + edRedo[edRedo.Count - 1].What) : "Nothing to redo"))
 		{
 			EdRedoLast();
 		}
-		Rect rect2 = new Rect(rect.xMax + 8f, num, 150f, 34f);
-		if (EdChip(rect2, "History (" + edUndo.Count + ")", crHist, "cr:history", "All steps you can undo. Click one to go back to before it."))
+		Rect historyBtn = new Rect(redoBtn.xMax + 8f, y, 150f, 34f);
+		if (EdChip(historyBtn, "History (" + edUndo.Count + ")", crHist, "cr:history", "All steps you can undo. Click one to go back to before it."))
 		{
 			crHist = !crHist;
 		}
-		// The right-hand buttons are laid out from the screen edge leftward, each one moving num2
+		// The right-hand buttons are laid out from the screen edge leftward, each one moving rightEdge
 		// past its own width plus a gap.
-		float num2 = UI.W - 16f;
-		Rect rect3 = new Rect(num2 - 170f, num, 170f, 34f);
-		num2 = rect3.x - 8f;
-		if (EdChip(rect3, "Viking  (" + Plugin.CreatorKey.Value + ")", on: false, "cr:exit", "Leave World Edit and play your Viking where you left him."))
+		float rightEdge = UI.W - 16f;
+		Rect exitBtn = new Rect(rightEdge - 170f, y, 170f, 34f);
+		rightEdge = exitBtn.x - 8f;
+		if (EdChip(exitBtn, "Viking  (" + Plugin.CreatorKey.Value + ")", on: false, "cr:exit", "Leave World Edit and play your Viking where you left him."))
 		{
 			CrLeave();
 		}
@@ -788,9 +787,9 @@ public partial class AnnoMode : MonoBehaviour
 		{
 			if (Plugin.CityActive)
 			{
-				Rect rect4 = new Rect(num2 - 150f, num, 150f, 34f);
-				num2 = rect4.x - 8f;
-				if (EdChip(rect4, "City view  (" + Plugin.ToggleKey.Value + ")", on: false, "cr:city", "Switch to the city builder."))
+				Rect cityViewBtn = new Rect(rightEdge - 150f, y, 150f, 34f);
+				rightEdge = cityViewBtn.x - 8f;
+				if (EdChip(cityViewBtn, "City view  (" + Plugin.ToggleKey.Value + ")", on: false, "cr:city", "Switch to the city builder."))
 				{
 					CrToCity();
 					// Returns right away because leaving ends the Creator UI; the rest of the bar
@@ -798,40 +797,40 @@ public partial class AnnoMode : MonoBehaviour
 					return;
 				}
 			}
-			Rect rect5 = new Rect(num2 - 150f, num, 150f, 34f);
-			num2 = rect5.x - 8f;
-			if (EdChip(rect5, "▶  Test here", on: false, "cr:test", "Spawns your Viking at the middle of the screen so you can walk around in what you built. " + Plugin.CreatorKey.Value + " brings you back to the Creator."))
+			Rect testBtn = new Rect(rightEdge - 150f, y, 150f, 34f);
+			rightEdge = testBtn.x - 8f;
+			if (EdChip(testBtn, "▶  Test here", on: false, "cr:test", "Spawns your Viking at the middle of the screen so you can walk around in what you built. " + Plugin.CreatorKey.Value + " brings you back to the Creator."))
 			{
 				CrTest();
 				return;
 			}
-			Rect rect6 = new Rect(num2 - 120f, num, 120f, 34f);
-			num2 = rect6.x - 18f;
-			if (EdChip(rect6, "Settings", settingsOpen, "cr:settings", "Mod settings"))
+			Rect settingsBtn = new Rect(rightEdge - 120f, y, 120f, 34f);
+			rightEdge = settingsBtn.x - 18f;
+			if (EdChip(settingsBtn, "Settings", settingsOpen, "cr:settings", "Mod settings"))
 			{
 				settingsOpen = !settingsOpen;
 			}
-			float num3 = num2;
+			float viewRight = rightEdge;
 			if (Plugin.CityMod)
 			{
-				Rect r2 = new Rect(num2 - 140f, num, 140f, 34f);
-				Rect r3 = new Rect(r2.x - 6f - 140f, num, 140f, 34f);
-				if (EdChip(r3, "City size", !Plugin.EdRealSize.Value, "cr:size_city", "<b>Tree and rock size</b>\nValheim size: what you place looks exactly like that when you play your Viking.\nCity builder size: small like in the city view."))
+				Rect valheimSizeBtn = new Rect(rightEdge - 140f, y, 140f, 34f);
+				Rect citySizeBtn = new Rect(valheimSizeBtn.x - 6f - 140f, y, 140f, 34f);
+				if (EdChip(citySizeBtn, "City size", !Plugin.EdRealSize.Value, "cr:size_city", "<b>Tree and rock size</b>\nValheim size: what you place looks exactly like that when you play your Viking.\nCity builder size: small like in the city view."))
 				{
 					Plugin.EdRealSize.Value = false;
 				}
-				if (EdChip(r2, "Valheim size", Plugin.EdRealSize.Value, "cr:size_valheim", "<b>Tree and rock size</b>\nValheim size: what you place looks exactly like that when you play your Viking.\nCity builder size: small like in the city view."))
+				if (EdChip(valheimSizeBtn, "Valheim size", Plugin.EdRealSize.Value, "cr:size_valheim", "<b>Tree and rock size</b>\nValheim size: what you place looks exactly like that when you play your Viking.\nCity builder size: small like in the city view."))
 				{
 					Plugin.EdRealSize.Value = true;
 				}
-				num3 = r3.x - 14f;
+				viewRight = citySizeBtn.x - 14f;
 			}
 			// The view setting is clamped to 0 to 2 for the label, and each click cycles 0→1→2→0.
-			int num4 = Mathf.Clamp(Plugin.CrViewDist.Value, 0, 2);
-			Rect rect7 = new Rect(num3 - 150f, num, 150f, 34f);
-			if (EdChip(rect7, "View:  " + CrView.Names[num4], num4 > 0, "cr:view", CrViewTip))
+			int viewMode = Mathf.Clamp(Plugin.CrViewDist.Value, 0, 2);
+			Rect viewBtn = new Rect(viewRight - 150f, y, 150f, 34f);
+			if (EdChip(viewBtn, "View:  " + CrView.Names[viewMode], viewMode > 0, "cr:view", CrViewTip))
 			{
-				Plugin.CrViewDist.Value = (num4 + 1) % 3;
+				Plugin.CrViewDist.Value = (viewMode + 1) % 3;
 				Toast("View distance: " + CrView.Names[Plugin.CrViewDist.Value]);
 				Features.Use("creator.view");
 			}
