@@ -209,7 +209,7 @@ namespace ValheimAnno
                         Vector3 fwd = new Vector3(dir.x * len, yb - ya, dir.z * len).normalized;
                         // The tile is lowered so its top sits 0.04 above the ground.
                         pos.y = ground - t.DeckTop + 0.04f;
-                        if ((UnityEngine.Object)CrSpawn(t.Prefab, pos, Quaternion.LookRotation(fwd, Vector3.up), true) != null)
+                        if (CrSpawn(t.Prefab, pos, Quaternion.LookRotation(fwd, Vector3.up), true) != null)
                         {
                             placed++;
                         }
