@@ -64,8 +64,7 @@ namespace UnityEngine
         /// messages, is not found by Find/FindObjectsOfType, and Instantiate makes scene copies of it.</summary>
         public static GameObject CreatePrefab(string name)
         {
-            var g = new GameObject(name) { asset = true };
-            return g;
+            return new GameObject(name) { asset = true };
         }
 
         // ---- messages ----
