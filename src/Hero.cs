@@ -66,7 +66,7 @@ namespace ValheimAnno
             // empty.
             if (!kitDone) { kitDone = true; ApplyKit(d); }
             // Koerper traegt noch nicht den Namen des Helden: einmal neu aufbauen.
-            if (S.Hum != null && ((Character)S.Hum).m_name != d.Name && !rebuilt)
+            if (S.Hum != null && S.Hum.m_name != d.Name && !rebuilt)
             {
                 // The flag is set before Rebody, so a failed rename can't trigger endless
                 // rebuilds.
