@@ -174,12 +174,12 @@ public static class AnnoLook
                 if (c != null) grassBase[c] = new Vector2(c.m_scaleMin, c.m_scaleMax);
         }
 
-        bool any = AnnoScaler.WantSmall;
-        float want = any ? Mathf.Clamp(Plugin.GrassScale.Value, 0.1f, 1f) : 1f;
+        bool wantSmall = AnnoScaler.WantSmall;
+        float want = wantSmall ? Mathf.Clamp(Plugin.GrassScale.Value, 0.1f, 1f) : 1f;
         // Rebuilding clutter is costly, so it runs only when the state or scale changes.
-        if (any == grassShort && Mathf.Approximately(want, grassApplied)) return;
+        if (wantSmall == grassShort && Mathf.Approximately(want, grassApplied)) return;
 
-        grassShort = any;
+        grassShort = wantSmall;
         grassApplied = want;
         foreach (var kv in grassBase)
         {

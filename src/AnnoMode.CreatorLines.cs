@@ -314,13 +314,13 @@ public partial class AnnoMode : MonoBehaviour {
     // not between curve samples.
     for (int i = 1; i < shape.Count; i++) { best = Mathf.Min(best, SegDist(p, shape[i - 1], shape[i])); }
     if (best > maxDist) { return -1; }
-    int out_ = -1;
+    int nearest = -1;
     float bd = float.MaxValue;
     for (int i = 1; i < d.Pts.Count; i++) {
       float s = SegDist(p, d.Pts[i - 1], d.Pts[i]);
-      if (s < bd) { bd = s; out_ = i - 1; }
+      if (s < bd) { bd = s; nearest = i - 1; }
     }
-    return out_;
+    return nearest;
   }
 
   /// <summary>

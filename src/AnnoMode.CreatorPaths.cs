@@ -183,9 +183,9 @@ namespace ValheimAnno
             if (old != null && IsPath(old)) CrPaintPath(old, "Grass", 1.5f); // gravel lifts into grass
             if (old != null) CrUnstoreLine(id);                              // and out of the network's memory
             // its stored holes go too — the rebuild writes its own
-            Dictionary<Vector2s, string> edLook = edCur != null ? edCur.Holes : null;
+            Dictionary<Vector2s, string> holeRec = edCur != null ? edCur.Holes : null;
             // Holes are stored with the running step's look, if any, so undo can bring them back.
-            TerrainHoles.Store(id, null, edLook);
+            TerrainHoles.Store(id, null, holeRec);
         }
 
         // rebuild a line in place after an edit — as one step
@@ -500,7 +500,7 @@ namespace ValheimAnno
                 float sy0 = surf(u0), sy1 = surf(u1);
                 // The deck height for the whole segment is the average of the curve at its two
                 // ends, so tiles sit on the chord rather than stepping.
-                float ang = (sy0 + sy1) * 0.5f;
+                float deckY = (sy0 + sy1) * 0.5f;
                 Vector3 side = Vector3.Cross(Vector3.up, fwd);
                 Vector3 slope = new Vector3(fwd.x * seg, sy1 - sy0, fwd.z * seg);
                 Quaternion rot = Quaternion.LookRotation(slope.normalized, Vector3.up);
@@ -509,7 +509,7 @@ namespace ValheimAnno
                 {
                     float off = (row - (rows - 1) * 0.5f) * t.DeckSize;
                     Vector3 q = center + side * off;
-                    q.y = ang - t.DeckTop;
+                    q.y = deckY - t.DeckTop;
                     if (CrSpawn(t.Prefab, q, rot, true) != null) n++;
                 }
                 if (t.Rail != null && (i % railStep == 0 || t.DeckSize >= 2f))
@@ -518,7 +518,7 @@ namespace ValheimAnno
                     foreach (float s in new[] { 1f, -1f })
                     {
                         Vector3 q = center + side * s * (half - 0.15f) - (t.DeckSize < 2f ? fwd * 0.5f : Vector3.zero);
-                        q.y = ang;
+                        q.y = deckY;
                         if (CrSpawn(t.Rail, q, rr, true) != null) n++;
                     }
                 }
@@ -531,7 +531,7 @@ namespace ValheimAnno
                     foreach (float s in new[] { 1f, -1f })
                     {
                         Vector3 q = center + side * s * (half - 0.4f);
-                        float gy = Util.Ground(q), top = ang - t.DeckTop - (t.DeckTop > 0f ? t.DeckTop : 0.1f);
+                        float gy = Util.Ground(q), top = deckY - t.DeckTop - (t.DeckTop > 0f ? t.DeckTop : 0.1f);
                         // Where the deck is less than 1.2 m above the ground no pillar is stacked
                         // on that edge.
                         if (top - gy < 1.2f) continue;

@@ -180,12 +180,12 @@ public static class Events
         if (b.Live == null) return;
         var z = b.Z;
         var c = new Vector3(z.GetFloat("anno_cx", b.Pos.x), z.GetFloat("anno_cy", b.Pos.y), z.GetFloat("anno_cz", b.Pos.z));
-        var fav = FirePrefab();
-        if (fav == null) return;
+        var fire = FirePrefab();
+        if (fire == null) return;
         for (int i = 0; i < 4; i++)
         {
             var p = c + new Vector3(UnityEngine.Random.Range(-2.5f, 2.5f), 2.2f + UnityEngine.Random.Range(0f, 1.2f), UnityEngine.Random.Range(-2.5f, 2.5f));
-            var fx = Visual(fav, p);
+            var fx = Visual(fire, p);
             if (fx != null) fireFx.Add(fx);
         }
     }

@@ -238,7 +238,7 @@ namespace ValheimAnno
             // Horn material: HardAntler's if it has one, else the club's. Band material: Iron's,
             // then Bronze's, then the horn material.
             Material hornMat = MaterialOf(antler) ?? MaterialOf(club);
-            Material gemMat = MaterialOf(db.GetItemPrefab("Iron")) ?? MaterialOf(db.GetItemPrefab("Bronze")) ?? hornMat;
+            Material bandMat = MaterialOf(db.GetItemPrefab("Iron")) ?? MaterialOf(db.GetItemPrefab("Bronze")) ?? hornMat;
             if (mesh == null) mesh = HornMesh();
             // the attach prefab and its renderer are shared with the real club - switch the club's own
             // renderer off and add the horn model on its own child
@@ -246,8 +246,8 @@ namespace ValheimAnno
             Transform attach = g.transform.Find("attach");
             // One model sits under "attach" for the hand and one on the root for the item lying on
             // the ground; without an attach child only the ground model is added.
-            if (attach != null) AddModel(attach, hornMat, gemMat, true);
-            AddModel(g.transform, hornMat, gemMat, false);
+            if (attach != null) AddModel(attach, hornMat, bandMat, true);
+            AddModel(g.transform, hornMat, bandMat, false);
             return g;
         }
 
@@ -284,13 +284,13 @@ namespace ValheimAnno
         /// </summary>
         private static Mesh HornMesh()
         {
-            // Vertex, normal and UV lists are shared by every tube; clip and gem collect the
-            // triangles of submesh 0 and submesh 1.
+            // Vertex, normal and UV lists are shared by every tube; hornTris and bandTris collect
+            // the triangles of submesh 0 and submesh 1.
             List<Vector3> v = new List<Vector3>();
             List<Vector3> n = new List<Vector3>();
             List<Vector2> uv = new List<Vector2>();
-            List<int> clip = new List<int>();
-            List<int> gem = new List<int>();
+            List<int> hornTris = new List<int>();
+            List<int> bandTris = new List<int>();
             const int Side = 16; // segments around a tube
             const float Curve = 1.75f;   // about 100 degrees - never a full circle
             const float Bend = 0.26f;
@@ -346,12 +346,12 @@ namespace ValheimAnno
                         else { tris.Add(a); tris.Add(b); tris.Add(d); tris.Add(b); tris.Add(e); tris.Add(d); }
                     }
             };
-            Add(0f, 1f, 1f, clip, false);                              // the curved cone
+            Add(0f, 1f, 1f, hornTris, false);                          // the curved cone
             // The lining is 0.9 times the horn radius and flipped, so it is seen from inside the
             // mouth.
-            Add(0.72f, 1f, 0.9f, gem, true);                           // the mouth - its own material from here
+            Add(0.72f, 1f, 0.9f, bandTris, true);                      // the mouth - its own material from here
             foreach (float t in new[] { 0.06f, 0.42f, 0.78f })
-                Add(t, t + 0.035f, 1.14f, gem, false);                 // three bands
+                Add(t, t + 0.035f, 1.14f, bandTris, false);            // three bands
             Mesh m = new Mesh { name = "JarlHorn" };
             m.SetVertices(v);
             m.SetNormals(n);
@@ -360,8 +360,8 @@ namespace ValheimAnno
             // needed so the renderer's bounds, which culling and the icon framing use, fit the
             // mesh.
             m.subMeshCount = 2;
-            m.SetTriangles(clip, 0);
-            m.SetTriangles(gem, 1);
+            m.SetTriangles(hornTris, 0);
+            m.SetTriangles(bandTris, 1);
             m.RecalculateBounds();
             return m;
         }
@@ -860,10 +860,10 @@ namespace ValheimAnno
         /// <summary>called from the AI hook while following - keeps the warrior in the follower formation</summary>
         public static bool FollowTick(Soldier s)
         {
-            float tried;
+            float until;
             // Runs before the follower check, so warriors that have left the party get their
             // collision back once their deadline passes.
-            if (noPushUntil.TryGetValue(s, out tried) && Time.time > tried && !followers.Contains(s)) NoPush(s, Player.m_localPlayer, false, 0f);
+            if (noPushUntil.TryGetValue(s, out until) && Time.time > until && !followers.Contains(s)) NoPush(s, Player.m_localPlayer, false, 0f);
             if (leader == null || !followers.Contains(s)) return false;
             // A dead leader or an expedition removes the warrior from the party, which shifts the
             // slots of those behind it.
@@ -896,8 +896,8 @@ namespace ValheimAnno
             // dropped.
             bool wet = false;
             try { wet = h.InLiquid() || h.IsSwimming(); } catch (Exception e) { Plugin.Quiet(e, "JarlHorn.CatchUp"); }
-            Vector3 was = Slot(s);
-            float d = Flat(was - s.transform.position);
+            Vector3 slot = Slot(s);
+            float d = Flat(slot - s.transform.position);
             // Dry, or already within 5 m of its slot, means not stuck.
             if (!wet || d < 5f) { stuck.Remove(s); return false; }
             KeyValuePair<float, float> judged;
@@ -916,7 +916,7 @@ namespace ValheimAnno
             if (!view.IsOwner()) view.ClaimOwnership();
             // If there is no zone system, the water level is taken as 30.
             float surface = ZoneSystem.instance != null ? ZoneSystem.instance.m_waterLevel : 30f;
-            Vector3 better = was;
+            Vector3 better = slot;
             // A slot below the water level is replaced by the leader's position; the height is
             // then lifted to at least the ground plus 0.3.
             if (better.y < surface) better = leader.transform.position;

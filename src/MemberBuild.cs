@@ -330,12 +330,11 @@ namespace ValheimAnno
             {
                 string key = head + "|" + line;
                 if (key != footKey) { footKey = key; footAt = Time.time; }
-                // left is the elapsed time since the text appeared, not the time remaining.
-                float left = Time.time - footAt;
-                if (left > 9f) return;
+                float shown = Time.time - footAt;
+                if (shown > 9f) return;
                 // Linear fade in the ninth second: at 8.25 s the multiplier is 0.75; after 9 s the
                 // method returns without drawing.
-                dim = left > 8f ? 9f - left : 1f;
+                dim = shown > 8f ? 9f - shown : 1f;
             }
             var wide = headStyle ?? (headStyle = new GUIStyle(UI.Txt) { richText = true, fontStyle = FontStyle.Normal });
             // Width is the larger of the two texts measured without tags, plus 40. It is then

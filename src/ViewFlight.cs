@@ -173,8 +173,8 @@ namespace ValheimAnno
             // The floor starts at water level (or -999 with no zone system) and then rises to the
             // highest hit of a downward cast that spans from 80 above the camera to 40 below it.
             float floor = ZoneSystem.instance != null ? ZoneSystem.instance.m_waterLevel : -999f;
-            var any = new Vector3(cam.x, cam.y + 80f, cam.z);
-            if (Physics.SphereCast(any, 0.9f, Vector3.down, out var hit2, 120f, BlockMask, QueryTriggerInteraction.Ignore))
+            var castFrom = new Vector3(cam.x, cam.y + 80f, cam.z);
+            if (Physics.SphereCast(castFrom, 0.9f, Vector3.down, out var hit2, 120f, BlockMask, QueryTriggerInteraction.Ignore))
                 floor = Mathf.Max(floor, hit2.point.y);
             else
                 floor = Mathf.Max(floor, Util.Ground(cam));
