@@ -173,9 +173,8 @@ public partial class AnnoMode : MonoBehaviour {
     }
     // how many rows high, for fences and walls
     if (cur.Kind == "seg" && cur.RowH > 0f) {
-      CrLineType c = cur;
       // Rows are whole numbers from 1 to 6; the label shows rows times the type's row height.
-      int rows = Mathf.Clamp(Mathf.RoundToInt(CrSlider(x, ref y, w, "Rows (height)", "brush_crrows" + idp, d.Rows, 1f, 6f, q => $"{Mathf.RoundToInt(q)} ({Mathf.RoundToInt(q) * c.RowH:0.#} m)", "How many rows are stacked.")), 1, 6);
+      int rows = Mathf.Clamp(Mathf.RoundToInt(CrSlider(x, ref y, w, "Rows (height)", "brush_crrows" + idp, d.Rows, 1f, 6f, q => $"{Mathf.RoundToInt(q)} ({Mathf.RoundToInt(q) * cur.RowH:0.#} m)", "How many rows are stacked.")), 1, 6);
       if (rows != d.Rows) { d.Rows = rows; rebuild = true; }
     }
     // segments get a gap (or gate) every so many pieces; other types not fixed in place get a spacing

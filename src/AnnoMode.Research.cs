@@ -216,7 +216,7 @@ public partial class AnnoMode:MonoBehaviour {
       // HoldFeast charges.
       string ftxt=Tech.FeastActive?"Feast: "+Mathf.CeilToInt(Tech.FeastLeft)+" s left":Tech.FeastReadyIn>0?"Next feast in "+Mathf.CeilToInt(Tech.FeastReadyIn/60)+" min":"Hold a feast ("+10+" mead)";
       // HoldFeast, like Research, returns null on success and a message on refusal.
-      if(UI.Button(fr,ftxt,false,!Tech.FeastActive&&Tech.FeastReadyIn<=0)){string fm=Tech.HoldFeast();Toast(fm??"The skalds hold a feast: double taxes for "+Mathf.RoundToInt(Tech.FeastSeconds/60)+" minutes!");}
+      if(UI.Button(fr,ftxt,false,!Tech.FeastActive&&Tech.FeastReadyIn<=0)){Toast(Tech.HoldFeast()??"The skalds hold a feast: double taxes for "+Mathf.RoundToInt(Tech.FeastSeconds/60)+" minutes!");}
       if(UI.Hover(fr))tip="<b>Skald Feast</b>\n"+10+" mead for "+Mathf.RoundToInt(Tech.FeastSeconds/60)+" minutes of double taxes. Once every "+Mathf.RoundToInt(Tech.FeastCooldown/60)+" minutes.";
     }
     y+=40;

@@ -217,10 +217,9 @@ namespace ValheimAnno
                 e.Sea = SeaBoard;
                 e.TX = dock.x; e.TZ = dock.z;
                 e.Label = "Fleet → " + s.Name;
-                // The captured copy lets the failure callback reach this expedition even when it
+                // The failure callback captures this expedition, so it can reach it even when it
                 // runs later.
-                ExpeditionData ex = e;
-                Ships.StartTroops(ship, e, s, port, err => SeaFailed(ex, err));
+                Ships.StartTroops(ship, e, s, port, err => SeaFailed(e, err));
             }
             Vector3 c = Vector3.zero;
             foreach (ZDO z in members)
@@ -750,8 +749,7 @@ namespace ValheimAnno
                 // A ship back in phase 0 gets its troop trip started again.
                 if (ship.Phase == 0 && s != null && Coast.Port(s, out port))
                 {
-                    ExpeditionData ex = e;
-                    Ships.StartTroops(ship, e, s, port, err => SeaFailed(ex, err));
+                    Ships.StartTroops(ship, e, s, port, err => SeaFailed(e, err));
                 }
                 return false;
             }

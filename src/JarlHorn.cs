@@ -677,7 +677,7 @@ namespace ValheimAnno
             Player p = Player.m_localPlayer;
             if (p == null || target == null || hit == null || followers.Count == 0) return;
             if (target == p || target.IsDead()) return;
-            if (hit.GetAttacker() != (Character)p || !Military.Hostile(target)) return;
+            if (hit.GetAttacker() != p || !Military.Hostile(target)) return;
             if (Mode == Tactic.Passive) return;
             // Hitting the current focus again does not re-issue attack orders.
             if (focus == target) return;

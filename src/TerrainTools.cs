@@ -416,7 +416,6 @@ namespace ValheimAnno
                     var comp = h.GetAndCreateTerrainCompiler();
                     var zg = comp != null ? comp.GetComponent<ZNetView>() : null;
                     if (zg == null || !zg.IsValid()) continue;
-                    zg.GetZDO();
                     if (!zg.IsOwner()) zg.ClaimOwnership();
                 }
             }
