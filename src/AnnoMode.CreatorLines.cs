@@ -187,7 +187,7 @@ public partial class AnnoMode : MonoBehaviour {
     } else if (!cur.Fixed) {
       // Plants may stand 1 m apart, everything else at least 1.5 m.
       float spMin = cur.Kind == "veg" ? 1f : 1.5f;
-      float sp = CrSlider(x, ref y, w, "Distance", "brush_crspacing" + idp, d.Spacing, spMin, SelRowH, q => $"{q:F1} m", "Distance between the objects along the line.");
+      float sp = CrSlider(x, ref y, w, "Distance", "brush_crspacing" + idp, d.Spacing, spMin, 30f, q => $"{q:F1} m", "Distance between the objects along the line.");
       sp = Mathf.Round(sp * 2f) / 2f;  // half metres
       if (Mathf.Abs(sp - d.Spacing) > 0.01f) { d.Spacing = sp; rebuild = true; }
     }

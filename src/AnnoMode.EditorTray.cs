@@ -96,7 +96,7 @@ public partial class AnnoMode : MonoBehaviour
         Rect tray = Reg(new Rect((UI.W - tW) / 2, trayTop - tH, tW, tH));
         UI.Frame(tray);
         UI.TextShadow(new Rect(tray.x, tray.y + 9, tray.width, 28), "World Editor", UI.HeadC);
-        UI.Divider(tray.x + SelRowH, tray.y + 44, tray.width - 60);
+        UI.Divider(tray.x + 30f, tray.y + 44, tray.width - 60);
         // trayTop is set to this frame's top edge, so the next frame anchors its bottom there.
         trayTop = tray.y;
 
@@ -110,12 +110,12 @@ public partial class AnnoMode : MonoBehaviour
             // The second row is shifted 50 px right, so its six cards sit roughly centred under
             // the seven above.
             float rowX = tray.x + 22 + (row == 1 ? 50 : 0);
-            Rect cell = new Rect(rowX + col * 100, tray.y + CrTopH + row * 106, 92, 98);
+            Rect cell = new Rect(rowX + col * 100, tray.y + 56f + row * 106, 92, 98);
             Name("ed:" + EdNames[i].ToLowerInvariant(), cell);
             bool on = tool == Tool.Editor && ed == e, hov = UI.Hover(cell);
             UI.Nine(cell, on ? UI.SlotOn : hov ? UI.SlotHi : UI.Slot);
             UI.Icon(new Rect(cell.x + (cell.width - 48) / 2, cell.y + 10, 48, 48), EdIcon(e));
-            GUI.Label(new Rect(cell.x + 4, cell.y + CrLeftMin, cell.width - 8, SelRowH), EdNames[i],
+            GUI.Label(new Rect(cell.x + 4, cell.y + 64f, cell.width - 8, 30f), EdNames[i],
                 WrapC);
             if (hov)
                 tip = "<b>" + EdNames[i] + "</b>\n" + EdTip(e) + "\n\n<color=#b3b0a3>Free and instant. Ctrl+Z undoes the last step.</color>";
@@ -125,7 +125,7 @@ public partial class AnnoMode : MonoBehaviour
         }
 
         // settings section below the cards
-        float sx = tray.x + SelRowH, sy = tray.y + CrTopH + 196 + 8 + 14, sW = tray.width - 60;
+        float sx = tray.x + 30f, sy = tray.y + 56f + 196 + 8 + 14, sW = tray.width - 60;
         if (tool != Tool.Editor)
         {
             UI.Text(new Rect(sx, sy, sW, RowH),
@@ -148,7 +148,7 @@ public partial class AnnoMode : MonoBehaviour
                 UI.Text(new Rect(sx, sy, 160, RowH), "Trees", UI.Small);
                 // Chip width splits the space after the 160 px label into six, so six tree types
                 // fit. TreeTypes with more entries would run past the tray.
-                float s = (sW - 160 - SelRowH) / 6;
+                float s = (sW - 160 - 30f) / 6;
                 float tx = sx + 160;
                 for (int i = 0; i < TreeTypes.Length; i++)
                 {

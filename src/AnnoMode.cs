@@ -21,10 +21,10 @@ namespace ValheimAnno
         private static float baseFov = -1f;
         private const float MinDist = 15f;
         /// <summary>
-        /// In the Creator the zoom limit comes from the view-distance setting, otherwise from
-        /// CrLeftMax (380).
+        /// In the Creator the zoom limit comes from the view-distance setting, otherwise it is
+        /// 380.
         /// </summary>
-        private static float MaxDist { get { return Creator ? CrView.MaxZoom : CrLeftMax; } }
+        private static float MaxDist { get { return Creator ? CrView.MaxZoom : 380f; } }
         private AnnoBuilding hoverBuilding;
         private Tool tool = Tool.None;
         private BDef selected;
