@@ -49,8 +49,7 @@ namespace ValheimAnno
         /// </summary>
         private const float OrderRange = 120f;
         /// <summary>
-        /// Minimum flat distance for a ground order in Use; WaitHere also uses this value as
-        /// seconds of switched-off collision.
+        /// Minimum flat distance for a ground order in Use.
         /// </summary>
         private const float NearOrder = 10f;
         private const float StuckSeconds = 8f;
@@ -696,9 +695,8 @@ namespace ValheimAnno
             focus = null;
             foreach (Soldier s in were)
             {
-                // NearOrder is used here as seconds: collision with the player comes back about 10
-                // s later through FollowTick.
-                NoPush(s, p, true, Time.time + NearOrder);
+                // Collision with the player comes back about 10 s later through FollowTick.
+                NoPush(s, p, true, Time.time + 10f);
                 Vector3 here = s.transform.position;
                 s.MoveTo(here);
                 waiting[Id(s)] = here;
@@ -909,7 +907,7 @@ namespace ValheimAnno
                 return false;
             }
             // After 8 s without such progress the record is removed and the warrior is moved.
-            if (Time.time - judged.Key < 8f) return false;
+            if (Time.time - judged.Key < StuckSeconds) return false;
             stuck.Remove(s);
             ZNetView view = s.GetComponent<ZNetView>();
             if (view == null || !view.IsValid()) return false;
@@ -1128,9 +1126,8 @@ namespace ValheimAnno
                 // 180 left, 120 lower left.
                 if (WheelBtn(cx, cy, radius, 300f, L.T("Follow me"), false) && armed) { Rally(p); WheelOpen = false; return; }
                 if (WheelBtn(cx, cy, radius, 0f, L.T("Wait here"), false) && armed) { WaitHere(p); WheelOpen = false; return; }
-                // The angle passed here is RallyRange, that is 60, which puts Go home at the lower
-                // right.
-                if (WheelBtn(cx, cy, radius, RallyRange, L.T("Go home"), false) && armed) { Dismiss(p); WheelOpen = false; return; }
+                // The angle 60 puts Go home at the lower right.
+                if (WheelBtn(cx, cy, radius, 60f, L.T("Go home"), false) && armed) { Dismiss(p); WheelOpen = false; return; }
                 if (WheelBtn(cx, cy, radius, 240f, L.T("Attack aggressively"), Mode == Tactic.Aggressive) && armed) { SetTactic(p, Tactic.Aggressive); WheelOpen = false; return; }
                 if (WheelBtn(cx, cy, radius, 180f, L.T("Focus on my target"), Mode == Tactic.Focus) && armed) { SetTactic(p, Tactic.Focus); WheelOpen = false; return; }
                 if (WheelBtn(cx, cy, radius, 120f, L.T("Don't attack"), Mode == Tactic.Passive) && armed) { SetTactic(p, Tactic.Passive); WheelOpen = false; return; }
@@ -1215,7 +1212,7 @@ namespace ValheimAnno
             // The record is backdated 9 s with a distance 0.5 below the current one, so the
             // progress reset does not fire and the next CatchUp moves the warrior if it is still
             // wet and 5 m or more from its slot.
-            stuck[s] = new KeyValuePair<float, float>(Time.time - 8f - 1f, d - 0.5f);
+            stuck[s] = new KeyValuePair<float, float>(Time.time - StuckSeconds - 1f, d - 0.5f);
             return "forced stuck " + Military.NameOf(s.Hum) + " at " + s.transform.position.ToString("F0") + " d " + d.ToString("F0");
         }
 
