@@ -18,8 +18,7 @@ namespace ValheimAnno
         /// </summary>
         public const float Drill = 1.25f;
         /// <summary>
-        /// Mead for one feast, also used as the amount of several research goods, so changing it
-        /// changes those costs too.
+        /// Mead for one feast.
         /// </summary>
         public const int FeastMead = 10;
 
@@ -56,7 +55,7 @@ namespace ValheimAnno
             // ════════════════════════════════ ROW 1
             new TechDef { Id = "barter", Row = 1, Branch = "Economy", Name = "Barter", Icon = "Coins", Cost = 25,
               Desc = "Trade goods with clans, traders and the Dvergr. Caravans carry the goods." },
-            new TechDef { Id = "flinttools", Row = 1, Branch = "Economy", Name = "Flint Tools", Icon = "AxeFlint", Cost = 45, Goods = C("Flint", FeastMead),
+            new TechDef { Id = "flinttools", Row = 1, Branch = "Economy", Name = "Flint Tools", Icon = "AxeFlint", Cost = 45, Goods = C("Flint", 10),
               Desc = "Lumberjacks, foragers, hunters and stonecutters work 25% faster." },
             new TechDef { Id = "frames", Row = 1, Branch = "Economy", Name = "Carrying Frames", Icon = "Wood", Cost = 40, Goods = C("Wood", 25),
               Desc = "Workers carry 5 more goods per trip." },
@@ -68,7 +67,7 @@ namespace ValheimAnno
               Desc = "Homes fill up twice as fast." },
             new TechDef { Id = "scouting", Row = 1, Branch = "War", Name = "Scouting", Icon = "ArmorRagsChest", Cost = 20,
               Desc = "Build a Scout's Lodge. Scouts explore the fog and find other settlements." },
-            new TechDef { Id = "speardrill", Row = 1, Branch = "War", Name = "Spear Drill", Icon = "SpearFlint", Cost = 50, Goods = C("Flint", FeastMead),
+            new TechDef { Id = "speardrill", Row = 1, Branch = "War", Name = "Spear Drill", Icon = "SpearFlint", Cost = 50, Goods = C("Flint", 10),
               Desc = "Spearmen deal 25% more damage and have 25% more health." },
             new TechDef { Id = "palisade", Row = 1, Branch = "War", Name = "Palisade", Icon = "stake_wall", Cost = 40, Goods = C("Wood", 30),
               Desc = "Raiders carry off only half as much loot." },
@@ -122,15 +121,15 @@ namespace ValheimAnno
               Desc = "Raids are announced 60 seconds earlier." },
             new TechDef { Id = "haggling", Row = 2, Branch = "Economy", Name = "Haggling", Icon = "Coins", Cost = 130, Goods = C("Coins", 80),
               Desc = "Buy 15% cheaper and sell 10% dearer at clans and traders." },
-            new TechDef { Id = "feastdays", Row = 2, Branch = "Community", Name = "Feast Days", Icon = "Honey", Cost = 140, Goods = C("MeadHealthMinor", FeastMead),
+            new TechDef { Id = "feastdays", Row = 2, Branch = "Community", Name = "Feast Days", Icon = "Honey", Cost = 140, Goods = C("MeadHealthMinor", 10),
               Desc = "Harvest festivals come more often and last half as long again." },
-            new TechDef { Id = "firearrows", Row = 2, Branch = "War", Name = "Fire Arrows", Icon = "ArrowFire", Cost = 150, Goods = C("Coal", FeastMead),
+            new TechDef { Id = "firearrows", Row = 2, Branch = "War", Name = "Fire Arrows", Icon = "ArrowFire", Cost = 150, Goods = C("Coal", 10),
               Desc = "Archers deal 50% more damage." },
             new TechDef { Id = "tradefleet", Row = 3, Branch = "Economy", Name = "Trade Fleet", Icon = "FineWood", Cost = 300, Goods = C("FineWood", 20),
               Desc = "Ships carry 50% more goods." },
             new TechDef { Id = "nightwatch", Row = 3, Branch = "Community", Name = "Night Watch", Icon = "Lantern", Cost = 310, Goods = C("Coins", 120),
               Desc = "Thieves are caught at the gate, and raiders carry off a quarter less." },
-            new TechDef { Id = "poisonmead", Row = 3, Branch = "War", Name = "Poison Mead", Icon = "MeadPoisonResist", Cost = 320, Goods = C("Thistle", FeastMead, "Honey", FeastMead),
+            new TechDef { Id = "poisonmead", Row = 3, Branch = "War", Name = "Poison Mead", Icon = "MeadPoisonResist", Cost = 320, Goods = C("Thistle", 10, "Honey", 10),
               Desc = "Soldiers take half damage from poison. Good against Bonemass." },
 
             // ════════════════════════════════ ROW 4 - after Bonemass
