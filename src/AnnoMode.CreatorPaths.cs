@@ -682,7 +682,7 @@ namespace ValheimAnno
             return go;
         }
         #endregion
-        private int CrKind => ed == Ed.Rocks ? 1 : 0;
+        private int CrKind => ed == Ed.Rocks ? KRock : KVeg;
 
     }
 }

@@ -178,9 +178,7 @@ public partial class AnnoMode:MonoBehaviour {
       if(UI.Button(new Rect(bx+176,y-2,86,28),"Recall"))Scouts.Order(s,SMode.Guard,Vector3.zero);
       y+=34;
     }
-    // The bar assumes a 20 s training time, the same figure as the tooltip below; change both
-    // together.
-    if(q>0){UI.Text(new Rect(x,y,200,18),"Training ("+q+" waiting)",UI.Small);UI.Bar(new Rect(x+200,y+4,cw-210,11),b.ProdTimer/20f);y+=26;}
+    if(q>0){UI.Text(new Rect(x,y,200,18),"Training ("+q+" waiting)",UI.Small);UI.Bar(new Rect(x+200,y+4,cw-210,11),b.ProdTimer/Scouts.TrainSeconds);y+=26;}
     Section(x,ref y,cw,"Train a scout");
     float nxt=UI.CostRow(x,y,Scouts.TrainCost,22,UI.Small);
     int free=Mathf.Max(0,Economy.FreeWorkers(1));
@@ -191,7 +189,7 @@ public partial class AnnoMode:MonoBehaviour {
     // lodge limit, a worker must be free and the cost must be affordable.
     bool can=DevTools.FreeBuild||scs.Count+q<Scouts.PerLodgeOf(b)&&free>0&&Economy.Has(Scouts.TrainCost);
     if(UI.Button(tr,"Train",false,can))Toast(Scouts.Train(b)??"Scout in training");
-    if(UI.Hover(tr))tip="<b>Train a scout</b>\nTakes "+Mathf.RoundToInt(20f)+" s. Scouts run into the fog on their own and uncover the land. Send them somewhere with the world map.";
+    if(UI.Hover(tr))tip="<b>Train a scout</b>\nTakes "+Mathf.RoundToInt(Scouts.TrainSeconds)+" s. Scouts run into the fog on their own and uncover the land. Send them somewhere with the world map.";
     y+=38;
   }
   /// <summary>
@@ -212,12 +210,11 @@ public partial class AnnoMode:MonoBehaviour {
     if(UI.Button(new Rect(x,y,200,32),"Open research",false,true)){researchOpen=true;playerOn=false;selBuildings.Clear();}
     if(Tech.Has("skaldfeast")) {
       Rect fr=new Rect(x+210,y,Mathf.Min(260,cw-210),32);
-      // The wait text rounds up, so 61 s left reads "2 min". The 10 mead here must match what
-      // HoldFeast charges.
-      string ftxt=Tech.FeastActive?"Feast: "+Mathf.CeilToInt(Tech.FeastLeft)+" s left":Tech.FeastReadyIn>0?"Next feast in "+Mathf.CeilToInt(Tech.FeastReadyIn/60)+" min":"Hold a feast ("+10+" mead)";
+      // The wait text rounds up, so 61 s left reads "2 min".
+      string ftxt=Tech.FeastActive?"Feast: "+Mathf.CeilToInt(Tech.FeastLeft)+" s left":Tech.FeastReadyIn>0?"Next feast in "+Mathf.CeilToInt(Tech.FeastReadyIn/60)+" min":"Hold a feast ("+Tech.FeastMead+" mead)";
       // HoldFeast, like Research, returns null on success and a message on refusal.
       if(UI.Button(fr,ftxt,false,!Tech.FeastActive&&Tech.FeastReadyIn<=0)){Toast(Tech.HoldFeast()??"The skalds hold a feast: double taxes for "+Mathf.RoundToInt(Tech.FeastSeconds/60)+" minutes!");}
-      if(UI.Hover(fr))tip="<b>Skald Feast</b>\n"+10+" mead for "+Mathf.RoundToInt(Tech.FeastSeconds/60)+" minutes of double taxes. Once every "+Mathf.RoundToInt(Tech.FeastCooldown/60)+" minutes.";
+      if(UI.Hover(fr))tip="<b>Skald Feast</b>\n"+Tech.FeastMead+" mead for "+Mathf.RoundToInt(Tech.FeastSeconds/60)+" minutes of double taxes. Once every "+Mathf.RoundToInt(Tech.FeastCooldown/60)+" minutes.";
     }
     y+=40;
   }
@@ -252,7 +249,7 @@ public partial class AnnoMode:MonoBehaviour {
       // This screen test only decides whether to draw; WorldPlate does its own projection.
       if(!ToScreen(cam,new Vector3(base0.x,AnnoWorld.Height(base0)+5,base0.z),out _))continue;
       // Kind 1 marks a threat and is drawn red; every other kind is drawn light blue.
-      bool threat=x.Kind==1;
+      bool threat=x.Kind==Expeditions.Raid;
       WorldPlate(cam,new Vector3(base0.x,AnnoWorld.Height(base0)+5,base0.z),(threat?"<color=#ff7a62>":"<color=#9fd8ff>")+x.Label+"</color>");
     }
   }
@@ -262,7 +259,7 @@ public partial class AnnoMode:MonoBehaviour {
       UI.Tex(new Rect(p.x-6,p.y-6,12,12),UI.Dot,new Color(0,0,0,.6f));UI.Tex(new Rect(p.x-5,p.y-5,10,10),UI.Dot,Sites.KindColor(s));
     }
     foreach(var x in Expeditions.All){if(!MapPoint(new Vector3(x.X,0,x.Z),out var p))continue;
-      UI.Tex(new Rect(p.x-6,p.y-6,12,12),UI.Diamond,x.Kind==1?UI.Red:new Color(.6f,.85f,1));
+      UI.Tex(new Rect(p.x-6,p.y-6,12,12),UI.Diamond,x.Kind==Expeditions.Raid?UI.Red:new Color(.6f,.85f,1));
     }
     // Scouts that are invalid or aboard are left off the map.
     foreach(var z in Roster.ScoutZdos){ if(z==null||!z.IsValid()||Scouts.IsAboard(z))continue;

@@ -367,7 +367,7 @@ public static class Events
         finally { if (zn != null) zn.m_persistent = was; }
 
         var nz = go.GetComponent<ZNetView>();
-        if (nz != null && nz.IsValid()) { nz.GetZDO().Set("anno_tier", 2); nz.GetZDO().Set("anno_job", 7); try { Vikings.Outfit(go.GetComponent<Humanoid>(), nz, Job.Walker); } catch (Exception e) { Plugin.Quiet(e, "Events.cs:328"); } }
+        if (nz != null && nz.IsValid()) { nz.GetZDO().Set("anno_tier", 2); nz.GetZDO().Set("anno_job", (int)Job.Walker); try { Vikings.Outfit(go.GetComponent<Humanoid>(), nz, Job.Walker); } catch (Exception e) { Plugin.Quiet(e, "Events.cs:328"); } }
         return go;
     }
 
@@ -513,11 +513,11 @@ public static class Events
         {
             D.EventAccepted = true;
             var home = AnnoWorld.Home;
-            var src = Sites.All.Where(s => (s.Kind == 3 || s.Kind == 0) && !s.Defeated).OrderBy(s => (Sites.Pos(s) - home).sqrMagnitude).FirstOrDefault();
+            var src = Sites.All.Where(s => (s.Kind == Sites.Tribe || s.Kind == Sites.Boss) && !s.Defeated).OrderBy(s => (Sites.Pos(s) - home).sqrMagnitude).FirstOrDefault();
             if (src != null)
             {
                 int n = Mathf.RoundToInt(5f * Raids.AgeMult);
-                var wx = new ExpeditionData { Id = AnnoWorld.NewId(), Kind = 1, Site = src.Id, State = 0, TX = home.x, TZ = home.z, Label = "Blood moon horde" };
+                var wx = new ExpeditionData { Id = AnnoWorld.NewId(), Kind = Expeditions.Raid, Site = src.Id, State = Expeditions.March, TX = home.x, TZ = home.z, Label = "Blood moon horde" };
                 var dir = Quaternion.Euler(0f, UnityEngine.Random.Range(0f, 360f), 0f) * Vector3.forward;
                 var hp = home + dir * 230f;
                 wx.X = hp.x; wx.Z = hp.z;

@@ -406,7 +406,7 @@ namespace ValheimAnno
             {
                 // The second wave takes the sea route too.
                 foreach (ExpeditionData sib in All.Where(x => x.Kind == Raid && x.Site == s.Id && x != e).ToList()) PlanSeaRaid(sib, s);
-                el = Flat(Sites.Pos(s) - home) / 9f + 30f;
+                el = Flat(Sites.Pos(s) - home) / RaidShipSpeed + 30f;
             }
             AnnoWorld.Note("Raid from " + s.Name);
             AnnoMode.Notify("Raid! " + s.Name + " attacks from the " + Raids.Compass(Sites.Pos(s), home)
@@ -846,7 +846,7 @@ namespace ValheimAnno
                 // 100 loses 0.36 × 0.7 ≈ 25% of the members.
                 float losses = Mathf.Clamp01(Mathf.Pow(theirs / Mathf.Max(1f, mine), 2f) * 0.7f);
                 Kill(members, Mathf.RoundToInt(members.Count * losses));
-                Net.Event(s, 3, "", 0f);
+                Net.Event(s, Net.EvGarrisonClear, "", 0f);
                 if (s.Kind == (int)SiteKind.Boss) KillBossAbstract(s);
                 Victory(e, s);
                 return;
@@ -854,7 +854,7 @@ namespace ValheimAnno
             // In a defeat, damage to the camp is the squared ratio of the army's strength to the
             // camp's, and every member dies.
             float damage = Mathf.Clamp01(Mathf.Pow(mine / Mathf.Max(1f, theirs), 2f));
-            Net.Event(s, 6, "", damage);
+            Net.Event(s, Net.EvGarrisonScale, "", damage);
             Kill(members, members.Count);
             Defeat(e, s);
             All.Remove(e);
@@ -885,7 +885,7 @@ namespace ValheimAnno
 
         static void KillBossAbstract(SiteData s)
         {
-            Net.Event(s, 5, "", 1f);
+            Net.Event(s, Net.EvDefeated, "", 1f);
             // Defeating a boss sets the global key of the following age, if there is one.
             if (s.Boss >= 0 && s.Boss + 1 < Ages.Keys.Length)
             {
@@ -915,7 +915,7 @@ namespace ValheimAnno
                     Tech.AddKnowledge(60f, "victory at " + s.Name);
                     break;
                 case (int)SiteKind.Camp:
-                    Net.Event(s, 5, "", 1f);
+                    Net.Event(s, Net.EvDefeated, "", 1f);
                     Sites.Loot(s, 1f);
                     AnnoMode.Notify("Victory! " + s.Name + " is wiped out – the loot is on its way");
                     Tech.AddKnowledge(15f, "victory at " + s.Name);
@@ -924,7 +924,7 @@ namespace ValheimAnno
                     Sites.Loot(s, 0.5f);
                     s.Status = (int)SiteStatus.Conquered;
                     s.Relation = Mathf.Max(-90f, s.Relation - 25f);
-                    Net.Event(s, 4, "min4", -2f);
+                    Net.Event(s, Net.EvPop, "min4", -2f);
                     Sites.SetHostile(s, false);
                     // Conquering a village worsens relations with every other village by 6.
                     foreach (SiteData o in Sites.All.Where(x => x.Kind == (int)SiteKind.Village && x != s)) o.Relation -= 6f;

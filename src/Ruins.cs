@@ -136,7 +136,7 @@ namespace ValheimAnno
                 var res = Plans.Repair(b, runner, cost);
                 // A null result or "Nothing is missing" both mean the plan is done, so the ruin
                 // flags are cleared.
-                if (res != null && res != "Nothing is missing") return res;
+                if (res != null && res != Plans.Intact) return res;
                 b.NV.ClaimOwnership();                                          // end the ruin where it stands
                 // Both flags are reset, so the block can be ruined and torn down again later.
                 var z = b.NV.GetZDO(); z.Set(Key, 0); z.Set(VisKey, 0);

@@ -141,7 +141,7 @@ namespace ValheimAnno
             foreach (SiteData s in Sites.All)
             {
                 // Only discovered sites of kind 1, 2 or 4 get a pier.
-                if (!s.Discovered || (s.Kind != 1 && s.Kind != 2 && s.Kind != 4)) continue;
+                if (!s.Discovered || (s.Kind != Sites.Clan && s.Kind != Sites.Trader && s.Kind != Sites.Dvergr)) continue;
                 Vector3 port;
                 if (!Coast.Port(s, out port)) continue;
                 Vector3 d = port - eye; d.y = 0;
