@@ -173,9 +173,8 @@ public partial class AnnoMode : MonoBehaviour {
     }
     // how many rows high, for fences and walls
     if (cur.Kind == "seg" && cur.RowH > 0f) {
-      CrLineType c = cur;
       // Rows are whole numbers from 1 to 6; the label shows rows times the type's row height.
-      int rows = Mathf.Clamp(Mathf.RoundToInt(CrSlider(x, ref y, w, "Rows (height)", "brush_crrows" + idp, d.Rows, 1f, 6f, q => $"{Mathf.RoundToInt(q)} ({Mathf.RoundToInt(q) * c.RowH:0.#} m)", "How many rows are stacked.")), 1, 6);
+      int rows = Mathf.Clamp(Mathf.RoundToInt(CrSlider(x, ref y, w, "Rows (height)", "brush_crrows" + idp, d.Rows, 1f, 6f, q => $"{Mathf.RoundToInt(q)} ({Mathf.RoundToInt(q) * cur.RowH:0.#} m)", "How many rows are stacked.")), 1, 6);
       if (rows != d.Rows) { d.Rows = rows; rebuild = true; }
     }
     // segments get a gap (or gate) every so many pieces; other types not fixed in place get a spacing
@@ -188,7 +187,7 @@ public partial class AnnoMode : MonoBehaviour {
     } else if (!cur.Fixed) {
       // Plants may stand 1 m apart, everything else at least 1.5 m.
       float spMin = cur.Kind == "veg" ? 1f : 1.5f;
-      float sp = CrSlider(x, ref y, w, "Distance", "brush_crspacing" + idp, d.Spacing, spMin, SelRowH, q => $"{q:F1} m", "Distance between the objects along the line.");
+      float sp = CrSlider(x, ref y, w, "Distance", "brush_crspacing" + idp, d.Spacing, spMin, 30f, q => $"{q:F1} m", "Distance between the objects along the line.");
       sp = Mathf.Round(sp * 2f) / 2f;  // half metres
       if (Mathf.Abs(sp - d.Spacing) > 0.01f) { d.Spacing = sp; rebuild = true; }
     }
@@ -314,13 +313,13 @@ public partial class AnnoMode : MonoBehaviour {
     // not between curve samples.
     for (int i = 1; i < shape.Count; i++) { best = Mathf.Min(best, SegDist(p, shape[i - 1], shape[i])); }
     if (best > maxDist) { return -1; }
-    int out_ = -1;
+    int nearest = -1;
     float bd = float.MaxValue;
     for (int i = 1; i < d.Pts.Count; i++) {
       float s = SegDist(p, d.Pts[i - 1], d.Pts[i]);
-      if (s < bd) { bd = s; out_ = i - 1; }
+      if (s < bd) { bd = s; nearest = i - 1; }
     }
-    return out_;
+    return nearest;
   }
 
   /// <summary>
