@@ -49,7 +49,7 @@ namespace ValheimAnno
         public static List<int> MyClans()
         {
             if (AnnoWorld.Data == null) return new List<int>();
-            return AnnoWorld.Data.Sites.Where(s => s != null && s.Status == 2).Select(s => s.Id).ToList();
+            return AnnoWorld.Data.Sites.Where(s => s != null && s.Status == Sites.StAlliance).Select(s => s.Id).ToList();
         }
 
         // Zwei Völker sind verbunden, wenn beide einander als Verbündete führen.
@@ -205,7 +205,7 @@ namespace ValheimAnno
             watchT = Time.time + 10f;
             if (Time.time < sentT) return;
             int n = Defense.RaidersInTown().Count;
-            if (n < 2) return;
+            if (n < HelpFrom) return;
             sentT = Time.time + HelpEvery;
             Call(n);
         }
@@ -242,7 +242,7 @@ namespace ValheimAnno
                 int enemies = p.ReadInt();
                 Vector3 at = new Vector3(p.ReadSingle(), 0f, p.ReadSingle());
                 if (col == Col.Me || !In(col)) return;
-                if ((at - AnnoWorld.Home).magnitude > 2600f) return;
+                if ((at - AnnoWorld.Home).magnitude > HelpRange) return;
                 if (Time.time < askedT) return;
                 askedT = Time.time + 30f;
                 LastCall = name + " (" + enemies + ")";
