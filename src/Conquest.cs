@@ -73,7 +73,7 @@ public static class Conquest
     private static float noOverseer;
 
     /// <summary>A village with a hall to take.</summary>
-    public static bool HasKey(SiteData s) => s != null && s.Kind == 1 && Villages.HallPlot(s) >= 0;
+    public static bool HasKey(SiteData s) => s != null && s.Kind == Sites.Clan && Villages.HallPlot(s) >= 0;
 
     /// <summary>
     /// Falls back to the site's own position when there is no hall plot or the plot position
@@ -129,7 +129,7 @@ public static class Conquest
         // Any living guard wipes the hold, so the 20 seconds must run unbroken on a cleared site.
         if (guards > 0) { e.Hold = 0f; return false; }
         // Kind 0 sites are judged by Sites.Beaten alone, before any hall check.
-        if (s.Kind == 0) return Sites.Beaten(s);
+        if (s.Kind == Sites.Boss) return Sites.Beaten(s);
         // Without a hall, or with the hall down, the raid is won.
         if (!HasKey(s)) return true;
         if (KeyDown(s)) return true;
@@ -167,7 +167,7 @@ public static class Conquest
         // Keeps any longer raid cooldown already set; otherwise raises it to 420.
         s.RaidT = Mathf.Max(s.RaidT, 420f);              // they are still beaten, and not ready next week
         Features.Use("war.spoils_choice");
-        AnnoMode.Notify(s.Kind == 1 ? L.T("{0} has fallen! Spare them for tribute or burn it down?", s.Name) : L.T("{0} is beaten! Leave it or burn it down?", s.Name), L.T("Decide"), () => AnnoMode.OpenSite(s.Id));
+        AnnoMode.Notify(s.Kind == Sites.Clan ? L.T("{0} has fallen! Spare them for tribute or burn it down?", s.Name) : L.T("{0} is beaten! Leave it or burn it down?", s.Name), L.T("Decide"), () => AnnoMode.OpenSite(s.Id));
     }
 
     /// <summary>
@@ -182,12 +182,12 @@ public static class Conquest
         // failure.
         if (s == null) return L.T("No such village");
         s.Spoils = 0; s.SpoilsT = 0f;
-        if (s.Kind == 1)
+        if (s.Kind == Sites.Clan)
         {
-            s.Status = 3;                               // tribute
+            s.Status = Sites.StTributary;               // tribute
             // Relation drops by 25 but not below -90: 10 becomes -15, and -80 becomes -90.
             s.Relation = Mathf.Max(-90f, s.Relation - 25f);
-            Net.Event(s, 4, "min4", -2f);
+            Net.Event(s, Net.EvPop, "min4", -2f);
             Sites.SetHostile(s, false);
             AnnoWorld.Note(s.Name + " pays tribute", Sites.Pos(s));
             AnnoMode.Toast(L.T("{0} pays tribute from now on", s.Name));
@@ -196,7 +196,7 @@ public static class Conquest
         }
         else
         {
-            Net.Event(s, 5, "", 1f);
+            Net.Event(s, Net.EvDefeated, "", 1f);
             AnnoMode.Toast(L.T("{0} is beaten – they will come back in time", s.Name));
         }
         Features.Use("war.tribute");
@@ -257,9 +257,9 @@ public static class Conquest
     {
         if (s == null) return L.T("No such village");
         // Kinds 0 and 2 cannot be razed; villages and any other kind can.
-        if (s.Kind == 0 || s.Kind == 2) return L.T("You cannot raze that");
+        if (s.Kind == Sites.Boss || s.Kind == Sites.Trader) return L.T("You cannot raze that");
         s.Spoils = 0; s.SpoilsT = 0f;
-        s.Status = 0;
+        s.Status = Sites.StNeutral;
         // Loot with a factor of 1 takes everything. Raids still heading there are then cancelled.
         Sites.Loot(s, 1f);
         Net.Event(s, 8, "", 1f);
@@ -287,7 +287,7 @@ public static class Conquest
         foreach (SiteData s in Sites.All)
         {
             // Only razed villages that are not yet finished are handled.
-            if (s == null || !s.Razed || s.Kind != 1 || razed.Contains(s.Id)) continue;
+            if (s == null || !s.Razed || s.Kind != Sites.Clan || razed.Contains(s.Id)) continue;
             // Nothing left standing: done, and remembering.
             if (s.PlotLv.All(l => l <= 0)) { razed.Add(s.Id); continue; }
             // Not the host, or not here: nothing to do. Re-checked every time; this is idempotent.
