@@ -563,10 +563,9 @@ public static class Conquest
         bool here = ForeignUnit.All.Any(f => f != null && f.Colony == over && !f.Civilian && f.transform != null && Flat(f.transform.position - home) < 220f);
         if (!AnnoWorld.Live(home)) return;               // away: not being ignored, just not watched
         if (here) { noOverseer = 0f; return; }
-        // After 120 seconds of unwatched time with home loaded (RefugeeEvery reused as the limit),
-        // the bond is broken from our side.
+        // After 120 seconds of unwatched time with home loaded, the bond is broken from our side.
         noOverseer += step;
-        if (noOverseer < RefugeeEvery) return;
+        if (noOverseer < 120f) return;
         noOverseer = 0f;
         Free(over, true);
     }
