@@ -156,7 +156,7 @@ namespace ValheimAnno
                 // XP progress along the bottom edge of the row.
                 if (hd.Level < 10) UI.Bar(new Rect(x + 34, y + 31, nameW, 3), hd.Xp / Heroes.XpNeed(hd.Level), null);
                 if (UI.Hover(nr)) tip = "<b>" + hd.Name + "</b> – " + cls + ", level " + hd.Level.ToString() + "\n" + Heroes.ClassDesc[Mathf.Clamp(hd.Cls, 0, 3)] +
-                    "\n\nHealth " + Mathf.RoundToInt(Heroes.Health(hd)).ToString() + "  ·  damage ×" + Heroes.DamageMult(hd).ToString("0.00") + "  ·  " + Ages.Lands[Mathf.Clamp(hd.GearAge, 1, 6)] + " gear" +
+                    "\n\nHealth " + Mathf.RoundToInt(Heroes.Health(hd)).ToString() + "  ·  damage ×" + Heroes.DamageMult(hd).ToString("0.00") + "  ·  " + Ages.Lands[Mathf.Clamp(hd.GearAge, 1, Ages.Max)] + " gear" +
                     (hd.Level < 10 ? "\nExperience " + Mathf.FloorToInt(hd.Xp).ToString() + " / " + Mathf.CeilToInt(Heroes.XpNeed(hd.Level)).ToString() + " to level " + (hd.Level + 1).ToString() : "\nHighest level") +
                     "\nWage: " + hd.Wage.ToString() + " coins per tax round" + (kit.Count > 0 ? "\nYour items: " + string.Join(", ", kit.Select(i => Localization.instance.Localize(i.m_shared.m_name)).ToArray()) : "") +
                     (hd.Unpaid > 0 ? "\n<color=#ff7a62>Not paid " + hd.Unpaid.ToString() + "/3 times – a third time and the hero leaves</color>" : "");
@@ -184,10 +184,10 @@ namespace ValheimAnno
                 else
                 {
                     // New gear: the set of your current land, paid in coins.
-                    if (hd.GearAge < Mathf.Clamp(Ages.Current, 1, 6))
+                    if (hd.GearAge < Mathf.Clamp(Ages.Current, 1, Ages.Max))
                     {
                         if (UI.Button(hl, "Gear " + Heroes.GearCost(hd).ToString(), false, true)) Heroes.NewGear(hd);
-                        if (UI.Hover(hl)) tip = "<b>New gear</b>\n" + hd.Name + " gets the " + Ages.Lands[Mathf.Clamp(Ages.Current, 1, 6)] + " set of a " + cls + " for " + Heroes.GearCost(hd).ToString() + " coins. Items you gave them stay.";
+                        if (UI.Hover(hl)) tip = "<b>New gear</b>\n" + hd.Name + " gets the " + Ages.Lands[Mathf.Clamp(Ages.Current, 1, Ages.Max)] + " set of a " + cls + " for " + Heroes.GearCost(hd).ToString() + " coins. Items you gave them stay.";
                     }
                     if (UI.Button(fw, hd.Mode == 1 ? "Stay" : "Follow", false, true)) { if (hd.Mode == 1) Heroes.Wait(hd); else Heroes.Follow(hd); }
                     if (UI.Hover(fw)) tip = hd.Mode == 1 ? "<b>Stay</b>\nThe hero stops following and waits where they are." : "<b>Follow</b>\nThe hero follows your Viking: fights with you, comes through portals, into dungeons and aboard your ship. At most 3 follow you at once.\n\nIn the game: E on a hero, or " + Plugin.HeroKey.Value.ToString() + " for everyone nearby.";
@@ -207,7 +207,7 @@ namespace ValheimAnno
                 var hd = cd.Data;
                 UI.Icon(new Rect(x, y + 3, 28, 28), Icons.Item(Heroes.ClassIcon[Mathf.Clamp(hd.Cls, 0, 3)]), 1);
                 UI.Text(new Rect(x + 34, y - 1, cw - 200, 18), hd.Name + "  <color=#b3b0a3>" + Heroes.ClassName[Mathf.Clamp(hd.Cls, 0, 3)] + " " + hd.Level.ToString() + "</color>", UI.Small);
-                UI.Text(new Rect(x + 34, y + 16, cw - 200, 16), "<color=#b3b0a3>wage " + hd.Wage.ToString() + " coins per tax round  ·  " + Ages.Lands[Mathf.Clamp(hd.GearAge, 1, 6)] + " gear</color>", UI.Tiny);
+                UI.Text(new Rect(x + 34, y + 16, cw - 200, 16), "<color=#b3b0a3>wage " + hd.Wage.ToString() + " coins per tax round  ·  " + Ages.Lands[Mathf.Clamp(hd.GearAge, 1, Ages.Max)] + " gear</color>", UI.Tiny);
                 Rect nr = new Rect(x, y, cw - 160, 34);
                 if (UI.Hover(nr)) tip = "<b>" + hd.Name + "</b> – " + Heroes.ClassName[Mathf.Clamp(hd.Cls, 0, 3)] + ", level " + hd.Level.ToString() + "\n" + Heroes.ClassDesc[Mathf.Clamp(hd.Cls, 0, 3)] + "\n\nHealth " + Mathf.RoundToInt(Heroes.Health(hd)).ToString() + "  ·  damage ×" + Heroes.DamageMult(hd).ToString("0.00") + "\nGear: " + string.Join(", ", Heroes.GearOf(hd.Cls, hd.GearAge).Select(n => Defs.Nice(n)).ToArray());
                 bool can = DevTools.FreeBuild || Economy.Count("Coins") >= cd.Cost;

@@ -164,7 +164,7 @@ namespace ValheimAnno
             int min = AgeNeeded(d, Max);
             // Search starts at the current era but never below the era level 3 requires, capped at
             // 6; the out value ends as the era of the design actually used.
-            age = Mathf.Clamp(Mathf.Max(Ages.Current, min), 0, 6);
+            age = Mathf.Clamp(Mathf.Max(Ages.Current, min), 0, Ages.Max);
             for (var a = age; a >= min; a--)
             {
                 var p = Imports.ByStem(DesignStem(d, a)); if (p == null) continue;

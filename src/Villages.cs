@@ -940,7 +940,7 @@ namespace ValheimAnno
                 var bp = Imports.FreePlan(rec);
                 // Level 1 uses age 0 and each level one age more, up to 6. The age is never below
                 // the blueprint's own minimum.
-                var age = Mathf.Max(Mathf.Clamp(lv - 1, 0, 6), Ages.MinAge(bp));
+                var age = Mathf.Max(Mathf.Clamp(lv - 1, 0, Ages.Max), Ages.MinAge(bp));
                 return Ages.Adapt(bp, age).Plan;
             }
             catch (Exception e) { Plugin.Quiet(e, "Villages.cs:740"); return null; }

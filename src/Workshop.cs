@@ -77,12 +77,12 @@ namespace ValheimAnno
         /// <summary>
         /// The AllTiers switch forces the top age, 6, making every station due.
         /// </summary>
-        public static int Age { get { return DevTools.AllTiers ? 6 : Ages.Current; } }
+        public static int Age { get { return DevTools.AllTiers ? Ages.Max : Ages.Current; } }
         public static IEnumerable<CraftStation> Due { get { return Stations.Where(s => s.Age <= Age); } }
         /// <summary>
         /// Stations of exactly the next age; at age 6 this yields nothing, since none is above 6.
         /// </summary>
-        public static IEnumerable<CraftStation> NextAge { get { return Stations.Where(s => s.Age == Mathf.Min(Age + 1, 6) && s.Age > Age); } }
+        public static IEnumerable<CraftStation> NextAge { get { return Stations.Where(s => s.Age == Mathf.Min(Age + 1, Ages.Max) && s.Age > Age); } }
 
         // Was in dieser Hausgruppe fuer die aktuelle Stufe noch fehlt.
         public static List<CraftStation> Missing(AnnoBuilding b)
