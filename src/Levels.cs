@@ -64,7 +64,7 @@ namespace ValheimAnno
             switch (d.Type)
             {
                 // Warehouse text uses a flat 300 per level; level 2 shows 600 in this warehouse.
-                case BType.Lager:      return $"Storage +{300} of each good ({300 * lv} in this warehouse)";
+                case BType.Lager:      return $"Storage +{Economy.CapPerWarehouse} of each good ({Economy.CapPerWarehouse * lv} in this warehouse)";
                 case BType.Kaserne:    return $"Squad size {Military.SquadMaxFor(lv)}";
                 case BType.Spaeherhuette: return $"{Scouts.PerLodgeFor(lv)} scouts, faster training";
                 case BType.Skaldenfeuer: return $"+{pct}% knowledge";
@@ -191,7 +191,7 @@ namespace ValheimAnno
                 // work building keeps the old build ID so references to it survive the rebuild.
                 if (q.Tag != BType.None)
                 {
-                    c.Level = 3; c.Style = age;
+                    c.Level = Max; c.Style = age;
                     if (first && d.Job != Job.None && bid != 0) c.Bid = bid; // Arbeitsgebäude: Bau-ID übernehmen
                     first = false;
                 }
@@ -201,7 +201,7 @@ namespace ValheimAnno
             // Space is checked before payment and demolition, so a blocked site leaves the old
             // building untouched.
             if (HouseGen.BlockedExcept(p, at, rot, grp)) return "Not enough space for the new building – something stands in the way";
-            if (!DevTools.FreeBuild) Economy.Spend(Cost(d, 3));
+            if (!DevTools.FreeBuild) Economy.Spend(Cost(d, Max));
             // Flags, field rectangle and warehouse stock are read from the old ZDO before its
             // objects are destroyed below.
             bool was = z.GetBool("anno_free");
