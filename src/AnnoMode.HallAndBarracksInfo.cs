@@ -154,10 +154,10 @@ namespace ValheimAnno
                 UI.Text(new Rect(x + 34, y - 1, nameW, 18), hd.Name + "  <color=#b3b0a3>" + cls + " " + hd.Level.ToString() + hpTxt + "</color>", UI.Small);
                 UI.Text(new Rect(x + 34, y + 15, nameW, 16), "<color=#b3b0a3>" + Heroes.ModeText(hd) + "</color>", UI.Tiny);
                 // XP progress along the bottom edge of the row.
-                if (hd.Level < 10) UI.Bar(new Rect(x + 34, y + 31, nameW, 3), hd.Xp / Heroes.XpNeed(hd.Level), null);
+                if (hd.Level < Heroes.MaxLevel) UI.Bar(new Rect(x + 34, y + 31, nameW, 3), hd.Xp / Heroes.XpNeed(hd.Level), null);
                 if (UI.Hover(nr)) tip = "<b>" + hd.Name + "</b> – " + cls + ", level " + hd.Level.ToString() + "\n" + Heroes.ClassDesc[Mathf.Clamp(hd.Cls, 0, 3)] +
                     "\n\nHealth " + Mathf.RoundToInt(Heroes.Health(hd)).ToString() + "  ·  damage ×" + Heroes.DamageMult(hd).ToString("0.00") + "  ·  " + Ages.Lands[Mathf.Clamp(hd.GearAge, 1, Ages.Max)] + " gear" +
-                    (hd.Level < 10 ? "\nExperience " + Mathf.FloorToInt(hd.Xp).ToString() + " / " + Mathf.CeilToInt(Heroes.XpNeed(hd.Level)).ToString() + " to level " + (hd.Level + 1).ToString() : "\nHighest level") +
+                    (hd.Level < Heroes.MaxLevel ? "\nExperience " + Mathf.FloorToInt(hd.Xp).ToString() + " / " + Mathf.CeilToInt(Heroes.XpNeed(hd.Level)).ToString() + " to level " + (hd.Level + 1).ToString() : "\nHighest level") +
                     "\nWage: " + hd.Wage.ToString() + " coins per tax round" + (kit.Count > 0 ? "\nYour items: " + string.Join(", ", kit.Select(i => Localization.instance.Localize(i.m_shared.m_name)).ToArray()) : "") +
                     (hd.Unpaid > 0 ? "\n<color=#ff7a62>Not paid " + hd.Unpaid.ToString() + "/3 times – a third time and the hero leaves</color>" : "");
                 // Dismiss: two clicks (the second within 4 s) – it is permanent and no coins are refunded.
@@ -260,16 +260,16 @@ namespace ValheimAnno
             {
                 UI.Text(new Rect(x, y, 200, 18), "Training (" + q.ToString() + " waiting)", UI.Small);
                 // Progress assumes a 15 s training time, the same figure given in the tooltip.
-                UI.Bar(new Rect(x + 200, y + 4, cw - 210, 11), b.ProdTimer / 15f, null);
+                UI.Bar(new Rect(x + 200, y + 4, cw - 210, 11), b.ProdTimer / Military.TrainSeconds, null);
                 y += 26f;
             }
             int kind = Military.TrainKind(b); var cost = Military.CostOf(kind);
             // The switch button appears only if some kind other than the spearman (0) is unlocked.
-            if (Enumerable.Range(1, 4).Any(Military.KindUnlocked))
+            if (Enumerable.Range(1, Military.Kinds - 1).Any(Military.KindUnlocked))
             {
                 Rect tb = new Rect(x + cw - 150, y - 3, 150, 22);
                 if (UI.Button(tb, Military.KindName(kind) + "  ›", false, true)) Military.SetTrainKind(b, Military.NextKind(kind));
-                if (UI.Hover(tb)) tip = "<b>Unit type</b>\nClick to switch between " + string.Join(", ", Enumerable.Range(0, 5).Where(Military.KindUnlocked).Select(Military.KindName).ToArray()) + ".";
+                if (UI.Hover(tb)) tip = "<b>Unit type</b>\nClick to switch between " + string.Join(", ", Enumerable.Range(0, Military.Kinds).Where(Military.KindUnlocked).Select(Military.KindName).ToArray()) + ".";
             }
             Section(x, ref y, cw, "Train a " + Military.KindName(kind));
             float nx2 = UI.CostRow(x, y, cost, 22, UI.Small);
@@ -283,11 +283,11 @@ namespace ValheimAnno
             if (UI.Button(br, "Train", false, can)) Toast(Military.Train(b) ?? Military.KindName(kind) + " in training");
             if (UI.Hover(br))
             {
-                string t = Mathf.RoundToInt(15f).ToString() + " s. ";
-                if (kind == 1) tip = "<b>Train a Mace bearer</b>\nTakes " + t + "Blunt blows (good against skeletons) and 20% more health than a spearman.";
-                else if (kind == 2) tip = "<b>Train an Archer</b>\nTakes " + t + "Shoots enemies within " + Mathf.RoundToInt(28f).ToString() + " m and keeps its distance. Less health than a spearman.";
-                else if (kind == 3) tip = "<b>Train a Swordsman</b>\nTakes " + t + "Iron sword, banded shield and iron armor: 35% more health than a spearman and much harder hits.\n\n<color=#b3b0a3>The Armorer forges the swords and shields from iron.</color>";
-                else if (kind == 4) tip = "<b>Train a Silver Guard</b>\nTakes " + t + "Silver sword and shield, wolf armor: 60% more health. Silver burns the undead.\n\n<color=#b3b0a3>The Silversmith makes the swords and shields.</color>";
+                string t = Mathf.RoundToInt(Military.TrainSeconds).ToString() + " s. ";
+                if (kind == Military.Mace) tip = "<b>Train a Mace bearer</b>\nTakes " + t + "Blunt blows (good against skeletons) and 20% more health than a spearman.";
+                else if (kind == Military.Bow) tip = "<b>Train an Archer</b>\nTakes " + t + "Shoots enemies within " + Mathf.RoundToInt(Soldier.RangedReach).ToString() + " m and keeps its distance. Less health than a spearman.";
+                else if (kind == Military.Sword) tip = "<b>Train a Swordsman</b>\nTakes " + t + "Iron sword, banded shield and iron armor: 35% more health than a spearman and much harder hits.\n\n<color=#b3b0a3>The Armorer forges the swords and shields from iron.</color>";
+                else if (kind == Military.SilverGuard) tip = "<b>Train a Silver Guard</b>\nTakes " + t + "Silver sword and shield, wolf armor: 60% more health. Silver burns the undead.\n\n<color=#b3b0a3>The Silversmith makes the swords and shields.</color>";
                 else tip = "<b>Train a Spearman</b>\nTakes " + t + "A free Viking leaves his job pool and takes a spear and shield from the warehouse.\n\n<color=#b3b0a3>The Weaponsmith makes spears and shields.</color>";
             }
             y += 34f;
