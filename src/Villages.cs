@@ -202,12 +202,12 @@ namespace ValheimAnno
             // Culture: rustic, Viking, Jarl - each with its own buildings.
             c.Pal1 = T1.OrderBy(_ => rnd.Next()).Take(3).ToArray();
             c.Pal2 = T2.OrderBy(_ => rnd.Next()).Take(rnd.NextDouble() < 0.5 ? 2 : 3).ToArray();
-            c.Pal3 = c.Pal2.Concat(new[] { "anno_ja3_manor" }).Concat(s.Personality == 2
+            c.Pal3 = c.Pal2.Concat(new[] { "anno_ja3_manor" }).Concat(s.Personality == Sites.PBuilder
                 ? new[] { "anno_ka2_longhouse" } : new string[0]).ToArray();
             c.S = 13f + (float)rnd.NextDouble() * 3f;
             // Base fence odds by personality, then scaled by 0.5 to 1.5. For example, 0.4 becomes
             // 0.2 to 0.6.
-            c.Fence = s.Personality == 1 ? 0.15f : s.Personality == 2 ? 0.6f : 0.4f;
+            c.Fence = s.Personality == Sites.PWarrior ? 0.15f : s.Personality == Sites.PBuilder ? 0.6f : 0.4f;
             c.Fence *= 0.5f + (float)rnd.NextDouble();
             c.BigP = 0.18f + (float)rnd.NextDouble() * 0.1f;
             // About a third of street villages get a straight main street. The rest bend by 3 to
@@ -218,11 +218,11 @@ namespace ValheimAnno
             // a different mix (Lager, Muehle, Backstube, Jarlshof, ...).
             List<KeyValuePair<string, int>> L(params (string, int)[] a)
                 => a.Select(x => new KeyValuePair<string, int>(x.Item1, x.Item2)).ToList();
-            var sp = s.Personality == 0
+            var sp = s.Personality == Sites.PTrader
                 ? L(("anno_wh1_store", 1), ("anno_sk1_circle", 1), ("anno_wh1_barn", 1),
                     ("anno_mi2_granary", 2), ("anno_me2_hall", 2), ("anno_bk2_house", 2),
                     ("anno_ja3_manor", 3))
-                : s.Personality == 1
+                : s.Personality == Sites.PWarrior
                     ? L(("anno_sc1_lookout", 1), ("anno_ba1_longhouse", 1), ("anno_sk1_circle", 1),
                         ("anno_me2_hall", 2), ("anno_ba1_palisade", 2), ("anno_ja3_palisade", 3))
                     : L(("anno_sk1_circle", 1), ("anno_lj1_yard", 1), ("anno_wh1_barn", 1),
@@ -659,7 +659,7 @@ namespace ValheimAnno
         /// Example: tier 2, population 15, personality 0 gives 1 + 1 + 1 = 3 special buildings.
         /// </summary>
         static int SpecialSlots(SiteData s) => 1 + (s.Tier - 1) + (s.Pop >= 12 ? 1 : 0)
-            + (s.Pop >= 20 ? 1 : 0) + (s.Personality == 2 ? 1 : 0);
+            + (s.Pop >= 20 ? 1 : 0) + (s.Personality == Sites.PBuilder ? 1 : 0);
         /// <summary>
         /// One hall, the site's houses and its specials.
         /// </summary>
@@ -741,7 +741,7 @@ namespace ValheimAnno
                 for (var i = 0; i < WantCount(s); i++) if (!AssignNext(s, p, rnd, true)) break;
                 return;
             }
-            var pace = s.Personality == 2 ? 1.5f : 1f;
+            var pace = s.Personality == Sites.PBuilder ? 1.5f : 1f;
             if (wants < WantCount(s) && rnd.NextDouble() < 0.5 * pace) AssignNext(s, p, rnd, false);
             if (rnd.NextDouble() < 0.3 * pace)
             {
