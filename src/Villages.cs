@@ -346,7 +346,7 @@ namespace ValheimAnno
                     NewRoad(p, LaneHalf, 1, new Vector2(-half / 2f, -span), new Vector2(-half / 2f, span));
                     NewRoad(p, LaneHalf, 1, new Vector2(-span, -half), new Vector2(span, -half));
                     if (rnd.NextDouble() < 0.75) NewRoad(p, LaneHalf, 1, new Vector2(-span, half), new Vector2(span, half));
-                    if (rnd.NextDouble() < 0.6) NewRoad(p, LaneHalf, 1, new Vector2(LaneHalf * half, -span), new Vector2(LaneHalf * half, span));
+                    if (rnd.NextDouble() < 0.6) NewRoad(p, LaneHalf, 1, new Vector2(1.5f * half, -span), new Vector2(1.5f * half, span));
                     if (rnd.NextDouble() < 0.6) NewRoad(p, LaneHalf, 1, new Vector2(-1.5f * half, -span), new Vector2(-1.5f * half, span));
                     p.PlazaR = 8.5f;
                     // The plaza sits on the opposite side of the main street from the hall. The
@@ -412,7 +412,7 @@ namespace ValheimAnno
                     NewRoad(p, MainHalf, 0, new Vector2(-78f, 0f), new Vector2(78f, 0f));
                     var cross = (rnd.NextDouble() < 0.5 ? -1f : 1f) * (27f + (float)rnd.NextDouble() * 8f);
                     NewRoad(p, MainHalf, 0, new Vector2(cross, -68f), new Vector2(cross, 68f));
-                    if (rnd.NextDouble() < 0.6) NewRoad(p, LaneHalf, 1, new Vector2(-cross * MainHalf, -30f), new Vector2(cross, -30f));
+                    if (rnd.NextDouble() < 0.6) NewRoad(p, LaneHalf, 1, new Vector2(-cross * 2.2f, -30f), new Vector2(cross, -30f));
                     if (rnd.NextDouble() < 0.5) NewRoad(p, LaneHalf, 1, new Vector2(cross, 34f), new Vector2(cross + Mathf.Sign(cross) * 46f, 34f));
                     p.PlazaR = 8.5f;
                     p.Plaza = new Vector2(0f, -(MainHalf + p.PlazaR - 0.5f));
@@ -444,9 +444,9 @@ namespace ValheimAnno
                 foreach (var side in new[] { 1f, -1f })
                 {
                     Plot prev = null;
-                    // Walks both sides of every road, starting LaneHalf in from the road start and
+                    // Walks both sides of every road, starting 1.5 m in from the road start and
                     // stopping 4 m before its end.
-                    for (var tPos = LaneHalf; tPos < r.Len - 4f;)
+                    for (var tPos = 1.5f; tPos < r.Len - 4f;)
                     {
                         var big = rnd.NextDouble() < (r.Level == 0 ? ch.BigP : ch.BigP * 0.6f);
                         // A big plot spans two normal widths less 2 m. For example, S = 14 gives
@@ -479,7 +479,7 @@ namespace ValheimAnno
                             // -2 temporarily marks "touches the previous plot on this side".
                             // Indices change with the sort below, so the real neighbour index is
                             // resolved afterwards.
-                            if (prev != null && Mathf.Abs(prev.T + prev.W / 2f - (plot.T - plot.W / 2f)) < LaneHalf)
+                            if (prev != null && Mathf.Abs(prev.T + prev.W / 2f - (plot.T - plot.W / 2f)) < 1.5f)
                                 plot.Left = -2;               // fences meet at the plot boundary
                             all.Add(plot);
                             // Main-street plots have level 0, so they sort ahead of lane plots at
@@ -509,8 +509,8 @@ namespace ValheimAnno
                     // which keeps plots across the street from matching.
                     if (j == i || o.Road != pl.Road || Vector2.Dot(o.N, pl.N) < 0.5f) continue;
                     // A neighbour is the plot whose upper end along the road meets this plot's
-                    // lower end within LaneHalf.
-                    if (Mathf.Abs(o.T + o.W / 2f - (pl.T - pl.W / 2f)) < LaneHalf) { pl.Left = j; break; }
+                    // lower end within 1.5 m.
+                    if (Mathf.Abs(o.T + o.W / 2f - (pl.T - pl.W / 2f)) < 1.5f) { pl.Left = j; break; }
                 }
             }
             // Radius is the farthest plot corner or road vertex from the centre. It sizes
@@ -1110,9 +1110,9 @@ namespace ValheimAnno
         static void Yard(SiteData s, Plan p, Plot pl, int i, Blueprint bp, int group)
         {
             if (!WantsFence(s, p, i)) return;
-            // A fence needs at least 0.7 m beside the house on each side and LaneHalf of yard
+            // A fence needs at least 0.7 m beside the house on each side and 1.5 m of yard
             // behind it.
-            if (2f * bp.HalfW + 1.4f > pl.W || pl.D - 2f * bp.HalfD < LaneHalf) return;
+            if (2f * bp.HalfW + 1.4f > pl.W || pl.D - 2f * bp.HalfD < 1.5f) return;
             var pre = ZNetScene.instance.GetPrefab("wood_fence");
             if (pre == null) return;
             var hw = pl.W / 2f - 0.4f; var back = pl.D - 0.4f; var front = 1.2f;
@@ -1158,7 +1158,7 @@ namespace ValheimAnno
             var sq = (pl.W - bxw) / 2f;
             // A side spot is added only if the gap beside the house is more than 2.4 m.
             if (sq > 2.4f)
-                spots.Add(new Vector2((rnd.NextDouble() < 0.5 ? -1f : 1f) * (bxw / 2f + sq * 0.5f), LaneHalf + (float)rnd.NextDouble() * Mathf.Max(0.5f, backY - 3f)));
+                spots.Add(new Vector2((rnd.NextDouble() < 0.5 ? -1f : 1f) * (bxw / 2f + sq * 0.5f), 1.5f + (float)rnd.NextDouble() * Mathf.Max(0.5f, backY - 3f)));
             // Takes between 1 and all spots. Take caps the count when the draw is one more than
             // the number of spots.
             var cnt = 1 + rnd.Next(spots.Count + 1);
