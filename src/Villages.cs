@@ -1286,12 +1286,12 @@ namespace ValheimAnno
                 if (go == null || !hit.Add(go)) continue;
                 var local = p.Local(go.transform.position);
                 var rock = go.GetComponent<MineRock5>() != null;
-                var nearHall = (local - p.Plaza).magnitude < p.PlazaR + 2f;
+                var nearPlaza = (local - p.Plaza).magnitude < p.PlazaR + 2f;
                 if (forest)
                 {
                     // Forest villages clear only the plaza surroundings and lying logs. Rocks are
                     // removed only if they are within the plaza radius itself.
-                    if (nearHall && (!rock || (local - p.Plaza).magnitude < p.PlazaR)) { Remove(go, ref n); continue; }
+                    if (nearPlaza && (!rock || (local - p.Plaza).magnitude < p.PlazaR)) { Remove(go, ref n); continue; }
                     if (go.GetComponent<TreeLog>() != null) { Remove(go, ref n); continue; }
                 }
                 else
@@ -1303,7 +1303,7 @@ namespace ValheimAnno
                     var r = Hash(local);
                     var isTree = go.GetComponent<TreeBase>() != null;
                     var inPlot = p.Plots.Any(pl => InRect(local, pl, 3f));
-                    if (isTree && !nearHall && !inPlot && r < 0.55f) continue;
+                    if (isTree && !nearPlaza && !inPlot && r < 0.55f) continue;
                     if (local.magnitude > p.Radius - 6f && r < 0.6f) continue;
                     Remove(go, ref n);
                 }
@@ -1320,9 +1320,9 @@ namespace ValheimAnno
             {
                 var tt = Mathf.Min(b, t + 6f);
                 Vector2 tan; var u = road.At(t, out tan); var v = road.At(tt, out tan);
-                var flat = p.W((u + v) / 2f);
-                var seg = (v - u).magnitude / 2f + road.Half + 3f;
-                foreach (var c in Physics.OverlapSphere(flat, seg, ~0, QueryTriggerInteraction.Collide))
+                var mid = p.W((u + v) / 2f);
+                var radius = (v - u).magnitude / 2f + road.Half + 3f;
+                foreach (var c in Physics.OverlapSphere(mid, radius, ~0, QueryTriggerInteraction.Collide))
                 {
                     var go = Roads.Vegetation(c);
                     if (go == null || done.Contains(go)) continue;
