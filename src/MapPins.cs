@@ -106,7 +106,7 @@ namespace ValheimAnno
                     // Kind 1 is treated as a raid, whose site (if found) supplies the icon, with a
                     // trophy icon as fallback. Every other kind gets the spear icon and the army
                     // label. Expedition positions have y = 0.
-                    bool raid = e.Kind == 1;
+                    bool raid = e.Kind == Expeditions.Raid;
                     var s = raid ? Sites.Get(e.Site) : null;
                     Upsert(mm, "e" + e.Id, new Vector3(e.X, 0f, e.Z),
                         string.IsNullOrEmpty(e.Label)
@@ -181,7 +181,7 @@ namespace ValheimAnno
         /// </summary>
         private static string PinName(SiteData s)
         {
-            if (s.Kind != 1 && s.Kind != 4
+            if (s.Kind != Sites.Clan && s.Kind != Sites.Dvergr
                 && !s.Razed && !s.Defeated) return s.Name;
             return L.T("{0}  ({1})", s.Name, Sites.StatusName(s));
         }
