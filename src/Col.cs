@@ -267,7 +267,7 @@ namespace ValheimAnno
             if (z.GetBool("anno_settler", false)) settler = GetComponent<Character>();
             // Archer is checked before soldier, and other figures use their stored job number,
             // defaulting to 7.
-            var job = (Job)(z.GetBool("anno_archer", false) ? 9 : z.GetBool("anno_soldier", false) ? 8 : z.GetInt("anno_job", 7));
+            var job = z.GetBool("anno_archer", false) ? Job.Archer : z.GetBool("anno_soldier", false) ? Job.Soldier : (Job)z.GetInt("anno_job", (int)Job.Walker);
             if (h != null)
             {
                 // Tier is clamped to 1..3 so it always indexes a valid entry in TierNames.
