@@ -25,7 +25,7 @@ namespace ValheimAnno
 
         private static List<CrVegPreset> Builtins(int kind)
         {
-            if (kind == 1)
+            if (kind == KRock)
                 return new List<CrVegPreset>
                 {
                     P("Boulders", 6f, .9f, 1.5f, "Rock_3", 2, "Rock_4", 2, "Rock_7_meadows", 1),
@@ -50,11 +50,11 @@ namespace ValheimAnno
 
         private static string PresetFile(int kind)
         {
-            return Path.Combine(Paths.ConfigPath, Plugin.DataFolder, "creator", kind == 1 ? "rocks.json" : "vegetation.json");
+            return Path.Combine(Paths.ConfigPath, Plugin.DataFolder, "creator", kind == KRock ? "rocks.json" : "vegetation.json");
         }
         private static ConfigEntry<string> PresetCfg(int kind)
         {
-            return kind == 1 ? Plugin.CrRockPreset : Plugin.CrVegPreset;
+            return kind == KRock ? Plugin.CrRockPreset : Plugin.CrVegPreset;
         }
 
         private static List<CrVegPreset> CrPresets(int kind = 0)
@@ -184,7 +184,7 @@ namespace ValheimAnno
         private static Dictionary<string, List<string>> CrCatalog(int kind)
         {
             var all = CrCatalogAll();
-            if (kind != 1) return all;
+            if (kind != KRock) return all;
             var rocks = new Dictionary<string, List<string>>();
             foreach (var kv in all)
             {
@@ -224,7 +224,7 @@ namespace ValheimAnno
             var p = CrPreset(kind);
             if (p == null) return;
             var cfg = PresetCfg(kind);
-            var what = kind == 1 ? "rocks" : "plants, trees or rocks";
+            var what = kind == KRock ? "rocks" : "plants, trees or rocks";
             CrLabel(x, ref y, w, "Preset");
             UI.Text(new Rect(x, y, w, 26), p.Name + (p.Builtin ? "  <color=#b3b0a3>(built in" + (p.Modified ? ", changed" : "") + ")</color>" : ""), UI.Small);
             y += SelRowH;
@@ -295,7 +295,7 @@ namespace ValheimAnno
 
             // ---- adding: pick a biome, then from its list
             var addR = new Rect(x, y, w, SelRowH);
-            if (EdChip(addR, crAddOpen ? "Close list" : "+  Add " + what, crAddOpen, "crveg:add", kind == 1 ? "All rocks and stones in Valheim, sorted by biome." : "Everything that grows in Valheim, sorted by biome."))
+            if (EdChip(addR, crAddOpen ? "Close list" : "+  Add " + what, crAddOpen, "crveg:add", kind == KRock ? "All rocks and stones in Valheim, sorted by biome." : "Everything that grows in Valheim, sorted by biome."))
                 crAddOpen = !crAddOpen;
             y += 38;
             if (crAddOpen)
@@ -402,7 +402,7 @@ namespace ValheimAnno
             // 0.94, rounded to 1; the clamp keeps each step between 1 and 40 placements.
             var n = Mathf.Clamp(Mathf.RoundToInt((square ? 4 * r * r : Mathf.PI * r * r) / 100f * p.Density * 1.2f), 1, 40);
             CrVegPlant(c, r, inside, p, n);
-            Features.Use(kind == 1 ? "creator.rocks" : "creator.vegetation");
+            Features.Use(kind == KRock ? "creator.rocks" : "creator.vegetation");
         }
     }
 }
