@@ -126,8 +126,7 @@ namespace ValheimAnno
             var cfg = PresetCfg(kind);
             // A configured name that no longer exists falls back to the first preset, and null is
             // returned only for an empty list.
-            var p = list.FirstOrDefault(q => q.Name == cfg.Value) ?? list.FirstOrDefault();
-            return p;
+            return list.FirstOrDefault(q => q.Name == cfg.Value) ?? list.FirstOrDefault();
         }
 
         private static string CrPresetTip(CrVegPreset p)
