@@ -164,7 +164,7 @@ public partial class AnnoMode
         var p = new ZPackage();
         // This is the protocol version. Receivers reject anything below 1, so new fields must be
         // appended and this number raised.
-        p.Write(1);                                   // version
+        p.Write(CoVer);                               // version
         p.Write(on);
         var pl = Player.m_localPlayer;
         p.Write(pl != null ? pl.GetPlayerName() : "Viking");
@@ -225,7 +225,7 @@ public partial class AnnoMode
             if (sender == ZDOMan.GetSessionID()) return;
             // A packet below version 1 is dropped before any field is read. The read order below
             // must stay in step with the write order in CoBuild.
-            if (p.ReadInt() < 1) return;
+            if (p.ReadInt() < CoVer) return;
             bool on = p.ReadBool();
             if (!CoPeers.TryGetValue(sender, out var q))
             {
