@@ -187,7 +187,7 @@ namespace ValheimAnno {
             // or empty name keeps the stored name.
             var list = Saved; if (list == null) return;
             var m = list.FirstOrDefault(x => x.Id == player);
-            if ((int)r == 0) { if (m != null) list.Remove(m); }
+            if (r == Rank.None) { if (m != null) list.Remove(m); }
             else if (m == null) list.Add(new MemberData {
                 Player = player.ToString(), Name = name ?? "", Rank = (int)r, Since = Diplo.Now
             });
@@ -600,7 +600,7 @@ namespace ValheimAnno {
                 var p = new ZPackage();
                 // Must stay in step with the version check in OnRpc. Every field is written in the
                 // order OnRpc reads it back.
-                p.Write(1);                  // Version
+                p.Write(Version);            // Version
                 p.Write(kind);
                 p.Write(Col.Me);             // sending town
                 p.Write(Col.PlayerId());
@@ -616,7 +616,7 @@ namespace ValheimAnno {
         public static void OnRpc(long sender, ZPackage p) {
             try {
                 // Packages from a newer format are dropped, because their fields may not line up.
-                if (p.ReadInt() > 1) return;          // newer version: ignore
+                if (p.ReadInt() > Version) return;    // newer version: ignore
                 string kind = p.ReadString();
                 long col = p.ReadLong();
                 long who = p.ReadLong();
