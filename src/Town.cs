@@ -526,7 +526,7 @@ namespace ValheimAnno {
             if (p == null) return new List<KeyValuePair<string, int>>();
             // Goods are grouped by prefab, so several stacks count as one entry. For example,
             // stacks of 30 and 20 make one entry of 50.
-            return ((Humanoid)p).GetInventory().GetAllItems()
+            return p.GetInventory().GetAllItems()
                 .Where(ItemRules.IsGoods)
                 .GroupBy(ItemRules.PrefabOf).Where(g => g.Key != null)
                 .Select(g => new KeyValuePair<string, int>(g.Key, g.Sum(x => x.m_stack)))
@@ -547,7 +547,7 @@ namespace ValheimAnno {
             var prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(item) : null;
             var drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
             if (p == null || drop == null || n <= 0) return;
-            var inv = ((Humanoid)p).GetInventory();
+            var inv = p.GetInventory();
             // Goods are added one stack at a time. For example, 130 with a maximum stack of 50
             // becomes 50, 50 and 30. A stack that does not fit is dropped in front of the player,
             // so no goods are lost.
@@ -715,7 +715,7 @@ namespace ValheimAnno {
                     switch (kind) {
                         case "setrank":
                             // The target id travels in the long field.
-                            var target = (long)l;
+                            var target = l;
                             Rank hrank = RankOf(target);
                             // Clamped so a request can never grant Owner. For example, n = 5
                             // becomes Co-owner and -3 becomes None.
