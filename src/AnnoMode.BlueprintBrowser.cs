@@ -55,7 +55,7 @@ public partial class AnnoMode : MonoBehaviour
     }
     if (ok) DrawCrBiomeRect(crBiomeA, p);
     var wh = CrBiomeCells(crBiomeA, p);
-    hoverText = $"Biome  ·  {CrBiomeName(crBiome)}  ·  {Mathf.RoundToInt(wh.x * CrLeftMin)} × {Mathf.RoundToInt(wh.y * CrLeftMin)} m  ·  let go to apply  ·  right click cancels";
+    hoverText = $"Biome  ·  {CrBiomeName(crBiome)}  ·  {Mathf.RoundToInt(wh.x * BiomePaint.Cell)} × {Mathf.RoundToInt(wh.y * BiomePaint.Cell)} m  ·  let go to apply  ·  right click cancels";
     // Cancelling only clears the drag state, and nothing is applied.
     if (In.RightDown || In.Pressed(Key.Escape)) { crBiomeDrag = false; HideEdLine(); return; }
     // The area is applied when the button is let go. If the pointer is off the ground at that
@@ -77,7 +77,7 @@ public partial class AnnoMode : MonoBehaviour
   }
   void DrawCrBiomeRect(Vector3 a, Vector3 b)
   {
-    float c = CrLeftMin;
+    float c = BiomePaint.Cell;
     // The far edge uses cell+1, so the outline encloses the last cell completely and lines up with
     // the area that will be painted.
     float x0 = BiomePaint.CellOf(Mathf.Min(a.x, b.x)) * c, x1 = (BiomePaint.CellOf(Mathf.Max(a.x, b.x)) + 1) * c;
@@ -114,7 +114,7 @@ public partial class AnnoMode : MonoBehaviour
     string vegNote = "";
     if (veg)
     {
-      float c = CrLeftMin;
+      float c = BiomePaint.Cell;
       // The centre lies on cell edges. For example, cells 2..4 with 64 m cells run from 128 to
       // 320, and the centre is (2+4+1)*64/2 = 224.
       var center = new Vector3((x0 + x1 + 1) * c / 2f, 0f, (z0 + z1 + 1) * c / 2f);
@@ -293,8 +293,8 @@ public partial class AnnoMode : MonoBehaviour
     IEnumerable<ImportedBP> q = Imports.Unique.Where(b => (bpbSource == null || (b.Source ?? "Your files") == bpbSource) && (string.IsNullOrEmpty(bpbSearch) || b.Name.IndexOf(bpbSearch, StringComparison.OrdinalIgnoreCase) >= 0));
     // 40 piece lines is the line between a building and small stuff. Index 2, Everything, applies
     // no filter.
-    if (bpbSize == 0) q = q.Where(b => b.PieceLines >= 40);
-    else if (bpbSize == 1) q = q.Where(b => b.PieceLines < 40);
+    if (bpbSize == 0) q = q.Where(b => b.PieceLines >= SmallPieces);
+    else if (bpbSize == 1) q = q.Where(b => b.PieceLines < SmallPieces);
     q = bpbSort == 0 ? q.OrderByDescending(b => b.PieceLines) : bpbSort == 1 ? q.OrderBy(b => b.PieceLines) : q.OrderBy(b => b.Name, StringComparer.OrdinalIgnoreCase);
     var list = q.ToList();
     UI.Text(new Rect(f2 + 10f, y, body.xMax - f2 - 10f, 26f), $"<color=#b3b0a3>{list.Count} shown" + (Imports.Duplicates > 0 ? $"  ·  {Imports.Duplicates} duplicates hidden" : "") + "</color>", UI.Tiny);
