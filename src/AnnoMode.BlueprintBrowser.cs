@@ -149,7 +149,7 @@ public partial class AnnoMode : MonoBehaviour
     if (EdChip(vr, "Swap trees & rocks", crBiomeVeg, "crbiome:veg", "Removes trees, bushes and rocks in the area and plants the ones of the new biome."))
       crBiomeVeg = !crBiomeVeg;
     y += 38f;
-    UI.Text(new Rect(x, y, w, MembershipH), "<color=#b3b0a3>Drag out an area: ground, weather, light, music and creatures change to the new biome. The height of the ground stays. Works in steps of 64 m, edges blend softly.</color>", UI.TinyWrap);
+    UI.Text(new Rect(x, y, w, 96f), "<color=#b3b0a3>Drag out an area: ground, weather, light, music and creatures change to the new biome. The height of the ground stays. Works in steps of 64 m, edges blend softly.</color>", UI.TinyWrap);
     y += 98f;
   }
 
@@ -221,7 +221,7 @@ public partial class AnnoMode : MonoBehaviour
     if (BpTab(new Rect(tabsX, tabsY, 190f, SelRowH), "Your blueprints (" + Imports.Unique.Count + ")", BpbTab == "mine")) { BpbTab = "mine"; bpbScroll = Vector2.zero; }
     if (BpTab(new Rect(tabsX + 196f, tabsY, 150f, SelRowH), "Thunderstore", BpbTab == "ts")) BpbShow("ts");
     if (BpTab(new Rect(tabsX + 352f, tabsY, 170f, SelRowH), "valheimians.com", BpbTab == "vh")) BpbShow("vh");
-    UI.Divider(raw.x + SelRowH, raw.y + 58f, w - 60);
+    UI.Divider(raw.x + 30f, raw.y + 58f, w - 60);
     var body = new Rect(raw.x + 24f, raw.y + 70f, w - 48f, h - 70f - 40f);
     if (BpbTab == "mine") DrawBpMine(body);
     else if (BpbTab == "ts") DrawBpThunderstore(body);
@@ -233,10 +233,10 @@ public partial class AnnoMode : MonoBehaviour
       int left = Mathf.CeilToInt(BpOnline.WatchUntil - Time.unscaledTime);
       status = (string.IsNullOrEmpty(status) ? "" : status + "   ") + $"<color=#9ee377>Watching your Downloads folder ({left / 60}:{left % 60:00})</color>";
       // Setting the end time to 0 ends the watch.
-      if (UI.Button(new Rect(raw.xMax - 124f, raw.yMax - 38f, MembershipH, 26f), "Stop", false, true)) BpOnline.WatchUntil = 0f;
+      if (UI.Button(new Rect(raw.xMax - 124f, raw.yMax - 38f, 96f, 26f), "Stop", false, true)) BpOnline.WatchUntil = 0f;
     }
     if (BpThumbs.Pending > 0) status += (string.IsNullOrEmpty(status) ? "" : "   ") + "<color=#b3b0a3>Making previews...</color>";
-    UI.Text(new Rect(raw.x + SelRowH, raw.yMax - 38f, w - 170f, 26f), status, UI.Tiny);
+    UI.Text(new Rect(raw.x + 30f, raw.yMax - 38f, w - 170f, 26f), status, UI.Tiny);
   }
   void DrawBpMine(Rect body)
   {
@@ -367,7 +367,7 @@ public partial class AnnoMode : MonoBehaviour
       if (installed > 0)
       {
         UI.Text(new Rect(br.x, br.yMax + 6f, br.width, 20f), $"<color=#9ee377>{installed} blueprints installed</color>", UI.TinyC);
-        if (UI.Button(new Rect(br.x, br.yMax + SelRowH, br.width, 28f), "Show them", false, true))
+        if (UI.Button(new Rect(br.x, br.yMax + 30f, br.width, 28f), "Show them", false, true))
         {
           BpbTab = "mine";
           // The source filter uses the name the pack's blueprints are stored under, in the form

@@ -24,7 +24,7 @@ public partial class AnnoMode
         if (r.xMax > UI.W - 8f) r.x = m.x - w - 16f;
         if (r.yMax > UI.H - 8f) r.y = m.y - h - 16f;
         UI.Frame(r);
-        if (clip.Move) UI.Text(new Rect(r.x + 16f, r.y + 10f, w - SelRowH, 22f), "<color=#9ee377>Moving is free</color>  ·  residents and goods move along", UI.Small);
+        if (clip.Move) UI.Text(new Rect(r.x + 16f, r.y + 10f, w - 30f, 22f), "<color=#9ee377>Moving is free</color>  ·  residents and goods move along", UI.Small);
         else if (cost.Count > 0) UI.CostRow(r.x + 16f, r.y + 10f, cost, 20f, UI.Small);
         else UI.Text(new Rect(r.x + 16f, r.y + 10f, w, 20f), "<color=#9ee377>free</color>", UI.Small);
         float y = r.y + 40f;
@@ -414,7 +414,7 @@ public partial class AnnoMode
     {
         var list = CoPeers.Values.Where(v => v.On).OrderBy(v => v.Name).ToList();
         if (list.Count == 0) return;
-        float x = CrLW + 12f, y = CrLeftMin, h = 28f;
+        float x = CrLW + 12f, y = 64f, h = 28f;
         float maxW = UI.W - CrRW - 12f;
         float need = 128f;
         foreach (var v in list) need += Mathf.Clamp(v.Name.Length * 9f + 40f, 90f, 190f) + 6f;

@@ -200,7 +200,7 @@ namespace ValheimAnno
             string[] gl = { "Free", "0.5 m", "1 m", "2 m" }; float[] gv = { 0f, .5f, 1f, 2f };
             int gi = CrChips(x, ref y, w, gl, Array.IndexOf(gv, crPieceGrid), "crpcgrid", new[] { "No grid", "Half-metre grid", "1 m grid", "2 m grid – walls and floors line up" }, 4);
             if (gi >= 0) crPieceGrid = gv[gi];
-            UI.Text(new Rect(x, y, w, CrTopH), "<color=#b3b0a3>R turns (22.5°), Shift+R back. Hold Shift to place the same piece many times. Alt+click removes a piece. Ctrl+Z undoes.</color>", UI.TinyWrap); y += CrTopH;
+            UI.Text(new Rect(x, y, w, 56f), "<color=#b3b0a3>R turns (22.5°), Shift+R back. Hold Shift to place the same piece many times. Alt+click removes a piece. Ctrl+Z undoes.</color>", UI.TinyWrap); y += 56f;
         }
         void CrSelectPiece(Piece p)
         {
