@@ -76,7 +76,7 @@ namespace ValheimAnno
             // Road-grid clips snap to the road grid so their road cells line up with existing
             // roads; other clips use the general snap.
             p = clip.OnRoadGrid ? Roads.Snap(p) : Snap(p);
-            if (clip.OnRoadGrid) GridOverlay.Show(p, 2f);
+            if (clip.OnRoadGrid) GridOverlay.Show(p, Roads.Tile);
             // Die Belegung wird alle 0,4 s erneut geprueft, auch wenn die Kopie still steht.
             pasteRecheck -= Time.unscaledDeltaTime;
             // The ghost is placed again when the pivot moves by more than 1 cm (squared 0.0001),
@@ -92,9 +92,9 @@ namespace ValheimAnno
             if (In.LeftDown && !MouseOverUI())
             {
                 string near = Diplo.TooClose(p, 10f);
-                // The message shows BrushMax while the check uses 10 m, so the distance shown can
+                // The message shows MinGap while the check uses 10 m, so the distance shown can
                 // differ from the one tested.
-                if (near != null) { Toast("Too close to " + near + " – keep " + Mathf.RoundToInt(BrushMax) + " m away (or form an alliance)"); return; }
+                if (near != null) { Toast("Too close to " + near + " – keep " + Mathf.RoundToInt(Diplo.MinGap) + " m away (or form an alliance)"); return; }
                 DoPaste(In.Shift);
             }
         }
@@ -131,13 +131,13 @@ namespace ValheimAnno
             }
             // Road cells sit on a 2 m grid. The pivot is turned into a cell index by rounding x/2
             // and z/2, so pivot x 7.2 gives cell 4 and world x 8.
-            int pcx = Mathf.RoundToInt(pastePivot.x / 2f), pcz = Mathf.RoundToInt(pastePivot.z / 2f);
+            int pcx = Mathf.RoundToInt(pastePivot.x / Roads.Tile), pcz = Mathf.RoundToInt(pastePivot.z / Roads.Tile);
             for (int i = 0; i < clip.Roads.Count; i++)
             {
                 // Road offsets turn around the pivot cell in whole cells. Yaw is always a multiple
                 // of 90°, so rounding only removes float noise: (1,0) at 90° becomes (0,-1).
                 var rc = RotCell(clip.Roads[i].Key, pasteYaw);
-                var w = new Vector3((pcx + rc.x) * 2f, 0, (pcz + rc.y) * 2f);
+                var w = new Vector3((pcx + rc.x) * Roads.Tile, 0, (pcz + rc.y) * Roads.Tile);
                 // The marker is raised 0.14 m above the ground so the quad does not flicker into
                 // the terrain.
                 w.y = Util.Ground(w) + 0.14f;
@@ -160,7 +160,7 @@ namespace ValheimAnno
                 {
                     sum.TryGetValue(kv.Key, out var v); sum[kv.Key] = v + kv.Value;
                 }
-            int pcx = Mathf.RoundToInt(pastePivot.x / 2f), pcz = Mathf.RoundToInt(pastePivot.z / 2f);
+            int pcx = Mathf.RoundToInt(pastePivot.x / Roads.Tile), pcz = Mathf.RoundToInt(pastePivot.z / Roads.Tile);
             cells = clip.Roads.Select(r => { var rc = RotCell(r.Key, pasteYaw); return new KeyValuePair<Vector2Int, int>(new Vector2Int(pcx + rc.x, pcz + rc.y), r.Value); }).ToList();
             foreach (var kv in Roads.CellCost(cells)) { sum.TryGetValue(kv.Key, out var v); sum[kv.Key] = v + kv.Value; }
             return sum;
@@ -355,9 +355,9 @@ namespace ValheimAnno
             }
             if (def.Type == BType.Skaldenfeuer)      // Kreis = Wirkungsbereich des Skaldenfeuers
             {
-                RangeRings.Show(c, SelRowH, RangeRings.SkaldColor);
+                RangeRings.Show(c, RangeRings.SkaldRange, RangeRings.SkaldColor);
                 if (isNew) rangeNote = "Skald's Fire: +" + Tech.SkaldRate(c).ToString("0.#") + " knowledge per minute here (homes within "
-                    + Mathf.RoundToInt(SelRowH) + " m count)";
+                    + Mathf.RoundToInt(RangeRings.SkaldRange) + " m count)";
                 return;
             }
             if (def.Type == BType.Wachturm)          // Reichweite der Bogenschützen
@@ -380,8 +380,8 @@ namespace ValheimAnno
                 var d = s.Pos - c; d.y = 0; float dist = d.magnitude;
                 // Ranges are drawn only for buildings within 120 m, while nearness uses the real
                 // effect radius.
-                if (dist < 120f) RangeRings.Show(s.Pos, SelRowH, RangeRings.SkaldColor);
-                nearSkald |= dist < SelRowH;
+                if (dist < 120f) RangeRings.Show(s.Pos, RangeRings.SkaldRange, RangeRings.SkaldColor);
+                nearSkald |= dist < RangeRings.SkaldRange;
             }
             if (Tech.Has("meadhall")) foreach (var b in Ledger.Of(BType.Brauerei))
             {
