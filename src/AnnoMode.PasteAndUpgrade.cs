@@ -532,8 +532,8 @@ namespace ValheimAnno
                 if (UI.Button(new Rect(books.x + (pw - 140) / 2f, books.y + 42f, 140f, SelRowH), "Cancel", false, true)) SetTool(Tool.None);
                 return;
             }
-            if (UI.Button(new Rect(books.x + 24f, books.y + 42f, EdMaxSel, SelRowH), "Save as layout", false, true)) SaveLayout(clip);
-            if (UI.Hover(new Rect(books.x + 24f, books.y + 42f, EdMaxSel, SelRowH))) tip = "<b>Save as layout</b>\nKeeps this group of buildings and roads under Blueprints, so you can place it again any time.";
+            if (UI.Button(new Rect(books.x + 24f, books.y + 42f, 200f, SelRowH), "Save as layout", false, true)) SaveLayout(clip);
+            if (UI.Hover(new Rect(books.x + 24f, books.y + 42f, 200f, SelRowH))) tip = "<b>Save as layout</b>\nKeeps this group of buildings and roads under Blueprints, so you can place it again any time.";
             if (UI.Button(new Rect(books.xMax - 164f, books.y + 42f, 140f, SelRowH), "Done", false, true)) SetTool(Tool.None);
         }
     }
