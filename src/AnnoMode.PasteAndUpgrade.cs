@@ -524,17 +524,17 @@ namespace ValheimAnno
         {
             if (tool != Tool.Paste || clip == null) return;
             float pw = 470f, ph = 86f;
-            var books = Reg(new Rect((UI.W - pw) / 2f, 84f, pw, ph));
-            UI.Frame(books);
-            UI.TextShadow(new Rect(books.x, books.y + 8f, pw, 26f), (clip.Move ? "Move  ·  " : "Copy  ·  ") + Describe(clip), UI.HeadC);
+            var panel = Reg(new Rect((UI.W - pw) / 2f, 84f, pw, ph));
+            UI.Frame(panel);
+            UI.TextShadow(new Rect(panel.x, panel.y + 8f, pw, 26f), (clip.Move ? "Move  ·  " : "Copy  ·  ") + Describe(clip), UI.HeadC);
             if (clip.Move)
             {
-                if (UI.Button(new Rect(books.x + (pw - 140) / 2f, books.y + 42f, 140f, SelRowH), "Cancel", false, true)) SetTool(Tool.None);
+                if (UI.Button(new Rect(panel.x + (pw - 140) / 2f, panel.y + 42f, 140f, SelRowH), "Cancel", false, true)) SetTool(Tool.None);
                 return;
             }
-            if (UI.Button(new Rect(books.x + 24f, books.y + 42f, 200f, SelRowH), "Save as layout", false, true)) SaveLayout(clip);
-            if (UI.Hover(new Rect(books.x + 24f, books.y + 42f, 200f, SelRowH))) tip = "<b>Save as layout</b>\nKeeps this group of buildings and roads under Blueprints, so you can place it again any time.";
-            if (UI.Button(new Rect(books.xMax - 164f, books.y + 42f, 140f, SelRowH), "Done", false, true)) SetTool(Tool.None);
+            if (UI.Button(new Rect(panel.x + 24f, panel.y + 42f, 200f, SelRowH), "Save as layout", false, true)) SaveLayout(clip);
+            if (UI.Hover(new Rect(panel.x + 24f, panel.y + 42f, 200f, SelRowH))) tip = "<b>Save as layout</b>\nKeeps this group of buildings and roads under Blueprints, so you can place it again any time.";
+            if (UI.Button(new Rect(panel.xMax - 164f, panel.y + 42f, 140f, SelRowH), "Done", false, true)) SetTool(Tool.None);
         }
     }
 }
