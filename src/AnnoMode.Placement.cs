@@ -167,7 +167,7 @@ namespace ValheimAnno
             {
                 if (d.magnitude > 90f) focusTarget = pl.transform.position + d.normalized * 90f;
             }
-            else if (!PlayerWorker.Held || d.magnitude > 150f)
+            else if (!PlayerWorker.Held || d.magnitude > HeldRange)
             {
                 PlayerWorker.Release();
                 // Der Viking bleibt in deiner Welt: statt auf dem Blick zu kleben, geht er
@@ -470,7 +470,7 @@ namespace ValheimAnno
         {
             if (def.Coastal && coast <= 0f) return coastWhy ?? (def.Name + " must be built at the coast");
             string clash = Diplo.TooClose(pos, Mathf.Max(bp.HalfW, bp.HalfD));
-            if (clash != null) return "Too close to " + clash + " – keep " + BrushMax.ToString("0") + " m away (or form an alliance)";
+            if (clash != null) return "Too close to " + clash + " – keep " + Diplo.MinGap.ToString("0") + " m away (or form an alliance)";
             Dictionary<string, int> cost = Economy.CostOf(def);
             if (!Economy.Has(cost))
                 return "Missing: " + string.Join(", ", cost.Where(kv => Economy.Count(kv.Key) < kv.Value)
