@@ -177,7 +177,7 @@ namespace ValheimAnno
                 // under 50 m it stays within 6 m of the anchor; between, it waits near the
                 // midpoint with 20 m slack.
                 if (!SettlementAnchor(out loc) || FlatDist(focusTarget - loc) >= 130f)
-                { anchor = focusTarget; maxD = BrushMax; }
+                { anchor = focusTarget; maxD = 60f; }
                 else if (FlatDist(focusTarget - loc) < 50f)
                 { anchor = loc; maxD = 6f; }              // steht schon in deiner Anlage
                 else { anchor = Vector3.Lerp(loc, focusTarget, 0.5f); maxD = 20f; }
@@ -387,7 +387,7 @@ namespace ValheimAnno
             {
                 rotHeld += Time.unscaledDeltaTime;
                 // Holding R keeps turning only after 0.3 s, so a short tap stays a single 5° step.
-                if (rotHeld > 0.3f) placeYaw += (In.Shift ? -1f : 1f) * BrushMax * Time.unscaledDeltaTime;
+                if (rotHeld > 0.3f) placeYaw += (In.Shift ? -1f : 1f) * 60f * Time.unscaledDeltaTime;
             }
             // Keeps placeYaw in 0..360 after repeated turns either way.
             placeYaw = Mathf.Repeat(placeYaw, 360f);
