@@ -522,8 +522,8 @@ namespace ValheimAnno
                 if (TerrainWriter.InPlot(plots, x, z, 0.3f)) return float.NaN;
                 // Full weight up to 1.1 m from the line, falling linearly to 0 at 1.7 m. The
                 // change per write is clamped to ±0.6 m and scaled by 0.85.
-                float w = d < 1.1f ? 1f : 1f - (d - 1.1f) / PaintStep;
-                return cur + Mathf.Clamp(sm[at] - cur, -PaintStep, PaintStep) * w * 0.85f;
+                float w = d < 1.1f ? 1f : 1f - (d - 1.1f) / 0.6f;
+                return cur + Mathf.Clamp(sm[at] - cur, -0.6f, 0.6f) * w * 0.85f;
             }));
         }
 
