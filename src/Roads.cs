@@ -499,15 +499,14 @@ namespace ValheimAnno
             }
             var bx = new Vector2(line.Min(p => p.x) - 2f, line.Max(p => p.x) + 2f);
             var bz = new Vector2(line.Min(p => p.z) - 2f, line.Max(p => p.z) + 2f);
-            // This list shadows the class field cells and holds 1 m terrain vertices, not road
-            // cells.
-            var cells = new List<Vector2Int>();
+            // This list holds 1 m terrain vertices, not road cells.
+            var verts = new List<Vector2Int>();
             for (int x = Mathf.FloorToInt(bx.x); x <= Mathf.CeilToInt(bx.y); x++)
                 for (int z = Mathf.FloorToInt(bz.x); z <= Mathf.CeilToInt(bz.y); z++)
-                    cells.Add(new Vector2Int(x, z));
+                    verts.Add(new Vector2Int(x, z));
             // building plots are left alone
             var plots = TerrainWriter.Plots();
-            TerrainWriter.Write(cells, new TerrainWriter.Target((x, z, cur) =>
+            TerrainWriter.Write(verts, new TerrainWriter.Target((x, z, cur) =>
             {
                 float best = float.MaxValue; int at = -1;
                 for (int i = 0; i < line.Count; i++)
