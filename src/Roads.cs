@@ -707,8 +707,8 @@ namespace ValheimAnno
                     TerrainTools.GrassArea(s.x - radius, s.x + radius, s.z - radius, s.z + radius, Quaternion.identity, Vector3.zero, true);
                     Features.Use("roads.freehand");
                     // cells under the area are no longer remembered roads
-                    for (float cx = s.x - radius; cx <= s.x + radius + 0.01f; cx += 2f)
-                        for (float cz = s.z - radius; cz <= s.z + radius + 0.01f; cz += 2f)
+                    for (float cx = s.x - radius; cx <= s.x + radius + 0.01f; cx += Tile)
+                        for (float cz = s.z - radius; cz <= s.z + radius + 0.01f; cz += Tile)
                             if (painted.Remove(Key(new Vector3(cx, 0, cz)))) freeDirty = true;
                     freeLast = s;
                     freeHas = true;
