@@ -117,23 +117,23 @@ namespace ValheimAnno
             float span = shore.Max(q => FlatDist(q - cen)) + 1f;
             // Clutter inside the shore polygon is cleared, capped at 600 objects.
             EdClear(cen, span, q => Rivers.InPoly(shore, q.x, q.z), true, 600);
-            string owner = "K" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            string id = "K" + Guid.NewGuid().ToString("N").Substring(0, 8);
             Vector2s zone = ZoneSystem.GetZone(cen);
-            string har = Rivers.Get(zone, "cb_water");
+            string prev = Rivers.Get(zone, "cb_water");
             string log;
             // The terrain edit is still committed when the zone data can't be read. In that case
             // only the water entry is skipped.
-            if (har == null) log = "lake: zone not loaded";
+            if (prev == null) log = "lake: zone not loaded";
             else
             {
                 // The zone's previous water string is stored in the edit record before it is
                 // changed, so undo can restore it.
-                edCur.Water[zone] = har;
-                Rivers.Lake lk = new Rivers.Lake { Id = owner, Level = level, P = shore };
+                edCur.Water[zone] = prev;
+                Rivers.Lake lk = new Rivers.Lake { Id = id, Level = level, P = shore };
                 // Lakes in a zone are joined with '#'. The separator is only added when the zone
                 // already holds data.
-                Rivers.Set(zone, string.IsNullOrEmpty(har) ? Rivers.SerLake(lk) : har + "#" + Rivers.SerLake(lk), "cb_water");
-                log = "lake " + owner + " level " + level.ToString("F1") + " pts " + shore.Count;
+                Rivers.Set(zone, string.IsNullOrEmpty(prev) ? Rivers.SerLake(lk) : prev + "#" + Rivers.SerLake(lk), "cb_water");
+                log = "lake " + id + " level " + level.ToString("F1") + " pts " + shore.Count;
             }
             EdCommit(); Rivers.Refresh(); crPts.Clear(); CrHidePath();
             Features.Use("creator.lake");
