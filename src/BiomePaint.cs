@@ -224,7 +224,7 @@ namespace ValheimAnno
             sig = sg;
 
             var old = map;
-            var status = new Dictionary<long, Heightmap.Biome>();
+            var fresh = new Dictionary<long, Heightmap.Biome>();
             // The cap is checked for every cell, so iteration stops once the count reaches 400000.
             int cap = 400000;                     // Endlos-Iteration bei kaputtem Rechteck
             foreach (var p in list)
@@ -232,30 +232,30 @@ namespace ValheimAnno
                 // Seq follows the highest sequence seen, so a new painting can take the next
                 // number and sort after all existing ones.
                 Seq = Mathf.Max(Seq, p.Seq);
-                for (long x = p.X0; x <= p.X1 && status.Count < cap; x++)
-                for (long z = p.Z0; z <= p.Z1 && status.Count < cap; z++)
+                for (long x = p.X0; x <= p.X1 && fresh.Count < cap; x++)
+                for (long z = p.Z0; z <= p.Z1 && fresh.Count < cap; z++)
                 {
                     long k = Key((int)x, (int)z);
                     // A painting with biome None erases earlier paintings in its rectangle rather
                     // than painting it.
-                    if (p.B == Heightmap.Biome.None) status.Remove(k);
-                    else status[k] = p.B;
+                    if (p.B == Heightmap.Biome.None) fresh.Remove(k);
+                    else fresh[k] = p.B;
                 }
             }
 
             var changed = new HashSet<long>();
-            foreach (var kv in status)
+            foreach (var kv in fresh)
             {
                 Heightmap.Biome o;
                 // A cell counts as changed when it is new or its biome differs; cells that
                 // disappeared are added by the next loop.
                 if (!old.TryGetValue(kv.Key, out o) || o != kv.Value) changed.Add(kv.Key);
             }
-            foreach (var kv in old) if (!status.ContainsKey(kv.Key)) changed.Add(kv.Key);
+            foreach (var kv in old) if (!fresh.ContainsKey(kv.Key)) changed.Add(kv.Key);
 
             // The new map is published before terrain is rebuilt, so the regenerated heightmaps
             // already see the new biomes.
-            map = status;
+            map = fresh;
             // Weltwerte erst setzen, danach das Gelaende neu aufbauen
             EnsureSectors();
             if (changed.Count > 0) Regenerate(changed);
