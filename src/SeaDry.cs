@@ -30,8 +30,7 @@ namespace ValheimAnno
 
         const int N = 64;                                    // 64 Zellen je Zone: 1-m-Raster, Bit je Zelle
         /// <summary>
-        /// 4096 bits pack into 512 bytes. Decode rejects any other length, and Build also uses this
-        /// value as a segment cap and as spare list capacity.
+        /// 4096 bits pack into 512 bytes. Decode rejects any other length.
         /// </summary>
         const int Bytes = N * N / 8;                         // 512
 
@@ -519,9 +518,9 @@ namespace ValheimAnno
             // segment count falls back to 1.
             int segX = Mathf.Max(1, Distinct(v, true) - 1);
             int segZ = Mathf.Max(1, Distinct(v, false) - 1);
-            if (segX > Bytes)
+            if (segX > 512)
                 segX = 1;
-            if (segZ > Bytes)
+            if (segZ > 512)
                 segZ = 1;
 
             // Takes the smallest multiple of the original segment count that reaches the world
@@ -584,13 +583,13 @@ namespace ValheimAnno
             // Gitter K x L Zellen, Trockenfeld je Gitterpunkt
             int gridCount = (K + 1) * (L + 1);
             // The extra capacity leaves room for the intersection vertices added by clipping.
-            var verts = new List<Vector3>(gridCount + Bytes);
-            var uvs = u0 != null ? new List<Vector2>(gridCount + Bytes) : null;
-            var uvs2 = a0 != null ? new List<Vector2>(gridCount + Bytes) : null;
-            var cols = c0 != null ? new List<Color>(gridCount + Bytes) : null;
+            var verts = new List<Vector3>(gridCount + 512);
+            var uvs = u0 != null ? new List<Vector2>(gridCount + 512) : null;
+            var uvs2 = a0 != null ? new List<Vector2>(gridCount + 512) : null;
+            var cols = c0 != null ? new List<Color>(gridCount + 512) : null;
             // Runs parallel to verts. Clipping vertices get 0, but they are never classified,
             // because tri3 only tests grid points.
-            var dryD = new List<float>(gridCount + Bytes);
+            var dryD = new List<float>(gridCount + 512);
 
             // Appends a vertex with its fitted attributes and returns the new index.
             Func<float, float, int> addV = (lx, lz) =>
