@@ -270,7 +270,7 @@ namespace ValheimAnno
             if (!Active || Snap == null) return f;
             // Keeps focus 30 m inside the border, but never closer than 20 m to the centre; Half
             // 100 gives r 70, so focus stays within Spot ± 70 on both axes.
-            float r = Mathf.Max(MergeCell, Snap.Half - 30f);
+            float r = Mathf.Max(20f, Snap.Half - 30f);
             f.x = Mathf.Clamp(f.x, Spot.x - r, Spot.x + r);
             f.z = Mathf.Clamp(f.z, Spot.z - r, Spot.z + r);
             return f;
@@ -384,7 +384,7 @@ namespace ValheimAnno
             float d = Mathf.Max(Mathf.Abs(x - Spot.x), Mathf.Abs(z - Spot.z));
             // Rises smoothly from 0 to 1 between Half-70 and Half-20; with Half 100 it is 0 up to
             // 30 m, 0.5 at 55 m and 1 from 80 m.
-            return Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(s.Half - 70f, s.Half - MergeCell, d));
+            return Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(s.Half - 70f, s.Half - 20f, d));
         }
 
         // Where a softening piece settles: the ground inside, and never below the sea outside.
