@@ -361,7 +361,7 @@ namespace ValheimAnno
 
         // Snaps a point inside the footprint to its grid cell (assumes Covers).
         public static int Cell(float lx, float lz)
-        { var s = Snap; int cx = Mathf.Clamp(Mathf.RoundToInt((lx + s.Half) / 2f), 0, s.N - 1), cz = Mathf.Clamp(Mathf.RoundToInt((lz + s.Half) / 2f), 0, s.N - 1); return cz * s.N + cx; }
+        { var s = Snap; int cx = Mathf.Clamp(Mathf.RoundToInt((lx + s.Half) / SocialSnap.Step), 0, s.N - 1), cz = Mathf.Clamp(Mathf.RoundToInt((lz + s.Half) / SocialSnap.Step), 0, s.N - 1); return cz * s.N + cx; }
         /// <summary>
         /// The snapshot's biome byte is clamped into the Biomes table, so an out-of-range value
         /// takes the last entry.
@@ -402,7 +402,7 @@ namespace ValheimAnno
             if (s == null || shaped == null) return 30f;
             // Grid points are 2 m apart from -Half; with Half 100 and lx = 3 the grid x is 51.5,
             // so x0 = 51 and fx = 0.5.
-            float gx = (lx + s.Half) / 2f, gz = (lz + s.Half) / 2f;
+            float gx = (lx + s.Half) / SocialSnap.Step, gz = (lz + s.Half) / SocialSnap.Step;
             // Clamping x0 and z0 to N-2 keeps x0+1 and z0+1 inside the grid; with the fractions
             // clamped to 0..1, points past an edge take the edge heights.
             int x0 = Mathf.Clamp(Mathf.FloorToInt(gx), 0, s.N - 2), z0 = Mathf.Clamp(Mathf.FloorToInt(gz), 0, s.N - 2);
@@ -778,7 +778,7 @@ namespace ValheimAnno
         {
             // Grid spacing is 2 m, matching Cell, HeightAt and the 2 m step in the snapshot's
             // sampling.
-            int n = s.N; float half = s.Half, st = 2f, water = s.Water;
+            int n = s.N; float half = s.Half, st = SocialSnap.Step, water = s.Water;
 
             shaped = new float[n * n];
             for (int z = 0; z < n; z++) for (int x = 0; x < n; x++)
