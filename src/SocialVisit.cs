@@ -704,30 +704,30 @@ namespace ValheimAnno
                 foreach (var c in cand)
                     if (OpenSea(wg, c, half, water, depth)) { spotWorld = worldKey; spotCache = c; spotHalf = half; spot = c; return true; }
             // otherwise the patch with the most sea under the buildings and around them
-            float best = -1f; float bestCover = 0f; Vector3 pick = Vector3.zero;
+            float best = -1f; float bestCoreSea = 0f; Vector3 pick = Vector3.zero;
             foreach (var c in cand)
             {
-                // Fallback: the centre must be at least 4 m under water; dry is the sea share over
-                // the buildings' core on a 5 by 5 grid.
+                // Fallback: the centre must be at least 4 m under water; coreSea is the sea share
+                // over the buildings' core on a 5 by 5 grid.
                 if (!DeepSea(wg, c.x, c.z, water, 4f)) continue;
-                float dry = SeaShare(wg, c, core, water, 5);
-                // Cover adds at most 0.25, so a candidate whose dry share is already 0.25 below
-                // the best score cannot win and skips the costlier 9 by 9 sampling.
-                if (dry + 0.25f < best) continue;
+                float coreSea = SeaShare(wg, c, core, water, 5);
+                // Cover adds at most 0.25, so a candidate whose coreSea share is already 0.25
+                // below the best score cannot win and skips the costlier 9 by 9 sampling.
+                if (coreSea + 0.25f < best) continue;
                 float cover = SeaShare(wg, c, half, water, 9);
                 // Sea under the buildings counts four times as much as sea over the whole patch;
-                // dry 0.8 and cover 0.6 score 0.95.
-                float score = dry + 0.25f * cover;
+                // coreSea 0.8 and cover 0.6 score 0.95.
+                float score = coreSea + 0.25f * cover;
                 if (score <= best) continue;
-                best = score; bestCover = dry; pick = c;
+                best = score; bestCoreSea = coreSea; pick = c;
                 // Full sea under the core and at least 97% over the patch ends the search early.
-                if (dry >= 1f && cover >= 0.97f) break;
+                if (coreSea >= 1f && cover >= 0.97f) break;
             }
             // Any candidate with a deep centre scores at least 0, so this fails only when none has
             // one; a failure is not cached.
             if (best >= 0f)
             {
-                Plugin.Log("[Social] visit spot for a town of " + (2f * half).ToString("0") + " m: " + Mathf.RoundToInt(bestCover * 100f) + "% sea under the buildings, score " + best.ToString("0.00"));
+                Plugin.Log("[Social] visit spot for a town of " + (2f * half).ToString("0") + " m: " + Mathf.RoundToInt(bestCoreSea * 100f) + "% sea under the buildings, score " + best.ToString("0.00"));
                 spotWorld = worldKey; spotCache = pick; spotHalf = half; spot = pick; return true;
             }
             Plugin.Log("[Social] no open sea for a visit: town " + (2f * half).ToString("0") + " m (buildings " + (2f * core).ToString("0") + " m), home " + home.x.ToString("0") + "," + home.z.ToString("0"));
