@@ -834,8 +834,8 @@ namespace ValheimAnno
             blockT = 0f;
             ApplyBlock();
             // Uses the "terrain" layer only when that layer exists.
-            int lit = LayerMask.NameToLayer("terrain");
-            if (lit >= 0) go.layer = lit;
+            int layer = LayerMask.NameToLayer("terrain");
+            if (layer >= 0) go.layer = layer;
             coll = go.AddComponent<MeshCollider>();         // walk on the visited town's own terrain (off while its zone loads)
             coll.sharedMesh = mesh;
             coll.enabled = false;
