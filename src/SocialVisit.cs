@@ -445,9 +445,8 @@ namespace ValheimAnno
             if (mr == null || mf == null) return "no terrain";
             if (mode.Length > 2 && mode[0] == 'n' && mode[1] == '.')
             {
-                var r = (Renderer)mr;
                 string prop = mode.Substring(2);
-                if (prop == "off" || prop == "on") { r.enabled = prop == "on"; return "renderer " + prop; }
+                if (prop == "off" || prop == "on") { mr.enabled = prop == "on"; return "renderer " + prop; }
                 int split = prop.IndexOf('=');
                 if (split <= 0) return "use n.prop=value";
                 float v;
@@ -455,10 +454,10 @@ namespace ValheimAnno
                 if (!float.TryParse(prop.Substring(split + 1), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out v))
                     return "bad value";
                 var raw = new MaterialPropertyBlock();
-                r.GetPropertyBlock(raw);
+                mr.GetPropertyBlock(raw);
                 raw.SetFloat(prop.Substring(0, split), v);
-                r.SetPropertyBlock(raw);
-                return "set " + prop.Substring(0, split) + " visible=" + r.isVisible;
+                mr.SetPropertyBlock(raw);
+                return "set " + prop.Substring(0, split) + " visible=" + mr.isVisible;
             }
             if (mode == "block")
             {
@@ -882,8 +881,7 @@ namespace ValheimAnno
         {
             int n = s.N;
             // One texel per grid point, clamped at the borders and filtered bilinearly.
-            var tex = new Texture2D(n, n, TextureFormat.RGBA32, false) { wrapMode = TextureWrapMode.Clamp, filterMode = FilterMode.Bilinear, name = "SocialVisitPaint" };
-            paintTex = tex;
+            paintTex = new Texture2D(n, n, TextureFormat.RGBA32, false) { wrapMode = TextureWrapMode.Clamp, filterMode = FilterMode.Bilinear, name = "SocialVisitPaint" };
             var px = new Color32[n * n];
             // Three paint bytes per cell go to red, green and blue; alpha is 0.
             for (int i = 0; i < n * n; i++) px[i] = new Color32(s.Paint[i * 3], s.Paint[i * 3 + 1], s.Paint[i * 3 + 2], 0);
@@ -923,7 +921,7 @@ namespace ValheimAnno
             // the _ClearedMaskTex slot is set when present.
             if (srcTex != null)
                 foreach (string prop in m.GetTexturePropertyNames())
-                    if (m.GetTexture(prop) == srcTex) { m.SetTexture(prop, (Texture)paintTex); swapped = true; }
+                    if (m.GetTexture(prop) == srcTex) { m.SetTexture(prop, paintTex); swapped = true; }
             if (!swapped && m.HasProperty("_ClearedMaskTex")) m.SetTexture("_ClearedMaskTex", paintTex);
             return m;
         }
