@@ -358,8 +358,8 @@ namespace ValheimAnno
                     float gy = SocialVisit.GroundAt(wx, wz);
                     // Height above the copy's water level, tested against the kind's altitude
                     // range.
-                    float depth = gy - sea;
-                    if (depth < cl.m_minAlt || depth > cl.m_maxAlt) continue;
+                    float alt = gy - sea;
+                    if (alt < cl.m_minAlt || alt > cl.m_maxAlt) continue;
                     float hx1 = SocialVisit.GroundAt(wx + 1, wz), hx0 = SocialVisit.GroundAt(wx - 1, wz);
                     float hz1 = SocialVisit.GroundAt(wx, wz + 1), hz0 = SocialVisit.GroundAt(wx, wz - 1);
                     // Central differences over 2 m: if hx1 - hx0 is 2, the x slope is 1, the
