@@ -412,7 +412,7 @@ namespace ValheimAnno
                 }
                 // The instance count goes into the holder's name so Count can subtract it when the
                 // patch is dropped.
-                if (ir != null) { ((UnityEngine.Object)ir.gameObject).name = added.ToString(); GrassInstances += added; }
+                if (ir != null) { ir.gameObject.name = added.ToString(); GrassInstances += added; }
             }
             return root;
         }
