@@ -55,7 +55,7 @@ public partial class AnnoMode : MonoBehaviour
     }
     if (ok) DrawCrBiomeRect(crBiomeA, p);
     var wh = CrBiomeCells(crBiomeA, p);
-    hoverText = $"Biome  ·  {CrBiomeName(crBiome)}  ·  {Mathf.RoundToInt(wh.x * CrLeftMin)} × {Mathf.RoundToInt(wh.y * CrLeftMin)} m  ·  let go to apply  ·  right click cancels";
+    hoverText = $"Biome  ·  {CrBiomeName(crBiome)}  ·  {Mathf.RoundToInt(wh.x * BiomePaint.Cell)} × {Mathf.RoundToInt(wh.y * BiomePaint.Cell)} m  ·  let go to apply  ·  right click cancels";
     // Cancelling only clears the drag state, and nothing is applied.
     if (In.RightDown || In.Pressed(Key.Escape)) { crBiomeDrag = false; HideEdLine(); return; }
     // The area is applied when the button is let go. If the pointer is off the ground at that
@@ -77,7 +77,7 @@ public partial class AnnoMode : MonoBehaviour
   }
   void DrawCrBiomeRect(Vector3 a, Vector3 b)
   {
-    float c = CrLeftMin;
+    float c = BiomePaint.Cell;
     // The far edge uses cell+1, so the outline encloses the last cell completely and lines up with
     // the area that will be painted.
     float x0 = BiomePaint.CellOf(Mathf.Min(a.x, b.x)) * c, x1 = (BiomePaint.CellOf(Mathf.Max(a.x, b.x)) + 1) * c;
@@ -114,7 +114,7 @@ public partial class AnnoMode : MonoBehaviour
     string vegNote = "";
     if (veg)
     {
-      float c = CrLeftMin;
+      float c = BiomePaint.Cell;
       // The centre lies on cell edges. For example, cells 2..4 with 64 m cells run from 128 to
       // 320, and the centre is (2+4+1)*64/2 = 224.
       var center = new Vector3((x0 + x1 + 1) * c / 2f, 0f, (z0 + z1 + 1) * c / 2f);
@@ -149,7 +149,7 @@ public partial class AnnoMode : MonoBehaviour
     if (EdChip(vr, "Swap trees & rocks", crBiomeVeg, "crbiome:veg", "Removes trees, bushes and rocks in the area and plants the ones of the new biome."))
       crBiomeVeg = !crBiomeVeg;
     y += 38f;
-    UI.Text(new Rect(x, y, w, MembershipH), "<color=#b3b0a3>Drag out an area: ground, weather, light, music and creatures change to the new biome. The height of the ground stays. Works in steps of 64 m, edges blend softly.</color>", UI.TinyWrap);
+    UI.Text(new Rect(x, y, w, 96f), "<color=#b3b0a3>Drag out an area: ground, weather, light, music and creatures change to the new biome. The height of the ground stays. Works in steps of 64 m, edges blend softly.</color>", UI.TinyWrap);
     y += 98f;
   }
 
@@ -221,7 +221,7 @@ public partial class AnnoMode : MonoBehaviour
     if (BpTab(new Rect(tabsX, tabsY, 190f, SelRowH), "Your blueprints (" + Imports.Unique.Count + ")", BpbTab == "mine")) { BpbTab = "mine"; bpbScroll = Vector2.zero; }
     if (BpTab(new Rect(tabsX + 196f, tabsY, 150f, SelRowH), "Thunderstore", BpbTab == "ts")) BpbShow("ts");
     if (BpTab(new Rect(tabsX + 352f, tabsY, 170f, SelRowH), "valheimians.com", BpbTab == "vh")) BpbShow("vh");
-    UI.Divider(raw.x + SelRowH, raw.y + 58f, w - 60);
+    UI.Divider(raw.x + 30f, raw.y + 58f, w - 60);
     var body = new Rect(raw.x + 24f, raw.y + 70f, w - 48f, h - 70f - 40f);
     if (BpbTab == "mine") DrawBpMine(body);
     else if (BpbTab == "ts") DrawBpThunderstore(body);
@@ -233,10 +233,10 @@ public partial class AnnoMode : MonoBehaviour
       int left = Mathf.CeilToInt(BpOnline.WatchUntil - Time.unscaledTime);
       status = (string.IsNullOrEmpty(status) ? "" : status + "   ") + $"<color=#9ee377>Watching your Downloads folder ({left / 60}:{left % 60:00})</color>";
       // Setting the end time to 0 ends the watch.
-      if (UI.Button(new Rect(raw.xMax - 124f, raw.yMax - 38f, MembershipH, 26f), "Stop", false, true)) BpOnline.WatchUntil = 0f;
+      if (UI.Button(new Rect(raw.xMax - 124f, raw.yMax - 38f, 96f, 26f), "Stop", false, true)) BpOnline.WatchUntil = 0f;
     }
     if (BpThumbs.Pending > 0) status += (string.IsNullOrEmpty(status) ? "" : "   ") + "<color=#b3b0a3>Making previews...</color>";
-    UI.Text(new Rect(raw.x + SelRowH, raw.yMax - 38f, w - 170f, 26f), status, UI.Tiny);
+    UI.Text(new Rect(raw.x + 30f, raw.yMax - 38f, w - 170f, 26f), status, UI.Tiny);
   }
   void DrawBpMine(Rect body)
   {
@@ -293,8 +293,8 @@ public partial class AnnoMode : MonoBehaviour
     IEnumerable<ImportedBP> q = Imports.Unique.Where(b => (bpbSource == null || (b.Source ?? "Your files") == bpbSource) && (string.IsNullOrEmpty(bpbSearch) || b.Name.IndexOf(bpbSearch, StringComparison.OrdinalIgnoreCase) >= 0));
     // 40 piece lines is the line between a building and small stuff. Index 2, Everything, applies
     // no filter.
-    if (bpbSize == 0) q = q.Where(b => b.PieceLines >= 40);
-    else if (bpbSize == 1) q = q.Where(b => b.PieceLines < 40);
+    if (bpbSize == 0) q = q.Where(b => b.PieceLines >= SmallPieces);
+    else if (bpbSize == 1) q = q.Where(b => b.PieceLines < SmallPieces);
     q = bpbSort == 0 ? q.OrderByDescending(b => b.PieceLines) : bpbSort == 1 ? q.OrderBy(b => b.PieceLines) : q.OrderBy(b => b.Name, StringComparer.OrdinalIgnoreCase);
     var list = q.ToList();
     UI.Text(new Rect(f2 + 10f, y, body.xMax - f2 - 10f, 26f), $"<color=#b3b0a3>{list.Count} shown" + (Imports.Duplicates > 0 ? $"  ·  {Imports.Duplicates} duplicates hidden" : "") + "</color>", UI.Tiny);
@@ -367,7 +367,7 @@ public partial class AnnoMode : MonoBehaviour
       if (installed > 0)
       {
         UI.Text(new Rect(br.x, br.yMax + 6f, br.width, 20f), $"<color=#9ee377>{installed} blueprints installed</color>", UI.TinyC);
-        if (UI.Button(new Rect(br.x, br.yMax + SelRowH, br.width, 28f), "Show them", false, true))
+        if (UI.Button(new Rect(br.x, br.yMax + 30f, br.width, 28f), "Show them", false, true))
         {
           BpbTab = "mine";
           // The source filter uses the name the pack's blueprints are stored under, in the form

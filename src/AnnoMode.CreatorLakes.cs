@@ -117,23 +117,23 @@ namespace ValheimAnno
             float span = shore.Max(q => FlatDist(q - cen)) + 1f;
             // Clutter inside the shore polygon is cleared, capped at 600 objects.
             EdClear(cen, span, q => Rivers.InPoly(shore, q.x, q.z), true, 600);
-            string owner = "K" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            string id = "K" + Guid.NewGuid().ToString("N").Substring(0, 8);
             Vector2s zone = ZoneSystem.GetZone(cen);
-            string har = Rivers.Get(zone, "cb_water");
+            string prev = Rivers.Get(zone, "cb_water");
             string log;
             // The terrain edit is still committed when the zone data can't be read. In that case
             // only the water entry is skipped.
-            if (har == null) log = "lake: zone not loaded";
+            if (prev == null) log = "lake: zone not loaded";
             else
             {
                 // The zone's previous water string is stored in the edit record before it is
                 // changed, so undo can restore it.
-                edCur.Water[zone] = har;
-                Rivers.Lake lk = new Rivers.Lake { Id = owner, Level = level, P = shore };
+                edCur.Water[zone] = prev;
+                Rivers.Lake lk = new Rivers.Lake { Id = id, Level = level, P = shore };
                 // Lakes in a zone are joined with '#'. The separator is only added when the zone
                 // already holds data.
-                Rivers.Set(zone, string.IsNullOrEmpty(har) ? Rivers.SerLake(lk) : har + "#" + Rivers.SerLake(lk), "cb_water");
-                log = "lake " + owner + " level " + level.ToString("F1") + " pts " + shore.Count;
+                Rivers.Set(zone, string.IsNullOrEmpty(prev) ? Rivers.SerLake(lk) : prev + "#" + Rivers.SerLake(lk), "cb_water");
+                log = "lake " + id + " level " + level.ToString("F1") + " pts " + shore.Count;
             }
             EdCommit(); Rivers.Refresh(); crPts.Clear(); CrHidePath();
             Features.Use("creator.lake");
@@ -200,7 +200,7 @@ namespace ValheimAnno
             string[] gl = { "Free", "0.5 m", "1 m", "2 m" }; float[] gv = { 0f, .5f, 1f, 2f };
             int gi = CrChips(x, ref y, w, gl, Array.IndexOf(gv, crPieceGrid), "crpcgrid", new[] { "No grid", "Half-metre grid", "1 m grid", "2 m grid – walls and floors line up" }, 4);
             if (gi >= 0) crPieceGrid = gv[gi];
-            UI.Text(new Rect(x, y, w, CrTopH), "<color=#b3b0a3>R turns (22.5°), Shift+R back. Hold Shift to place the same piece many times. Alt+click removes a piece. Ctrl+Z undoes.</color>", UI.TinyWrap); y += CrTopH;
+            UI.Text(new Rect(x, y, w, 56f), "<color=#b3b0a3>R turns (22.5°), Shift+R back. Hold Shift to place the same piece many times. Alt+click removes a piece. Ctrl+Z undoes.</color>", UI.TinyWrap); y += 56f;
         }
         void CrSelectPiece(Piece p)
         {

@@ -499,15 +499,14 @@ namespace ValheimAnno
             }
             var bx = new Vector2(line.Min(p => p.x) - 2f, line.Max(p => p.x) + 2f);
             var bz = new Vector2(line.Min(p => p.z) - 2f, line.Max(p => p.z) + 2f);
-            // This list shadows the class field cells and holds 1 m terrain vertices, not road
-            // cells.
-            var cells = new List<Vector2Int>();
+            // This list holds 1 m terrain vertices, not road cells.
+            var verts = new List<Vector2Int>();
             for (int x = Mathf.FloorToInt(bx.x); x <= Mathf.CeilToInt(bx.y); x++)
                 for (int z = Mathf.FloorToInt(bz.x); z <= Mathf.CeilToInt(bz.y); z++)
-                    cells.Add(new Vector2Int(x, z));
+                    verts.Add(new Vector2Int(x, z));
             // building plots are left alone
             var plots = TerrainWriter.Plots();
-            TerrainWriter.Write(cells, new TerrainWriter.Target((x, z, cur) =>
+            TerrainWriter.Write(verts, new TerrainWriter.Target((x, z, cur) =>
             {
                 float best = float.MaxValue; int at = -1;
                 for (int i = 0; i < line.Count; i++)
@@ -522,8 +521,8 @@ namespace ValheimAnno
                 if (TerrainWriter.InPlot(plots, x, z, 0.3f)) return float.NaN;
                 // Full weight up to 1.1 m from the line, falling linearly to 0 at 1.7 m. The
                 // change per write is clamped to ±0.6 m and scaled by 0.85.
-                float w = d < 1.1f ? 1f : 1f - (d - 1.1f) / PaintStep;
-                return cur + Mathf.Clamp(sm[at] - cur, -PaintStep, PaintStep) * w * 0.85f;
+                float w = d < 1.1f ? 1f : 1f - (d - 1.1f) / 0.6f;
+                return cur + Mathf.Clamp(sm[at] - cur, -0.6f, 0.6f) * w * 0.85f;
             }));
         }
 
@@ -708,8 +707,8 @@ namespace ValheimAnno
                     TerrainTools.GrassArea(s.x - radius, s.x + radius, s.z - radius, s.z + radius, Quaternion.identity, Vector3.zero, true);
                     Features.Use("roads.freehand");
                     // cells under the area are no longer remembered roads
-                    for (float cx = s.x - radius; cx <= s.x + radius + 0.01f; cx += 2f)
-                        for (float cz = s.z - radius; cz <= s.z + radius + 0.01f; cz += 2f)
+                    for (float cx = s.x - radius; cx <= s.x + radius + 0.01f; cx += Tile)
+                        for (float cz = s.z - radius; cz <= s.z + radius + 0.01f; cz += Tile)
                             if (painted.Remove(Key(new Vector3(cx, 0, cz)))) freeDirty = true;
                     freeLast = s;
                     freeHas = true;

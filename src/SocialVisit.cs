@@ -270,7 +270,7 @@ namespace ValheimAnno
             if (!Active || Snap == null) return f;
             // Keeps focus 30 m inside the border, but never closer than 20 m to the centre; Half
             // 100 gives r 70, so focus stays within Spot ± 70 on both axes.
-            float r = Mathf.Max(MergeCell, Snap.Half - 30f);
+            float r = Mathf.Max(20f, Snap.Half - 30f);
             f.x = Mathf.Clamp(f.x, Spot.x - r, Spot.x + r);
             f.z = Mathf.Clamp(f.z, Spot.z - r, Spot.z + r);
             return f;
@@ -361,7 +361,7 @@ namespace ValheimAnno
 
         // Snaps a point inside the footprint to its grid cell (assumes Covers).
         public static int Cell(float lx, float lz)
-        { var s = Snap; int cx = Mathf.Clamp(Mathf.RoundToInt((lx + s.Half) / 2f), 0, s.N - 1), cz = Mathf.Clamp(Mathf.RoundToInt((lz + s.Half) / 2f), 0, s.N - 1); return cz * s.N + cx; }
+        { var s = Snap; int cx = Mathf.Clamp(Mathf.RoundToInt((lx + s.Half) / SocialSnap.Step), 0, s.N - 1), cz = Mathf.Clamp(Mathf.RoundToInt((lz + s.Half) / SocialSnap.Step), 0, s.N - 1); return cz * s.N + cx; }
         /// <summary>
         /// The snapshot's biome byte is clamped into the Biomes table, so an out-of-range value
         /// takes the last entry.
@@ -384,7 +384,7 @@ namespace ValheimAnno
             float d = Mathf.Max(Mathf.Abs(x - Spot.x), Mathf.Abs(z - Spot.z));
             // Rises smoothly from 0 to 1 between Half-70 and Half-20; with Half 100 it is 0 up to
             // 30 m, 0.5 at 55 m and 1 from 80 m.
-            return Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(s.Half - 70f, s.Half - MergeCell, d));
+            return Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(s.Half - 70f, s.Half - 20f, d));
         }
 
         // Where a softening piece settles: the ground inside, and never below the sea outside.
@@ -402,7 +402,7 @@ namespace ValheimAnno
             if (s == null || shaped == null) return 30f;
             // Grid points are 2 m apart from -Half; with Half 100 and lx = 3 the grid x is 51.5,
             // so x0 = 51 and fx = 0.5.
-            float gx = (lx + s.Half) / 2f, gz = (lz + s.Half) / 2f;
+            float gx = (lx + s.Half) / SocialSnap.Step, gz = (lz + s.Half) / SocialSnap.Step;
             // Clamping x0 and z0 to N-2 keeps x0+1 and z0+1 inside the grid; with the fractions
             // clamped to 0..1, points past an edge take the edge heights.
             int x0 = Mathf.Clamp(Mathf.FloorToInt(gx), 0, s.N - 2), z0 = Mathf.Clamp(Mathf.FloorToInt(gz), 0, s.N - 2);
@@ -445,9 +445,8 @@ namespace ValheimAnno
             if (mr == null || mf == null) return "no terrain";
             if (mode.Length > 2 && mode[0] == 'n' && mode[1] == '.')
             {
-                var r = (Renderer)mr;
                 string prop = mode.Substring(2);
-                if (prop == "off" || prop == "on") { r.enabled = prop == "on"; return "renderer " + prop; }
+                if (prop == "off" || prop == "on") { mr.enabled = prop == "on"; return "renderer " + prop; }
                 int split = prop.IndexOf('=');
                 if (split <= 0) return "use n.prop=value";
                 float v;
@@ -455,10 +454,10 @@ namespace ValheimAnno
                 if (!float.TryParse(prop.Substring(split + 1), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out v))
                     return "bad value";
                 var raw = new MaterialPropertyBlock();
-                r.GetPropertyBlock(raw);
+                mr.GetPropertyBlock(raw);
                 raw.SetFloat(prop.Substring(0, split), v);
-                r.SetPropertyBlock(raw);
-                return "set " + prop.Substring(0, split) + " visible=" + r.isVisible;
+                mr.SetPropertyBlock(raw);
+                return "set " + prop.Substring(0, split) + " visible=" + mr.isVisible;
             }
             if (mode == "block")
             {
@@ -704,30 +703,30 @@ namespace ValheimAnno
                 foreach (var c in cand)
                     if (OpenSea(wg, c, half, water, depth)) { spotWorld = worldKey; spotCache = c; spotHalf = half; spot = c; return true; }
             // otherwise the patch with the most sea under the buildings and around them
-            float best = -1f; float bestCover = 0f; Vector3 pick = Vector3.zero;
+            float best = -1f; float bestCoreSea = 0f; Vector3 pick = Vector3.zero;
             foreach (var c in cand)
             {
-                // Fallback: the centre must be at least 4 m under water; dry is the sea share over
-                // the buildings' core on a 5 by 5 grid.
+                // Fallback: the centre must be at least 4 m under water; coreSea is the sea share
+                // over the buildings' core on a 5 by 5 grid.
                 if (!DeepSea(wg, c.x, c.z, water, 4f)) continue;
-                float dry = SeaShare(wg, c, core, water, 5);
-                // Cover adds at most 0.25, so a candidate whose dry share is already 0.25 below
-                // the best score cannot win and skips the costlier 9 by 9 sampling.
-                if (dry + 0.25f < best) continue;
+                float coreSea = SeaShare(wg, c, core, water, 5);
+                // Cover adds at most 0.25, so a candidate whose coreSea share is already 0.25
+                // below the best score cannot win and skips the costlier 9 by 9 sampling.
+                if (coreSea + 0.25f < best) continue;
                 float cover = SeaShare(wg, c, half, water, 9);
                 // Sea under the buildings counts four times as much as sea over the whole patch;
-                // dry 0.8 and cover 0.6 score 0.95.
-                float score = dry + 0.25f * cover;
+                // coreSea 0.8 and cover 0.6 score 0.95.
+                float score = coreSea + 0.25f * cover;
                 if (score <= best) continue;
-                best = score; bestCover = dry; pick = c;
+                best = score; bestCoreSea = coreSea; pick = c;
                 // Full sea under the core and at least 97% over the patch ends the search early.
-                if (dry >= 1f && cover >= 0.97f) break;
+                if (coreSea >= 1f && cover >= 0.97f) break;
             }
             // Any candidate with a deep centre scores at least 0, so this fails only when none has
             // one; a failure is not cached.
             if (best >= 0f)
             {
-                Plugin.Log("[Social] visit spot for a town of " + (2f * half).ToString("0") + " m: " + Mathf.RoundToInt(bestCover * 100f) + "% sea under the buildings, score " + best.ToString("0.00"));
+                Plugin.Log("[Social] visit spot for a town of " + (2f * half).ToString("0") + " m: " + Mathf.RoundToInt(bestCoreSea * 100f) + "% sea under the buildings, score " + best.ToString("0.00"));
                 spotWorld = worldKey; spotCache = pick; spotHalf = half; spot = pick; return true;
             }
             Plugin.Log("[Social] no open sea for a visit: town " + (2f * half).ToString("0") + " m (buildings " + (2f * core).ToString("0") + " m), home " + home.x.ToString("0") + "," + home.z.ToString("0"));
@@ -778,7 +777,7 @@ namespace ValheimAnno
         {
             // Grid spacing is 2 m, matching Cell, HeightAt and the 2 m step in the snapshot's
             // sampling.
-            int n = s.N; float half = s.Half, st = 2f, water = s.Water;
+            int n = s.N; float half = s.Half, st = SocialSnap.Step, water = s.Water;
 
             shaped = new float[n * n];
             for (int z = 0; z < n; z++) for (int x = 0; x < n; x++)
@@ -834,8 +833,8 @@ namespace ValheimAnno
             blockT = 0f;
             ApplyBlock();
             // Uses the "terrain" layer only when that layer exists.
-            int lit = LayerMask.NameToLayer("terrain");
-            if (lit >= 0) go.layer = lit;
+            int layer = LayerMask.NameToLayer("terrain");
+            if (layer >= 0) go.layer = layer;
             coll = go.AddComponent<MeshCollider>();         // walk on the visited town's own terrain (off while its zone loads)
             coll.sharedMesh = mesh;
             coll.enabled = false;
@@ -882,8 +881,7 @@ namespace ValheimAnno
         {
             int n = s.N;
             // One texel per grid point, clamped at the borders and filtered bilinearly.
-            var tex = new Texture2D(n, n, TextureFormat.RGBA32, false) { wrapMode = TextureWrapMode.Clamp, filterMode = FilterMode.Bilinear, name = "SocialVisitPaint" };
-            paintTex = tex;
+            paintTex = new Texture2D(n, n, TextureFormat.RGBA32, false) { wrapMode = TextureWrapMode.Clamp, filterMode = FilterMode.Bilinear, name = "SocialVisitPaint" };
             var px = new Color32[n * n];
             // Three paint bytes per cell go to red, green and blue; alpha is 0.
             for (int i = 0; i < n * n; i++) px[i] = new Color32(s.Paint[i * 3], s.Paint[i * 3 + 1], s.Paint[i * 3 + 2], 0);
@@ -923,7 +921,7 @@ namespace ValheimAnno
             // the _ClearedMaskTex slot is set when present.
             if (srcTex != null)
                 foreach (string prop in m.GetTexturePropertyNames())
-                    if (m.GetTexture(prop) == srcTex) { m.SetTexture(prop, (Texture)paintTex); swapped = true; }
+                    if (m.GetTexture(prop) == srcTex) { m.SetTexture(prop, paintTex); swapped = true; }
             if (!swapped && m.HasProperty("_ClearedMaskTex")) m.SetTexture("_ClearedMaskTex", paintTex);
             return m;
         }

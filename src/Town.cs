@@ -187,7 +187,7 @@ namespace ValheimAnno {
             // or empty name keeps the stored name.
             var list = Saved; if (list == null) return;
             var m = list.FirstOrDefault(x => x.Id == player);
-            if ((int)r == 0) { if (m != null) list.Remove(m); }
+            if (r == Rank.None) { if (m != null) list.Remove(m); }
             else if (m == null) list.Add(new MemberData {
                 Player = player.ToString(), Name = name ?? "", Rank = (int)r, Since = Diplo.Now
             });
@@ -526,7 +526,7 @@ namespace ValheimAnno {
             if (p == null) return new List<KeyValuePair<string, int>>();
             // Goods are grouped by prefab, so several stacks count as one entry. For example,
             // stacks of 30 and 20 make one entry of 50.
-            return ((Humanoid)p).GetInventory().GetAllItems()
+            return p.GetInventory().GetAllItems()
                 .Where(ItemRules.IsGoods)
                 .GroupBy(ItemRules.PrefabOf).Where(g => g.Key != null)
                 .Select(g => new KeyValuePair<string, int>(g.Key, g.Sum(x => x.m_stack)))
@@ -547,7 +547,7 @@ namespace ValheimAnno {
             var prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(item) : null;
             var drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
             if (p == null || drop == null || n <= 0) return;
-            var inv = ((Humanoid)p).GetInventory();
+            var inv = p.GetInventory();
             // Goods are added one stack at a time. For example, 130 with a maximum stack of 50
             // becomes 50, 50 and 30. A stack that does not fit is dropped in front of the player,
             // so no goods are lost.
@@ -600,7 +600,7 @@ namespace ValheimAnno {
                 var p = new ZPackage();
                 // Must stay in step with the version check in OnRpc. Every field is written in the
                 // order OnRpc reads it back.
-                p.Write(1);                  // Version
+                p.Write(Version);            // Version
                 p.Write(kind);
                 p.Write(Col.Me);             // sending town
                 p.Write(Col.PlayerId());
@@ -616,7 +616,7 @@ namespace ValheimAnno {
         public static void OnRpc(long sender, ZPackage p) {
             try {
                 // Packages from a newer format are dropped, because their fields may not line up.
-                if (p.ReadInt() > 1) return;          // newer version: ignore
+                if (p.ReadInt() > Version) return;    // newer version: ignore
                 string kind = p.ReadString();
                 long col = p.ReadLong();
                 long who = p.ReadLong();
@@ -715,7 +715,7 @@ namespace ValheimAnno {
                     switch (kind) {
                         case "setrank":
                             // The target id travels in the long field.
-                            var target = (long)l;
+                            var target = l;
                             Rank hrank = RankOf(target);
                             // Clamped so a request can never grant Owner. For example, n = 5
                             // becomes Co-owner and -3 becomes None.

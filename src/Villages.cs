@@ -202,12 +202,12 @@ namespace ValheimAnno
             // Culture: rustic, Viking, Jarl - each with its own buildings.
             c.Pal1 = T1.OrderBy(_ => rnd.Next()).Take(3).ToArray();
             c.Pal2 = T2.OrderBy(_ => rnd.Next()).Take(rnd.NextDouble() < 0.5 ? 2 : 3).ToArray();
-            c.Pal3 = c.Pal2.Concat(new[] { "anno_ja3_manor" }).Concat(s.Personality == 2
+            c.Pal3 = c.Pal2.Concat(new[] { "anno_ja3_manor" }).Concat(s.Personality == Sites.PBuilder
                 ? new[] { "anno_ka2_longhouse" } : new string[0]).ToArray();
             c.S = 13f + (float)rnd.NextDouble() * 3f;
             // Base fence odds by personality, then scaled by 0.5 to 1.5. For example, 0.4 becomes
             // 0.2 to 0.6.
-            c.Fence = s.Personality == 1 ? 0.15f : s.Personality == 2 ? 0.6f : 0.4f;
+            c.Fence = s.Personality == Sites.PWarrior ? 0.15f : s.Personality == Sites.PBuilder ? 0.6f : 0.4f;
             c.Fence *= 0.5f + (float)rnd.NextDouble();
             c.BigP = 0.18f + (float)rnd.NextDouble() * 0.1f;
             // About a third of street villages get a straight main street. The rest bend by 3 to
@@ -218,11 +218,11 @@ namespace ValheimAnno
             // a different mix (Lager, Muehle, Backstube, Jarlshof, ...).
             List<KeyValuePair<string, int>> L(params (string, int)[] a)
                 => a.Select(x => new KeyValuePair<string, int>(x.Item1, x.Item2)).ToList();
-            var sp = s.Personality == 0
+            var sp = s.Personality == Sites.PTrader
                 ? L(("anno_wh1_store", 1), ("anno_sk1_circle", 1), ("anno_wh1_barn", 1),
                     ("anno_mi2_granary", 2), ("anno_me2_hall", 2), ("anno_bk2_house", 2),
                     ("anno_ja3_manor", 3))
-                : s.Personality == 1
+                : s.Personality == Sites.PWarrior
                     ? L(("anno_sc1_lookout", 1), ("anno_ba1_longhouse", 1), ("anno_sk1_circle", 1),
                         ("anno_me2_hall", 2), ("anno_ba1_palisade", 2), ("anno_ja3_palisade", 3))
                     : L(("anno_sk1_circle", 1), ("anno_lj1_yard", 1), ("anno_wh1_barn", 1),
@@ -346,7 +346,7 @@ namespace ValheimAnno
                     NewRoad(p, LaneHalf, 1, new Vector2(-half / 2f, -span), new Vector2(-half / 2f, span));
                     NewRoad(p, LaneHalf, 1, new Vector2(-span, -half), new Vector2(span, -half));
                     if (rnd.NextDouble() < 0.75) NewRoad(p, LaneHalf, 1, new Vector2(-span, half), new Vector2(span, half));
-                    if (rnd.NextDouble() < 0.6) NewRoad(p, LaneHalf, 1, new Vector2(LaneHalf * half, -span), new Vector2(LaneHalf * half, span));
+                    if (rnd.NextDouble() < 0.6) NewRoad(p, LaneHalf, 1, new Vector2(1.5f * half, -span), new Vector2(1.5f * half, span));
                     if (rnd.NextDouble() < 0.6) NewRoad(p, LaneHalf, 1, new Vector2(-1.5f * half, -span), new Vector2(-1.5f * half, span));
                     p.PlazaR = 8.5f;
                     // The plaza sits on the opposite side of the main street from the hall. The
@@ -412,7 +412,7 @@ namespace ValheimAnno
                     NewRoad(p, MainHalf, 0, new Vector2(-78f, 0f), new Vector2(78f, 0f));
                     var cross = (rnd.NextDouble() < 0.5 ? -1f : 1f) * (27f + (float)rnd.NextDouble() * 8f);
                     NewRoad(p, MainHalf, 0, new Vector2(cross, -68f), new Vector2(cross, 68f));
-                    if (rnd.NextDouble() < 0.6) NewRoad(p, LaneHalf, 1, new Vector2(-cross * MainHalf, -30f), new Vector2(cross, -30f));
+                    if (rnd.NextDouble() < 0.6) NewRoad(p, LaneHalf, 1, new Vector2(-cross * 2.2f, -30f), new Vector2(cross, -30f));
                     if (rnd.NextDouble() < 0.5) NewRoad(p, LaneHalf, 1, new Vector2(cross, 34f), new Vector2(cross + Mathf.Sign(cross) * 46f, 34f));
                     p.PlazaR = 8.5f;
                     p.Plaza = new Vector2(0f, -(MainHalf + p.PlazaR - 0.5f));
@@ -444,9 +444,9 @@ namespace ValheimAnno
                 foreach (var side in new[] { 1f, -1f })
                 {
                     Plot prev = null;
-                    // Walks both sides of every road, starting LaneHalf in from the road start and
+                    // Walks both sides of every road, starting 1.5 m in from the road start and
                     // stopping 4 m before its end.
-                    for (var tPos = LaneHalf; tPos < r.Len - 4f;)
+                    for (var tPos = 1.5f; tPos < r.Len - 4f;)
                     {
                         var big = rnd.NextDouble() < (r.Level == 0 ? ch.BigP : ch.BigP * 0.6f);
                         // A big plot spans two normal widths less 2 m. For example, S = 14 gives
@@ -479,7 +479,7 @@ namespace ValheimAnno
                             // -2 temporarily marks "touches the previous plot on this side".
                             // Indices change with the sort below, so the real neighbour index is
                             // resolved afterwards.
-                            if (prev != null && Mathf.Abs(prev.T + prev.W / 2f - (plot.T - plot.W / 2f)) < LaneHalf)
+                            if (prev != null && Mathf.Abs(prev.T + prev.W / 2f - (plot.T - plot.W / 2f)) < 1.5f)
                                 plot.Left = -2;               // fences meet at the plot boundary
                             all.Add(plot);
                             // Main-street plots have level 0, so they sort ahead of lane plots at
@@ -509,8 +509,8 @@ namespace ValheimAnno
                     // which keeps plots across the street from matching.
                     if (j == i || o.Road != pl.Road || Vector2.Dot(o.N, pl.N) < 0.5f) continue;
                     // A neighbour is the plot whose upper end along the road meets this plot's
-                    // lower end within LaneHalf.
-                    if (Mathf.Abs(o.T + o.W / 2f - (pl.T - pl.W / 2f)) < LaneHalf) { pl.Left = j; break; }
+                    // lower end within 1.5 m.
+                    if (Mathf.Abs(o.T + o.W / 2f - (pl.T - pl.W / 2f)) < 1.5f) { pl.Left = j; break; }
                 }
             }
             // Radius is the farthest plot corner or road vertex from the centre. It sizes
@@ -659,7 +659,7 @@ namespace ValheimAnno
         /// Example: tier 2, population 15, personality 0 gives 1 + 1 + 1 = 3 special buildings.
         /// </summary>
         static int SpecialSlots(SiteData s) => 1 + (s.Tier - 1) + (s.Pop >= 12 ? 1 : 0)
-            + (s.Pop >= 20 ? 1 : 0) + (s.Personality == 2 ? 1 : 0);
+            + (s.Pop >= 20 ? 1 : 0) + (s.Personality == Sites.PBuilder ? 1 : 0);
         /// <summary>
         /// One hall, the site's houses and its specials.
         /// </summary>
@@ -741,7 +741,7 @@ namespace ValheimAnno
                 for (var i = 0; i < WantCount(s); i++) if (!AssignNext(s, p, rnd, true)) break;
                 return;
             }
-            var pace = s.Personality == 2 ? 1.5f : 1f;
+            var pace = s.Personality == Sites.PBuilder ? 1.5f : 1f;
             if (wants < WantCount(s) && rnd.NextDouble() < 0.5 * pace) AssignNext(s, p, rnd, false);
             if (rnd.NextDouble() < 0.3 * pace)
             {
@@ -940,7 +940,7 @@ namespace ValheimAnno
                 var bp = Imports.FreePlan(rec);
                 // Level 1 uses age 0 and each level one age more, up to 6. The age is never below
                 // the blueprint's own minimum.
-                var age = Mathf.Max(Mathf.Clamp(lv - 1, 0, 6), Ages.MinAge(bp));
+                var age = Mathf.Max(Mathf.Clamp(lv - 1, 0, Ages.Max), Ages.MinAge(bp));
                 return Ages.Adapt(bp, age).Plan;
             }
             catch (Exception e) { Plugin.Quiet(e, "Villages.cs:740"); return null; }
@@ -1110,9 +1110,9 @@ namespace ValheimAnno
         static void Yard(SiteData s, Plan p, Plot pl, int i, Blueprint bp, int group)
         {
             if (!WantsFence(s, p, i)) return;
-            // A fence needs at least 0.7 m beside the house on each side and LaneHalf of yard
+            // A fence needs at least 0.7 m beside the house on each side and 1.5 m of yard
             // behind it.
-            if (2f * bp.HalfW + 1.4f > pl.W || pl.D - 2f * bp.HalfD < LaneHalf) return;
+            if (2f * bp.HalfW + 1.4f > pl.W || pl.D - 2f * bp.HalfD < 1.5f) return;
             var pre = ZNetScene.instance.GetPrefab("wood_fence");
             if (pre == null) return;
             var hw = pl.W / 2f - 0.4f; var back = pl.D - 0.4f; var front = 1.2f;
@@ -1158,7 +1158,7 @@ namespace ValheimAnno
             var sq = (pl.W - bxw) / 2f;
             // A side spot is added only if the gap beside the house is more than 2.4 m.
             if (sq > 2.4f)
-                spots.Add(new Vector2((rnd.NextDouble() < 0.5 ? -1f : 1f) * (bxw / 2f + sq * 0.5f), LaneHalf + (float)rnd.NextDouble() * Mathf.Max(0.5f, backY - 3f)));
+                spots.Add(new Vector2((rnd.NextDouble() < 0.5 ? -1f : 1f) * (bxw / 2f + sq * 0.5f), 1.5f + (float)rnd.NextDouble() * Mathf.Max(0.5f, backY - 3f)));
             // Takes between 1 and all spots. Take caps the count when the draw is one more than
             // the number of spots.
             var cnt = 1 + rnd.Next(spots.Count + 1);
@@ -1286,12 +1286,12 @@ namespace ValheimAnno
                 if (go == null || !hit.Add(go)) continue;
                 var local = p.Local(go.transform.position);
                 var rock = go.GetComponent<MineRock5>() != null;
-                var nearHall = (local - p.Plaza).magnitude < p.PlazaR + 2f;
+                var nearPlaza = (local - p.Plaza).magnitude < p.PlazaR + 2f;
                 if (forest)
                 {
                     // Forest villages clear only the plaza surroundings and lying logs. Rocks are
                     // removed only if they are within the plaza radius itself.
-                    if (nearHall && (!rock || (local - p.Plaza).magnitude < p.PlazaR)) { Remove(go, ref n); continue; }
+                    if (nearPlaza && (!rock || (local - p.Plaza).magnitude < p.PlazaR)) { Remove(go, ref n); continue; }
                     if (go.GetComponent<TreeLog>() != null) { Remove(go, ref n); continue; }
                 }
                 else
@@ -1303,7 +1303,7 @@ namespace ValheimAnno
                     var r = Hash(local);
                     var isTree = go.GetComponent<TreeBase>() != null;
                     var inPlot = p.Plots.Any(pl => InRect(local, pl, 3f));
-                    if (isTree && !nearHall && !inPlot && r < 0.55f) continue;
+                    if (isTree && !nearPlaza && !inPlot && r < 0.55f) continue;
                     if (local.magnitude > p.Radius - 6f && r < 0.6f) continue;
                     Remove(go, ref n);
                 }
@@ -1320,9 +1320,9 @@ namespace ValheimAnno
             {
                 var tt = Mathf.Min(b, t + 6f);
                 Vector2 tan; var u = road.At(t, out tan); var v = road.At(tt, out tan);
-                var flat = p.W((u + v) / 2f);
-                var seg = (v - u).magnitude / 2f + road.Half + 3f;
-                foreach (var c in Physics.OverlapSphere(flat, seg, ~0, QueryTriggerInteraction.Collide))
+                var mid = p.W((u + v) / 2f);
+                var radius = (v - u).magnitude / 2f + road.Half + 3f;
+                foreach (var c in Physics.OverlapSphere(mid, radius, ~0, QueryTriggerInteraction.Collide))
                 {
                     var go = Roads.Vegetation(c);
                     if (go == null || done.Contains(go)) continue;
