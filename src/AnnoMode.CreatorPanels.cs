@@ -136,7 +136,7 @@ namespace ValheimAnno
                     // Snaps the left width so it never rests between icon-only and worded layouts:
                     // at or below CrLeftMin + 20 the drag is kept as is, from there up to 107 it
                     // drops to CrLeftMin (icons only), and from 107 up to 150 it jumps to 150, the
-                    // width at which wording returns. With CrLeftMin of 60, a drag to 100 gives 60
+                    // width at which wording returns. With CrLeftMin of 64, a drag to 100 gives 64
                     // and a drag to 120 gives 150.
                     if (w < 150 && w > CrLeftMin + 20) w = w < 107 ? CrLeftMin : 150; // icons only, or wording
                     crLW = w;
