@@ -44,7 +44,7 @@ public partial class AnnoMode // remote control for testing
             case "form": CrSetForm(a[2]); return "form " + CrCurForm() + " ed=" + ed;
             case "rockcat":
             {
-                var cat = CrCatalog(1);
+                var cat = CrCatalog(KRock);
                 return "rockcat " + string.Join(" | ", cat.Select(kv => kv.Key + ": " + string.Join(",", kv.Value.ToArray())).ToArray());
             }
             case "hill": crNewHill = int.Parse(a[2]); return "hill " + crNewHill;
@@ -104,11 +104,11 @@ public partial class AnnoMode // remote control for testing
                 EdCommit();
                 return "veg " + pr.Name + " planted " + n;
             }
-            case "copypreset": CrCopyPreset(CrPreset(0), 0); return "preset " + Plugin.CrVegPreset.Value + " total " + CrPresets(0).Count;
+            case "copypreset": CrCopyPreset(CrPreset(KVeg), KVeg); return "preset " + Plugin.CrVegPreset.Value + " total " + CrPresets(KVeg).Count;
             case "rock":
             {
                 Plugin.CrRockPreset.Value = a[2].Replace("_", " ");
-                var pr = CrPreset(1);
+                var pr = CrPreset(KRock);
                 // The scale range is only overridden when both bounds are given; this changes the
                 // preset object itself.
                 if (a.Length > 7) { pr.ScaleMin = f(6); pr.ScaleMax = f(7); }
