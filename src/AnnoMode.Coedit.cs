@@ -75,17 +75,10 @@ public partial class AnnoMode
 
     private static void CoKill(CoPeer p)
     {
-        CoFree(p.Ring);
-        CoFree(p.GhostLR);
-        foreach (var l in p.BoxLR) CoFree(l);
+        if (p.Ring != null) Destroy(p.Ring.gameObject);
+        if (p.GhostLR != null) Destroy(p.GhostLR.gameObject);
+        foreach (var l in p.BoxLR) if (l != null) Destroy(l.gameObject);
         p.Ring = null; p.GhostLR = null; p.BoxLR.Clear();
-    }
-
-    private static void CoFree(LineRenderer l)
-    {
-        if (l == null) return;
-        if (l.sharedMaterial != null) Destroy(l.sharedMaterial);
-        Destroy(l.gameObject);
     }
 
     private void CoTick()
@@ -293,7 +286,9 @@ public partial class AnnoMode
         var g = new GameObject(name);
         DontDestroyOnLoad(g);
         var lr = g.AddComponent<LineRenderer>();
-        if (sh != null) lr.sharedMaterial = new Material(sh);
+        // The lines share the selection outlines' material, so killing a peer's lines leaves no
+        // material behind; their colours are vertex colours.
+        if (sh != null) lr.sharedMaterial = crLRMat != null ? crLRMat : (crLRMat = new Material(sh));
         lr.useWorldSpace = true;
         lr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
         lr.receiveShadows = false;
