@@ -142,8 +142,9 @@ namespace ValheimAnno
         {
             if (tlod == null) return;
             tlodSize.SetValue(tlod, size);
-            // Toggling the object off and on makes Awake run again with the new size.
-            try { tlod.gameObject.SetActive(false); tlod.gameObject.SetActive(true); }
+            // Toggling the object off and on does not run Awake again, so Awake is called anew
+            // after it, with the new size.
+            try { tlod.gameObject.SetActive(false); tlod.gameObject.SetActive(true); AccessTools.Method(tlod.GetType(), "Awake")?.Invoke(tlod, null); }
             catch (System.Exception ex) { Plugin.Quiet(ex, "CrView.TerrainLod"); }
         }
     }

@@ -26,8 +26,13 @@ namespace ValheimAnno.Tests
         [Fact]
         public void F6OpensTheCreatorWithItsToolNamesAndNotes()
         {
+            var plate = new GameObject("TerrainLod").AddComponent<TerrainLod>();
+            // a frame first, so the view that a Creator closed just before left widened goes back
+            GameFixture.Frames(1);
             GameFixture.Key(Key.F6);
             Assert.True(AnnoMode.Creator);
+            // Far, the view it opens with, builds the land plate 1.75 times as wide.
+            Assert.Equal(1750f, plate.Built);
             var screen = GameFixture.Screen();
             foreach (string t in new[] { "Sculpt", "Forms", "River", "Plants", "Fences & walls", "Paths & roads", "Select & move", "Copy" })
                 Assert.Contains(t, screen);
@@ -47,6 +52,8 @@ namespace ValheimAnno.Tests
 
             GameFixture.Key(Key.F6);
             Assert.False(AnnoMode.Creator);
+            Assert.Equal(1000f, plate.Built);
+            Object.Destroy(plate.gameObject);
         }
 
         [Fact]
@@ -147,4 +154,12 @@ namespace ValheimAnno.Tests
             Cr("off");
         }
     }
+}
+
+/// <summary>The game's land plate as the Creator's view finds it, by name: it sizes its mesh once, on Awake.</summary>
+public class TerrainLod : MonoBehaviour
+{
+    float m_terrainSize = 1000f;
+    public float Built;
+    void Awake() { Built = m_terrainSize; }
 }
